@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+
+namespace Echo.Scenario
+{
+    public static class ParameterEnumValues
+    {
+        public static readonly string[] DEFAULT_BOOLEAN_VALUES = { "Uit", "Aan" };
+        public const           string   DEFAULT_TRUE           = "Aan";
+        public const           string   DEFAULT_FALSE          = "Uit";
+        public const           string   BUILD_IN_ASSET_REFERENCE_NAME = "Ingebouwd";
+        public const           string   NONE_STRING = "Geen";
+        public const           string   NONE_STRING_EN = "None";
+
+        public static List<string> GetDefaultValuesForAssetParameters()
+        {
+            return new List<string>
+            {
+                NONE_STRING,
+                BUILD_IN_ASSET_REFERENCE_NAME,
+            };
+        }
+
+        public static bool IsBuildInAssetName(string name)
+        {
+            return name == BUILD_IN_ASSET_REFERENCE_NAME;
+        }
+
+        public static bool IsNoneString(string value)
+        {
+            return value == NONE_STRING || value == NONE_STRING_EN;
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using UnityEngine;
+
+namespace Echo.Scenario.Extension {
+    /// <summary>
+    /// Represents a synchronization provider for SnapZone components.
+    /// </summary>
+    public abstract class SnapZoneSynchronizationProvider : NetworkSynchronizationProvider {
+        [Header("Settings")]
+        [SerializeField]
+        [Tooltip("Whether the snap zone is only used by an interactable component its grabbable object. This can be when used for a preview placeholder.")]
+        private bool _isOnlyUsedByInteractable;
+
+        public bool IsOnlyUsedByInteractable => _isOnlyUsedByInteractable;
+
+        public event SnapEventHandler Snapped;
+        public event DetachEventHandler Detached;
+
+        public void EnableEvents(bool value) {
+            _canInvokeEvents = value;
+        }
+
+        public override void OnOwnershipUnavailable() { }
+        public override void OnOwnershipAvailable() { }
+
+        protected void InvokeOnSnapEvent(string transformSynchronizerId) {
+            if (!_canInvokeEvents) {
+                return;
+            }
+
+            string identifier = Identifier;
+            Snapped?.Invoke(identifier, transformSynchronizerId);
+        }
+
+        protected void InvokeOnDetachEvent() {
+            if (!_canInvokeEvents) {
+                return;
+            }
+
+            string identifier = Identifier;
+            Detached?.Invoke(identifier);
+        }
+
+        private bool _canInvokeEvents = true;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Echo
+{
+    public enum ImageCacheClearOptions
+    {
+        All,
+        Thumbnails,
+        Images
+    }
+}

@@ -1,0 +1,11 @@
+namespace Echo
+{
+    public enum ImageType
+    {
+        InteractableImage,
+        InteractableGroupImage,
+        ModelImage,
+        LogoImage,
+        UserUploadedImage
+    }
+}

@@ -1,0 +1,9 @@
+namespace Echo.Scenario.InputProviders
+{
+    public enum XRInteractionState
+    {
+        Ended,
+        Started,
+        Performed
+    }
+}

@@ -1,0 +1,4 @@
+namespace Echo.AI
+{
+    public delegate void MessageLoadHandler(ChatUser user);
+}

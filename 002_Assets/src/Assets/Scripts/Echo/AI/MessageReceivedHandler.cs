@@ -1,0 +1,4 @@
+namespace Echo.AI
+{
+    public delegate void MessageReceivedHandler(ChatUser from, ChatUser to, string message);
+}

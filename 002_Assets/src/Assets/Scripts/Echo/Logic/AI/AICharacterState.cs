@@ -1,0 +1,10 @@
+namespace Echo.AI
+{
+    public enum AICharacterState
+    {
+        IDLE,
+        IN_CONVERSATION,
+        ENDING_CONVERSATION,
+        STOPPED
+    }
+}

@@ -1,0 +1,8 @@
+namespace Echo.AI
+{
+    public struct ChatMessage
+    {
+        public ChatUser user;
+        public string text;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Echo.AI
+{
+    public struct GenericAIResponse
+    {
+        public GenericAIResponseType type;
+        public RemoteAIResponse content;
+    }
+}

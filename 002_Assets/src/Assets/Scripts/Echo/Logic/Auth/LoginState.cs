@@ -1,0 +1,11 @@
+namespace Echo.Auth
+{
+    public enum LoginState
+    {
+        stateLoggedOut,
+        stateNeedDeviceCodeLogin,
+        stateLoggedIn,
+        stateError,
+        stateInitiation
+    }
+}

@@ -1,0 +1,8 @@
+namespace Echo.Create.UI
+{
+    public interface ICreateScenarioDisplay
+    {
+        ScenarioEntry DisplayedEntry { get; }
+
+	}
+}

@@ -1,0 +1,8 @@
+namespace Echo.Create.UI
+{
+    public enum ScenarioBrowserViewType
+    {
+        LIST,
+        GRID
+    }
+}

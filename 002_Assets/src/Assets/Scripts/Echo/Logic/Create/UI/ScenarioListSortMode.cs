@@ -1,0 +1,10 @@
+namespace Echo.Create.UI
+{
+    public enum ScenarioListSortMode
+    {
+        DATE,
+        MODEL,
+        TITLE,
+        TYPE
+    }
+}

@@ -1,0 +1,7 @@
+namespace Echo.Create.UI
+{
+    public enum ScenarioTool
+    {
+        RelationLink
+    }
+}

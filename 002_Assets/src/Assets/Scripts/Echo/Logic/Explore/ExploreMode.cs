@@ -1,0 +1,6 @@
+namespace Echo
+{
+    public enum ExploreMode {
+        Desktop, VR
+    };
+}

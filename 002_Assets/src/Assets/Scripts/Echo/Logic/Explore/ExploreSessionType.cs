@@ -1,0 +1,8 @@
+namespace Echo
+{
+    public enum ExploreSessionType {
+	    NONE,
+	    INDIVIDUAL,
+	    TEAM
+    };
+}

@@ -1,0 +1,21 @@
+namespace Echo
+{
+    public enum ExploreState
+    {
+        STARTING,
+	    WAITING_FOR_CONNECTION_WITH_GUIDE,
+        LOADING_LOBBY,
+        LOADED_LOBBY,
+        WAITING_FOR_SCENARIO,
+        PREPARING_SCENARIO,
+        PREPARED_SCENARIO,
+        LOADING_SCENARIO,
+        LOADED_SCENARIO,
+        PLAYING_SCENARIO,
+        PAUSED_SCENARIO,
+        CONTINUED_SCENARIO,
+        STOPPED_SCENARIO,
+        UNLOADING_SCENARIO,
+        LEAVING_GUIDE_SESSION
+    }
+}

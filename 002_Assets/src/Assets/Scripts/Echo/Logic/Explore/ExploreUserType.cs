@@ -1,0 +1,9 @@
+namespace Echo
+{
+    public enum ExploreUserType : int
+    {
+	    NONE,
+	    GUEST,
+	    REGISTERED
+    }
+}

@@ -1,0 +1,9 @@
+namespace Echo
+{
+    public interface IPlayer
+    {
+        string Id { get; }
+        string Name { get; }
+
+    }
+}

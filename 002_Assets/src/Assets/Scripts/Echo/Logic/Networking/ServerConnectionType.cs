@@ -1,0 +1,9 @@
+namespace Echo.Networking
+{
+    public enum ServerConnectionType
+    {
+        NONE,
+        CLOUD,
+        OFFLINE
+    }
+}

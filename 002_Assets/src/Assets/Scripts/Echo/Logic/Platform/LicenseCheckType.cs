@@ -1,0 +1,8 @@
+namespace Echo
+{
+    public enum LicenseCheckType
+    {
+	    SKIPPED_CHECK,
+        API_CHECK
+    }
+}

@@ -1,0 +1,9 @@
+namespace Echo
+{
+    public enum LobbySceneLoadType
+    {
+	    LOADED,
+	    RELOADING,
+	    RELOADED
+    }
+}

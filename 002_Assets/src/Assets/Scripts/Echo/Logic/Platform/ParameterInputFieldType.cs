@@ -1,0 +1,8 @@
+namespace Echo
+{
+    public enum ParameterInputFieldType
+    {
+	    MANUAL,
+	    DROPDOWN
+    }
+}

@@ -1,0 +1,9 @@
+namespace Echo
+{
+    public enum ParameterMediaUsage
+    {
+	    NONE,
+	    IMAGE,
+	    VIDEO,
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Echo
+{
+    [Serializable]
+    public struct ParameterWildcardConfiguration
+    {
+        public int startValue;
+        public int endValue;
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Echo
+{
+    [Serializable]
+    public struct PlatformEnvironment
+    {
+        public string apiUrl;
+        public string subscriptionKey;
+    }
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+namespace Echo
+{
+    public enum ScalingMethod
+    {
+	    [InspectorName("Linear")]
+	    LINEAR,
+	    [InspectorName("Logarithmic")]
+	    LOGARITHMIC,
+	    [InspectorName("Segmented")]
+	    SEGMENTED,
+    }
+}

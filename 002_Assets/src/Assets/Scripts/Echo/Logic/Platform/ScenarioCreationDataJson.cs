@@ -1,0 +1,11 @@
+using System;
+
+namespace Echo
+{
+    [Serializable]
+    public struct ScenarioCreationDataJson
+    {
+        public string scenarioIdentifier;
+        public string scenarioContent;
+    }
+}

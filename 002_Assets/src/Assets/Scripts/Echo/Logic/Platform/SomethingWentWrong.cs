@@ -1,0 +1,9 @@
+using Echo.Generated;
+
+namespace Echo.Platform
+{
+    public static class SomethingWentWrong 
+    {
+        public static string text;
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Echo.Scenario
+{
+    [Serializable]
+    public struct AICharacterInternetAccess
+    {
+        public bool enabled;
+    }
+}

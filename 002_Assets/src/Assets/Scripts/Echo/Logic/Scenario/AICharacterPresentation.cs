@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace Echo.Scenario
+{
+    [Serializable]
+    public struct AICharacterPresentation
+    {
+        public List<AICharacterIllustration> illustrations;
+    }
+}

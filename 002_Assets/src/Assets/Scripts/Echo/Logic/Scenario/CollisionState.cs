@@ -1,0 +1,7 @@
+namespace Echo.Scenario
+{
+    public enum CollisionState
+    {
+        None, Colliding
+    }
+}

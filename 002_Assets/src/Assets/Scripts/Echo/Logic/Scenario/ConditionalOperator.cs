@@ -1,0 +1,8 @@
+namespace Echo.Scenario
+{
+    public enum ConditionalOperator
+    {
+        AND,
+        OR
+    }
+}

@@ -1,0 +1,4 @@
+namespace Echo.Scenario.Extension
+{
+    public delegate void DetachEventHandler(string snapZoneSynchronizerId);
+}

@@ -1,0 +1,4 @@
+namespace Echo.Scenario.Extension
+{
+    public delegate void SnapEventHandler(string snapZoneSynchronizerId, string transformSynchronizerId);
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Echo.Scenario.InputProviders
+{
+    public enum ButtonState
+    {
+        Released,
+        Pressed,
+        Held
+    }
+}

@@ -1,0 +1,7 @@
+namespace Echo.Scenario.InputProviders
+{
+    public interface IUserInputParameter
+    {
+        ParameterInputProvider GetInputProvider();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Echo.Scenario.InputProviders
+{
+    public enum ToggleState
+    {
+        Off,
+        On
+    }
+}

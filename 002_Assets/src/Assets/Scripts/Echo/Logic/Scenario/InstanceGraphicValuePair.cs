@@ -1,0 +1,11 @@
+using System;
+
+namespace Echo.Scenario
+{
+    [Serializable]
+    public struct InstanceGraphicValuePair
+    {
+        public float instanceValue;
+        public float graphicValue;
+    }
+}

@@ -1,0 +1,4 @@
+namespace Echo.Scenario
+{
+    public delegate void LinkedInstanceChangeCallback(int newInstanceIndex, int previousInstanceIndex);
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Echo.Scenario
+{
+    [Serializable]
+    public struct ModelDataJson
+    {
+        public string modelIdentifier;
+        public string modelContent;
+    }
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace Echo.Scenario
+{
+    public enum ParameterComponentSynchronization
+    {
+        [InspectorName("Scenario")]
+        SCENARIO,
+        [InspectorName("Network")] 
+        NETWORK
+    }
+}

@@ -1,0 +1,10 @@
+namespace Echo.Scenario
+{
+    public enum ParameterController
+    {
+        UNDETIRMINED,
+        GUIDE,
+        GUIDE_PLAYER,
+        EXPLORE
+    }
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace Echo.Scenario.Progress
+{
+    public enum ProgressTrackingType
+    {
+        [InspectorName("None")]
+        NONE,
+        [InspectorName("Play Time")]
+        PLAY_TIME
+    }
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace Echo.Scenario
+{
+    public enum ScenarioReloadType
+    {
+        [InspectorName("Default")]
+        DEFAULT,
+        [InspectorName("Restart")]
+        RESTART
+    }
+}

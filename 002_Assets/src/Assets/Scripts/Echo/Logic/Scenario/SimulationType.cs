@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Echo.Scenario
+{
+    public enum SimulationType
+    {
+        SCENARIO_SIMULATED,
+        USER_SIMULATED
+    }
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+namespace Echo.Scenario
+{
+    public enum TransformAxis
+    {
+        [InspectorName("x")]
+        X,
+        [InspectorName("y")]
+        Y,
+        [InspectorName("z")]
+        Z
+    }
+}

@@ -1,0 +1,10 @@
+namespace Echo.Shared
+{
+    public enum AIChatInputHint
+    {
+        USAGE,
+        TYPING,
+        RECORDING,
+        BUSY_CHARACTER
+    }
+}

@@ -1,0 +1,4 @@
+namespace Echo.Shared
+{
+    public delegate void ChatCompletionStreamCallback(string text, ChatCompletionStreamUpdate updateType);
+}

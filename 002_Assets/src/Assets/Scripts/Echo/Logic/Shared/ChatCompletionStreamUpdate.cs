@@ -1,0 +1,8 @@
+namespace Echo.Shared
+{
+    public enum ChatCompletionStreamUpdate
+    {
+        TEXT,
+        COMPLETED
+    }
+}

@@ -1,0 +1,4 @@
+namespace Echo.Shared
+{
+    public delegate float EasingFunction(float percentage);
+}

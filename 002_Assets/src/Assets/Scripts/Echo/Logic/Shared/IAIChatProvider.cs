@@ -1,0 +1,9 @@
+using Echo.AI;
+
+namespace Echo.Shared
+{
+    public interface IAIChatProvider
+    {
+        IAIChatMessageBoard MessageBoard { get; }
+    }
+}

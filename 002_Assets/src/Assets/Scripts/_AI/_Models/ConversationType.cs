@@ -1,0 +1,8 @@
+namespace Echo.AI
+{
+	public enum ConversationType
+	{
+		TEXT,
+		SPEECH,
+	}
+}

@@ -1,0 +1,10 @@
+namespace Echo
+{
+    public enum AIChatInputHint
+    {
+        USAGE,
+        TYPING,
+        RECORDING,
+        BUSY_CHARACTER,
+    }
+}

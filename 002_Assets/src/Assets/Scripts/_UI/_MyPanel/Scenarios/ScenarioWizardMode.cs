@@ -1,0 +1,8 @@
+namespace Echo.My.UI
+{
+    public enum ScenarioWizardMode
+    {
+        CREATE,
+        EDIT,
+    }
+}

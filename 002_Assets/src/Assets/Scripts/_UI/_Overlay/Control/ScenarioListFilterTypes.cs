@@ -1,0 +1,9 @@
+namespace Echo.Create.UI
+{
+    public enum ScenarioListFilterTypes
+    {
+        CONCEPT,
+        TEMPLATES,
+        LIVE,
+    }
+}

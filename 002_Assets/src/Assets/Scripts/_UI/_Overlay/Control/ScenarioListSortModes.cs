@@ -1,0 +1,9 @@
+namespace Echo.Create.UI
+{
+    public enum ScenarioListSortModes
+    {
+        TITLE,
+        MODEL,
+        DATE,
+    }
+}

@@ -1,0 +1,14 @@
+using Echo.Core;
+using Echo.Scenario;
+using Echo.UI;
+using UnityEngine;
+
+namespace Echo.Shared.AI
+{
+	public class StandaloneAIPresentationProvider : MonoBehaviour, IAIPresentationProvider
+	{
+		[SerializeField] private AIPresentationViewer _presentationViewer;
+
+		public IAIPresentationViewer PresentationViewer => _presentationViewer;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Echo.Scenario
+{
+    public sealed class ParameterFloatComposite : ParameterComponentComposite<FloatInstance>
+    {
+        
+    }
+}

@@ -1,0 +1,8 @@
+namespace Echo.Scenario
+{
+    public sealed class ParameterStringComposite : ParameterComponentComposite<StringInstance>
+    {
+        
+    }
+    
+}

@@ -1,0 +1,4 @@
+namespace Echo
+{
+    public delegate void ChatCompletionStreamCallback(string text, ChatCompletionStreamUpdate updateType);
+}

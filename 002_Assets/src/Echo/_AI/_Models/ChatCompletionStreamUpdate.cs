@@ -1,0 +1,8 @@
+namespace Echo
+{
+    public enum ChatCompletionStreamUpdate
+    {
+        TEXT = 0,
+        COMPLETED = 1,
+    }
+}

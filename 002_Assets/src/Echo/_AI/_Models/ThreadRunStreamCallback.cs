@@ -1,0 +1,4 @@
+namespace Echo
+{
+    public delegate void ThreadRunStreamCallback(string text, ThreadRunStreamUpdate updateType);
+}

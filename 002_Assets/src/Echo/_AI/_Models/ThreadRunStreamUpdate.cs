@@ -1,0 +1,9 @@
+namespace Echo
+{
+    public enum ThreadRunStreamUpdate
+    {
+        TEXT,
+        ACTION,
+        COMPLETED,
+    }
+}

@@ -1,0 +1,6 @@
+namespace Echo
+{
+	public class CreateMenuPage : MenuPage
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace Echo
+{
+	public class ExploreMenuPage : MenuPage
+	{
+	}
+}

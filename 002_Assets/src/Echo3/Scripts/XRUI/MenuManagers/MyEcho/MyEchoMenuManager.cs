@@ -1,0 +1,16 @@
+using Echo.My.UI;
+using UnityEngine;
+
+namespace Echo
+{
+	public class MyEchoMenuManager : MenuManager<MyEchoMenuPage>
+	{
+		#region My Echo UI
+
+		[Header("My Echo UI")]
+		[SerializeField] private MyEchoDashboardUIManager _dashboard;
+		public MyEchoDashboardUIManager Dashboard => _dashboard;
+
+		#endregion
+	}
+}

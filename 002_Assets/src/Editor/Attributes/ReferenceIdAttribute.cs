@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Echo.Scenario
+{
+    public class ReferenceIdAttribute : PropertyAttribute
+    {
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Echo.Scenario
+{
+    [Serializable]
+    public struct ScenarioContent
+    {
+        public ScenarioMetaData meta;
+        
+        public int players;
+        public List<InteractableData> interactables;
+        public List<AICharacterData> aiCharacters;
+        public RelationData[] relations;
+        
+        public ScenarioContent DeepCopy()
+        {
+            return new ScenarioContent
+            {
+                meta = meta,
+                players = players,
+                interactables = interactables.Select(interactable => interactable.DeepCopy()).ToList(),
+                aiCharacters = aiCharacters == null
+                    ? new List<AICharacterData>()
+                    : aiCharacters.Select(character => character.DeepCopy()).ToList(),
+                relations = relations
+                    .Select(relation => relation.DeepCopy()).ToArray()
+            };
+        }
+    }
+}

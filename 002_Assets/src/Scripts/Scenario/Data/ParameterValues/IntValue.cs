@@ -1,0 +1,60 @@
+namespace Echo.Scenario
+{
+    /// <summary>
+    /// A complete data asset for any changes to integer values of the data hierarchy.
+    /// </summary>
+    public struct IntValue : IParameterValue<int>
+    {
+        /// <summary>
+        /// The name of the data field the value will be assigned to.
+        /// </summary>
+        public string fieldName { get; private set; }
+
+        public int value { get; private set; }
+
+        public ChangeType type { get; private set; }
+
+        public int ownerActorNumber { get; private set; }
+
+
+        public static IntValue Default(int value)
+        {
+            return new IntValue {
+                fieldName = nameof(IntParameter.defaultValue),
+                value = value,
+                type = ChangeType.INITIALIZATION_VALUE,
+                ownerActorNumber = 1
+            };
+        }
+
+        public static IntValue Min(int value)
+        {
+            return new IntValue {
+                fieldName = nameof(IntParameter.minValue),
+                value = value,
+                type = ChangeType.INITIALIZATION_VALUE,
+                ownerActorNumber = 1
+            };
+        }
+
+        public static IntValue Max(int value)
+        {
+            return new IntValue {
+                fieldName = nameof(IntParameter.maxValue),
+                value = value,
+                type = ChangeType.INITIALIZATION_VALUE,
+                ownerActorNumber = 1
+            };
+        }
+        
+        public static IntValue Current(int value, ChangeType type, int ownerActorNumber)
+        {
+            return new IntValue {
+                fieldName = nameof(IntParameter.currentValue),
+                value = value,
+                type = type,
+                ownerActorNumber = ownerActorNumber
+            };
+        }
+    }
+}

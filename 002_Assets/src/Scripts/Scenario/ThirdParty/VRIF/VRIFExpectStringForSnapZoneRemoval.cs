@@ -1,0 +1,15 @@
+using Echo.Scenario.OutputProviders;
+using UnityEngine;
+
+namespace Echo.Shared.ThirdParty.VRIF
+{
+    public class VRIFExpectStringForSnapZoneRemoval : ExpectedStringOutputProvider
+    {
+        [SerializeField] private GARRIREX.SnapZone _snapZone;
+
+        protected override void OnNewValueCompared(bool wasExpected)
+        {
+            _snapZone.CanRemoveItem = wasExpected;
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using Echo.Scenario;
+using UnityEngine;
+namespace Echo.Shared.Player
+{
+	public class PlayerInputControlOptionsOverride : MonoBehaviour
+	{
+		[SerializeField]
+		private PlayerInputControlOptions _options;
+
+		private IDesktopPlayerController _playerController;
+
+		private IPlatformDataProvider _platformDataProvider;
+
+		private IScenarioDataProvider _scenarioDataProvider;
+
+		private void Awake()
+		{
+			SharedCallbacks.ScenarioLoaded += OnScenarioLoaded;
+			SharedCallbacks.ScenarioDataProvided += OnScenarioDataProvided;
+		}
+
+		private void OnDestroy()
+		{
+			SharedCallbacks.ScenarioLoaded -= OnScenarioLoaded;
+			SharedCallbacks.ScenarioDataProvided -= OnScenarioDataProvided;
+			if (!(_playerController == null))
+			{
+				_playerController.ResetInputControlOptions();
+			}
+		}
+
+		private void OnScenarioLoaded(IPlatformDataProvider platformDataProvider)
+		{
+			_platformDataProvider = platformDataProvider;
+		}
+
+		private void OnScenarioDataProvided(IScenarioDataProvider scenarioDataProvider)
+		{
+			_scenarioDataProvider = scenarioDataProvider;
+			Override();
+		}
+
+		public void Override()
+		{
+			if (_platformDataProvider?.GetAppType() != EchoAppType.GUIDE && Initialize())
+			{
+				Debug.Log("[" + "PlayerInputControlOptionsOverride" + "] Overriding input control options.");
+				_playerController.OverrideInputControlOptions(_options);
+			}
+		}
+
+		private bool Initialize()
+		{
+			if (_playerController != null)
+			{
+				return true;
+			}
+			int actorNumber = _scenarioDataProvider.GetPlayerData().actorNumber;
+			_playerController = TaggedGameObjects.Player.GetComponentInChildren<IDesktopPlayerController>(includeInactive: true);
+			bool flag = _playerController != null;
+			if (!flag)
+			{
+				Debug.LogWarning($"Could not find desktop controller of actor number {actorNumber} on player input control options override.");
+			}
+			return flag;
+		}
+	}
+}

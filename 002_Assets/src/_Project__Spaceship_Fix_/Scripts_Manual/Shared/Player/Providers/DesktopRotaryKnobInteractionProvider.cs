@@ -1,0 +1,163 @@
+using Echo.Scenario;
+using Echo.Scenario.InputProviders;
+using UnityEngine;
+namespace Echo.Shared.Player
+{
+	public class DesktopRotaryKnobInteractionProvider : DesktopInteractionProvider
+	{
+		[Header("Handle Settings")]
+		[SerializeField]
+		private GameObject _interactionSliderObject;
+
+		[SerializeField]
+		private RotaryKnobInputProvider _knobInput;
+
+		private SliderInputProvider _slider;
+
+		private Canvas _canvas;
+
+		private HingeJoint _joint;
+
+		private GARRIREX.HingeHelper _hinge;
+
+		private AngleSnapValue[] _angleSnapValues;
+
+		private float _initialKnobAngle;
+
+		public override bool IsBeingInteractedWith => _slider.IsBeingInteractedWith;
+
+		protected override void Awake()
+		{
+			base.Awake();
+			_joint = _knobInput.GetComponent<HingeJoint>();
+			_hinge = _knobInput.GetComponent<GARRIREX.HingeHelper>();
+			_initialKnobAngle = _hinge.SnapGraphics.localEulerAngles.y;
+			_slider = _interactionSliderObject.GetComponentInChildren<SliderInputProvider>();
+			_canvas = _interactionSliderObject.GetComponent<Canvas>();
+		}
+
+		private void Start()
+		{
+			if (_knobInput.IsSmooth)
+			{
+				return;
+			}
+			if (!_slider.WholeNumbers)
+			{
+				Debug.LogWarning($"{_knobInput.name} is not smooth, the slider should be set to whole numbers. Unexpected behaviour is expected.", this);
+			}
+			else
+			{
+				_angleSnapValues = _knobInput.GetAngleSnapValues();
+			}
+		}
+
+		private void OnEnable()
+		{
+			_slider.ValueChanged += OnSliderValueChanged;
+		}
+
+		private void OnDisable()
+		{
+			_slider.ValueChanged -= OnSliderValueChanged;
+		}
+
+		private void OnSliderValueChanged(float value)
+		{
+			if (_knobInput.IsSmooth || _angleSnapValues == null)
+			{
+				float value2 = ConvertSliderValueToHingeAngle(value);
+				Vector3 localEulerAngles = _hinge.SnapGraphics.localEulerAngles;
+				localEulerAngles.y = value2;
+				_hinge.SnapGraphics.localEulerAngles = localEulerAngles;
+				_hinge.OnHingeChange(value2);
+				return;
+			}
+			int num = (int)value;
+			if (num < 0 || num >= _angleSnapValues.Length)
+			{
+				Debug.LogWarning($"Invalid angle snap value index: {num}. Expected between 0 and {_angleSnapValues.Length - 1}.", this);
+				return;
+			}
+			AngleSnapValue angleSnapValue = _angleSnapValues[num];
+			_hinge.OnSnapChange(angleSnapValue.angle);
+		}
+
+		private void SetSliderFromHinge()
+		{
+			float angleFromHinge = GetAngleFromHinge();
+			if (_knobInput.IsSmooth || _angleSnapValues == null)
+			{
+				float min = (_joint.useLimits ? _joint.limits.min : (-180f));
+				float max = (_joint.useLimits ? _joint.limits.max : 180f);
+				float value = Mathf.InverseLerp(min, max, angleFromHinge);
+				_slider.SetValueWithoutNotify(value);
+				return;
+			}
+			int num = 0;
+			float num2 = Mathf.Abs(_angleSnapValues[0].angle - angleFromHinge);
+			for (int i = 1; i < _angleSnapValues.Length; i++)
+			{
+				float num3 = Mathf.Abs(_angleSnapValues[i].angle - angleFromHinge);
+				if (num3 < num2)
+				{
+					num2 = num3;
+					num = i;
+				}
+			}
+			_slider.SetValueWithoutNotify(num);
+		}
+
+		protected override void OnSelect()
+		{
+		}
+
+		protected override void OnDeselect()
+		{
+		}
+
+		protected override void OnActivate(Camera eventCamera)
+		{
+			_interactionSliderObject.SetActive(value: true);
+			_canvas.worldCamera = eventCamera;
+			SetSliderFromHinge();
+			_slider.SelectWithMouse(eventCamera);
+		}
+
+		protected override void OnDeactivate()
+		{
+			_interactionSliderObject.SetActive(value: false);
+		}
+
+		private float ConvertSliderValueToHingeAngle(float sliderValue)
+		{
+			float num = (_joint.useLimits ? _joint.limits.min : (-180f));
+			float num2 = (_joint.useLimits ? _joint.limits.max : 180f);
+			float num3 = Mathf.Clamp(sliderValue, num, num2);
+			num3 += _initialKnobAngle;
+			if (num3 < -180f)
+			{
+				num3 += 360f;
+			}
+			else if (num3 > 180f)
+			{
+				num3 -= 360f;
+			}
+			return num3;
+		}
+
+		private float GetAngleFromHinge()
+		{
+			float num = _hinge.SnapGraphics.transform.localEulerAngles.y;
+			if (num > 180f)
+			{
+				num -= 360f;
+			}
+			else if (num < -180f)
+			{
+				num += 360f;
+			}
+			return num;
+		}
+	}
+}

@@ -7,6 +7,7 @@ using Echo.Scenario;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Echo.Scenario.Progress;
+using Echo.Shared;
 using Echo.Shared.Api;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -11,7 +11,7 @@ namespace Echo
     {
         public const string ZeroWidthSpace = "\u200B";
 
-        public static string CreateTimeAgoString(DateTime dateTime)
+        public static string CreateTimeAgoString(this DateTime dateTime)
         {
             string Pluralize(double value) => (int)value == 1 ? "" : "s";
             var timeSpan = DateTime.UtcNow - dateTime.ToUniversalTime();
@@ -92,7 +92,7 @@ namespace Echo
             return BitConverter.ToInt64(Guid.Parse(guid).ToByteArray(), 0);
         }
 
-        public static T FromJsonToObject<T>(this string json, bool encrypted)
+        public static T FromJsonToObject<T>(this string json, bool encrypted = true)
         {
             if (encrypted)
             {

@@ -4,7 +4,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public CreateAddressableContentDownloadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public CreateAddressableContentDownloadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected override void LoadSubOperations()

@@ -7,7 +7,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public CreateMediaDownloadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public CreateMediaDownloadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected override void LoadSubOperations()

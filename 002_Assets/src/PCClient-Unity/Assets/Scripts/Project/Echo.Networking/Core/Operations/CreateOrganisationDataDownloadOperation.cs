@@ -1,5 +1,4 @@
 using Echo.Platform.Systems;
-using Echo.Platform.Systems.Extensions;
 using Echo.Scenario;
 using OpenAI;
 using UnityEngine;
@@ -13,7 +12,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public CreateOrganisationDataDownloadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public CreateOrganisationDataDownloadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected const string AI_ASSISTANT_FILES_OPERATION_KEY = "echo_operation_ai_assistant_files";

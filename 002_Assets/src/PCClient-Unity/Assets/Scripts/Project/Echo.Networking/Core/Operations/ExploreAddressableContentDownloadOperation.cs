@@ -7,7 +7,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public ExploreAddressableContentDownloadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public ExploreAddressableContentDownloadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected override void LoadSubOperations()

@@ -7,7 +7,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public ExploreAddressableContentLoadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public ExploreAddressableContentLoadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected override void LoadSubOperations()

@@ -7,7 +7,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public ExploreMediaDownloadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public ExploreMediaDownloadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected override void LoadSubOperations()

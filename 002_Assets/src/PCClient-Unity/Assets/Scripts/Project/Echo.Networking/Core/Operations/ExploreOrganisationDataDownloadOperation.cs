@@ -1,5 +1,4 @@
 using Echo.Platform.Systems;
-using Echo.Platform.Systems.Extensions;
 using Echo.Scenario;
 using OpenAI;
 using UnityEngine;
@@ -13,7 +12,7 @@ namespace Echo.Networking
     {
         #region Generated Public Methods
         /// <inheritdoc />
-        public ExploreOrganisationDataDownloadOperation(Shared.Api.UserInOrganization user) : base(user) { }
+        public ExploreOrganisationDataDownloadOperation(UserInOrganization user) : base(user) { }
         #endregion
 
         protected override void LoadSubOperations()

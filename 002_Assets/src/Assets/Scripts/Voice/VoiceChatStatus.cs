@@ -1,0 +1,10 @@
+namespace Echo.VoiceChat
+{
+    public enum VoiceChatStatus
+    {
+        UNINITIALIZED,
+        CONNECTING,
+        CONNECTED,
+        DISCONNECTED
+    }
+}

@@ -1,0 +1,9 @@
+namespace Echo.Shared.Player
+{
+	public enum PlayerVisibility
+	{
+		NONE,
+		TRANSPARENT,
+		RENDERED
+	}
+}

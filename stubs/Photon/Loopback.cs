@@ -43,12 +43,6 @@ namespace Photon.Realtime
             return player;
         }
 
-        /// <summary>Stand-in only: another client of the room raises an event.</summary>
-        public static void RaiseRemoteEvent(Player sender, byte eventCode, object eventContent, RaiseEventOptions options)
-        {
-            Deliver(sender.room, new EventData { Code = eventCode, CustomData = eventContent, Sender = sender.ActorNumber }, options ?? RaiseEventOptions.Default, null);
-        }
-
         internal static void Touch()
         {
             if (_handler)

@@ -21,6 +21,11 @@ namespace Echo
 
         public static EchoApp Instance { get; private set; }
 
+        /// <summary>
+        /// Which app this root is; each app root overrides it.
+        /// </summary>
+        protected virtual EchoAppType AppType => EchoAppType.UNKNOWN;
+
         protected virtual void Awake()
         {
             Instance = this;
@@ -48,6 +53,14 @@ namespace Echo
 
             T system = Instance.GetComponent<T>();
             return system != null ? system : Instance.GetComponentInChildren<T>(true);
+        }
+
+        /// <summary>
+        /// The app that is running; <see cref="EchoAppType.DEV_ENVIRONMENT"/> in a scene without an app root.
+        /// </summary>
+        public static EchoAppType GetAppType()
+        {
+            return Instance == null ? EchoAppType.DEV_ENVIRONMENT : Instance.AppType;
         }
 
         /// <summary>

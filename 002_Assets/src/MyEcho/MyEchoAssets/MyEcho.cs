@@ -27,6 +27,8 @@ namespace Echo
         public static CreateAISystem ai;
         public static bool IsMyEchoApplication = false;
 
+        protected override EchoAppType AppType => EchoAppType.MYECHO;
+
         protected override void Awake()
         {
             base.Awake();

@@ -137,6 +137,8 @@ namespace Echo
 
         public static PlayerProxyList players { get; private set; }
 
+        protected override EchoAppType AppType => EchoAppType.EXPLORE;
+
         protected override void Awake()
         {
             base.Awake();

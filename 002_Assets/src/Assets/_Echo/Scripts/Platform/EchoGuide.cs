@@ -67,6 +67,8 @@ namespace Echo
 
         public static bool IsGuideApplication = false;
 
+        protected override EchoAppType AppType => EchoAppType.GUIDE;
+
         protected override void Awake()
         {
             base.Awake();

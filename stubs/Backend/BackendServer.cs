@@ -25,6 +25,7 @@ namespace EchoBackend
         private readonly PlatformFunctions _functions;
         private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
         private readonly Task _loop;
+        private string _previousUrl;
 
         public string BaseUrl { get; }
 
@@ -60,6 +61,7 @@ namespace EchoBackend
             }
         }
 
+        /// <summary>Stops the server; ECHO_BACKEND_URL gets back the value it had before Start.</summary>
         public void Dispose()
         {
             if (_stopping.IsCancellationRequested)
@@ -79,7 +81,7 @@ namespace EchoBackend
 
             if (Environment.GetEnvironmentVariable(UrlVariable) == BaseUrl)
             {
-                Environment.SetEnvironmentVariable(UrlVariable, null);
+                Environment.SetEnvironmentVariable(UrlVariable, _previousUrl);
             }
         }
 
@@ -103,6 +105,7 @@ namespace EchoBackend
                 }
 
                 var server = new BackendServer(listener, baseUrl, store);
+                server._previousUrl = Environment.GetEnvironmentVariable(UrlVariable);
                 Environment.SetEnvironmentVariable(UrlVariable, baseUrl);
                 return server;
             }
@@ -239,7 +242,14 @@ namespace EchoBackend
                 return NotFound();
             }
 
-            return _functions.Invoke(request.Path.Substring(prefix.Length), request);
+            try
+            {
+                return _functions.Invoke(request.Path.Substring(prefix.Length), request);
+            }
+            catch (Exception exception)
+            {
+                return BackendResponse.Encrypted(500, "Internal server error: " + exception.Message);
+            }
         }
 
         private static BackendResponse NotFound() => BackendResponse.Text(404, "Not Found");

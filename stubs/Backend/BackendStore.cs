@@ -36,7 +36,7 @@ namespace EchoBackend
 
         public static BackendStore Load(string json)
         {
-            JObject root = JObject.Parse(json);
+            JObject root = ParseObject(json);
             var store = new BackendStore(root);
             JObject images = root["images"] as JObject ?? new JObject();
             foreach (JObject blob in (root["blobs"] as JArray ?? new JArray()).OfType<JObject>())
@@ -66,6 +66,13 @@ namespace EchoBackend
             root.Remove("blobs");
             root.Remove("images");
             return store;
+        }
+
+        /// <summary>Parses a JSON object keeping dates as the strings they were sent as.</summary>
+        public static JObject ParseObject(string json)
+        {
+            using var reader = new JsonTextReader(new System.IO.StringReader(json)) { DateParseHandling = DateParseHandling.None };
+            return JObject.Load(reader);
         }
 
         public IEnumerable<JObject> Users => (Root["users"] as JArray ?? new JArray()).OfType<JObject>();
@@ -174,29 +181,29 @@ namespace EchoBackend
             return _blobs.Keys.Where(key => key.StartsWith(prefix, StringComparison.Ordinal)).OrderBy(key => key, StringComparer.Ordinal).ToList();
         }
 
-        /// <summary>The SAS signatures the storage accepts for a container: those of the organisations and public storages that live in it.</summary>
+        /// <summary>
+        /// Whether a SAS signature opens a container. An organisation's token opens its own container and the public
+        /// containers (the code sends it with public catalogs too); a public storage token opens the public containers.
+        /// </summary>
         public bool SasGrants(string signature, string container)
         {
-            IEnumerable<(string sas, string name)> grants = Organizations
-                .Select(org => ((string)org["blob_storage_sas_token"], (string)org["storage"]))
-                .Concat((Root["publicContent"] as JArray ?? new JArray()).OfType<JObject>()
-                    .Select(entry => ((string)entry["sasToken"], (string)entry["storageName"])));
-
-            foreach ((string sas, string name) in grants)
+            var publicEntries = (Root["publicContent"] as JArray ?? new JArray()).OfType<JObject>().ToList();
+            if (publicEntries.Any(entry => ContainerOf((string)entry["storageName"]) == container)
+                && publicEntries.Any(entry => SignatureOf((string)entry["sasToken"]) == signature))
             {
-                if (string.IsNullOrEmpty(sas) || string.IsNullOrEmpty(name))
-                {
-                    continue;
-                }
-
-                string grantedSignature = System.Web.HttpUtility.ParseQueryString(sas.TrimStart('?'))["sig"];
-                if (grantedSignature == signature && name.Split('/')[0] == container)
-                {
-                    return true;
-                }
+                return true;
             }
 
-            return false;
+            return Organizations.Any(org => SignatureOf((string)org["blob_storage_sas_token"]) == signature
+                && (ContainerOf((string)org["storage"]) == container
+                    || publicEntries.Any(entry => ContainerOf((string)entry["storageName"]) == container)));
+        }
+
+        private static string ContainerOf(string storageName) => (storageName ?? string.Empty).Split('/')[0];
+
+        private static string SignatureOf(string sas)
+        {
+            return string.IsNullOrEmpty(sas) ? null : System.Web.HttpUtility.ParseQueryString(sas.TrimStart('?'))["sig"];
         }
 
         /// <summary>The store in the data file's format (blobs as Base64).</summary>

@@ -107,7 +107,7 @@ namespace EchoBackend
             string text = BackendCrypto.TryDecrypt(request.BodyText, out string decrypted) ? decrypted : request.BodyText;
             try
             {
-                call.Body = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
+                call.Body = string.IsNullOrWhiteSpace(text) ? new JObject() : BackendStore.ParseObject(text);
             }
             catch (JsonException)
             {
@@ -855,7 +855,7 @@ namespace EchoBackend
 
             try
             {
-                value = JObject.Parse(json);
+                value = BackendStore.ParseObject(json);
                 return true;
             }
             catch (JsonException)

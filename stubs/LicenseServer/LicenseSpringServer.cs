@@ -85,7 +85,7 @@ namespace EchoBackend.LicenseServer
         {
             try
             {
-                return string.IsNullOrWhiteSpace(request.BodyText) ? new JObject() : JObject.Parse(request.BodyText);
+                return string.IsNullOrWhiteSpace(request.BodyText) ? new JObject() : BackendStore.ParseObject(request.BodyText);
             }
             catch (JsonException)
             {

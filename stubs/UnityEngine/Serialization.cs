@@ -253,6 +253,21 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The state of a serializable class of the engine itself: all its fields (its runtime listeners excepted).</summary>
+        private static IEnumerable<FieldInfo> EngineFields(Type type)
+        {
+            for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+            {
+                foreach (FieldInfo field in t.GetFields(AllFields))
+                {
+                    if (!field.IsLiteral)
+                    {
+                        yield return field;
+                    }
+                }
+            }
+        }
+
         private static object CopyValue(object value, Dictionary<Object, Object> map, int depth)
         {
             switch (value)
@@ -301,7 +316,13 @@ namespace UnityEngine
                 copy = Activator.CreateInstance(type);
             }
 
-            foreach (FieldInfo field in FieldSerializer.SerializedFields(type))
+            if (copy is Events.UnityEventBase)
+            {
+                return copy;
+            }
+
+            IEnumerable<FieldInfo> fields = type.Assembly == typeof(Object).Assembly ? EngineFields(type) : FieldSerializer.SerializedFields(type);
+            foreach (FieldInfo field in fields)
             {
                 field.SetValue(copy, CopyValue(field.GetValue(value), map, depth + 1));
             }

@@ -150,6 +150,12 @@ namespace UnityEngine
         }
     }
 
+    public static class AsyncOperationAwaitableExtensions
+    {
+        /// <summary>Awaiting an AsyncOperation (e.g. a web request's) resumes in the update after it is done.</summary>
+        public static Awaitable.Awaiter GetAwaiter(this AsyncOperation op) => Awaitable.FromAsyncOperation(op).GetAwaiter();
+    }
+
     public struct AwaitableAsyncMethodBuilder
     {
         private Awaitable _awaitable;

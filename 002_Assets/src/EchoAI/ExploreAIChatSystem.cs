@@ -7,6 +7,7 @@ using Echo.AI;
 using Echo.Shared.Api;
 using Echo.Networking;
 using Echo.Scenario;
+using OpenUtility.Data;
 
 namespace Echo
 {

@@ -11,6 +11,7 @@ using Echo.Shared;
 using Echo.Shared.Api;
 using UnityEngine;
 using UnityEngine.Networking;
+using OpenUtility.Data;
 
 namespace Echo
 {

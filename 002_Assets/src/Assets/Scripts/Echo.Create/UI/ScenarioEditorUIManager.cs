@@ -10,6 +10,7 @@ using Echo.Logbook;
 using static Echo.LocalizationUtility;
 using static Echo.Scenario.ScenarioUtility;
 using Echo.Create.Nodes;
+using OpenUtility.Data;
 
 
 namespace Echo.Create.UI

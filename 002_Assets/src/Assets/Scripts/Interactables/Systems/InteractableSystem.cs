@@ -10,6 +10,7 @@ using Cysharp.Threading.Tasks;
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared.Api;
+using OpenUtility.Data;
 using File = System.IO.File;
 
 namespace Echo {

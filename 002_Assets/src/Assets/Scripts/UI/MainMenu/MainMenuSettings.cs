@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
+using OpenUtility.Data.Addressable;
 using UnityEngine.UI;
 using Utilities.Audio;
 

@@ -3,6 +3,7 @@ using System.Collections;
 using Echo.Shared.Api;
 using UnityEngine;
 using UnityEngine.Networking;
+using OpenUtility.Data;
 
 namespace Echo
 {

@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using OpenUtility;
+using OpenUtility.Data.Addressable;
 using OpenUtility.DelayedExecution;
 
 namespace Echo

@@ -13,6 +13,7 @@ using OpenAI.Assistants;
 using OpenAI.Files;
 using UnityEngine;
 using UnityEngine.Networking;
+using OpenUtility.Data;
 
 namespace Echo
 {

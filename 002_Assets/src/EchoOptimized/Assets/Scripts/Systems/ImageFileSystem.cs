@@ -11,6 +11,7 @@ using Echo.Shared.Content;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
+using OpenUtility.Data;
 
 namespace Echo
 {

@@ -4,6 +4,7 @@ using Echo.AI;
 using Echo.Scenario;
 using Photon.Pun;
 using UnityEngine;
+using OpenUtility.Data;
 
 namespace Echo.Networking
 {

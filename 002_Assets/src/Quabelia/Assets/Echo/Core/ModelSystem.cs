@@ -13,6 +13,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using Utilities.Async;
+using OpenUtility.Data;
 
 namespace Echo
 {

@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Localization;
+using OpenUtility.Data;
 
 namespace Echo
 {

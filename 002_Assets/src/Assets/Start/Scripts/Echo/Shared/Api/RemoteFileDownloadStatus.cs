@@ -1,3 +1,4 @@
+using OpenUtility.Data;
 namespace Echo.Shared.Api
 {
     public struct RemoteFileDownloadStatus

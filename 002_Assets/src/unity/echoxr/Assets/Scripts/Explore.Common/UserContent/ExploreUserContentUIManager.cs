@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Localization;
 using UnityEngine.UI;
+using OpenUtility.Data;
 
 namespace Echo {
     public class ExploreUserContentUIManager : MonoBehaviour {

@@ -71,7 +71,7 @@ namespace Echo.Platform.Systems
             return AddressableContentManager.LoadContentCatalog(GetDefaultCatalogPath(user), callback);
         }
 
-        public void LoadPublicAsset<T>(PublicContentType type, string key, UserInOrganization user, Action<Shared.Api.DataRequestResult<T>> callback, Action<DownloadStatus> statusCallback = null)
+        public void LoadPublicAsset<T>(PublicContentType type, string key, UserInOrganization user, Action<DataRequestResult<T>> callback, Action<DownloadStatus> statusCallback = null)
         {
             var contentSystem = EchoApp.GetSharedSystem<ContentSystem>(false);
             if (contentSystem.publicStorageInfo.TryGetValue(type, out var storageInfo))
@@ -113,7 +113,7 @@ namespace Echo.Platform.Systems
         }
         
         
-        public void LoadAsset<T>(string catalogPath, string key, Action<Shared.Api.DataRequestResult<T>> callback, Action<DownloadStatus> statusCallback = null)
+        public void LoadAsset<T>(string catalogPath, string key, Action<DataRequestResult<T>> callback, Action<DownloadStatus> statusCallback = null)
         {
             if (AddressableContentManager.HasLoadedCatalog(catalogPath))
             {
@@ -125,13 +125,13 @@ namespace Echo.Platform.Systems
                 {
                     if (result.success)
                     {
-                        callback?.Invoke(Shared.Api.DataRequestResult<T>.CreateSuccess(result.data));
+                        callback?.Invoke(DataRequestResult<T>.CreateSuccess(result.data));
                         return;
                     }
 
                     Debug.LogError($"[{nameof(AddressableContentSystem)}] Failed to load {typeof(T).Name} asset with key {key}: {result.error}");
                     
-                    callback?.Invoke(Shared.Api.DataRequestResult<T>.CreateError($"Failed to load {typeof(T).Name} asset with key {key}: {result.error}"));
+                    callback?.Invoke(DataRequestResult<T>.CreateError($"Failed to load {typeof(T).Name} asset with key {key}: {result.error}"));
                 }, statusCallback);
                 return;
             }
@@ -148,19 +148,19 @@ namespace Echo.Platform.Systems
                     {
                         if (result.success)
                         {
-                            callback?.Invoke(Shared.Api.DataRequestResult<T>.CreateSuccess(result.data));
+                            callback?.Invoke(DataRequestResult<T>.CreateSuccess(result.data));
                             return;
                         }
 
                         Debug.LogError($"[{nameof(AddressableContentSystem)}] Failed to load {typeof(T).Name} asset with key {key}: {result.error}");
                         
-                        callback?.Invoke(Shared.Api.DataRequestResult<T>.CreateError($"Failed to load {typeof(T).Name} asset with key {key}: {result.error}"));
+                        callback?.Invoke(DataRequestResult<T>.CreateError($"Failed to load {typeof(T).Name} asset with key {key}: {result.error}"));
                     }, statusCallback);
                     return;
                 }
 
                 Debug.LogError($"Failed to download catalog at path {catalogPath}: {result.error}");
-                callback?.Invoke(Shared.Api.DataRequestResult<T>.CreateError(result.error));
+                callback?.Invoke(DataRequestResult<T>.CreateError(result.error));
             });
         }
         

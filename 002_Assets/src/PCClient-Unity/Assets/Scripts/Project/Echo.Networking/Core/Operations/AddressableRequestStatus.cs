@@ -1,4 +1,5 @@
 using Echo.Shared.Api;
+using OpenUtility.Data;
 
 namespace Echo.Networking
 {

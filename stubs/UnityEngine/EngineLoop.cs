@@ -140,6 +140,9 @@ namespace UnityEngine
             SceneManager.Reset();
             PlayerPrefs.DeleteAll();
             Application.Reset();
+            InputSystem.InputSystem.Reset();
+            Physics.Reset();
+            Analytics.AnalyticsSessionInfo.Reset();
         }
 
         private static void EnterMainThread()

@@ -1,4 +1,3 @@
-using Echo.Core;
 using Echo.Scenario;
 using Echo.UI;
 using UnityEngine;

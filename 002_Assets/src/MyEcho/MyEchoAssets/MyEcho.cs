@@ -1,7 +1,3 @@
-using Echo.Cache;
-using Echo.Content;
-using Echo.Core;
-using Echo.FileBrowser;
 using Echo.Networking;
 using Echo.Shared;
 using Echo.VoiceChat;

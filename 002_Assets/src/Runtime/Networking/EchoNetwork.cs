@@ -1,23 +1,16 @@
 using System.Collections.Generic;
 using System.Text;
-using Echo.Learning.LearningContents;
-using Echo.Learning.Models;
-using Echo.Models;
 using Echo.Networking.Events;
 using Echo.Platform.Systems;
 using Echo.Scenario;
 using Echo.Scenario.Extension;
 using Echo.Shared;
 using Echo.Shared.AI;
-using Echo.Shared.Interactable;
-using Echo.Systems;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using OpenUtility.Networking;
 using Photon.Pun;
 using Photon.Realtime;
-using RealtimeMultiplayer.NetworkObjects.Board;
 using UnityEngine;
 
 namespace Echo.Networking

@@ -1,6 +1,5 @@
 using GARRIREX;
 using Cysharp.Threading.Tasks;
-using Echo.Shared.GameManagement;
 using UnityEngine;
 
 namespace Echo.AI

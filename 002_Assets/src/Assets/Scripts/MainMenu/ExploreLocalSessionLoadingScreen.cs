@@ -2,16 +2,12 @@ using Echo.Auth;
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared;
-using Echo.Shared.Networking;
 using System.Collections;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Echo.Explore;
-using Echo.Scenario.Interactables;
 using Echo.AI;
-using Echo.Shared.Networking.Explore;
 
 namespace Echo
 {

@@ -3,16 +3,13 @@ using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
 using Photon.Realtime;
-using PrilaVel.Networking;
 using Newtonsoft.Json;
 using UnityEngine;
 using Echo.Shared;
 using Echo.Shared.Api;
-using Echo.Shared.Models;
 using Echo.Scenario;
 using Debug = UnityEngine.Debug;
 using ExitGames.Client.Photon;
-using Echo.Shared.Utility;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace Echo.Networking

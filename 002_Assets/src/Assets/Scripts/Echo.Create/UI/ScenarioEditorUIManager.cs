@@ -6,10 +6,8 @@ using UnityEngine.Localization;
 using UnityEngine.UI;
 using Echo.Scenario;
 using Echo.Shared.Api;
-using Echo.Logbook;
 using static Echo.LocalizationUtility;
 using static Echo.Scenario.ScenarioUtility;
-using Echo.Create.Nodes;
 using OpenUtility.Data;
 
 

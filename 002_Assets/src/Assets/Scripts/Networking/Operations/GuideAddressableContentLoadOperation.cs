@@ -1,5 +1,4 @@
 using Echo.AI;
-using Echo.Models;
 
 namespace Echo.Networking
 {

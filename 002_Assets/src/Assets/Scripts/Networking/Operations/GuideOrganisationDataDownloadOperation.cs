@@ -1,4 +1,3 @@
-using Echo.Models;
 
 namespace Echo.Networking
 {

@@ -1,4 +1,3 @@
-using Echo.Models;
 using Echo.Shared.Api;
 
 namespace Echo.Networking

@@ -1,8 +1,3 @@
-using Echo.Cache;
-using Echo.Content;
-using Echo.Core;
-using Echo.FileBrowser;
-using Echo.Interfaces;
 using Echo.Networking;
 using Echo.Platform.Systems;
 using Echo.Scenario;

@@ -1,4 +1,3 @@
-using Echo.Create.UI.Node;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Localization;

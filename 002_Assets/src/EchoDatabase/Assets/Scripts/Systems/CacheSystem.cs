@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Echo.Shared.Api;
-using Echo.Shared.Collaboration;
 using UnityEngine;
 
 namespace Echo

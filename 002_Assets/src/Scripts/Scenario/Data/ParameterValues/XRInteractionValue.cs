@@ -1,5 +1,4 @@
 using Echo.Shared;
-using Echo.XRInteraction;
 using Newtonsoft.Json;
 
 namespace Echo.Scenario

@@ -3,7 +3,6 @@ using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared;
 using Echo.Shared.Api;
-using Echo.Shared.BuildMode;
 using Photon.Pun;
 using UnityEngine;
 

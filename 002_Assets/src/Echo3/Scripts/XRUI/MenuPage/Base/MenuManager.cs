@@ -1,5 +1,4 @@
 using Echo.Shared;
-using OpenUtility.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,3 @@
-using AHAKuo.Attachment;
-using AHAKuo.Signalia.Framework;
 using GARRIREX;
 using Echo.Shared;
 using UnityEngine;

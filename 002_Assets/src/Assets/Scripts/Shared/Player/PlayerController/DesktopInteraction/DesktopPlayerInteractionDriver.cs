@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using Echo.Scenario;
 using Echo.Scenario.InputProviders;
-using QuestLog.Scripts.QuestLogUtilities;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Serialization;

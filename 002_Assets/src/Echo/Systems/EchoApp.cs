@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using Echo.Shared;
 using UnityEngine;
 
 namespace Echo
@@ -61,6 +62,63 @@ namespace Echo
         public static EchoAppType GetAppType()
         {
             return Instance == null ? EchoAppType.DEV_ENVIRONMENT : Instance.AppType;
+        }
+
+        /// <summary>
+        /// Whether the AI characters and chat may be used: the licence must allow AI.
+        /// </summary>
+        public static bool CanUseAIFeatures()
+        {
+            return Instance != null && Instance.GetCanUseAIFeatures();
+        }
+
+        public static SubscriptionTier GetSubscriptionTier()
+        {
+            return Instance == null ? SubscriptionTier.NONE : Instance.GetAppSubscriptionTier();
+        }
+
+        public static bool GetHasReachedDailyAIInteractionLimit()
+        {
+            AnalyticsSystem analytics = GetSharedSystem<AnalyticsSystem>(false);
+            return analytics != null && analytics.HasReachedDailyInteractionLimit;
+        }
+
+        /// <summary>
+        /// The id of the shared session the app takes part in, or null outside one.
+        /// </summary>
+        public static string GetCurrentSessionId()
+        {
+            return Instance == null ? null : Instance.GetSessionId();
+        }
+
+        /// <summary>
+        /// Whether changes must be shared with the other clients of a session.
+        /// </summary>
+        public static bool ShouldSynchronizeClients()
+        {
+            return Instance != null && Instance.IsInSharedSession();
+        }
+
+        protected virtual bool GetCanUseAIFeatures()
+        {
+            LicenseSystem licensing = GetSharedSystem<LicenseSystem>(false);
+            return licensing != null && licensing.GetCanUseAI();
+        }
+
+        protected virtual SubscriptionTier GetAppSubscriptionTier()
+        {
+            LicenseSystem licensing = GetSharedSystem<LicenseSystem>(false);
+            return licensing == null ? SubscriptionTier.NONE : licensing.GetSubscriptionTier();
+        }
+
+        protected virtual string GetSessionId()
+        {
+            return null;
+        }
+
+        protected virtual bool IsInSharedSession()
+        {
+            return false;
         }
 
         /// <summary>

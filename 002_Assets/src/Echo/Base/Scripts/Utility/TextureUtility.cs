@@ -35,7 +35,12 @@ namespace Echo.Shared
         /// <summary>
         /// Creates a texture from encoded image bytes (PNG or JPEG); null when the bytes are not an image.
         /// </summary>
-        public static Texture2D BytesToTexture(byte[] bytes, string name = null)
+        public static Texture2D BytesToTexture(byte[] bytes)
+        {
+            return BytesToTexture(bytes, null);
+        }
+
+        public static Texture2D BytesToTexture(byte[] bytes, string name)
         {
             var texture = new Texture2D(2, 2);
             if (!texture.LoadImage(bytes))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Echo.Networking;
 using Echo.Scenario;
+using Echo.Shared;
 using Echo.Shared.Api;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

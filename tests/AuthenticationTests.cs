@@ -1,0 +1,55 @@
+using UnityEngine;
+using Xunit;
+
+namespace Echo.Tests
+{
+    public class AuthenticationTests : BackendTestBase
+    {
+        [Fact]
+        public void SignInStoresTheUserWithTheOrganisationDetails()
+        {
+            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            var authentication = app.GetComponent<AuthenticationSystem>();
+
+            Assert.Equal("Success", SignIn(authentication, ANNA_TOKEN));
+
+            UserInOrganization user = authentication.currentUser;
+            Assert.Equal("Demo Hospital", user.organization);
+            Assert.Equal("dev", user.licensetype);
+            Assert.StartsWith(Backend.BaseUrl, user.api_url);
+            Assert.Equal(ANNA_TOKEN, user.api_access_token);
+            Assert.True(user.organization_content.SupportsPlayMode(Echo.Scenario.ScenarioPlayMode.INDIVIDUAL));
+        }
+
+        [Fact]
+        public void SignInIsRefusedWithoutTheRoleTheAppNeeds()
+        {
+            GameObject app = BuildApp(EchoAppType.GUIDE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            var authentication = app.GetComponent<AuthenticationSystem>();
+            string failure = null;
+            authentication.OnAuthFail += reason => failure = reason;
+
+            Assert.Equal("This account has no access role for GUIDE", SignIn(authentication, BRAM_TOKEN));
+            Assert.Equal("This account has no access role for GUIDE", failure);
+        }
+
+        [Fact]
+        public void ChangingOrganisationClearsTheRuntimeCacheAndLogoutForgetsTheUser()
+        {
+            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(ColorPresetSystem));
+            var authentication = app.GetComponent<AuthenticationSystem>();
+            var colors = app.GetComponent<ColorPresetSystem>();
+            PlayerPrefs.SetString(AuthenticationSystem.LATEST_LOGGED_IN_ORGANISATION_KEY, "Another Organisation");
+            colors.SetOrganizationColor(Color.red);
+            bool loggedOut = false;
+            authentication.LoggedOut += () => loggedOut = true;
+
+            SignIn(authentication, ANNA_TOKEN);
+            Assert.NotEqual(Color.red, colors.GetPresetColor(ColorPresetSystem.ColorTypes.OrgIdentity));
+
+            authentication.Logout();
+            Assert.True(loggedOut);
+            Assert.False(authentication.HasAuthenticatedUser);
+        }
+    }
+}

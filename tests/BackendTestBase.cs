@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using Auth0.AuthenticationApi;
+using Auth0.AuthenticationApi.Models;
+using EchoBackend;
+using UnityEngine;
+
+namespace Echo.Tests
+{
+    /// <summary>
+    /// Tests against the backend stand-in: each test has its own backend and persistent data folder.
+    /// </summary>
+    public abstract class BackendTestBase : EngineTestBase
+    {
+        public const string ANNA_TOKEN = "demo-hospital.anna.9f3c2b7e51d84a06";
+        public const string BRAM_TOKEN = "demo-hospital.bram.4d7a19c0e2b35f88";
+
+        private readonly string _dataPath = Path.Combine(Path.GetTempPath(), "echo-tests", Guid.NewGuid().ToString("N"));
+        protected readonly BackendServer Backend;
+
+        protected BackendTestBase()
+        {
+            Environment.SetEnvironmentVariable("ECHO_PERSISTENT_DATA_PATH", _dataPath);
+            Backend = BackendServer.Start();
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            Backend.Dispose();
+            Environment.SetEnvironmentVariable("ECHO_PERSISTENT_DATA_PATH", null);
+            if (Directory.Exists(_dataPath))
+            {
+                Directory.Delete(_dataPath, true);
+            }
+        }
+
+        /// <summary>
+        /// An app root as its scene holds it: the app component and its systems on one object, activated together.
+        /// </summary>
+        protected static GameObject BuildApp(EchoAppType appType, params Type[] systems)
+        {
+            TestApp.Type = appType;
+            var root = new GameObject("App");
+            root.SetActive(false);
+            root.AddComponent<TestApp>();
+            foreach (Type system in systems)
+            {
+                root.AddComponent(system);
+            }
+
+            root.SetActive(true);
+            return root;
+        }
+
+        /// <summary>
+        /// Signs in as Auth0 would hand the user over, and stores the user and its organisation.
+        /// </summary>
+        protected static string SignIn(AuthenticationSystem authentication, string token)
+        {
+            Task<UserInfo> userInfo = new AuthenticationApiClient("echo.eu.auth0.example").GetUserInfoAsync(token);
+            EngineLoop.RunUntil(() => userInfo.IsCompleted, 500);
+            string answer = null;
+            authentication.StoreDetails(userInfo.Result, token, result => answer = result);
+            EngineLoop.RunUntil(() => answer != null, 500);
+            return answer;
+        }
+
+        protected static void Set(object target, string field, object value)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo info = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (info != null)
+                {
+                    info.SetValue(target, value);
+                    return;
+                }
+            }
+
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        private class TestApp : EchoApp
+        {
+            public static EchoAppType Type;
+
+            protected override EchoAppType AppType => Type;
+        }
+    }
+}

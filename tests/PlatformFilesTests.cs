@@ -1,0 +1,107 @@
+using System.Collections;
+using System.IO;
+using Echo.Shared.Api;
+using UnityEngine;
+using Xunit;
+
+namespace Echo.Tests
+{
+    public class PlatformFilesTests : BackendTestBase
+    {
+        private readonly GameObject _app;
+        private readonly UserInOrganization _user;
+
+        public PlatformFilesTests()
+        {
+            _app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(CacheSystem),
+                typeof(LicenseSystem), typeof(ImageFileSystem), typeof(VideoFileSystem));
+            var authentication = _app.GetComponent<AuthenticationSystem>();
+            SignIn(authentication, ANNA_TOKEN);
+            _user = authentication.currentUser;
+        }
+
+        private RemoteFileDownloadStatus Download(ImageType type)
+        {
+            RemoteFileDownloadStatus status = default;
+            _app.GetComponent<ImageFileSystem>().DownloadImages(_user, type, s => status = s);
+            Assert.True(EngineLoop.RunUntil(() => status.isDone, 500));
+            return status;
+        }
+
+        [Fact]
+        public void ImagesAreDownloadedCachedWithTheirEtagAndTurnedIntoTextures()
+        {
+            var images = _app.GetComponent<ImageFileSystem>();
+
+            Assert.True(Download(ImageType.InteractableImage).result.success);
+            Assert.Contains("patient_monitor.png", images.GetCachedFileNames(ImageType.InteractableImage));
+            Texture2D texture = images.GetTexture("patient_monitor.png");
+            Assert.NotNull(texture);
+            Assert.True(texture.width > 0);
+
+            images.ClearRuntimeCache();
+            Assert.Empty(images.GetCachedFileNames(ImageType.InteractableImage));
+            RemoteFileDownloadStatus again = Download(ImageType.InteractableImage);
+            Assert.True(again.result.success);
+            Assert.NotNull(images.GetTexture("patient_monitor.png"));
+        }
+
+        [Fact]
+        public void UploadedImagesCanBeDownloadedAndDeletedAgain()
+        {
+            var images = _app.GetComponent<ImageFileSystem>();
+            Assert.True(Download(ImageType.UserUploadedImage).result.success);
+            byte[] png = images.GetTexture("ward_poster.png").EncodeToPNG();
+
+            RunRoutine(images.UploadUserImageRoutine(_user, "user-uploads/images/photo.png", png));
+            images.ClearRuntimeCache(ImageType.UserUploadedImage);
+            Download(ImageType.UserUploadedImage);
+            Assert.Contains("photo.png", images.GetCachedFileNames(ImageType.UserUploadedImage));
+
+            RunRoutine(images.DeleteUserImageRoutine(_user, "user-uploads/images/photo.png"));
+            images.ClearRuntimeCache(ImageType.UserUploadedImage);
+            Download(ImageType.UserUploadedImage);
+            Assert.DoesNotContain("photo.png", images.GetCachedFileNames(ImageType.UserUploadedImage));
+        }
+
+        [Fact]
+        public void VideosAreDownloadedToFilesThatThePlayersCanOpen()
+        {
+            var videos = _app.GetComponent<VideoFileSystem>();
+            RemoteFileDownloadStatus status = default;
+            videos.DownloadVideos(_user, VideoType.UserUploadedVideo, s => status = s);
+            Assert.True(EngineLoop.RunUntil(() => status.isDone, 500));
+
+            Assert.Equal(new[] { "hand_hygiene.mp4" }, videos.GetCachedFileNames(VideoType.UserUploadedVideo));
+            Assert.True(File.Exists(videos.GetFilePathOfVideo("hand_hygiene.mp4")));
+            Assert.Null(videos.GetFilePathOfVideo("unknown.mp4"));
+        }
+
+        [Fact]
+        public void TheCacheKeepsTextEncryptedPerOrganisationUntilTheOrganisationCacheIsDeleted()
+        {
+            var cache = _app.GetComponent<CacheSystem>();
+            cache.StoreTextToCache(_user, "scenario list", "Scenario.cache");
+
+            string path = Path.Combine(CacheSystem.cacheDirectory, cache.GetCachePathForUser(_user, "Scenario.cache"));
+            Assert.NotEqual("scenario list", File.ReadAllText(path));
+            Assert.Equal("scenario list", cache.ReadTextFromCache(cache.GetCachePathForUser(_user, "Scenario.cache")));
+
+            CacheSystem.DeleteOrganisationCache(_user.organization);
+            Assert.False(cache.FileExists(_user, "Scenario.cache"));
+        }
+
+        private void RunRoutine(IEnumerator routine)
+        {
+            bool done = false;
+            _app.GetComponent<ImageFileSystem>().StartCoroutine(Wrap(routine, () => done = true));
+            Assert.True(EngineLoop.RunUntil(() => done, 500));
+        }
+
+        private static IEnumerator Wrap(IEnumerator routine, System.Action done)
+        {
+            yield return routine;
+            done();
+        }
+    }
+}

@@ -45,7 +45,7 @@ namespace Echo.Scenario
       public override void OnChangeStateRequest(ParameterStateChange change)
       {
          if (change.IsEmpty) return;
-         if (change.changeType != ParameterStateChange.ChangeType.Editor)
+         if (!change.IsEditorChange)
          {
             if (change.IsMine)
             {

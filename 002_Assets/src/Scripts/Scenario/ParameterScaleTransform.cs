@@ -43,7 +43,7 @@ namespace Echo.Scenario
       
         private void OnValidate()
         {
-            if (Application.isPlaying == false || Instance.Controller == Controller.None)
+            if (Application.isPlaying == false || Instance.Controller == ParameterController.NONE)
             {
                 return;
             }

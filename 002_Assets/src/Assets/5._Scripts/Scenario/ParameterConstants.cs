@@ -10,6 +10,11 @@ namespace Echo.Scenario
         public const           string   BUILD_IN_ASSET_REFERENCE_NAME = "Ingebouwd";
         public const           string   NONE_STRING = "Geen";
         public const           string   NONE_STRING_EN = "None";
+        public const           string   NONE = NONE_STRING;
+        public const           string   NONE_ENGLISH = NONE_STRING_EN;
+        public const           string   DEFAULT = BUILD_IN_ASSET_REFERENCE_NAME;
+        public const           string   FALSE_DUTCH_NAME = DEFAULT_FALSE;
+        public const           string   TRUE_DUTCH_NAME = DEFAULT_TRUE;
 
         public static List<string> GetDefaultValuesForAssetParameters()
         {

@@ -1,10 +1,3 @@
-using Echo.Core.Scenarios.Scenario.Data;
-using Echo.Core.Scenarios.Scenario.Data.Action;
-using Echo.Core.Scenarios.Scenario.Data.Action.Data;
-using Echo.Core.Scenarios.Scenario.Data.Interactable;
-using Echo.Core.Scenarios.Scenario.Data.Parameter;
-using Echo.Core.Scenarios.Scenario.Data.Parameter.Data;
-using Echo.Scenarios;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,7 +93,7 @@ namespace Echo.Scenario
 
         #region Get
 
-        public static InteractableData GetFirstConfigurableInteractable(InteractableData[] data, int startIndex = 0)
+        public static InteractableData GetFirstConfigurableInteractable(this InteractableData[] data, int startIndex = 0)
         {
             for (int i = startIndex; i < data.Length; i++)
             {

@@ -1,4 +1,3 @@
-using Echo.Core.Scenarios.Scenario.Data.Parameter;
 using System;
 using UnityEngine;
 

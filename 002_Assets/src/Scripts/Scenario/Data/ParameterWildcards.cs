@@ -12,6 +12,11 @@ namespace Echo.Scenario
         public const float FLOAT_FALSE = 0f;
         public const string FLOAT_TRUE_NAME = "true-float";
         public const float FLOAT_TRUE = float.PositiveInfinity;
+        public const string BOOLEAN_FLOAT_OFF_STATE_NAME = FLOAT_FALSE_NAME;
+        public const string BOOLEAN_FLOAT_ON_STATE_NAME = FLOAT_TRUE_NAME;
+        public const string WILDCARD_KEY = "wildcards";
+        public const string FALSE_FLOAT_KEY = FLOAT_FALSE_NAME;
+        public const string TRUE_FLOAT_KEY = FLOAT_TRUE_NAME;
 
         public static bool UsesBooleanFloat(this JObject wildcards)
         {
@@ -25,7 +30,7 @@ namespace Echo.Scenario
                 && wildcards[FLOAT_TRUE_NAME].Type == JTokenType.Float;
         }
         
-        public static bool IsBooleanFloat(float value)
+        public static bool IsBooleanFloat(this float value)
         {
             return value == FLOAT_FALSE || value == FLOAT_TRUE;
         }

@@ -34,7 +34,7 @@ namespace Echo.Scenario
             ConditionActionData data = action.ToConditionActionData();
             int participantActorNumber = provider.GetPlayerData().actorNumber;
             
-            ParameterInfo parameter = provider.GetParameter(data.interactableIdentifier, data.parameterTitle);
+            ParameterInstance parameter = provider.GetParameter(data.interactableIdentifier, data.parameterTitle);
             parameter?.LoadConditionAction(data, isLocal, participantActorNumber);
         }
         
@@ -100,7 +100,7 @@ namespace Echo.Scenario
                 interactableIdentifier = identifier,
                 parameterTitle = title,
                 
-                progressType = ProgressType.Linear,
+                progressType = (int)ParameterProgressType.ENDING_VALUE_WITH_DURATION,
                 duration = actionData.duration,
                 delay = 0,
                 speed = actionData.speed,

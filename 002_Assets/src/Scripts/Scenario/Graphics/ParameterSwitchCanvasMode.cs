@@ -30,7 +30,7 @@ namespace Echo.Scenario
 
         private void OnValidate()
         {
-            if (Application.isPlaying && Instance.Controller != Controller.NONE)
+            if (Application.isPlaying && Instance.Controller != ParameterController.NONE)
             {
                 var change = ParameterStateChange.Editor(Instance.ControllerActorNumber);
                 OnChangeStateRequest(change);

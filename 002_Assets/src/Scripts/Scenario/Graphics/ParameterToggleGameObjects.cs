@@ -23,7 +23,7 @@ namespace Echo.Scenario
 
         private void OnValidate()
         {
-            if (!Application.isPlaying || Instance.Controller == Controller.NONE)
+            if (!Application.isPlaying || Instance.Controller == ParameterController.NONE)
                 return;
 
             var change = ParameterStateChange.Editor(Instance.ControllerActorNumber);

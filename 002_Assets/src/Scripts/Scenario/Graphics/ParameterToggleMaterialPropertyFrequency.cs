@@ -47,7 +47,7 @@ namespace Echo.Scenario
 
         private void OnValidate()
         {
-            if (!Application.isPlaying || Instance.Controller == Controller.NONE)
+            if (!Application.isPlaying || Instance.Controller == ParameterController.NONE)
                 return;
             
             if (!_initialized)

@@ -20,7 +20,7 @@ namespace Echo.Scenario
 
         #region Set Value
 
-        public void SetValue(ButtonValue value, bool signalChange)
+        public void SetValue(ButtonValue value, bool signalChange = true)
         {
             var parameterValue = (IParameterValue<string>)value;
             var newValue = parameterValue.value;

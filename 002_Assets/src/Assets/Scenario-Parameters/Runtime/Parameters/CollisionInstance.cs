@@ -20,7 +20,7 @@ namespace Echo.Scenario
 
         #region Set Value
 
-        public void SetValue(StringValue value, bool signalChange)
+        public void SetValue(StringValue value, bool signalChange = true)
         {
             if (value.value == currentValue)
             {

@@ -20,7 +20,7 @@ namespace Echo.Scenario
 
         #region Set Value
 
-        public void SetValue(StringValue value, bool signalChange)
+        public void SetValue(StringValue value, bool signalChange = true)
         {
             var parameterValue = (IParameterValue<string>)value;
             if (parameterValue.value == currentValue && value.type != ChangeType.FORCE_VALUE_NOTIFICATION)
@@ -157,13 +157,13 @@ namespace Echo.Scenario
         public override void LoadValue(JValue value, ChangeType type)
         {
             base.LoadValue(value, type);
-            Debug.LogError("Loading local values is not supported for physical handle parameters.");
+            Debug.LogError("Loading local values is not supported for element navigation parameters.");
         }
 
         protected override void OnResetFromConstraint(JValue previousValue)
         {
             base.OnResetFromConstraint(previousValue);
-            Debug.LogError("Resetting from constraint is not supported for physical handle parameters.");
+            Debug.LogError("Resetting from constraint is not supported for element navigation parameters.");
         }
 
         #endregion

@@ -26,7 +26,7 @@ namespace Echo.Scenario
 
         #region Set Value
 
-        public void SetValue(FloatValue value, bool signalChange)
+        public void SetValue(FloatValue value, bool signalChange = true)
         {
             var parameterValue = (IParameterValue<float>)value;
             currentValue = parameterValue.value;

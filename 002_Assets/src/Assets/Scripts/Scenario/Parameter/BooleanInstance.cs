@@ -14,7 +14,7 @@ namespace Echo.Scenario
         [Header("Explore Values")]
         public bool currentValue;
 
-        public void SetValue(BooleanValue value, bool signalChange)
+        public void SetValue(BooleanValue value, bool signalChange = true)
         {
             var typedValue = (IParameterValue<bool>)value;
             currentValue = typedValue.value;

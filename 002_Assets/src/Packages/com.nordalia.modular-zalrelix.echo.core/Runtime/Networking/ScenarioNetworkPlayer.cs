@@ -477,7 +477,7 @@ namespace Echo.Networking
 
         private void ReSetupProgressTrackerForScenario()
         {
-            if (_progressTracker.Tracking == ProgressTrackerType.NONE)
+            if (_progressTracker.Tracking == ProgressTrackingType.NONE)
             {
                 return;
             }
@@ -488,7 +488,7 @@ namespace Echo.Networking
 
         private void SetupProgressTrackerForScenario()
         {
-            if (_progressTracker.Tracking == ProgressTrackerType.NONE)
+            if (_progressTracker.Tracking == ProgressTrackingType.NONE)
             {
                 return;
             }
@@ -509,7 +509,7 @@ namespace Echo.Networking
 
         private void ExportTrackedProgress()
         {
-            if (_progressTracker.Tracking == ProgressTrackerType.NONE)
+            if (_progressTracker.Tracking == ProgressTrackingType.NONE)
             {
                 return;
             }

@@ -20,7 +20,7 @@ namespace Echo.Scenario
         public static BooleanValue Default(bool value)
         {
             return new BooleanValue {
-                fieldName = nameof(BooleanParameter.defaultValue),
+                fieldName = nameof(BooleanInstance.defaultValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
@@ -30,7 +30,7 @@ namespace Echo.Scenario
         public static BooleanValue Current(bool value, ChangeType type, int ownerActorNumber)
         {
             return new BooleanValue {
-                fieldName = nameof(BooleanParameter.currentValue),
+                fieldName = nameof(BooleanInstance.currentValue),
                 value = value,
                 type = type,
                 ownerActorNumber = ownerActorNumber

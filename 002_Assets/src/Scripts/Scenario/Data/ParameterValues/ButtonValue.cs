@@ -25,7 +25,7 @@ namespace Echo.Scenario
         {
             return new ButtonValue
             {
-                fieldName = nameof(ButtonParameter.defaultValue),
+                fieldName = nameof(ButtonInstance.defaultValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1,
@@ -33,11 +33,11 @@ namespace Echo.Scenario
             };
         }
 
-        public static ButtonValue Current(string value, ChangeType type, int ownerActorNumber)
+        public static ButtonValue Current(string value, ChangeType type, int ownerActorNumber = 1)
         {
             return new ButtonValue
             {
-                fieldName = nameof(ButtonParameter.currentValue),
+                fieldName = nameof(ButtonInstance.currentValue),
                 value = value,
                 type = type,
                 ownerActorNumber = ownerActorNumber,
@@ -49,7 +49,7 @@ namespace Echo.Scenario
         {
             return new ButtonValue
             {
-                fieldName = nameof(ButtonParameter.currentValue),
+                fieldName = nameof(ButtonInstance.currentValue),
                 value = value,
                 type = ChangeType.USER_VALUE,
                 ownerActorNumber = ownerActorNumber,

@@ -20,7 +20,7 @@ namespace Echo.Scenario
         public static FloatValue Default(float value)
         {
             return new FloatValue {
-                fieldName = nameof(FloatParameter.defaultValue),
+                fieldName = nameof(FloatInstance.defaultValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
@@ -30,7 +30,7 @@ namespace Echo.Scenario
         public static FloatValue Min(float value)
         {
             return new FloatValue {
-                fieldName = nameof(FloatParameter.minValue),
+                fieldName = nameof(FloatInstance.minValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
@@ -40,17 +40,17 @@ namespace Echo.Scenario
         public static FloatValue Max(float value)
         {
             return new FloatValue {
-                fieldName = nameof(FloatParameter.maxValue),
+                fieldName = nameof(FloatInstance.maxValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
             };
         }
         
-        public static FloatValue Current(float value, ChangeType type, int ownerActorNumber)
+        public static FloatValue Current(float value, ChangeType type, int ownerActorNumber = 1)
         {
             return new FloatValue {
-                fieldName = nameof(FloatParameter.currentValue),
+                fieldName = nameof(FloatInstance.currentValue),
                 value = value,
                 type = type,
                 ownerActorNumber = ownerActorNumber
@@ -60,7 +60,7 @@ namespace Echo.Scenario
         public static FloatValue User(float value, int ownerActorNumber)
         {
             return new FloatValue {
-                fieldName = nameof(FloatParameter.currentValue),
+                fieldName = nameof(FloatInstance.currentValue),
                 value = value,
                 type = ChangeType.USER_VALUE,
                 ownerActorNumber = ownerActorNumber

@@ -20,7 +20,7 @@ namespace Echo.Scenario
         public static IntValue Default(int value)
         {
             return new IntValue {
-                fieldName = nameof(IntParameter.defaultValue),
+                fieldName = nameof(IntegerInstance.defaultValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
@@ -30,7 +30,7 @@ namespace Echo.Scenario
         public static IntValue Min(int value)
         {
             return new IntValue {
-                fieldName = nameof(IntParameter.minValue),
+                fieldName = nameof(IntegerInstance.minValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
@@ -40,17 +40,17 @@ namespace Echo.Scenario
         public static IntValue Max(int value)
         {
             return new IntValue {
-                fieldName = nameof(IntParameter.maxValue),
+                fieldName = nameof(IntegerInstance.maxValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
             };
         }
         
-        public static IntValue Current(int value, ChangeType type, int ownerActorNumber)
+        public static IntValue Current(int value, ChangeType type, int ownerActorNumber = 1)
         {
             return new IntValue {
-                fieldName = nameof(IntParameter.currentValue),
+                fieldName = nameof(IntegerInstance.currentValue),
                 value = value,
                 type = type,
                 ownerActorNumber = ownerActorNumber

@@ -20,17 +20,17 @@ namespace Echo.Scenario
         public static StringValue Default(string value)
         {
             return new StringValue {
-                fieldName = nameof(StringParameter.defaultValue),
+                fieldName = nameof(StringInstance.defaultValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1
             };
         }
 
-        public static StringValue Current(string value, ChangeType type, int ownerActorNumber)
+        public static StringValue Current(string value, ChangeType type, int ownerActorNumber = 1)
         {
             return new StringValue {
-                fieldName = nameof(StringParameter.currentValue),
+                fieldName = nameof(StringInstance.currentValue),
                 value = value,
                 type = type,
                 ownerActorNumber = ownerActorNumber

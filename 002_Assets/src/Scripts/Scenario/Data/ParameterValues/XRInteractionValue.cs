@@ -1,5 +1,4 @@
 using Echo.Shared;
-using Echo.XRInteraction;
 using Newtonsoft.Json;
 
 namespace Echo.Scenario
@@ -27,7 +26,7 @@ namespace Echo.Scenario
         {
             return new XRInteractionValue
             {
-                fieldName = nameof(XRInteractionParameter.defaultValue),
+                fieldName = nameof(XRInteractionInstance.defaultValue),
                 value = value,
                 type = ChangeType.INITIALIZATION_VALUE,
                 ownerActorNumber = 1,
@@ -35,11 +34,11 @@ namespace Echo.Scenario
             };
         }
 
-        public static XRInteractionValue Current(string value, ChangeType type, int ownerActorNumber)
+        public static XRInteractionValue Current(string value, ChangeType type, int ownerActorNumber = 1)
         {
             return new XRInteractionValue
             {
-                fieldName = nameof(XRInteractionParameter.currentValue),
+                fieldName = nameof(XRInteractionInstance.currentValue),
                 value = value,
                 type = type,
                 ownerActorNumber = ownerActorNumber,
@@ -51,7 +50,7 @@ namespace Echo.Scenario
         {
             return new XRInteractionValue
             {
-                fieldName = nameof(XRInteractionParameter.currentValue),
+                fieldName = nameof(XRInteractionInstance.currentValue),
                 value = value,
                 type = ChangeType.USER_VALUE,
                 ownerActorNumber = ownerActorNumber,

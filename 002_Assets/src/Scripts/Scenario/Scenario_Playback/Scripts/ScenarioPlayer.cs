@@ -1,4 +1,3 @@
-using Echo.Networking.Photon;
 using System;
 using System.Collections.Generic;
 using System.Linq;

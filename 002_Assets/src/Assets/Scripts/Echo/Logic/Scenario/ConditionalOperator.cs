@@ -3,6 +3,7 @@ namespace Echo.Scenario
     public enum ConditionalOperator
     {
         AND,
-        OR
+        OR,
+        NONE
     }
 }

@@ -5,6 +5,7 @@ namespace Echo.Scenario
         UNDETIRMINED,
         GUIDE,
         GUIDE_PLAYER,
-        EXPLORE
+        EXPLORE,
+        NONE = UNDETIRMINED
     }
 }

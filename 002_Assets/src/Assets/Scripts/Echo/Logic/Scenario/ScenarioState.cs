@@ -7,10 +7,14 @@ namespace Echo.Scenario
         INITIALIZED_DEFAULT_VALUES,
         INITIALIZING_SCENARIO_VALUES,
         INITIALIZED_SCENARIO_VALUES,
+        COUNTDOWN,
+        ABORTING,
         STARTING,
         STARTED,
         PAUSED,
         CONTINUED,
+        FINISHING,
+        STOPPING,
         STOPPED,
         RELOADED
     }

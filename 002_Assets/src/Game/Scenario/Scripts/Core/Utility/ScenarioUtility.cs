@@ -320,7 +320,7 @@ namespace Echo.Scenario
 		/// <summary>
 		/// Returns whether the relation includes a condition or action for the specified interactable.
 		/// </summary>
-		public static bool IsInteractablePartOfRelation(RelationData relationData, string interactableIdentifier)
+		public static bool IsInteractablePartOfRelation(this RelationData relationData, string interactableIdentifier)
 		{
 			return ContainsConditionForInteractable(relationData, interactableIdentifier)
 				|| ContainsActionForInteractable(relationData, interactableIdentifier);

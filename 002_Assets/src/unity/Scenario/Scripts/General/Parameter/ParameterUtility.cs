@@ -14,6 +14,9 @@ namespace Echo.Scenario
 	public static class ParameterUtility
 	{
 		private const float PARAMETER_FLOAT_COMPARE_TOLERANCE = 0.01f;
+		public const string MISSING_DATA_TEXT = "Missing Data";
+		public const string ON_TEXT = ParameterEnumValues.DEFAULT_TRUE;
+		public const string OFF_TEXT = ParameterEnumValues.DEFAULT_FALSE;
 		
 		/// <summary>
 		/// Gets the duration of the provided action instance based on its type.
@@ -777,7 +780,7 @@ namespace Echo.Scenario
 		/// <summary>
 		/// Converts a <see cref="Vector2"/> to a string.
 		/// </summary>
-		public static string Vector2ToString(Vector2 vector)
+		public static string Vector2ToString(this Vector2 vector)
 		{
 			var x = vector.x.ToString(CultureInfo.InvariantCulture);
 			var y = vector.y.ToString(CultureInfo.InvariantCulture);
@@ -863,7 +866,7 @@ namespace Echo.Scenario
 		/// <summary>
 		/// Gets the first configurable parameter from the provided list of parameters starting at the provided index.
 		/// </summary>
-		public static ParameterData GetFirstConfigurableParameter(System.Collections.Generic.List<ParameterData> parameters, int startIndex = 0)
+		public static ParameterData GetFirstConfigurableParameter(this System.Collections.Generic.List<ParameterData> parameters, int startIndex = 0)
 		{
 			for (var i = startIndex; i < parameters.Count; i++)
 			{

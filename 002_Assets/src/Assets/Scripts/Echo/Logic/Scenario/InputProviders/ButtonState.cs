@@ -6,6 +6,7 @@ namespace Echo.Scenario.InputProviders
     {
         Released,
         Pressed,
-        Held
+        Held,
+        Neutral
     }
 }

@@ -7,6 +7,7 @@ namespace Echo.Scenario.Progress
         [InspectorName("None")]
         NONE,
         [InspectorName("Play Time")]
-        PLAY_TIME
+        PLAY_TIME,
+        DISABLED = NONE
     }
 }

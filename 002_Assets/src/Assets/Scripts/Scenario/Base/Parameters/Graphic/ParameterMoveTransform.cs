@@ -28,7 +28,7 @@ namespace Echo.Scenario
 
         private void OnValidate()
         {
-            if (!Application.isPlaying || Instance.Controller == MechanismController.UNSET)
+            if (!Application.isPlaying || Instance.Controller == ParameterController.NONE)
             {
                 return;
             }

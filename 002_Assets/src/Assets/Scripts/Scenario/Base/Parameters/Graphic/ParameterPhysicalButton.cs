@@ -33,7 +33,7 @@ namespace Echo.Scenario
             {
                 return;
             }
-            if (change.changeType != ParameterChangeType.INITIAL && !change.IsEditorChange)
+            if (change.changeType != ChangeType.INITIALIZATION_VALUE && !change.IsEditorChange)
             {
                 if (change.IsMine || Synchronization == ParameterComponentSynchronization.NETWORK)
                 {

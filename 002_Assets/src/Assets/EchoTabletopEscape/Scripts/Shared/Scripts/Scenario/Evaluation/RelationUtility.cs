@@ -70,7 +70,7 @@ namespace Echo.Scenario
             return true;
         }
 
-        public static int IndexInOwnerListToRelationIndex(RelationData[] data, int indexInOwnerList, string ownerIdentifier)
+        public static int IndexInOwnerListToRelationIndex(this RelationData[] data, int indexInOwnerList, string ownerIdentifier)
         {
             var targetIndex = indexInOwnerList + 1;
             var foundCount = 0;

@@ -80,7 +80,7 @@ namespace Echo.Scenario
 
       // Set the value of the instance
       StringValue instanceValue = StringValue.User("Pressed", controllerActorNumber);
-      Instance.SetValue(instanceValue, forceSet: true);
+      Instance.SetValue(instanceValue, signalChange: true);
     }
   }
 }

@@ -43,7 +43,7 @@ namespace Echo.Scenario
       }
 
       bool newValue = Instance.currentValue;
-      ToggleState newState = newValue ? ToggleState.ON : ToggleState.OFF;
+      ToggleState newState = newValue ? ToggleState.On : ToggleState.Off;
       _inputProvider.OverrideState(newState);
     }
 
@@ -85,7 +85,7 @@ namespace Echo.Scenario
 
       // Set the value of the instance
       BooleanValue value = BooleanValue.User(instanceValue, controllerActorNumber);
-      Instance.SetValue(value, forceSet: true);
+      Instance.SetValue(value, signalChange: true);
     }
   }
 }

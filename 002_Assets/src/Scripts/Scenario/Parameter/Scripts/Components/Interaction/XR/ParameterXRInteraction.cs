@@ -109,7 +109,7 @@ namespace Echo.Scenario
 
       // Set the value of the instance
       XRInteractionValue value = XRInteractionValue.User("Started", ownerActorNumber);
-      Instance.SetValue(value, forceSet: true);
+      Instance.SetValue(value, signalChange: true);
     }
 
     private void OnInteractionPerformed()
@@ -119,7 +119,7 @@ namespace Echo.Scenario
 
       // Set the value of the instance
       XRInteractionValue value = XRInteractionValue.User("Performed", ownerActorNumber);
-      Instance.SetValue(value, forceSet: true);
+      Instance.SetValue(value, signalChange: true);
     }
 
     private void OnInteractionEnded()
@@ -129,7 +129,7 @@ namespace Echo.Scenario
 
       // Set the value of the instance
       XRInteractionValue value = XRInteractionValue.User("Ended", ownerActorNumber);
-      Instance.SetValue(value, forceSet: true);
+      Instance.SetValue(value, signalChange: true);
     }
 
     /// <summary>

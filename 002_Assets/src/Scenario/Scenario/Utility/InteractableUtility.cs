@@ -93,7 +93,7 @@ namespace Echo.Scenario
 
         #region Get
 
-        public static InteractableData GetFirstConfigurableInteractable(InteractableData[] data, int startIndex = 0)
+        public static InteractableData GetFirstConfigurableInteractable(this InteractableData[] data, int startIndex = 0)
         {
             for (int i = startIndex; i < data.Length; i++)
             {

@@ -373,7 +373,7 @@ namespace Echo.UI
         private void OnNetworkEvent(EventData data)
         {
             var code = data.Code;
-            if (code != (int)EchoEvents.AIPresentationViewer)
+            if (code != (int)MultiplayerEvent.PRESENTATION_VIEWER_UPDATE)
                 return;
 
 

@@ -31,8 +31,8 @@ namespace Echo.AI
         {
             if (newOwner.IsMasterClient)
             {
-                if (_eyes is { } eyes)
-                    eyes.lookTarget = null;
+                if (_eyes.HasValue)
+                    _eyes.Value.lookTarget = null;
 
                 // Prevent behaviour from running
                 if (!scenarioDataProvider.CanInteractWithScenario())
@@ -47,8 +47,8 @@ namespace Echo.AI
                 if (player is null)
                     return;
 
-                if (_eyes is { } eyes)
-                    eyes.lookTarget = player.Head;
+                if (_eyes.HasValue)
+                    _eyes.Value.lookTarget = player.Head;
             }
         }
 

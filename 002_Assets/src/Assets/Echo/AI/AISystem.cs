@@ -28,6 +28,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using Utilities.WebRequestRest;
 using OpenUtility.Data;
 using Debug = UnityEngine.Debug;
+using Message = OpenAI.Threads.Message;
 using TimeZoneInfo = System.TimeZoneInfo;
 using Voice = ElevenLabs.Voices.Voice;
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Echo.Scenario;
+using Echo.Shared.AI;
 using Newtonsoft.Json.Linq;
+using OpenAI;
 using OpenAI.Assistants;
 using UnityEngine;
 
@@ -34,6 +36,10 @@ namespace Echo.AI
         private LinkedListNode<string> _personalityNode;
         private LinkedListNode<string> _vectorStoreUsageNode;
         private LinkedListNode<string> _languageNode;
+        private LinkedListNode<string> _memoryUsageNode;
+        private LinkedListNode<string> _visualizationNode;
+
+        private readonly List<Tool> _tools = new List<Tool>();
 
         public AssistantBuilder(string assistantName, AssistantSettings baseSettings)
         {
@@ -297,6 +303,71 @@ namespace Echo.AI
             return this;
         }
 
+        /// <summary>
+        /// Tells the assistant how to continue from the summary of a previous conversation it may be given.
+        /// </summary>
+        public AssistantBuilder SetMemoryUsage()
+        {
+            string memoryUsageInstruction = AIInstruction.MemoryUsage();
+
+            if (_memoryUsageNode == null)
+            {
+                _memoryUsageNode = new LinkedListNode<string>(memoryUsageInstruction);
+                _instructions.AddLast(_memoryUsageNode);
+            }
+            else
+            {
+                _memoryUsageNode.Value = memoryUsageInstruction;
+            }
+
+            return this;
+        }
+
+        public AssistantBuilder AddPresentationFunction()
+        {
+            return AddTool(CharacterTools.presentation);
+        }
+
+        /// <summary>
+        /// Lets the assistant show the illustrations of the character, which it is told about.
+        /// </summary>
+        public AssistantBuilder AddVisualizationFunction(List<AICharacterIllustration> illustrations)
+        {
+            string visualizationInstruction = AIInstruction.Visualization(illustrations);
+
+            if (_visualizationNode == null)
+            {
+                _visualizationNode = new LinkedListNode<string>(visualizationInstruction);
+                _instructions.AddLast(_visualizationNode);
+            }
+            else
+            {
+                _visualizationNode.Value = visualizationInstruction;
+            }
+
+            return AddTool(CharacterTools.visualization);
+        }
+
+        public AssistantBuilder AddMailFunction()
+        {
+            return AddTool(CharacterTools.email);
+        }
+
+        public AssistantBuilder AddWebSearchFunction()
+        {
+            return AddTool(CharacterTools.webSearch);
+        }
+
+        private AssistantBuilder AddTool(Tool tool)
+        {
+            if (!_tools.Exists(t => t.Function.Name == tool.Function.Name))
+            {
+                _tools.Add(tool);
+            }
+
+            return this;
+        }
+
         private static string GetActionString(AICharacterActionType actions)
         {
             var actionsArray = new List<string>();
@@ -345,7 +416,7 @@ namespace Echo.AI
             string combinedInstructions = string.Join(" ", _instructions);
 
             string assistantName = _assistantName;
-            return new CreateAssistantRequest(model: _model, name: assistantName, instructions: combinedInstructions);
+            return new CreateAssistantRequest(model: _model, name: assistantName, instructions: combinedInstructions, tools: _tools);
         }
     }
 }

@@ -87,6 +87,63 @@ namespace Echo.AI
             }
         }
 
+        /// <summary>
+        /// Runs the thread on the message without streaming: the whole reply is turned into speech once the run completed.
+        /// </summary>
+        public async Task RunAsync(string threadId, string message, CancellationToken cancellationToken)
+        {
+            _receivedAction = null;
+            _partialTextBuilder.Clear();
+            OnRequestStart(cancellationToken);
+
+            try
+            {
+                await OpenAIClient.ThreadsEndpoint.CreateMessageAsync(threadId, message, cancellationToken);
+
+                var tools = _assistant.Tools;
+                var request = tools != null && tools.Count > 0
+                    ? new CreateRunRequest(_assistant.Id, temperature: TEMPERATURE, tools: tools,
+                        toolChoice: tools.Any(t => t.Type == Tool.FileSearch.Type) ? "required" : null)
+                    : new CreateRunRequest(_assistant.Id, temperature: TEMPERATURE);
+                var run = await OpenAIClient.ThreadsEndpoint.CreateRunAsync(threadId, request, cancellationToken: cancellationToken);
+                run = await run.WaitForStatusChangeAsync(cancellationToken: cancellationToken);
+                var messages = await OpenAIClient.ThreadsEndpoint.ListMessagesAsync(threadId, runId: run.Id, cancellationToken: cancellationToken);
+                await Awaiters.UnityMainThread;
+
+                var text = messages.Items.Count == 0 ? string.Empty : messages.Items[0].PrintContent();
+                var startIndex = text.IndexOf('|');
+                if (startIndex != -1)
+                {
+                    var endIndex = text.LastIndexOf('|');
+                    if (endIndex > startIndex
+                        && AICharacterAction.TryParse(text.Substring(startIndex + 1, endIndex - startIndex - 1), out var characterAction))
+                    {
+                        _receivedAction = characterAction;
+                    }
+
+                    text = text.Substring(0, startIndex).TrimEnd('\n');
+                }
+
+                OnTextContentReceived(text, text, true);
+
+                await SendTextToSpeechTask;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (RestException rEx)
+            {
+                Debug.LogError($"response code: {rEx.Response.Code}. Message: {rEx.Message}");
+                throw;
+            }
+            catch (Exception e)
+            {
+                Debug.LogError($"[{nameof(RunAsync)}] {e.GetType()} Exception caught: {e.Message} {e.StackTrace}");
+                throw;
+            }
+        }
+
         public event Action<AICharacterAction> ActionReceived;
 
         protected override void OnStartedReceivingAudio()

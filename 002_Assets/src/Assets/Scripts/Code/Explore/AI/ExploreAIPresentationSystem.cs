@@ -1,4 +1,3 @@
-using Echo.AI.UI;
 using Echo.Shared;
 using Echo.Shared.AI;
 using UnityEngine;

@@ -14,5 +14,6 @@ namespace Echo.AI
         Female_Party_0032 = 18,
         Female_Service_0010 = 19,
         Male_Service_0009 = 20,
+        TEXTGENERATION = 0,
     }
 }

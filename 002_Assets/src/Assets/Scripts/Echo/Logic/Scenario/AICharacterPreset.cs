@@ -3,6 +3,7 @@ namespace Echo.Scenario
     public enum AICharacterPreset
     {
         CUSTOM,
-        INSTRUCTOR
+        INSTRUCTOR,
+        NONE = CUSTOM
     }
 }

@@ -6,6 +6,7 @@ using System;
 using System.Threading.Tasks;
 using UnityEngine.Localization;
 using UnityEngine.ResourceManagement.AsyncOperations;
+using Voice = ElevenLabs.Voices.Voice;
 
 namespace Echo.Shared
 {

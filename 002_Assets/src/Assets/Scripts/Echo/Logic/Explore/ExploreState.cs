@@ -2,14 +2,18 @@ namespace Echo
 {
     public enum ExploreState
     {
+        NONE,
         STARTING,
 	    WAITING_FOR_CONNECTION_WITH_GUIDE,
         LOADING_LOBBY,
         LOADED_LOBBY,
+        LOBBY_INITIALIZED,
         WAITING_FOR_SCENARIO,
         PREPARING_SCENARIO,
         PREPARED_SCENARIO,
         LOADING_SCENARIO,
+        UNLOADED_LOBBY,
+        GENERATING_TERRAIN,
         LOADED_SCENARIO,
         PLAYING_SCENARIO,
         PAUSED_SCENARIO,

@@ -1,0 +1,28 @@
+using UnityEngine;
+
+namespace Echo.Shared.ThirdParty.VRIF
+{
+    /// <summary>
+    /// Keeps the interaction a VR controller takes part in, e.g. using an item it held, for its hand and for the
+    /// other players.
+    /// </summary>
+    public class VRIFTrackedDeviceInfo : MonoBehaviour
+    {
+        [Header("References")]
+        [SerializeField] private GARRIREX.HandController _controller;
+
+        public GARRIREX.HandController Controller => _controller;
+
+        public TrackedDeviceInteraction CurrentInteraction { get; private set; }
+
+        public void StartInteraction(TrackedDeviceInteraction interaction)
+        {
+            CurrentInteraction = interaction;
+        }
+
+        public void StopInteraction()
+        {
+            CurrentInteraction = TrackedDeviceInteraction.NONE;
+        }
+    }
+}

@@ -1,4 +1,3 @@
-using Echo.Logbook;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;

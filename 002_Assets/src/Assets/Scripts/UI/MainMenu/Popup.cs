@@ -70,7 +70,7 @@ namespace Echo
             OpenPopup(hasButtons: true);
         }
 
-        public void OpenWithLocalizedText(LocalizedString title, LocalizedString text, bool hasCancelButton)
+        public void OpenWithLocalizedText(LocalizedString title, LocalizedString text, bool hasCancelButton = true)
         {
             cancelButton.SetActive(hasCancelButton);
             confirmButton.SetActive(true);
@@ -79,7 +79,7 @@ namespace Echo
             StartCoroutine(OpenWithLocalizedTextRoutine(title, text, hasCancelButton));
         }
 
-        public void OpenWithLocalizedText(LocalizedString title, string text, bool hasCancelButton)
+        public void OpenWithLocalizedText(LocalizedString title, string text, bool hasCancelButton = true)
         {
             cancelButton.SetActive(hasCancelButton);
             confirmButton.SetActive(true);

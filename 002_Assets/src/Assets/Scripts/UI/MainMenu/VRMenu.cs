@@ -10,8 +10,8 @@ namespace Echo
         [SerializeField] private float fadeDuration = 0.25f;
 
         [Header("References")]
-        [SerializeField] private Button _leaveButton;
-        [SerializeField] private Button _logoutButton;
+        [SerializeField] private UnityEngine.UI.Button _leaveButton;
+        [SerializeField] private UnityEngine.UI.Button _logoutButton;
         [SerializeField] private ExploreMenuManager _exploreMenuManager;
         [SerializeField] private UI.ExploreLoginUIManager _loginManager;
 

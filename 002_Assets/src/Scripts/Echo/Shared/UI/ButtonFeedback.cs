@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using Echo.Scenario;
-using Echo.Logbook;
 
 
 namespace Echo.UI

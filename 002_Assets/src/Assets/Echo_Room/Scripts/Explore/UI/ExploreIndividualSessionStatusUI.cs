@@ -6,6 +6,7 @@ using UnityEngine.Localization;
 namespace Echo
 {
 	using Echo.Scenario;
+	using Echo.Shared.Player;
 	using TMPro;
 	using UnityEngine.UI;
 

@@ -1,0 +1,8 @@
+namespace Echo
+{
+    public enum CameraViewMode
+    {
+        Overwatch,
+        Spectator
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Echo
+{
+    public class SpectatorViewGrid : MonoBehaviour
+    {
+    }
+}

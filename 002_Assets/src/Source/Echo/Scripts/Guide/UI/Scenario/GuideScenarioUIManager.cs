@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class GuideScenarioUIManager : MonoBehaviour
+{
+    public bool hasSelectedScenario;
+}

@@ -1,0 +1,5 @@
+public enum RotationSpace
+{
+    Global,
+    Local
+}

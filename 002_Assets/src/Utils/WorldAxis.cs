@@ -1,0 +1,6 @@
+public enum WorldAxis
+{
+    X,
+    Y,
+    Z
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Echo {
+    public class ContentSceneLoader : MonoBehaviour {
+    }
+}

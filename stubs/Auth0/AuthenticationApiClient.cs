@@ -1,5 +1,6 @@
-// Stand-in for Auth0.AuthenticationApi.AuthenticationApiClient: GetUserInfoAsync asks the backend stand-in's /userinfo for the user of an access token from its data file.
+// Stand-in for Auth0.AuthenticationApi.AuthenticationApiClient: the device flow (/oauth/device/code, /oauth/token) and /userinfo, asked of the backend stand-in, whose data file holds the users.
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
@@ -10,8 +11,9 @@ using Newtonsoft.Json;
 namespace Auth0.AuthenticationApi
 {
     /// <summary>
-    /// Reaches the sign-in service as <c>{ECHO_BACKEND_URL}/{domain}/userinfo</c> (the BackendServer stand-in, whose data
-    /// file holds the users and their fixed access tokens). An unknown token throws ApiException.
+    /// Reaches the sign-in service as <c>{ECHO_BACKEND_URL}/{domain}/...</c> (the BackendServer stand-in, whose data
+    /// file holds the users and their fixed access tokens). An error answer throws ApiException (ErrorApiException
+    /// with the OAuth error when the answer carries one).
     /// </summary>
     public class AuthenticationApiClient
     {
@@ -24,7 +26,67 @@ namespace Auth0.AuthenticationApi
             _domain = domain;
         }
 
+        public Task<DeviceCodeResponse> StartDeviceFlowAsync(DeviceCodeRequest request)
+        {
+            var form = new Dictionary<string, string> { ["client_id"] = request.ClientId, ["scope"] = request.Scope ?? string.Empty };
+            if (!string.IsNullOrEmpty(request.Audience))
+            {
+                form["audience"] = request.Audience;
+            }
+
+            return PostFormAsync<DeviceCodeResponse>("oauth/device/code", form);
+        }
+
+        public Task<AccessTokenResponse> GetTokenAsync(DeviceCodeTokenRequest request)
+        {
+            return PostFormAsync<AccessTokenResponse>("oauth/token", new Dictionary<string, string>
+            {
+                ["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code",
+                ["device_code"] = request.DeviceCode,
+                ["client_id"] = request.ClientId
+            });
+        }
+
         public async Task<UserInfo> GetUserInfoAsync(string accessToken)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, Url("userinfo"));
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken ?? string.Empty);
+            return await SendAsync<UserInfo>(request).ConfigureAwait(false);
+        }
+
+        private async Task<T> PostFormAsync<T>(string path, Dictionary<string, string> form)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, Url(path)) { Content = new FormUrlEncodedContent(form) };
+            return await SendAsync<T>(request).ConfigureAwait(false);
+        }
+
+        private async Task<T> SendAsync<T>(HttpRequestMessage request)
+        {
+            using HttpResponseMessage response = await _http.SendAsync(request).ConfigureAwait(false);
+            string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                ApiError error = null;
+                try
+                {
+                    error = JsonConvert.DeserializeObject<ApiError>(body);
+                }
+                catch (JsonException)
+                {
+                }
+
+                if (error?.Error != null)
+                {
+                    throw new ErrorApiException(response.StatusCode, error);
+                }
+
+                throw new ApiException($"{(int)response.StatusCode} {response.ReasonPhrase}: {body}");
+            }
+
+            return JsonConvert.DeserializeObject<T>(body);
+        }
+
+        private string Url(string path)
         {
             string server = Environment.GetEnvironmentVariable("ECHO_BACKEND_URL");
             if (string.IsNullOrEmpty(server))
@@ -32,16 +94,7 @@ namespace Auth0.AuthenticationApi
                 throw new HttpRequestException($"The sign-in service of {_domain} cannot be reached: no backend stand-in is running (ECHO_BACKEND_URL is not set).");
             }
 
-            using var request = new HttpRequestMessage(HttpMethod.Get, $"{server.TrimEnd('/')}/{Uri.EscapeDataString(_domain ?? string.Empty)}/userinfo");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken ?? string.Empty);
-            using HttpResponseMessage response = await _http.SendAsync(request).ConfigureAwait(false);
-            string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new ApiException($"{(int)response.StatusCode} {response.ReasonPhrase}: {body}");
-            }
-
-            return JsonConvert.DeserializeObject<UserInfo>(body);
+            return $"{server.TrimEnd('/')}/{Uri.EscapeDataString(_domain ?? string.Empty)}/{path}";
         }
     }
 }

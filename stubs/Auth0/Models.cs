@@ -1,4 +1,4 @@
-// Stand-in for Auth0.AuthenticationApi.Models: the user info (with its additional claims), the device-code request and the token response the code reads.
+// Stand-in for Auth0.AuthenticationApi.Models: the user info (with its additional claims), the device-code request, response and token request, and the token response the code reads.
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
@@ -56,6 +56,34 @@ namespace Auth0.AuthenticationApi.Models
         public string Scope { get; set; }
 
         public string Audience { get; set; }
+    }
+
+    public class DeviceCodeResponse
+    {
+        [JsonProperty("device_code")]
+        public string DeviceCode { get; set; }
+
+        [JsonProperty("user_code")]
+        public string UserCode { get; set; }
+
+        [JsonProperty("verification_uri")]
+        public string VerificationUri { get; set; }
+
+        [JsonProperty("verification_uri_complete")]
+        public string VerificationUriComplete { get; set; }
+
+        [JsonProperty("expires_in")]
+        public int ExpiresIn { get; set; }
+
+        [JsonProperty("interval")]
+        public int Interval { get; set; }
+    }
+
+    public class DeviceCodeTokenRequest
+    {
+        public string ClientId { get; set; }
+
+        public string DeviceCode { get; set; }
     }
 
     public class AccessTokenResponse

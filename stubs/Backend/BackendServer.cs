@@ -1,4 +1,4 @@
-// Stand-in for the Echo platform backend (Azure Functions, blob storage, app services), the LicenseSpring API and Auth0's userinfo: one HTTP server on 127.0.0.1 over the in-memory store.
+// Stand-in for the Echo platform backend (Azure Functions, blob storage, app services), the LicenseSpring API and Auth0's device flow and userinfo: one HTTP server on 127.0.0.1 over the in-memory store.
 using System;
 using System.IO;
 using System.Net;
@@ -23,6 +23,7 @@ namespace EchoBackend
         private readonly HttpListener _listener;
         private readonly BackendStore _store;
         private readonly PlatformFunctions _functions;
+        private readonly DeviceAuthorization _signIn;
         private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
         private readonly Task _loop;
         private string _previousUrl;
@@ -35,6 +36,7 @@ namespace EchoBackend
             BaseUrl = baseUrl;
             _store = store;
             _functions = new PlatformFunctions(store, baseUrl);
+            _signIn = new DeviceAuthorization(store);
             _loop = Task.Run(ListenAsync);
         }
 
@@ -231,7 +233,7 @@ namespace EchoBackend
                 case "api.licensespring.com":
                     return LicenseServer.LicenseSpringServer.Handle(request);
                 default:
-                    return request.Path == "userinfo" ? _functions.UserInfo(request) : NotFound();
+                    return request.Path == "userinfo" ? _functions.UserInfo(request) : _signIn.Handle(request) ?? NotFound();
             }
         }
 

@@ -3,7 +3,6 @@ using Echo.Auth;
 using UnityEngine;
 using UnityEngine.Localization;
 
-using static Echo.ExploreUtility;
 
 namespace Echo.UI
 {

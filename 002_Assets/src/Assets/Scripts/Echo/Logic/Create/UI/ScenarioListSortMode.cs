@@ -2,6 +2,7 @@ namespace Echo.Create.UI
 {
     public enum ScenarioListSortMode
     {
+        NONE,
         DATE,
         MODEL,
         TITLE,

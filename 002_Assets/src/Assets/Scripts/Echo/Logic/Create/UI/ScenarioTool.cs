@@ -2,6 +2,7 @@ namespace Echo.Create.UI
 {
     public enum ScenarioTool
     {
-        RelationLink
+        RelationLink,
+        Spider = RelationLink
     }
 }

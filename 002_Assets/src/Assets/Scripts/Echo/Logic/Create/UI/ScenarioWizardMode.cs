@@ -1,4 +1,4 @@
-namespace Echo.Create.UI
+namespace Echo
 {
     public enum ScenarioWizardMode
     {

@@ -4,7 +4,7 @@ using System.Linq;
 /// <summary>
 /// Responsible for changing the environment in the background preview of the character selection menu.
 /// </summary>
-public class EnvironmentPreview : MonoBehaviour
+public class EnvironmentPreviewManager : MonoBehaviour
 {
     [Header("Materials")]
     [SerializeField] Material _environmentMaterial;

@@ -114,7 +114,7 @@ namespace Echo.Networking
             double timeToStart = PhotonNetwork.Time;
             object[] args = new object[] { timeToStart, changes };
 
-            PhotonNetwork.RaiseEvent(subCode, changes, RaiseEventOptions.Default, 
+            PhotonNetwork.RaiseEvent(subCode, args, RaiseEventOptions.Default, 
                SendOptions.SendReliable);
         }
 

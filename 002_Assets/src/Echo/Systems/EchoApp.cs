@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using Echo.Shared;
 using UnityEngine;
 
 namespace Echo
@@ -20,6 +21,11 @@ namespace Echo
         public static readonly CultureInfo culture = CultureInfo.InvariantCulture;
 
         public static EchoApp Instance { get; private set; }
+
+        /// <summary>
+        /// Which app this root is; each app root overrides it.
+        /// </summary>
+        protected virtual EchoAppType AppType => EchoAppType.UNKNOWN;
 
         protected virtual void Awake()
         {
@@ -48,6 +54,71 @@ namespace Echo
 
             T system = Instance.GetComponent<T>();
             return system != null ? system : Instance.GetComponentInChildren<T>(true);
+        }
+
+        /// <summary>
+        /// The app that is running; <see cref="EchoAppType.DEV_ENVIRONMENT"/> in a scene without an app root.
+        /// </summary>
+        public static EchoAppType GetAppType()
+        {
+            return Instance == null ? EchoAppType.DEV_ENVIRONMENT : Instance.AppType;
+        }
+
+        /// <summary>
+        /// Whether the AI characters and chat may be used: the licence must allow AI.
+        /// </summary>
+        public static bool CanUseAIFeatures()
+        {
+            return Instance != null && Instance.GetCanUseAIFeatures();
+        }
+
+        public static SubscriptionTier GetSubscriptionTier()
+        {
+            return Instance == null ? SubscriptionTier.NONE : Instance.GetAppSubscriptionTier();
+        }
+
+        public static bool GetHasReachedDailyAIInteractionLimit()
+        {
+            AnalyticsSystem analytics = GetSharedSystem<AnalyticsSystem>(false);
+            return analytics != null && analytics.HasReachedDailyInteractionLimit;
+        }
+
+        /// <summary>
+        /// The id of the shared session the app takes part in, or null outside one.
+        /// </summary>
+        public static string GetCurrentSessionId()
+        {
+            return Instance == null ? null : Instance.GetSessionId();
+        }
+
+        /// <summary>
+        /// Whether changes must be shared with the other clients of a session.
+        /// </summary>
+        public static bool ShouldSynchronizeClients()
+        {
+            return Instance != null && Instance.IsInSharedSession();
+        }
+
+        protected virtual bool GetCanUseAIFeatures()
+        {
+            LicenseSystem licensing = GetSharedSystem<LicenseSystem>(false);
+            return licensing != null && licensing.GetCanUseAI();
+        }
+
+        protected virtual SubscriptionTier GetAppSubscriptionTier()
+        {
+            LicenseSystem licensing = GetSharedSystem<LicenseSystem>(false);
+            return licensing == null ? SubscriptionTier.NONE : licensing.GetSubscriptionTier();
+        }
+
+        protected virtual string GetSessionId()
+        {
+            return null;
+        }
+
+        protected virtual bool IsInSharedSession()
+        {
+            return false;
         }
 
         /// <summary>

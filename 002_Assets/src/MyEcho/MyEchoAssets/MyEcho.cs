@@ -1,7 +1,3 @@
-using Echo.Cache;
-using Echo.Content;
-using Echo.Core;
-using Echo.FileBrowser;
 using Echo.Networking;
 using Echo.Shared;
 using Echo.VoiceChat;
@@ -26,6 +22,8 @@ namespace Echo
         public static LocalizationSystem localization;
         public static CreateAISystem ai;
         public static bool IsMyEchoApplication = false;
+
+        protected override EchoAppType AppType => EchoAppType.MYECHO;
 
         protected override void Awake()
         {

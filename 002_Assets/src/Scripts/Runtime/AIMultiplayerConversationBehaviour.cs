@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Echo.Scenario;
 using Echo.Shared;
-using Echo.Shared.GameManagement;
 using Echo.Shared.Player;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -32,8 +31,8 @@ namespace Echo.AI
         {
             if (newOwner.IsMasterClient)
             {
-                if (_eyes is { } eyes)
-                    eyes.lookTarget = null;
+                if (_eyes.HasValue)
+                    _eyes.Value.lookTarget = null;
 
                 // Prevent behaviour from running
                 if (!scenarioDataProvider.CanInteractWithScenario())
@@ -48,8 +47,8 @@ namespace Echo.AI
                 if (player is null)
                     return;
 
-                if (_eyes is { } eyes)
-                    eyes.lookTarget = player.Head;
+                if (_eyes.HasValue)
+                    _eyes.Value.lookTarget = player.Head;
             }
         }
 

@@ -5,9 +5,7 @@ using Echo.Scenario;
 using Echo.VoiceChat;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.AddressableAssets.Initialization;
 using UnityEngine.AddressableAssets.ResourceLocators;
-using UnityEngine.AddressableAssets.ResourceProviders;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceProviders;
 using UnityEngine.SceneManagement;
@@ -136,6 +134,8 @@ namespace Echo
         public static event Action<ExploreUserType> UserTypeChanged;
 
         public static PlayerProxyList players { get; private set; }
+
+        protected override EchoAppType AppType => EchoAppType.EXPLORE;
 
         protected override void Awake()
         {

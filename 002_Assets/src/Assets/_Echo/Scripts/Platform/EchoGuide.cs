@@ -1,8 +1,3 @@
-using Echo.Cache;
-using Echo.Content;
-using Echo.Core;
-using Echo.FileBrowser;
-using Echo.Interfaces;
 using Echo.Networking;
 using Echo.Platform.Systems;
 using Echo.Scenario;
@@ -66,6 +61,8 @@ namespace Echo
         public static PlayerProxyList players;
 
         public static bool IsGuideApplication = false;
+
+        protected override EchoAppType AppType => EchoAppType.GUIDE;
 
         protected override void Awake()
         {

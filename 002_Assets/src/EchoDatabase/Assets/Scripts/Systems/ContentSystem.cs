@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Echo.Networking;
 using Echo.Scenario;
+using Echo.Shared;
 using Echo.Shared.Api;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using OpenUtility;
+using OpenUtility.Data.Addressable;
 using OpenUtility.DelayedExecution;
 
 namespace Echo

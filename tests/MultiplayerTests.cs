@@ -115,7 +115,7 @@ namespace Echo.Tests
             PhotonNetwork.CreateRoom("EchoRoom_2", new RoomOptions());
             EngineLoop.Run(2);
             Room room = PhotonNetwork.CurrentRoom;
-            Player explore = LoopbackServer.AddRemotePlayer(room, string.Empty);
+            var explore = LoopbackServer.AddRemotePlayer(room, string.Empty);
 
             Assert.True(PUNSession.IsGuest(explore));
             Assert.Equal("Explorer (1)", PUNSession.GetUsername(explore));

@@ -4,8 +4,12 @@ using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared.Api;
 using Echo.Shared.Player;
+using Echo.Shared.ThirdParty.VRIF;
+using Echo.Tests.Player;
+using Echo.Thirdparty.VRIF;
 using Echo.VoiceChat;
 using ExitGames.Client.Photon;
+using GARRIREX;
 using Photon.Pun;
 using Photon.Realtime;
 using Photon.Voice.PUN;
@@ -179,6 +183,63 @@ namespace Echo.Tests
 
             PlayerProxyRegistry.Unregister(guideProxy);
             Assert.Null(PlayerProxyRegistry.Find(1));
+        }
+
+        [Fact]
+        public void HandStateOfTheLocalPlayerDrivesTheProxysHandAnimators()
+        {
+            var playerObject = new GameObject("Player");
+            var provider = playerObject.AddComponent<VRIFPlayerDataProvider>();
+            var animators = new Animator[2];
+            foreach ((string hand, int index, bool holding) in new[] { ("left", 0, false), ("right", 1, true) })
+            {
+                HandController controller = new GameObject(hand).AddComponent<HandController>();
+                controller.grabber = controller.gameObject.AddComponent<Grabber>();
+                controller.GripAmount = 0.4f;
+                controller.PointAmount = 0.7f;
+                controller.ThumbAmount = 0.2f;
+                controller.PoseId = 3;
+                var device = controller.gameObject.AddComponent<VRIFTrackedDeviceInfo>();
+                if (holding)
+                {
+                    device.StartInteraction(TrackedDeviceInteraction.HELD_ITEM_INTERACTION);
+                }
+
+                VRIFInteractionTests.SetField(provider, $"_{hand}HandController", controller);
+                VRIFInteractionTests.SetField(provider, $"_{hand}TrackedDeviceInfo", device);
+                animators[index] = new GameObject(hand + " proxy hand").AddComponent<Animator>();
+                animators[index].runtimeAnimatorController = RuntimeAnimatorController.Create("Hand",
+                    new AnimatorControllerParameter { name = "Flex" },
+                    new AnimatorControllerParameter { name = "Pose", type = AnimatorControllerParameterType.Int });
+            }
+
+            var synchronizer = new GameObject("Proxy").AddComponent<VRIFPlayerDataSynchronizer>();
+            VRIFInteractionTests.SetField(synchronizer, "_leftHandAnimator", animators[0]);
+            VRIFInteractionTests.SetField(synchronizer, "_rightHandAnimator", animators[1]);
+            synchronizer.SynchronizeData(provider.GetObservableData());
+
+            Assert.Equal((0.4f, 0.7f, 0.2f, 3), (animators[0].GetFloat("Flex"), animators[0].GetLayerWeight(2), animators[0].GetLayerWeight(1), animators[0].GetInteger("Pose")));
+            Assert.Equal((1f, 0f, 0f, 3), (animators[1].GetFloat("Flex"), animators[1].GetLayerWeight(2), animators[1].GetLayerWeight(1), animators[1].GetInteger("Pose")));
+        }
+
+        [Fact]
+        public void VoicesMuteAndDisableThroughTheirRecorderOrSpeaker()
+        {
+            Recorder recorder = new GameObject("Recorder").AddComponent<Recorder>();
+            var localVoice = new LocalVoice(recorder);
+            localVoice.Disable(false);
+            localVoice.Mute(true);
+            Assert.True(recorder.RecordingEnabled && !recorder.TransmitEnabled);
+            Assert.True(localVoice.IsMuted && !localVoice.IsDisabled);
+
+            var speakerObject = new GameObject("Speaker");
+            AudioSource audioSource = speakerObject.AddComponent<AudioSource>();
+            audioSource.volume = 0.8f;
+            var remoteVoice = new RemoteVoice(speakerObject.AddComponent<Speaker>());
+            remoteVoice.Mute(true);
+            Assert.True(remoteVoice.IsMuted);
+            remoteVoice.Mute(false);
+            Assert.Equal(0.8f, audioSource.volume);
         }
     }
 }

@@ -7,6 +7,7 @@ using Echo.Scenario;
 using Echo.Scenario.Extension;
 using Echo.Scenario.Progress;
 using Echo.Shared.Api;
+using OpenUtility.Data;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using Photon.Pun;

@@ -42,13 +42,10 @@ namespace Photon.Pun
     {
         public readonly PhotonView photonView;
 
-        public PhotonMessageInfo(Player player, PhotonView view)
+        internal PhotonMessageInfo(PhotonView view)
         {
-            Sender = player;
             photonView = view;
         }
-
-        public Player Sender { get; }
     }
 
     /// <summary>The values an observed component writes for the other clients, or reads from the owner's.</summary>
@@ -136,7 +133,7 @@ namespace Photon.Pun
 
         public static void AddCallbackTarget(object target) => NetworkingClient.AddCallbackTarget(target);
 
-        public static void RemoveCallbackTarget(object target) => NetworkingClient.RemoveCallbackTarget(target);
+        public static void RemoveCallbackTarget(object target) => _client?.RemoveCallbackTarget(target);
 
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
@@ -232,7 +229,7 @@ namespace Photon.Pun
             instance.SetActive(true);
             foreach (PhotonView view in views)
             {
-                var info = new PhotonMessageInfo(LocalPlayer, view);
+                var info = new PhotonMessageInfo(view);
                 foreach (IPunInstantiateMagicCallback callback in view.GetComponents<IPunInstantiateMagicCallback>())
                 {
                     callback.OnPhotonInstantiate(info);
@@ -271,6 +268,7 @@ namespace Photon.Pun
                 OwnerActorNr = value / PhotonNetwork.MAX_VIEW_IDS;
                 if (value != 0)
                 {
+                    LoopbackServer.Touch();
                     views[value] = this;
                 }
             }

@@ -56,8 +56,6 @@ namespace Photon.Realtime
     {
         public bool IsVisible = true;
 
-        public bool IsOpen = true;
-
         public int MaxPlayers;
 
         public Hashtable CustomRoomProperties;
@@ -79,7 +77,7 @@ namespace Photon.Realtime
 
         internal Player(string nickName, bool isLocal)
         {
-            NickName = nickName;
+            _nickName = nickName;
             IsLocal = isLocal;
         }
 
@@ -88,7 +86,17 @@ namespace Photon.Realtime
 
         public bool IsLocal { get; }
 
-        public string NickName { get; set; }
+        private string _nickName;
+
+        public string NickName
+        {
+            get => _nickName;
+            set
+            {
+                LoopbackServer.Touch();
+                _nickName = value;
+            }
+        }
 
         public Hashtable CustomProperties { get; } = new Hashtable();
 
@@ -109,6 +117,7 @@ namespace Photon.Realtime
                     return false;
                 }
 
+                LoopbackServer.Touch();
                 Merge(CustomProperties, propertiesToSet);
                 return true;
             }
@@ -196,7 +205,7 @@ namespace Photon.Realtime
 
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
 
-        public int MasterClientId { get; internal set; }
+        internal int MasterClientId { get; set; }
 
         internal override int GetPlayerCount() => Players.Count;
 
@@ -310,13 +319,23 @@ namespace Photon.Realtime
             LoopbackServer.Register(this);
         }
 
-        public event Action<EventData> EventReceived;
+        private Action<EventData> _eventReceived;
 
-        public ClientState State { get; private set; } = ClientState.PeerCreated;
+        public event Action<EventData> EventReceived
+        {
+            add
+            {
+                LoopbackServer.Touch();
+                _eventReceived += value;
+            }
+            remove => _eventReceived -= value;
+        }
+
+        internal ClientState State { get; private set; } = ClientState.PeerCreated;
 
         public Room CurrentRoom { get; private set; }
 
-        public Player LocalPlayer { get; }
+        internal Player LocalPlayer { get; }
 
         internal bool IsConnectedAndReady => State == ClientState.ConnectedToMasterServer || State == ClientState.JoinedLobby || State == ClientState.Joined;
 
@@ -464,12 +483,11 @@ namespace Photon.Realtime
 
                 Room room = LoopbackServer.FindRoom(roomName);
                 string error = room == null ? "Game does not exist"
-                    : !room.options.IsOpen ? "Game closed"
                     : room.MaxPlayers > 0 && room.PlayerCount >= room.MaxPlayers ? "Game full"
                     : null;
                 if (error != null)
                 {
-                    short code = room == null ? (short)32758 : !room.options.IsOpen ? (short)32764 : (short)32765;
+                    short code = room == null ? (short)32758 : (short)32765;
                     State = previous;
                     Dispatch<IMatchmakingCallbacks>(callbacks => callbacks.OnJoinRoomFailed(code, error));
                     return;
@@ -551,7 +569,7 @@ namespace Photon.Realtime
                 return;
             }
 
-            foreach (Delegate handler in EventReceived?.GetInvocationList() ?? Array.Empty<Delegate>())
+            foreach (Delegate handler in _eventReceived?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
                 if (handler.Target is Object target && !target)
                 {

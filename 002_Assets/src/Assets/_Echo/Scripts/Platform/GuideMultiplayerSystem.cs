@@ -70,6 +70,15 @@ namespace Echo.Networking
             EchoGuide.voice.StatusChanged += OnVoiceChatStatusChanged;
         }
 
+        private void OnDestroy()
+        {
+            EchoGuide.PreparingScenario -= OnPreparingScenario;
+            EchoGuide.LoadingScenario -= OnLoadingScenario;
+            EchoGuide.LoadedScenarioScenes -= OnLoadedScenarioScenes;
+            EchoGuide.ReturningToLobby -= OnReturningToLobby;
+            EchoGuide.ReturnedToLobby -= OnReturnedToLobby;
+        }
+
         /// <summary>
         /// The number of participants a scenario is played for: the connected explores, else the simulated
         /// participants, else -1.

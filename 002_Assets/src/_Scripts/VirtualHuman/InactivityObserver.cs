@@ -2,6 +2,7 @@ using Echo.Scenario;
 using Echo.Shared;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 
 namespace Echo
 {

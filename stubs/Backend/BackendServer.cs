@@ -228,6 +228,8 @@ namespace EchoBackend
                 case "storage-dev.example":
                 case "storage-prod.example":
                     return BlobStorage.Get(_store, request);
+                case "stream":
+                    return StreamingApi.Handle(request);
                 case "api.licensespring.com":
                     return LicenseServer.LicenseSpringServer.Handle(request);
                 default:

@@ -605,6 +605,7 @@ namespace EchoBackend
                 ["file_base64"] = content,
                 ["uploaded"] = Now().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)
             });
+            StreamingApi.ShareAssistantFile(organization, assistant, fileName, true);
             return Success($"File '{fileName}' added to the vector store of assistant {assistant}.");
         }
 
@@ -622,6 +623,7 @@ namespace EchoBackend
             }
 
             file.Remove();
+            StreamingApi.ShareAssistantFile(organization, assistant, fileName, false);
             if (files.Count == 0 && (bool?)call.Body["delete_vector_store_if_empty"] == true)
             {
                 stores.Remove(assistant);

@@ -1,7 +1,7 @@
 // Stand-in for the OpenAI service behind com.openai.unity: one in-memory account per API key holding assistants, threads, messages, runs and files.
 // A language model can't be had, so the reply of a run or chat completion is derived from its input:
-// it is "You said: " followed by the last user message (with a full stop added when it has no end-of-sentence mark),
-// streamed a word at a time. The stand-in's model never calls tools.
+// it is "You said: " followed by the latest input (the last user message, or a submitted tool output), with a full
+// stop added when it has no end-of-sentence mark, streamed a word at a time. The stand-in's model never calls tools.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -63,6 +63,54 @@ namespace OpenAI
             foreach (Match match in Regex.Matches(reply, @"\s*\S+"))
             {
                 yield return match.Value;
+            }
+        }
+
+        /// <summary>
+        /// Runs the thread of an assistant on an input, as the backend's streaming API does: a user message is added to
+        /// the thread, then the reply; the run is completed at once. Returns the run id and the reply.
+        /// </summary>
+        internal (string runId, string reply) Run(string threadId, string assistantId, string input, bool isUserMessage)
+        {
+            lock (gate)
+            {
+                List<Threads.MessageResponse> messages = Threads.ThreadsEndpoint.Messages(this, threadId, "POST");
+                if (assistantId == null || !assistants.ContainsKey(assistantId))
+                {
+                    throw NotFound("POST", $"https://api.openai.com/v1/threads/{threadId}/runs", $"assistant with id '{assistantId}'");
+                }
+
+                var run = new Threads.RunResponse(NewId("run"), threadId, assistantId);
+                runs.Add(run.Id, run);
+                if (isUserMessage)
+                {
+                    messages.Add(new Threads.MessageResponse(threadId, Role.User, input, null, null));
+                }
+
+                string reply = Reply(input);
+                var message = new Threads.MessageResponse(threadId, Role.Assistant, reply, assistantId, run.Id);
+                message.Complete();
+                messages.Add(message);
+                run.Complete();
+                return (run.Id, reply);
+            }
+        }
+
+        /// <summary>Adds a file to the account, as an upload through the backend does.</summary>
+        internal void AddFile(string fileName, string purpose)
+        {
+            lock (gate)
+            {
+                files.RemoveAll(f => f.FileName == fileName);
+                files.Add(new Files.FileResponse(fileName, purpose));
+            }
+        }
+
+        internal void RemoveFile(string fileName)
+        {
+            lock (gate)
+            {
+                files.RemoveAll(f => f.FileName == fileName);
             }
         }
 

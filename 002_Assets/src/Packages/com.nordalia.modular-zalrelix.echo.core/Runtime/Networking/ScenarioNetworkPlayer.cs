@@ -478,7 +478,7 @@ namespace Echo.Networking
 
         private void ReSetupProgressTrackerForScenario()
         {
-            if (_progressTracker.Tracking == ProgressTrackerType.NONE)
+            if (_progressTracker.Tracking == ProgressTrackingType.NONE)
             {
                 return;
             }
@@ -489,7 +489,7 @@ namespace Echo.Networking
 
         private void SetupProgressTrackerForScenario()
         {
-            if (_progressTracker.Tracking == ProgressTrackerType.NONE)
+            if (_progressTracker.Tracking == ProgressTrackingType.NONE)
             {
                 return;
             }
@@ -510,7 +510,7 @@ namespace Echo.Networking
 
         private void ExportTrackedProgress()
         {
-            if (_progressTracker.Tracking == ProgressTrackerType.NONE)
+            if (_progressTracker.Tracking == ProgressTrackingType.NONE)
             {
                 return;
             }

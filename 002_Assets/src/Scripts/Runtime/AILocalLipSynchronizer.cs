@@ -1,6 +1,7 @@
 using CrazyMinnow.SALSA;
 using Echo.Scenario;
 using Echo.Shared;
+using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using UnityEngine;
 
 namespace Echo.AI

@@ -5,6 +5,7 @@ using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Echo.Scenario;
 using Echo.Shared;
+using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.AI;
 
 namespace Echo.AI

@@ -1,6 +1,7 @@
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared;
+using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.Player;
 using OpenAI.Assistants;
 using UnityEngine;

@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using Echo.Shared.Player;
+using GARRIREX;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using static Echo.Tests.Player.VRIFInteractionTests;
+
+namespace Echo.Tests.Player
+{
+    public class DesktopInteractionTests : EngineTestBase
+    {
+        [Fact]
+        public void HandleProviderDrivesTheLeverThroughItsSlider()
+        {
+            var sliderCanvas = new GameObject("HandleSlider");
+            Canvas canvas = sliderCanvas.AddComponent<Canvas>();
+            var sliderObject = new GameObject("Slider");
+            sliderObject.SetActive(false);
+            sliderObject.transform.SetParent(sliderCanvas.transform);
+            Slider uiSlider = sliderObject.AddComponent<Slider>();
+            uiSlider.handleRect = (RectTransform)sliderObject.transform;
+            SetField(sliderObject.AddComponent<DefaultSlider>(), "_slider", uiSlider);
+            sliderObject.SetActive(true);
+
+            var handle = new GameObject("Handle");
+            handle.SetActive(false);
+            Lever lever = handle.AddComponent<Lever>();
+            Outline outline = handle.AddComponent<Outline>();
+            var provider = handle.AddComponent<DesktopHandleInteractionProvider>();
+            SetField(provider, "_outline", outline);
+            SetField(provider, "_interactionSliderObject", sliderCanvas);
+            SetField(provider, "_lever", lever);
+            handle.SetActive(true);
+            Camera camera = new GameObject("Camera").AddComponent<Camera>();
+            lever.SetLeverAngle(lever.MaximumXRotation);
+            CursorUtility.LockCursor();
+
+            provider.SetEventCamera(camera);
+            provider.Select(true);
+            provider.Activate(true);
+
+            Assert.True(outline.enabled);
+            Assert.Same(camera, canvas.worldCamera);
+            Assert.Equal(1f, uiSlider.value);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Assert.True(Cursor.visible);
+
+            uiSlider.value = 0f;
+            Assert.Equal(0f, lever.LeverPercentage);
+
+            provider.Activate(false);
+            provider.Select(false);
+            Assert.False(sliderCanvas.activeSelf);
+            Assert.False(outline.enabled);
+        }
+
+        [Fact]
+        public void DraggingTheCircularSliderHandleGivesAngleOrWholeNumber()
+        {
+            var sliderObject = new GameObject("CircularSlider");
+            sliderObject.SetActive(false);
+            var rect = sliderObject.AddComponent<RectTransform>();
+            rect.position = new Vector3(100f, 100f, 0f);
+            var origin = new GameObject("Origin").AddComponent<RectTransform>();
+            origin.SetParent(rect, false);
+            var knob = new GameObject("Knob");
+            knob.transform.SetParent(origin, false);
+            knob.AddComponent<Image>();
+            var slider = sliderObject.AddComponent<CircularSlider>();
+            SetField(slider, "_handleOrigin", origin);
+            SetField(slider, "_minAngle", 0f);
+            SetField(slider, "_maxAngle", -270f);
+            var handle = knob.AddComponent<CircularSliderHandle>();
+            sliderObject.SetActive(true);
+            var values = new List<float>();
+            slider.ValueChanged += values.Add;
+            var drag = new PointerEventData(EventSystem.current) { position = new Vector2(99f, 100f) };
+
+            handle.OnDrag(drag);
+            SetField(slider, "_useWholeNumbers", true);
+            SetField(slider, "_maxValue", 3);
+            slider.SetValueWithoutNotify(2f);
+
+            Assert.Equal(2, values.Count);
+            Assert.Equal(60f, values[0], 3);
+            Assert.Equal(2f, values[1]);
+            Assert.Equal(180f, origin.localEulerAngles.z, 1);
+        }
+    }
+}

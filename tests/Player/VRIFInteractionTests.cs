@@ -47,6 +47,93 @@ namespace Echo.Tests.Player
             Assert.Equal(XRInteractionState.Performed, provider.GetDefaultValueForOverride());
         }
 
+        private static (VRIFExtendedGrabbable grabbable, Outline outline) CreateItem(string name)
+        {
+            var item = new GameObject(name);
+            var grabbable = item.AddComponent<VRIFExtendedGrabbable>();
+            Outline outline = item.AddComponent<Outline>();
+            item.AddComponent<VRIFGrabbableCollisionOutline>();
+            return (grabbable, outline);
+        }
+
+        [Fact]
+        public void UngrabbableItemsStayInPlaceAndShowRed()
+        {
+            var hand = new GameObject("RightHand");
+            GrabbablesInTrigger trigger = hand.AddComponent<GrabbablesInTrigger>();
+            var grabber = hand.AddComponent<VRIFExtendedGrabber>();
+            (VRIFExtendedGrabbable item, Outline outline) = CreateItem("Wrench");
+            item.canBeGrabbed = false;
+
+            trigger.SetClosestGrabbable(item);
+            Assert.True(outline.enabled);
+            Assert.Equal(Color.red, outline.OutlineColor);
+            Assert.False(grabber.TryGrab());
+
+            item.canBeGrabbed = true;
+            Assert.True(grabber.TryGrab());
+            Assert.Same(grabber, item.GetPrimaryGrabber());
+            Assert.False(outline.enabled);
+
+            var zoneObject = new GameObject("Zone");
+            SnapZone zone = zoneObject.AddComponent<SnapZone>();
+            Grabbable zoneGrabbable = zoneObject.AddComponent<Grabbable>();
+            zoneObject.AddComponent<VRIFSnapZoneCollisionOutline>();
+            zone.GrabGrabbable(item);
+            zone.CanRemoveItem = false;
+            trigger.SetClosestGrabbable(zoneGrabbable);
+
+            Assert.False(item.BeingHeld);
+            Assert.True(outline.enabled);
+            Assert.Equal(Color.red, outline.OutlineColor);
+        }
+
+        [Fact]
+        public void KnobSnapsWithinTheHingeLimitsAndTheDesktopSliderTurnsIt()
+        {
+            var knob = new GameObject("Knob");
+            knob.SetActive(false);
+            HingeJoint joint = knob.AddComponent<HingeJoint>();
+            joint.useLimits = true;
+            joint.limits = new JointLimits { min = -90f, max = 90f };
+            HingeHelper hinge = knob.AddComponent<HingeHelper>();
+            hinge.SnapToDegrees = true;
+            hinge.SnapDegrees = 45f;
+            hinge.SnapGraphics = new GameObject("KnobGraphics").transform;
+            var input = knob.AddComponent<VRIFRotaryKnobInputProvider>();
+            SetField(input, "_hingeHelper", hinge);
+            knob.SetActive(true);
+            var angles = new List<float>();
+            input.onUpdate.AddListener(angles.Add);
+
+            Assert.Equal(new[] { -90f, -45f, 0f, 45f, 90f }, System.Array.ConvertAll(input.GetAngleSnapValues(), v => v.angle));
+            hinge.OnSnapChange(270f);
+            input.OverrideState(45f);
+
+            var canvas = new GameObject("KnobSlider");
+            canvas.AddComponent<Canvas>();
+            var sliderObject = new GameObject("Slider");
+            sliderObject.SetActive(false);
+            sliderObject.transform.SetParent(canvas.transform);
+            UnityEngine.UI.Slider uiSlider = sliderObject.AddComponent<UnityEngine.UI.Slider>();
+            uiSlider.wholeNumbers = true;
+            uiSlider.maxValue = 4f;
+            SetField(sliderObject.AddComponent<Echo.Shared.Player.DefaultSlider>(), "_slider", uiSlider);
+            sliderObject.SetActive(true);
+            var desktopObject = new GameObject("DesktopKnob");
+            desktopObject.SetActive(false);
+            var desktop = desktopObject.AddComponent<Echo.Shared.Player.DesktopRotaryKnobInteractionProvider>();
+            SetField(desktop, "_outline", desktopObject.AddComponent<Outline>());
+            SetField(desktop, "_interactionSliderObject", canvas);
+            SetField(desktop, "_knobInput", input);
+            desktopObject.SetActive(true);
+            EngineLoop.Step();
+
+            uiSlider.value = 1f;
+
+            Assert.Equal(new[] { -90f, -45f }, angles);
+        }
+
         [Fact]
         public void LeverEndsAndButtonPressesReachTheParameterInput()
         {

@@ -1,5 +1,9 @@
 using System.Reflection;
+using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 using Xunit;
 
@@ -13,7 +17,13 @@ namespace Echo.Tests
 
         private static void Set(object target, string field, object value)
         {
-            target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(target, value);
+            System.Type type = target.GetType();
+            while (type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) == null)
+            {
+                type = type.BaseType;
+            }
+
+            type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(target, value);
         }
 
         [Fact]
@@ -41,6 +51,102 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => done, 100));
             Assert.True(fade.IsFadedIn);
             Assert.False(faderObject.activeSelf);
+        }
+
+        private static LocalizedString Localized(string key, string text)
+        {
+            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("en"));
+            LocalizationSettings.AddStringEntry("Explore", key, LocalizationSettings.SelectedLocale.Identifier.Code, text);
+            return new LocalizedString("Explore", key);
+        }
+
+        private static T BuildPopup<T>(GameObject popupObject) where T : Popup
+        {
+            popupObject.AddComponent<CanvasGroup>();
+            var popup = popupObject.AddComponent<T>();
+            Set(popup, "titleText", new GameObject("Title").AddComponent<TextMeshProUGUI>());
+            Set(popup, "popupText", new GameObject("Text").AddComponent<TextMeshProUGUI>());
+            Set(popup, "confirmButton", new GameObject("Confirm"));
+            Set(popup, "cancelButton", new GameObject("Cancel"));
+            return popup;
+        }
+
+        private static string Text(Popup popup, string field) => ((TMP_Text)typeof(Popup).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).text;
+
+        [Fact]
+        public void PopupOpensWithLocalizedTextConfirmsOnceAndFadesOut()
+        {
+            var popupObject = new GameObject("Popup");
+            popupObject.SetActive(false);
+            Popup popup = BuildPopup<Popup>(popupObject);
+            int confirmed = 0;
+
+            popup.OpenWithLocalizedText(Localized("quit.title", "Quit"), Localized("quit.text", "Leave Echo?"));
+            popup.onButtonConfirm += () => confirmed++;
+            Assert.True(EngineLoop.RunUntil(() => Text(popup, "popupText") == "Leave Echo?", 50));
+            Assert.Equal("Quit", Text(popup, "titleText"));
+            Assert.True(popupObject.activeSelf && popup.IsOpened);
+            Assert.True(((GameObject)typeof(Popup).GetField("cancelButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).activeSelf);
+
+            popup.Confirm();
+            popup.Confirm();
+            Assert.Equal(1, confirmed);
+
+            bool closed = false;
+            popup.onClosed += () => closed = true;
+            popup.Close();
+            Assert.True(closed);
+            EngineLoop.Run(20);
+            Assert.False(popupObject.activeSelf);
+            Assert.Equal(0f, popupObject.GetComponent<CanvasGroup>().alpha);
+        }
+
+        [Fact]
+        public void MenuActionOpensAndClosesTheMainMenuPopup()
+        {
+            var root = new GameObject("Menu");
+            var popupObject = new GameObject("Window");
+            popupObject.transform.SetParent(root.transform);
+            popupObject.SetActive(false);
+            root.SetActive(false);
+            MainMenuPopup popup = BuildPopup<MainMenuPopup>(root);
+            Set(popup, "popupObject", popupObject);
+            popupObject.AddComponent<CanvasGroup>();
+            var action = new InputAction("Menu");
+            Set(popup, "menuAction", new InputActionProperty(action));
+            root.SetActive(true);
+
+            action.Press();
+            action.Release();
+            Assert.True(popup.IsOpened && popupObject.activeSelf);
+
+            action.Press();
+            action.Release();
+            Assert.False(popup.IsOpened);
+            EngineLoop.Run(20);
+            Assert.False(popupObject.activeSelf);
+        }
+
+        [Fact]
+        public void VRFaderFadesTheOverlayMaterialOutAndIn()
+        {
+            var faderObject = new GameObject("VRFader");
+            faderObject.SetActive(false);
+            var material = new Material(Shader.Find("Echo/Overlay"));
+            material.SetColor("_OverlayColor", Color.black);
+            faderObject.AddComponent<Renderer>().sharedMaterial = material;
+            VRScreenFader fader = faderObject.AddComponent<VRScreenFader>();
+            faderObject.SetActive(true);
+
+            fader.StartCoroutine(fader.FadeScreenRoutine(false));
+            EngineLoop.Run(60);
+            Assert.False(fader.IsFadedIn);
+
+            bool done = false;
+            fader.FadeScreen(true, false, () => done = true);
+            Assert.True(EngineLoop.RunUntil(() => done, 100));
+            Assert.True(fader.IsFadedIn);
+            Assert.Equal(0f, faderObject.GetComponent<Renderer>().material.GetFloat("_AlphaValue"), 3);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Localization;
 using TMPro;
+using Echo.Shared;
 
 namespace Echo
 {

@@ -42,7 +42,7 @@ namespace Echo.Create.UI
             }
 
             _entry = entry;
-            RelationLinkData data = _manager.NodeEditor.builder.GetRelationLink(_entry.data.spiderIdentifier);
+            RelationLinkCreationData data = _manager.NodeEditor.builder.GetRelationLink(_entry.data.spiderIdentifier);
             string title = data.spiderContent.title;
             string entryTitle = string.IsNullOrEmpty(title) ? dataEntry.title : title;
             _titleInputField.SetTextWithoutNotify(entryTitle);

@@ -157,6 +157,13 @@ public static class LeanTween
             v => transform.localPosition = new Vector3(transform.localPosition.x, v[0], transform.localPosition.z)));
     }
 
+    public static LTDescr scale(RectTransform rectTrans, Vector3 to, float time)
+    {
+        return Start(new LTDescr(rectTrans.gameObject, time, new[] { to.x, to.y, to.z },
+            () => new[] { rectTrans.localScale.x, rectTrans.localScale.y, rectTrans.localScale.z },
+            v => rectTrans.localScale = new Vector3(v[0], v[1], v[2])));
+    }
+
     /// <summary>Stops every tween on the object; their onComplete is not called.</summary>
     public static void cancel(GameObject gameObject)
     {

@@ -106,8 +106,8 @@ namespace Echo.Create.UI
             {
                 var parameterDataType = _selectedParameter.GetParameterDataType();
                 bool isWildcard = CreateInputUtility.UsesWildcardValue(content, _selectedParameter, parameterDataType);
-                _valueInputField.SetWildcardToggleState(state: !isWildcard);
-                _valueInputField.SetWildcardInput(state: isWildcard);
+                _valueInputField.SetWildcardToggleState(isOn: !isWildcard);
+                _valueInputField.SetWildcardInput(isOn: isWildcard);
             }
 
             string fieldValue = CreateInputUtility.GetTextForFieldValue(content, _selectedParameter);
@@ -158,14 +158,14 @@ namespace Echo.Create.UI
             var parameterDataType = _selectedParameter.GetParameterDataType();
             _valueInputField.Initialize(_selectedParameter, parameterDataType, DynamicInputFieldOptions.Configurable);
 
-            string defaultValueText = CreateInputUtility.GetTextForFieldValue(_selectedParameter, property: "defaultValue", parameterDataType);
+            string defaultValueText = CreateInputUtility.GetTextForFieldValue(_selectedParameter, fieldName: "defaultValue", parameterDataType);
             _valueInputField.SetupInitialValue(defaultValueText);
         }
 
         private void InitializeValueInputFieldDefaultValue()
         {
             var parameterDataType = _selectedParameter.GetParameterDataType();
-            string defaultValueAsText = CreateInputUtility.GetTextForFieldValue(_selectedParameter, property: "defaultValue", parameterDataType);
+            string defaultValueAsText = CreateInputUtility.GetTextForFieldValue(_selectedParameter, fieldName: "defaultValue", parameterDataType);
             _valueInputField.SetTextWithoutNotify(defaultValueAsText);
 
             _content.fieldValue = ParameterUtility.GetDefaultJValue(_selectedParameter, parameterDataType);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Echo.AI;
 using Echo.Platform;
@@ -70,7 +71,7 @@ namespace Echo.Create.UI
             
             if (voices.Length == 0)
             {
-                _characterVoiceDropdown.AddOptions(new() { "Missing Data" });
+                _characterVoiceDropdown.AddOptions(new List<string> { "Missing Data" });
                 _characterVoiceDropdown.SetValueWithoutNotify(0);
                 return;
             }

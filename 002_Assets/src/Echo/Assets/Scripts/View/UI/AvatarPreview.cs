@@ -1,13 +1,4 @@
 using UnityEngine;
-/// <summary>
-/// Manages UI stage for avatar preview.
-/// </summary>
-[System.Serializable]
-public class AvatarPreviewModel
-{
-    public GameObject _avatarModel;
-    public Echo.AI.AICharacterType type;
-}
 // Manages UI stage for scene/ avatar preview
 public class AvatarPreview : MonoBehaviour
 {

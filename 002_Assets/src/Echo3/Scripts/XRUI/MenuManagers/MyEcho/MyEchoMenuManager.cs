@@ -1,3 +1,4 @@
+using Echo.Create.UI;
 using Echo.My.UI;
 using UnityEngine;
 
@@ -10,6 +11,19 @@ namespace Echo
 		[Header("My Echo UI")]
 		[SerializeField] private MyEchoDashboardUIManager _dashboard;
 		public MyEchoDashboardUIManager Dashboard => _dashboard;
+
+		#endregion
+
+		#region Scenario Wizard
+
+		[Header("Scenario Wizard")]
+		[SerializeField] private ConversationalScenarioWizard _scenarioWizard;
+
+		public void OpenScenarioWizardInEditingMode(AICharacterScenarioEntry entry)
+		{
+			_scenarioWizard.SetupEditMode(entry);
+			OpenPageByName("[ScenarioWizardConversation]");
+		}
 
 		#endregion
 	}

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Echo.Shared;
-using Echo.Utilities;
 using UnityEngine;
 using UnityEngine.Pool;
 using UnityEngine.UI;

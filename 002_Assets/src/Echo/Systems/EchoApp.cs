@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Linq;
+using Echo.Scenario;
+using Echo.Scenario.InputProviders;
 using Echo.Shared;
 using UnityEngine;
 
@@ -134,6 +136,27 @@ namespace Echo
             foreach (EchoSystem system in Instance.GetComponentsInChildren<EchoSystem>(true))
             {
                 system.ClearRuntimeCache();
+            }
+        }
+
+        /// <summary>
+        /// Whether the scenario of the app's <see cref="ScenarioPlayer"/> is being played.
+        /// </summary>
+        public static bool GetIsPlayingScenario()
+        {
+            ScenarioPlayer scenarioPlayer = GetSharedSystem<ScenarioPlayer>(false);
+            return scenarioPlayer != null && scenarioPlayer.CurrentState == ScenarioState.STARTED;
+        }
+
+        /// <summary>
+        /// Lets the user's input reach the scenario, or stops it, by enabling or disabling the scenario's
+        /// input providers.
+        /// </summary>
+        protected static void EnableInteraction(bool enable)
+        {
+            foreach (ParameterInputProvider inputProvider in FindObjectsByType<ParameterInputProvider>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                inputProvider.enabled = enable;
             }
         }
 

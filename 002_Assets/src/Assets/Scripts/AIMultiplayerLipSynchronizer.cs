@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using CrazyMinnow.SALSA;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Photon.Pun;
 using Photon.Realtime;
 using Photon.Voice.PUN;

@@ -1,7 +1,6 @@
 using CrazyMinnow.SALSA;
 using Echo.Scenario;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using UnityEngine;
 
 namespace Echo.AI

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Echo.Scenario;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.Api;
 using Newtonsoft.Json;
 using OpenAI.Assistants;

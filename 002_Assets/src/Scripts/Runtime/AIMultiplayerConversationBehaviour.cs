@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Echo.Scenario;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.Player;
 using ExitGames.Client.Photon;
 using Photon.Pun;

@@ -1,6 +1,5 @@
 using Echo.Shared;
 using Echo.Shared.Content;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Newtonsoft.Json.Linq;
 using System;
 using UnityEngine;

@@ -2,7 +2,6 @@ using Echo.Scenario;
 using Echo.Shared;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 
 namespace Echo
 {

@@ -5,7 +5,6 @@ using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Echo.Scenario;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.AI;
 
 namespace Echo.AI

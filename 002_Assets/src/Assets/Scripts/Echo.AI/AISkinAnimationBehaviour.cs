@@ -4,7 +4,6 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using Echo.Scenario;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.AI;
 using UnityEngine;
 using Settings = UnityEngine.Localization.Settings;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Echo.Shared;
 using Echo.Shared.Content;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

@@ -2,14 +2,48 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-namespace Echo.Shared.TaggedGameObjects
+namespace Echo.Shared
 {
     /// <summary>
-    /// Looks up components on the GameObjects that carry one tag, active or not.
+    /// Looks up components on the GameObjects that carry one tag (active or not): the AI characters ("AI"),
+    /// the player ("Player") and the app's data providers ("Provider").
     /// </summary>
-    internal static class TaggedLookup
+    public static class TaggedGameObjects
     {
-        public static IEnumerable<GameObject> Find(string tag, bool includeInactive)
+        public static class AI
+        {
+            public const string TAG = "AI";
+
+            public static T GetComponent<T>(bool includeInactive = false) => Get<T>(TAG, includeInactive);
+
+            public static T GetComponentInChildren<T>(bool includeInactive = false) => GetInChildren<T>(TAG, includeInactive);
+
+            public static T[] GetComponentsInChildren<T>() => GetAllInChildren<T>(TAG);
+        }
+
+        public static class Player
+        {
+            public const string TAG = "Player";
+
+            public static T GetComponent<T>(bool includeInactive = false) => Get<T>(TAG, includeInactive);
+
+            public static T GetComponentInChildren<T>(bool includeInactive = false) => GetInChildren<T>(TAG, includeInactive);
+
+            public static T[] GetComponentsInChildren<T>() => GetAllInChildren<T>(TAG);
+        }
+
+        public static class Provider
+        {
+            public const string TAG = "Provider";
+
+            public static T GetComponent<T>(bool includeInactive = false) => Get<T>(TAG, includeInactive);
+
+            public static T GetComponentInChildren<T>(bool includeInactive = false) => GetInChildren<T>(TAG, includeInactive);
+
+            public static T[] GetComponentsInChildren<T>() => GetAllInChildren<T>(TAG);
+        }
+
+        private static IEnumerable<GameObject> Find(string tag, bool includeInactive)
         {
             return Object.FindObjectsByType<Transform>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude,
                     FindObjectsSortMode.None)
@@ -17,65 +51,23 @@ namespace Echo.Shared.TaggedGameObjects
                 .Select(t => t.gameObject);
         }
 
-        public static T GetComponent<T>(string tag, bool includeInactive)
+        private static T Get<T>(string tag, bool includeInactive)
         {
             return Find(tag, includeInactive)
                 .Select(go => go.GetComponent<T>())
                 .FirstOrDefault(component => component != null);
         }
 
-        public static T GetComponentInChildren<T>(string tag, bool includeInactive)
+        private static T GetInChildren<T>(string tag, bool includeInactive)
         {
             return Find(tag, includeInactive)
                 .Select(go => go.GetComponentInChildren<T>(includeInactive))
                 .FirstOrDefault(component => component != null);
         }
 
-        public static T[] GetComponentsInChildren<T>(string tag)
+        private static T[] GetAllInChildren<T>(string tag)
         {
             return Find(tag, false).SelectMany(go => go.GetComponentsInChildren<T>()).ToArray();
         }
-    }
-
-    /// <summary>
-    /// The AI characters' objects, tagged "AI".
-    /// </summary>
-    public static class AI
-    {
-        public const string TAG = "AI";
-
-        public static T GetComponent<T>(bool includeInactive = false) => TaggedLookup.GetComponent<T>(TAG, includeInactive);
-
-        public static T GetComponentInChildren<T>(bool includeInactive = false) => TaggedLookup.GetComponentInChildren<T>(TAG, includeInactive);
-
-        public static T[] GetComponentsInChildren<T>() => TaggedLookup.GetComponentsInChildren<T>(TAG);
-    }
-
-    /// <summary>
-    /// The player's objects, tagged "Player".
-    /// </summary>
-    public static class Player
-    {
-        public const string TAG = "Player";
-
-        public static T GetComponent<T>(bool includeInactive = false) => TaggedLookup.GetComponent<T>(TAG, includeInactive);
-
-        public static T GetComponentInChildren<T>(bool includeInactive = false) => TaggedLookup.GetComponentInChildren<T>(TAG, includeInactive);
-
-        public static T[] GetComponentsInChildren<T>() => TaggedLookup.GetComponentsInChildren<T>(TAG);
-    }
-
-    /// <summary>
-    /// The objects that hold the app's data providers, tagged "Provider".
-    /// </summary>
-    public static class Provider
-    {
-        public const string TAG = "Provider";
-
-        public static T GetComponent<T>(bool includeInactive = false) => TaggedLookup.GetComponent<T>(TAG, includeInactive);
-
-        public static T GetComponentInChildren<T>(bool includeInactive = false) => TaggedLookup.GetComponentInChildren<T>(TAG, includeInactive);
-
-        public static T[] GetComponentsInChildren<T>() => TaggedLookup.GetComponentsInChildren<T>(TAG);
     }
 }

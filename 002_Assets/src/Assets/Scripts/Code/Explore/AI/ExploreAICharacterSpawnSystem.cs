@@ -1,7 +1,6 @@
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.Player;
 using OpenAI.Assistants;
 using UnityEngine;

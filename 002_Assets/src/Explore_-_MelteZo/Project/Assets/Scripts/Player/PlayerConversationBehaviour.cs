@@ -5,7 +5,6 @@ using Cysharp.Threading.Tasks;
 using Echo.AI;
 using Echo.Networking;
 using Echo.Shared;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 using Echo.Shared.AI;
 using Newtonsoft.Json.Linq;
 using Photon.Pun;

@@ -1,4 +1,4 @@
-using Echo.Shared.TaggedGameObjects;
+using static Echo.Shared.TaggedGameObjects;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;

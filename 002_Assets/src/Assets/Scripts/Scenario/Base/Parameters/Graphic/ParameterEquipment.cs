@@ -3,7 +3,6 @@ using Echo.Shared;
 using Echo.Shared.Player;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 
 namespace Echo.Scenario
 {

@@ -2,7 +2,7 @@ using UnityEngine;
 using Echo.Shared;
 using UnityEngine.Events;
 
-using Echo.Shared.TaggedGameObjects;
+using static Echo.Shared.TaggedGameObjects;
 
 namespace Echo.Scenario.OutputProviders
 {

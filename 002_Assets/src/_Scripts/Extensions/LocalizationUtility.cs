@@ -42,14 +42,15 @@ namespace Echo
         }
 
         /// <summary>
-        /// The locale identifier of a language given as an ISO 639 code (two or three letters, e.g. "nl" or "nld").
+        /// The locale code of a language given as an ISO 639 code (two or three letters, e.g. "nl" or "nld"); the
+        /// callers pass it on as a string and to GetLocale, which takes it as a <see cref="LocaleIdentifier"/>.
         /// </summary>
-        public static LocaleIdentifier IdentifierFromISO639(string languageCode)
+        public static string IdentifierFromISO639(string languageCode)
         {
             CultureInfo culture = CultureInfo.GetCultures(CultureTypes.NeutralCultures).FirstOrDefault(c =>
                 string.Equals(c.TwoLetterISOLanguageName, languageCode, System.StringComparison.OrdinalIgnoreCase)
                 || string.Equals(c.ThreeLetterISOLanguageName, languageCode, System.StringComparison.OrdinalIgnoreCase));
-            return new LocaleIdentifier(culture != null ? culture.TwoLetterISOLanguageName : languageCode);
+            return culture != null ? culture.TwoLetterISOLanguageName : languageCode;
         }
     }
 }

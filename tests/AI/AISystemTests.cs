@@ -1,0 +1,144 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Echo.AI;
+using Echo.Scenario;
+using OpenAI.Assistants;
+using UnityEngine;
+using Xunit;
+
+namespace Echo.Tests.AI
+{
+    public class AISystemTests : BackendTestBase
+    {
+        private AISystem _ai;
+        private UserInOrganization _user;
+
+        private void StartAISystem()
+        {
+            GameObject app = BuildApp(EchoAppType.EXPLORE, typeof(ConnectionSystem), typeof(AuthenticationSystem),
+                typeof(CacheSystem), typeof(AISystem));
+            var authentication = app.GetComponent<AuthenticationSystem>();
+            SignIn(authentication, ANNA_TOKEN);
+            _user = authentication.currentUser;
+            _ai = app.GetComponent<AISystem>();
+            var settings = ScriptableObject.CreateInstance<AssistantSettings>();
+            settings.instructions = new List<string> { "Keep your answers short." };
+            Set(_ai, "_baseAssistantSettings", settings);
+        }
+
+        private static ScenarioData ScenarioWithCharacter(string name)
+        {
+            ScenarioData scenario = ScenarioData.IndividualConversational;
+            scenario.scenarioContent.meta.title = "Pump Room";
+            AICharacterContent content = AICharacterContent.Default;
+            content.name = name;
+            content.language = "en";
+            content.voiceIdentifier = "YUdpWWny7k5yb4QCeweX";
+            content.backstory = "I keep the pumps running";
+            content.mail.enabled = true;
+            scenario.scenarioContent.aiCharacters.Add(AICharacterData.FromContent(content));
+            return scenario;
+        }
+
+        private void Run(IEnumerator routine)
+        {
+            bool done = false;
+            IEnumerator Wrap()
+            {
+                yield return routine;
+                done = true;
+            }
+
+            _ai.StartCoroutine(Wrap());
+            EngineLoop.RunUntil(() => done, 500);
+            Assert.True(done);
+        }
+
+        private static T Await<T>(Task<T> task)
+        {
+            EngineLoop.RunUntil(() => task.IsCompleted, 500);
+            return task.Result;
+        }
+
+        [Fact]
+        public void OpenAIStartsOnlyWithTheOrganisationKey()
+        {
+            StartAISystem();
+
+            Assert.False(Await(_ai.InitializeOpenAIAsync(string.Empty)).success);
+            Assert.False(_ai.InitializedOpenAI);
+            Assert.True(Await(_ai.InitializeOpenAIAsync(_user.organization_content.openAiKey)).success);
+            Assert.Equal(_user.organization_content.openAiKey, _ai.AzureGPT4Configuration.ApiKey);
+        }
+
+        [Fact]
+        public void AssistantsOfAScenarioAreCreatedModifiedAndDeletedWithItsCharacters()
+        {
+            StartAISystem();
+            Await(_ai.InitializeOpenAIAsync(_user.organization_content.openAiKey));
+            ScenarioData scenario = ScenarioWithCharacter("Sophie");
+
+            Run(_ai.CreateOrModifyAssistantsForScenarioRoutine(_user.organization, scenario, CreateOrModifyAssistantOptions.Empty, null));
+
+            AICharacterData character = scenario.scenarioContent.aiCharacters[0];
+            AssistantResponse assistant = _ai.GetLoadedAssistantByCharacterId(character.characterIdentifier);
+            Assert.Equal(assistant.Id, character.assistantIdentifier);
+            Assert.Equal($"{_user.organization}_pump room_{character.characterIdentifier}", assistant.Name);
+            Assert.StartsWith("Act as a person. Your name is Sophie. Your backstory is as follows (en): \"I keep the pumps running.\"", assistant.Instructions);
+            Assert.EndsWith("Answer in English unless spoken to in another language.", assistant.Instructions);
+            Assert.Equal(new[] { "do_presentation", "send_email" }, assistant.Tools.Select(tool => tool.Function.Name));
+
+            character.characterContent.name = "Sophia";
+            scenario.scenarioContent.aiCharacters[0] = character;
+            Run(_ai.CreateOrModifyAssistantsForScenarioRoutine(_user.organization, scenario, CreateOrModifyAssistantOptions.Empty, null));
+            Assert.Equal(assistant.Id, scenario.scenarioContent.aiCharacters[0].assistantIdentifier);
+            Assert.Contains("Your name is Sophia.", _ai.GetLoadedAssistantByCharacterId(character.characterIdentifier).Instructions);
+
+            Run(_ai.DeleteAssistantsOfAICharacters(scenario.scenarioContent.aiCharacters));
+            Assert.Null(_ai.GetLoadedAssistantByCharacterId(character.characterIdentifier));
+            Assert.Equal(new[] { assistant.Id }, _ai.DetectMissingAIAssistantsForScenarios(new[] { scenario }));
+        }
+
+        [Fact]
+        public void SessionThreadsAreRememberedUntilClearedAndLeftoversDeletedOnTheNextStart()
+        {
+            StartAISystem();
+            Await(_ai.InitializeOpenAIAsync(_user.organization_content.openAiKey));
+            ScenarioData scenario = ScenarioWithCharacter("Sophie");
+            Run(_ai.CreateOrModifyAssistantsForScenarioRoutine(_user.organization, scenario, CreateOrModifyAssistantOptions.Empty, null));
+            string characterId = scenario.scenarioContent.aiCharacters[0].characterIdentifier;
+
+            Run(_ai.CreateSessionDataForScenarioRoutine(_user, scenario));
+
+            AICharacterSessionData session = _ai.GetLoadedSessionDataByCharacterId(characterId);
+            Assert.True(session.IsValid());
+            Assert.Equal("YUdpWWny7k5yb4QCeweX", session.voiceId);
+            Assert.Contains(session.threadId, PlayerPrefUtility.GetStrings(AISystem.CREATED_THREAD_IDS_KEY));
+            Assert.NotNull(Await(_ai.AzureGPT4Client.ThreadsEndpoint.RetrieveThreadAsync(session.threadId)));
+
+            StartAISystem();
+            Await(_ai.InitializeOpenAIAsync(_user.organization_content.openAiKey));
+            Task<OpenAI.Threads.ThreadResponse> leftover = _ai.AzureGPT4Client.ThreadsEndpoint.RetrieveThreadAsync(session.threadId);
+            EngineLoop.RunUntil(() => leftover.IsCompleted, 500);
+            Assert.True(leftover.IsFaulted);
+            Assert.Empty(PlayerPrefUtility.GetStrings(AISystem.CREATED_THREAD_IDS_KEY));
+        }
+
+        [Fact]
+        public void VoicesComeFromThePlatformAndAreLoadedWhenElevenLabsStarts()
+        {
+            StartAISystem();
+            AICharacterVoice[] voices = null;
+            _ai.DownloadVoiceData(_user, result => voices = result.data);
+            EngineLoop.RunUntil(() => voices != null, 500);
+
+            Assert.Equal(_ai.LoadedVoiceData, voices);
+            Assert.Equal("Nova", _ai.GetLoadedVoiceDataById("YUdpWWny7k5yb4QCeweX").name);
+            Assert.Null(_ai.GetLoadedVoiceDataById("unknown").voiceIdentifier);
+            Assert.True(Await(_ai.InitializeElevenLabsAsync(_user.organization_content.elevenLabsKey)).success);
+            Assert.All(voices, voice => Assert.Equal(voice.voiceIdentifier, _ai.GetLoadedVoiceById(voice.voiceIdentifier).Id));
+        }
+    }
+}

@@ -15,7 +15,7 @@ namespace Utilities.Audio
 
         public static string DefaultRecordingDevice { get; set; }
 
-        public static bool IsRecording => _recording != null;
+        private static bool IsRecording => _recording != null;
 
         public static Task<Tuple<string, AudioClip>> StartRecordingAsync<TEncoder>(string clipName = null, string saveDirectory = null, int sampleRate = 44100, CancellationToken cancellationToken = default)
         {

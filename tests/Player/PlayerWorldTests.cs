@@ -23,6 +23,25 @@ namespace Echo.Tests.Player
         }
 
         [Fact]
+        public void XRTeleportMovesThePlayerRigAfterTheTeleportDelay()
+        {
+            var player = new GameObject("VRPlayer") { tag = "Player" };
+            player.AddComponent<GARRIREX.PlayerTeleport>().TeleportDelay = 0.2f;
+            var point = new GameObject("TeleportPoint");
+            point.transform.SetPositionAndRotation(new Vector3(5f, 0f, 5f), Quaternion.Euler(0f, 180f, 0f));
+            var teleport = point.AddComponent<XRTeleport>();
+            EngineLoop.Step();
+
+            teleport.Teleport();
+            EngineLoop.Run(5);
+            Assert.Equal(Vector3.zero, player.transform.position);
+
+            EngineLoop.Run(10);
+            Assert.Equal(new Vector3(5f, 0f, 5f), player.transform.position);
+            Assert.Equal(180f, player.transform.eulerAngles.y, 1);
+        }
+
+        [Fact]
         public void NavMeshColliderGivesTheNavMeshAMeshColliderOnStart()
         {
             var floor = new GameObject("NavMeshFloor");

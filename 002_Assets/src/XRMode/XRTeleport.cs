@@ -2,7 +2,6 @@ using Echo.Shared;
 using Echo.Shared.Player;
 using System.Collections;
 using UnityEngine;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 
 public class XRTeleport : MonoBehaviour
 {

@@ -6,7 +6,6 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using TaggedGameObjects = Echo.Shared.TaggedGameObjects;
 
 namespace Echo
 {

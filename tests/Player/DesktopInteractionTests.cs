@@ -1,5 +1,10 @@
 using System.Collections.Generic;
+using Echo.Scenario;
 using Echo.Shared.Player;
+using Echo.Shared.ThirdParty.VRIF;
+using Echo.Tests.Scenario;
+using Newtonsoft.Json.Linq;
+using UnityEngine.InputSystem;
 using GARRIREX;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -11,8 +16,7 @@ namespace Echo.Tests.Player
 {
     public class DesktopInteractionTests : EngineTestBase
     {
-        [Fact]
-        public void HandleProviderDrivesTheLeverThroughItsSlider()
+        private static (GameObject canvas, Slider slider) CreateSlider()
         {
             var sliderCanvas = new GameObject("HandleSlider");
             Canvas canvas = sliderCanvas.AddComponent<Canvas>();
@@ -23,6 +27,14 @@ namespace Echo.Tests.Player
             uiSlider.handleRect = (RectTransform)sliderObject.transform;
             SetField(sliderObject.AddComponent<DefaultSlider>(), "_slider", uiSlider);
             sliderObject.SetActive(true);
+            return (sliderCanvas, uiSlider);
+        }
+
+        [Fact]
+        public void HandleProviderDrivesTheLeverThroughItsSlider()
+        {
+            (GameObject sliderCanvas, Slider uiSlider) = CreateSlider();
+            Canvas canvas = sliderCanvas.GetComponent<Canvas>();
 
             var handle = new GameObject("Handle");
             handle.SetActive(false);
@@ -54,6 +66,55 @@ namespace Echo.Tests.Player
             provider.Select(false);
             Assert.False(sliderCanvas.activeSelf);
             Assert.False(outline.enabled);
+        }
+
+        [Fact]
+        public void PointingAtAnInteractableSelectsItsDesktopProviderAndClicksUseIt()
+        {
+            var scene = new ScenarioScene();
+            var fields = new JObject { ["defaultValue"] = "AtMin", ["dataType"] = (int)ParameterDataType.STRING, ["generatesUserValues"] = true };
+            var parameter = scene.AddInteractable<ParameterPhysicalHandle>("Lever", "Handle", fields, "AtMin", "AtMin");
+            var leverObject = new GameObject("LeverHandle");
+            leverObject.transform.SetParent(parameter.transform);
+            Lever lever = leverObject.AddComponent<Lever>();
+            Collider grip = leverObject.AddComponent<SphereCollider>();
+            var input = parameter.gameObject.AddComponent<VRIFLeverInputProvider>();
+            SetField(input, "_lever", lever);
+            SetField(parameter, "_handle", input);
+            (GameObject sliderCanvas, Slider _) = CreateSlider();
+            var desktop = leverObject.AddComponent<DesktopHandleInteractionProvider>();
+            SetField(desktop, "_outline", leverObject.AddComponent<Outline>());
+            SetField(desktop, "_interactionSliderObject", sliderCanvas);
+            SetField(desktop, "_lever", lever);
+            scene.Load();
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+
+            var player = new GameObject("Player");
+            player.SetActive(false);
+            Camera camera = player.AddComponent<Camera>();
+            var driver = player.AddComponent<DesktopPlayerInteractionDriver>();
+            SetField(driver, "_camera", camera);
+            SetField(driver, "_cursorPrefab", new GameObject("CursorPrefab"));
+            SetField(driver, "_layerMask", (LayerMask)(-1));
+            player.SetActive(true);
+            int selections = 0;
+            driver.StartedSelecting += () => selections++;
+
+            Physics.SetRaycastHit(grip, new Vector3(0f, 0f, 1f), Vector3.back);
+            EngineLoop.Run(3);
+            Assert.True(desktop.Selected);
+            Assert.Equal(1, selections);
+
+            Mouse.current.leftButton.SetPressed(true);
+            EngineLoop.Step();
+            Mouse.current.leftButton.SetPressed(false);
+            Assert.True(driver.Interacting);
+            Assert.True(sliderCanvas.activeSelf);
+
+            Mouse.current.leftButton.SetPressed(true);
+            EngineLoop.Step();
+            Assert.False(driver.Interacting);
+            Assert.False(sliderCanvas.activeSelf);
         }
 
         [Fact]

@@ -3,8 +3,10 @@ using System.Reflection;
 using Echo.Scenario;
 using Echo.Scenario.InputProviders;
 using Echo.Shared.ThirdParty.VRIF;
+using Echo.Tests.Scenario;
 using GARRIREX;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace Echo.Tests.Player
@@ -86,6 +88,107 @@ namespace Echo.Tests.Player
             Assert.False(item.BeingHeld);
             Assert.True(outline.enabled);
             Assert.Equal(Color.red, outline.OutlineColor);
+        }
+
+        [Fact]
+        public void UsingAHeldItemAtAnInputPointRunsTheInteractionWhileTheGripHolds()
+        {
+            var controllerObject = new GameObject("RightController");
+            controllerObject.SetActive(false);
+            HandController hand = controllerObject.AddComponent<HandController>();
+            var device = controllerObject.AddComponent<VRIFTrackedDeviceInfo>();
+            SetField(device, "_controller", hand);
+            var grabberObject = new GameObject("Grabber");
+            grabberObject.transform.SetParent(controllerObject.transform);
+            GrabbablesInTrigger trigger = grabberObject.AddComponent<GrabbablesInTrigger>();
+            Grabber grabber = grabberObject.AddComponent<Grabber>();
+            grabber.HandSide = ControllerHand.Right;
+            grabber.HandsGraphics = new GameObject("HandModel").transform;
+            controllerObject.SetActive(true);
+
+            (VRIFExtendedGrabbable syringe, Outline outline) = CreateItem("Syringe");
+            GrabPoint grip = new GameObject("Grip").AddComponent<GrabPoint>();
+            grip.SelectedHandPose = grip.gameObject.AddComponent<HandPose>();
+            syringe.GrabPoints.Add(grip.transform);
+            var tip = new GameObject("Tip");
+            tip.SetActive(false);
+            tip.transform.SetParent(syringe.transform);
+            Collider tipCollider = tip.AddComponent<SphereCollider>();
+            var point = tip.AddComponent<VRIFGrabbableCollisionInputPoint>();
+            SetField(point, "_grabbable", syringe);
+            SetField(point, "_outline", syringe.GetComponent<VRIFGrabbableCollisionOutline>());
+            tip.SetActive(true);
+            trigger.SetClosestGrabbable(syringe);
+            grabber.TryGrab();
+
+            var port = new GameObject("InjectionPort");
+            port.SetActive(false);
+            Collider portCollider = port.AddComponent<SphereCollider>();
+            var collisions = port.AddComponent<RigidbodyCollisionStateProvider>();
+            var ring = port.AddComponent<InteractableRingDisplay>();
+            GameObject selectionRing = new GameObject("SelectionRing"), interactionRing = new GameObject("InteractionRing");
+            SetField(ring, "_selectionRing", selectionRing);
+            SetField(ring, "_interactionRing", interactionRing);
+            var input = port.AddComponent<VRIFGrabbableCollisionInputProvider>();
+            var triggerAction = new InputAction("RightTrigger");
+            SetField(input, "_rightHandTriggerAction", triggerAction);
+            SetField(input, "_collisionStateProvider", collisions);
+            SetField(input, "_ringDisplay", ring);
+            port.SetActive(true);
+            var states = new List<XRInteractionState>();
+            input.InteractionStateChanged += states.Add;
+
+            Physics.ReportContactEnter(portCollider, tipCollider);
+            InputBridge.Instance.RightGrip = 1f;
+            triggerAction.Press();
+            EngineLoop.Run(2);
+
+            Assert.False(syringe.BeingHeld);
+            Assert.Equal(TrackedDeviceInteraction.HELD_ITEM_INTERACTION, device.CurrentInteraction);
+            Assert.Same(grip.SelectedHandPose, hand.HandPoseOverride);
+            Assert.True(point.IsBeingUsed && interactionRing.activeSelf);
+
+            InputBridge.Instance.RightGrip = 0f;
+            EngineLoop.Step();
+
+            Assert.Equal(new[] { XRInteractionState.Started, XRInteractionState.Performed, XRInteractionState.Performed, XRInteractionState.Ended }, states);
+            Assert.Same(grabber, syringe.GetPrimaryGrabber());
+            Assert.Equal(TrackedDeviceInteraction.NONE, device.CurrentInteraction);
+            Assert.False(interactionRing.activeSelf);
+        }
+
+        [Fact]
+        public void ExpectedValuesDecideWhetherAnItemCanBeGrabbedOrTakenFromItsZone()
+        {
+            var scene = new ScenarioScene();
+            var fields = new Newtonsoft.Json.Linq.JObject { ["defaultValue"] = "Locked", ["dataType"] = (int)ParameterDataType.STRING };
+            ParameterText door = scene.AddInteractable<ParameterText>("Door", "State", fields, "Locked", "Locked");
+            SetField(door, "_textMesh", door.gameObject.AddComponent<TMPro.TextMeshProUGUI>());
+            (VRIFExtendedGrabbable key, _) = CreateItem("Key");
+            SnapZone zone = new GameObject("Lock").AddComponent<SnapZone>();
+            var outputs = new GameObject("Outputs");
+            outputs.transform.SetParent(scene.root.transform);
+            var grabbable = outputs.AddComponent<VRIFExpectStringForGrabbable>();
+            SetField(grabbable, "_parameter", door);
+            SetField(grabbable, "_expectedValues", new[] { "Open" });
+            SetField(grabbable, "_grabbable", key);
+            var removal = outputs.AddComponent<VRIFExpectStringForSnapZoneRemoval>();
+            SetField(removal, "_parameter", door);
+            SetField(removal, "_expectedValues", new[] { "Open" });
+            SetField(removal, "_snapZone", zone);
+            scene.Load();
+            scene.player.StartScenario();
+
+            Assert.False(key.canBeGrabbed);
+            Assert.False(zone.CanRemoveItem);
+
+            scene.player.RequestScenarioChanges(ChangeInfo.FromJToken(new Newtonsoft.Json.Linq.JObject
+            {
+                ["scenarioInstanceIndex"] = 0, ["ownerActorNumber"] = 1, ["interactableIdentifier"] = ScenarioScene.IdOf(door), ["parameterTitle"] = "State",
+                ["fieldName"] = "currentValue", ["changeType"] = (int)ChangeType.USER_VALUE, ["value"] = "Open"
+            }));
+            Assert.True(key.canBeGrabbed);
+            Assert.True(zone.CanRemoveItem);
         }
 
         [Fact]

@@ -77,6 +77,11 @@ namespace Echo.Tests.Player
             var guideOnly = new GameObject("GuideOnly");
             guideOnly.transform.SetParent(overrides.transform);
             Set(guideOnly.AddComponent<EnableForPlayers>(), "_playerNumbers", new[] { 2 });
+            var uiActions = ScriptableObject.CreateInstance<InputActionAsset>();
+            Set(overrides.AddComponent<InputActionsAssetOverride>(), "_actionsAsset", uiActions);
+            var uiInput = new GameObject("EventSystem");
+            uiInput.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var module = uiInput.AddComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
             overrides.SetActive(true);
             LoadScenario();
 
@@ -85,6 +90,7 @@ namespace Echo.Tests.Player
             _options.moveAction.action.Press(new Vector2(0f, 1f));
             EngineLoop.Step();
             Assert.Equal(10f * Time.deltaTime, _player.transform.position.z, 3);
+            Assert.Same(uiActions, module.actionsAsset);
 
             Object.DestroyImmediate(overrides);
             Assert.Equal(DesktopPlayerControls.KEYBOARD_AND_MOUSE, _controller.Controls);

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Reflection;
+using Echo.Scenario.Progress;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -147,6 +149,107 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => done, 100));
             Assert.True(fader.IsFadedIn);
             Assert.Equal(0f, faderObject.GetComponent<Renderer>().material.GetFloat("_AlphaValue"), 3);
+        }
+
+        private static LogbookEntry Playthrough(string scenario, string date, string seconds)
+        {
+            var data = new PlayThroughData { playThroughDate = date };
+            data.playThroughContent.timings.timePlayed = seconds;
+            return new LogbookEntry(scenario, data);
+        }
+
+        [Fact]
+        public void LogbookListShowsNewestPlaythroughFirstPaddedWithEmptyRows()
+        {
+            var rowPrefab = new GameObject("Row");
+            var row = rowPrefab.AddComponent<LogbookListEntry>();
+            row.toggle = rowPrefab.AddComponent<Toggle>();
+            Set(row, "_logbookEntryDuration", rowPrefab.AddComponent<TextMeshProUGUI>());
+            var emptyPrefab = new GameObject("Empty");
+            var empty = emptyPrefab.AddComponent<Echo.Create.UI.EmptyLogbookListEntry>();
+            Set(empty, "_tileText", emptyPrefab.AddComponent<TextMeshProUGUI>());
+            Set(empty, "_nologbookentries", Localized("logbook.empty", "No sessions yet"));
+            var listObject = new GameObject("Logbook");
+            listObject.AddComponent<ToggleGroup>();
+            var list = listObject.AddComponent<ExploreLogbookTileList>();
+            Set(list, "_fullListCount", 3);
+            Set(list, "_logbookTileObject", rowPrefab);
+            Set(list, "_emptyLogbookTileObject", emptyPrefab);
+            Set(list, "_logbookTileParent", listObject.transform);
+            LogbookListEntry mailed = null;
+            list.EmailButtonClicked += entry => mailed = entry;
+
+            list.FillList(new List<LogbookEntry> { Playthrough("Fire drill", "2024-01-05T10:00:00", "90"), Playthrough("Evacuation", "2024-03-01T09:00:00", "30") });
+
+            Transform rows = listObject.transform;
+            Assert.Equal(3, rows.childCount);
+            Assert.Equal("Evacuation", rows.GetChild(0).GetComponent<LogbookListEntry>().logbookEntryData.scenario);
+            Assert.Equal("00:01:30", rows.GetChild(1).GetComponent<TMP_Text>().text);
+            Assert.Equal(string.Empty, rows.GetChild(2).GetComponent<TMP_Text>().text);
+            rows.GetChild(1).GetComponent<LogbookListEntry>().MailSessionData();
+            Assert.Same(rows.GetChild(1).GetComponent<LogbookListEntry>(), mailed);
+
+            list.FillList(new List<LogbookEntry>());
+            EngineLoop.Run(1);
+            Assert.Equal(3, rows.childCount);
+            Assert.Equal("No sessions yet", rows.GetChild(0).GetComponent<TMP_Text>().text);
+            Assert.Equal(string.Empty, rows.GetChild(1).GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void LocalizedDropdownFollowsTheSelectedLocaleAndKeepsItsValue()
+        {
+            Locale previous = LocalizationSettings.SelectedLocale;
+            var english = Locale.CreateLocale("en");
+            var dutch = Locale.CreateLocale("nl");
+            LocalizationSettings.AvailableLocales.AddLocale(english);
+            LocalizationSettings.AvailableLocales.AddLocale(dutch);
+            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
+            LocalizationSettings.AddStringEntry("Explore", "quality.low", "en", "LOW quality");
+            LocalizationSettings.AddStringEntry("Explore", "quality.high", "en", "high quality");
+            LocalizationSettings.AddStringEntry("Explore", "quality.low", "nl", "lage kwaliteit");
+            LocalizationSettings.AddStringEntry("Explore", "quality.high", "nl", "hoge kwaliteit");
+            try
+            {
+                var go = new GameObject("Dropdown");
+                go.SetActive(false);
+                var dropdown = go.AddComponent<TMP_Dropdown>();
+                var localize = go.AddComponent<LocalizeDropdown>();
+                Set(localize, "_dropdown", dropdown);
+                Set(localize, "_options", new[] { new LocalizedString("Explore", "quality.low"), new LocalizedString("Explore", "quality.high") });
+                Set(localize, "_useTitleCasing", true);
+                go.SetActive(true);
+
+                Assert.True(EngineLoop.RunUntil(() => dropdown.options.Count == 2, 50));
+                Assert.Equal("Low Quality", dropdown.options[0].text);
+                dropdown.SetValueWithoutNotify(1);
+
+                LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("nl");
+                Assert.True(EngineLoop.RunUntil(() => dropdown.options[1].text == "Hoge Kwaliteit", 50));
+                Assert.Equal(2, dropdown.options.Count);
+                Assert.Equal(1, dropdown.value);
+            }
+            finally
+            {
+                LocalizationSettings.SelectedLocale = previous;
+            }
+        }
+
+        [Fact]
+        public void ColorPresetElementsFollowTheOrganisationColour()
+        {
+            var root = new GameObject("App");
+            root.SetActive(false);
+            root.AddComponent<App>();
+            var colors = root.AddComponent<ColorPresetSystem>();
+            root.SetActive(true);
+            var image = new GameObject("Header").AddComponent<Image>();
+            image.gameObject.AddComponent<SetColorPreset>();
+            Assert.Equal(colors.GetPresetColor(ColorPresetSystem.ColorTypes.OrgIdentity), image.color);
+
+            colors.SetOrganizationColor(Color.red);
+
+            Assert.Equal(Color.red, image.color);
         }
 
         [Fact]

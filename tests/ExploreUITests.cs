@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using Echo.Scenario;
 using Echo.Scenario.Progress;
 using TMPro;
 using UnityEngine;
@@ -17,7 +18,7 @@ namespace Echo.Tests
         {
         }
 
-        private static void Set(object target, string field, object value)
+        private static FieldInfo FieldOf(object target, string field)
         {
             System.Type type = target.GetType();
             while (type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) == null)
@@ -25,8 +26,12 @@ namespace Echo.Tests
                 type = type.BaseType;
             }
 
-            type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(target, value);
+            return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
         }
+
+        private static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
+
+        private static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);
 
         [Fact]
         public void ScreenSystemFadesTheDesktopScreenInAndHidesTheFader()
@@ -73,7 +78,7 @@ namespace Echo.Tests
             return popup;
         }
 
-        private static string Text(Popup popup, string field) => ((TMP_Text)typeof(Popup).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).text;
+        private static string Text(object target, string field) => Get<TMP_Text>(target, field).text;
 
         [Fact]
         public void PopupOpensWithLocalizedTextConfirmsOnceAndFadesOut()
@@ -88,7 +93,7 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => Text(popup, "popupText") == "Leave Echo?", 50));
             Assert.Equal("Quit", Text(popup, "titleText"));
             Assert.True(popupObject.activeSelf && popup.IsOpened);
-            Assert.True(((GameObject)typeof(Popup).GetField("cancelButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).activeSelf);
+            Assert.True(Get<GameObject>(popup, "cancelButton").activeSelf);
 
             popup.Confirm();
             popup.Confirm();
@@ -250,6 +255,56 @@ namespace Echo.Tests
             colors.SetOrganizationColor(Color.red);
 
             Assert.Equal(Color.red, image.color);
+        }
+
+        private static T Child<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
+
+        private static ScenarioEntry Entry(string title, string description, int players, string lastUpdated = "")
+        {
+            var data = new ScenarioData { lastUpdated = lastUpdated };
+            data.scenarioContent.meta.title = title;
+            data.scenarioContent.meta.description = description;
+            data.scenarioContent.players = players;
+            return new ScenarioEntry { data = data, modelName = "Factory hall", thumbnail = new Texture2D(2, 2) };
+        }
+
+        [Fact]
+        public void GuideInfoPanelShowsTheScenarioAndFallsBackToTheNoDescriptionText()
+        {
+            var go = new GameObject("Info");
+            go.SetActive(false);
+            var holder = go.AddComponent<GuideScenarioInfoHolder>();
+            foreach (string field in new[] { "_scenarioSummaryTitle", "_scenarioSummaryModelTitle", "_scenarioDescription" })
+            {
+                Set(holder, field, Child<TextMeshProUGUI>(field));
+            }
+
+            foreach (string field in new[] { "_scenarioSummaryToggle", "_scenarioInteractablesToggle", "_scenarioSummaryPlayerCounter" })
+            {
+                Set(holder, field, Child<Toggle>(field));
+            }
+
+            var summaryPage = new GameObject("Summary");
+            var interactablesPage = new GameObject("Interactables");
+            Set(holder, "_scenarioSummaryPage", summaryPage);
+            Set(holder, "_scenarioInteractablesPage", interactablesPage);
+            Set(holder, "_scenarioModelThumbnail", Child<RawImage>("Thumbnail"));
+            Set(holder, "_scenarioNoDescription", Localized("scenario.nodescription", "No description yet"));
+            go.SetActive(true);
+            ScenarioEntry entry = Entry("Fire drill", "", 3);
+
+            holder.SetInfo(entry);
+
+            Assert.Same(entry, holder.ScenarioInfo);
+            Assert.Equal("Fire drill", Text(holder, "_scenarioSummaryTitle"));
+            Assert.Equal("Factory hall", Text(holder, "_scenarioSummaryModelTitle"));
+            Assert.Equal("No description yet", Text(holder, "_scenarioDescription"));
+            Assert.True(Get<Toggle>(holder, "_scenarioSummaryPlayerCounter").isOn);
+            Assert.Same(entry.thumbnail, Get<RawImage>(holder, "_scenarioModelThumbnail").texture);
+
+            holder.ShowScenarioInteractables(true);
+            Assert.False(summaryPage.activeSelf);
+            Assert.True(interactablesPage.activeSelf);
         }
 
         [Fact]

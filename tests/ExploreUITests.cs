@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Reflection;
+using Echo.Scenario;
+using Echo.Scenario.Progress;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -15,7 +18,7 @@ namespace Echo.Tests
         {
         }
 
-        private static void Set(object target, string field, object value)
+        private static FieldInfo FieldOf(object target, string field)
         {
             System.Type type = target.GetType();
             while (type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) == null)
@@ -23,8 +26,12 @@ namespace Echo.Tests
                 type = type.BaseType;
             }
 
-            type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(target, value);
+            return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
         }
+
+        private static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
+
+        private static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);
 
         [Fact]
         public void ScreenSystemFadesTheDesktopScreenInAndHidesTheFader()
@@ -71,7 +78,7 @@ namespace Echo.Tests
             return popup;
         }
 
-        private static string Text(Popup popup, string field) => ((TMP_Text)typeof(Popup).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).text;
+        private static string Text(object target, string field) => Get<TMP_Text>(target, field).text;
 
         [Fact]
         public void PopupOpensWithLocalizedTextConfirmsOnceAndFadesOut()
@@ -86,7 +93,7 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => Text(popup, "popupText") == "Leave Echo?", 50));
             Assert.Equal("Quit", Text(popup, "titleText"));
             Assert.True(popupObject.activeSelf && popup.IsOpened);
-            Assert.True(((GameObject)typeof(Popup).GetField("cancelButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup)).activeSelf);
+            Assert.True(Get<GameObject>(popup, "cancelButton").activeSelf);
 
             popup.Confirm();
             popup.Confirm();
@@ -147,6 +154,157 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => done, 100));
             Assert.True(fader.IsFadedIn);
             Assert.Equal(0f, faderObject.GetComponent<Renderer>().material.GetFloat("_AlphaValue"), 3);
+        }
+
+        private static LogbookEntry Playthrough(string scenario, string date, string seconds)
+        {
+            var data = new PlayThroughData { playThroughDate = date };
+            data.playThroughContent.timings.timePlayed = seconds;
+            return new LogbookEntry(scenario, data);
+        }
+
+        [Fact]
+        public void LogbookListShowsNewestPlaythroughFirstPaddedWithEmptyRows()
+        {
+            var rowPrefab = new GameObject("Row");
+            var row = rowPrefab.AddComponent<LogbookListEntry>();
+            row.toggle = rowPrefab.AddComponent<Toggle>();
+            Set(row, "_logbookEntryDuration", rowPrefab.AddComponent<TextMeshProUGUI>());
+            var emptyPrefab = new GameObject("Empty");
+            var empty = emptyPrefab.AddComponent<Echo.Create.UI.EmptyLogbookListEntry>();
+            Set(empty, "_tileText", emptyPrefab.AddComponent<TextMeshProUGUI>());
+            Set(empty, "_nologbookentries", Localized("logbook.empty", "No sessions yet"));
+            var listObject = new GameObject("Logbook");
+            listObject.AddComponent<ToggleGroup>();
+            var list = listObject.AddComponent<ExploreLogbookTileList>();
+            Set(list, "_fullListCount", 3);
+            Set(list, "_logbookTileObject", rowPrefab);
+            Set(list, "_emptyLogbookTileObject", emptyPrefab);
+            Set(list, "_logbookTileParent", listObject.transform);
+            LogbookListEntry mailed = null;
+            list.EmailButtonClicked += entry => mailed = entry;
+
+            list.FillList(new List<LogbookEntry> { Playthrough("Fire drill", "2024-01-05T10:00:00", "90"), Playthrough("Evacuation", "2024-03-01T09:00:00", "30") });
+
+            Transform rows = listObject.transform;
+            Assert.Equal(3, rows.childCount);
+            Assert.Equal("Evacuation", rows.GetChild(0).GetComponent<LogbookListEntry>().logbookEntryData.scenario);
+            Assert.Equal("00:01:30", rows.GetChild(1).GetComponent<TMP_Text>().text);
+            Assert.Equal(string.Empty, rows.GetChild(2).GetComponent<TMP_Text>().text);
+            rows.GetChild(1).GetComponent<LogbookListEntry>().MailSessionData();
+            Assert.Same(rows.GetChild(1).GetComponent<LogbookListEntry>(), mailed);
+
+            list.FillList(new List<LogbookEntry>());
+            EngineLoop.Run(1);
+            Assert.Equal(3, rows.childCount);
+            Assert.Equal("No sessions yet", rows.GetChild(0).GetComponent<TMP_Text>().text);
+            Assert.Equal(string.Empty, rows.GetChild(1).GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void LocalizedDropdownFollowsTheSelectedLocaleAndKeepsItsValue()
+        {
+            Locale previous = LocalizationSettings.SelectedLocale;
+            var english = Locale.CreateLocale("en");
+            var dutch = Locale.CreateLocale("nl");
+            LocalizationSettings.AvailableLocales.AddLocale(english);
+            LocalizationSettings.AvailableLocales.AddLocale(dutch);
+            LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("en");
+            LocalizationSettings.AddStringEntry("Explore", "quality.low", "en", "LOW quality");
+            LocalizationSettings.AddStringEntry("Explore", "quality.high", "en", "high quality");
+            LocalizationSettings.AddStringEntry("Explore", "quality.low", "nl", "lage kwaliteit");
+            LocalizationSettings.AddStringEntry("Explore", "quality.high", "nl", "hoge kwaliteit");
+            try
+            {
+                var go = new GameObject("Dropdown");
+                go.SetActive(false);
+                var dropdown = go.AddComponent<TMP_Dropdown>();
+                var localize = go.AddComponent<LocalizeDropdown>();
+                Set(localize, "_dropdown", dropdown);
+                Set(localize, "_options", new[] { new LocalizedString("Explore", "quality.low"), new LocalizedString("Explore", "quality.high") });
+                Set(localize, "_useTitleCasing", true);
+                go.SetActive(true);
+
+                Assert.True(EngineLoop.RunUntil(() => dropdown.options.Count == 2, 50));
+                Assert.Equal("Low Quality", dropdown.options[0].text);
+                dropdown.SetValueWithoutNotify(1);
+
+                LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale("nl");
+                Assert.True(EngineLoop.RunUntil(() => dropdown.options[1].text == "Hoge Kwaliteit", 50));
+                Assert.Equal(2, dropdown.options.Count);
+                Assert.Equal(1, dropdown.value);
+            }
+            finally
+            {
+                LocalizationSettings.SelectedLocale = previous;
+            }
+        }
+
+        [Fact]
+        public void ColorPresetElementsFollowTheOrganisationColour()
+        {
+            var root = new GameObject("App");
+            root.SetActive(false);
+            root.AddComponent<App>();
+            var colors = root.AddComponent<ColorPresetSystem>();
+            root.SetActive(true);
+            var image = new GameObject("Header").AddComponent<Image>();
+            image.gameObject.AddComponent<SetColorPreset>();
+            Assert.Equal(colors.GetPresetColor(ColorPresetSystem.ColorTypes.OrgIdentity), image.color);
+
+            colors.SetOrganizationColor(Color.red);
+
+            Assert.Equal(Color.red, image.color);
+        }
+
+        private static T Child<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
+
+        private static ScenarioEntry Entry(string title, string description, int players, string lastUpdated = "")
+        {
+            var data = new ScenarioData { lastUpdated = lastUpdated };
+            data.scenarioContent.meta.title = title;
+            data.scenarioContent.meta.description = description;
+            data.scenarioContent.players = players;
+            return new ScenarioEntry { data = data, modelName = "Factory hall", thumbnail = new Texture2D(2, 2) };
+        }
+
+        [Fact]
+        public void GuideInfoPanelShowsTheScenarioAndFallsBackToTheNoDescriptionText()
+        {
+            var go = new GameObject("Info");
+            go.SetActive(false);
+            var holder = go.AddComponent<GuideScenarioInfoHolder>();
+            foreach (string field in new[] { "_scenarioSummaryTitle", "_scenarioSummaryModelTitle", "_scenarioDescription" })
+            {
+                Set(holder, field, Child<TextMeshProUGUI>(field));
+            }
+
+            foreach (string field in new[] { "_scenarioSummaryToggle", "_scenarioInteractablesToggle", "_scenarioSummaryPlayerCounter" })
+            {
+                Set(holder, field, Child<Toggle>(field));
+            }
+
+            var summaryPage = new GameObject("Summary");
+            var interactablesPage = new GameObject("Interactables");
+            Set(holder, "_scenarioSummaryPage", summaryPage);
+            Set(holder, "_scenarioInteractablesPage", interactablesPage);
+            Set(holder, "_scenarioModelThumbnail", Child<RawImage>("Thumbnail"));
+            Set(holder, "_scenarioNoDescription", Localized("scenario.nodescription", "No description yet"));
+            go.SetActive(true);
+            ScenarioEntry entry = Entry("Fire drill", "", 3);
+
+            holder.SetInfo(entry);
+
+            Assert.Same(entry, holder.ScenarioInfo);
+            Assert.Equal("Fire drill", Text(holder, "_scenarioSummaryTitle"));
+            Assert.Equal("Factory hall", Text(holder, "_scenarioSummaryModelTitle"));
+            Assert.Equal("No description yet", Text(holder, "_scenarioDescription"));
+            Assert.True(Get<Toggle>(holder, "_scenarioSummaryPlayerCounter").isOn);
+            Assert.Same(entry.thumbnail, Get<RawImage>(holder, "_scenarioModelThumbnail").texture);
+
+            holder.ShowScenarioInteractables(true);
+            Assert.False(summaryPage.activeSelf);
+            Assert.True(interactablesPage.activeSelf);
         }
 
         [Fact]

@@ -10,12 +10,14 @@ using Echo.Scenario;
 using Echo.Shared;
 using Echo.Shared.AI;
 using Echo.Shared.Settings;
+using Echo.UI;
 using Newtonsoft.Json.Linq;
 using OpenAI.Assistants;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Echo.Tests.AI
@@ -49,6 +51,7 @@ namespace Echo.Tests.AI
         private AILocalCharacterComponent _character;
         private AudioSource _voice;
         private Animator _animator;
+        private GameObject _slides;
 
         private void BuildScene()
         {
@@ -91,6 +94,30 @@ namespace Echo.Tests.AI
             Set(_viewer, "_inputField", input);
             Set(_viewer, "_messageContainer", viewer.transform);
             Set(_viewer, "_messagePrefab", new GameObject("Message").AddComponent<TextMeshProUGUI>());
+            var presentation = new GameObject("Presentation");
+            presentation.transform.SetParent(ai.transform);
+            var slide = new GameObject("Slide").AddComponent<SlidePresentationViewer>();
+            T SlidePart<T>(string name) where T : Component
+            {
+                var part = new GameObject(name);
+                part.transform.SetParent(slide.transform);
+                return part.AddComponent<T>();
+            }
+
+            Set(slide, "_title", SlidePart<TextMeshProUGUI>("Title"));
+            Set(slide, "_text", SlidePart<TextMeshProUGUI>("Text"));
+            Set(slide, "_image", SlidePart<RawImage>("Image"));
+            var presentationViewer = presentation.AddComponent<AIPresentationViewer>();
+            _slides = new GameObject("Slides");
+            Set(presentationViewer, "_presentationObject", new GameObject("View").AddComponent<LayoutElement>().gameObject);
+            Set(presentationViewer, "_presentationContent", _slides);
+            Set(presentationViewer, "_presentationLoadingIndicator", new GameObject("Loading"));
+            Set(presentationViewer, "_presentationSlidePrefab", slide.gameObject);
+            Set(presentationViewer, "_presentationNavigation", new GameObject("Navigation"));
+            Set(presentationViewer, "_previousSlideButton", new GameObject("Previous").AddComponent<Button>());
+            Set(presentationViewer, "_nextSlideButton", new GameObject("Next").AddComponent<Button>());
+            Set(presentationViewer, "_slideNavigationCounter", new GameObject("Counter").AddComponent<TextMeshProUGUI>());
+            Set(presentation.AddComponent<StandaloneAIPresentationProvider>(), "_presentationViewer", presentationViewer);
             ai.SetActive(true);
 
             var provider = new GameObject("Provider") { tag = "Provider" };
@@ -208,6 +235,32 @@ namespace Echo.Tests.AI
 
             _character.EndConversation();
             WaitFor(() => _character.State == AICharacterState.IDLE);
+        }
+
+        [Fact]
+        public void PresentationTheCharacterCallsForIsPreparedAndShown()
+        {
+            BuildScene();
+            SpawnCharacter();
+            _viewer.Open();
+            _character.StartConversation(new GameObject("Player").AddComponent<Player>());
+            AIConversationBehaviour conversation = _character.ConversationBehaviour;
+            var actions = _character.GetComponent<AIActionBehaviour>();
+            JObject request = JObject.Parse("{\"calls\":[{\"id\":\"call_1\",\"name\":\"do_presentation\"," +
+                "\"arguments\":{\"topic\":\"Pumps\",\"format\":\"bullet points\"}}]}");
+
+            // As AICharacterAPI hands a streamed tool call on to the character's receivers.
+            conversation.OnExchangeStarted(MessageType.TEXT);
+            actions.OnActionRequestReceived(request);
+            conversation.OnActionRequestReceived(request);
+            conversation.OnExchangeCompleted();
+            WaitFor(() => _slides.transform.childCount == 1, 4000);
+
+            Transform slide = _slides.transform.GetChild(0);
+            Assert.Equal("Pumps", slide.GetChild(0).GetComponent<TMP_Text>().text);
+            Assert.StartsWith("- The topic: Pumps", slide.GetChild(1).GetComponent<TMP_Text>().text);
+            string setupMessage = _ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString();
+            Assert.Contains(setupMessage, _board.GetAIMessages(conversation.ChatUser).Select(m => m.text));
         }
 
         [Fact]

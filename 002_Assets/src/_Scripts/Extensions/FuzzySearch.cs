@@ -56,6 +56,15 @@ namespace Echo
                 .ToArray();
         }
 
+        /// <summary>
+        /// Returns the components whose GameObjects' names match the query, best match first, as the GameObject overload does.
+        /// </summary>
+        public static T[] Search<T>(this List<T> components, string query, int maxResults, int maxDistance = 2, SearchType searchType = SearchType.Full) where T : Component
+        {
+            GameObject[] found = components.Select(component => component.gameObject).ToList().Search(query, maxResults, maxDistance, searchType);
+            return found.Select(gameObject => components.First(component => component.gameObject == gameObject)).ToArray();
+        }
+
         private static int GetWordDistance(string name, string query, SearchType searchType)
         {
             int best = int.MaxValue;

@@ -147,7 +147,7 @@ namespace Echo
             ScenarioPlayer scenarioPlayer = EchoExplore.scenarioPlaying;
             scenarioPlayer.CurrentPlayMode = ScenarioPlayMode.LOCAL;            
             scenarioPlayer.Initialize(scenario, scenarioInteractables);            
-            scenarioPlayer.SetLinkedScenarioInstance();
+            scenarioPlayer.SetLinkedScenarioInstance(0);
             
             scenarioPlayer.LoadScenario();
             

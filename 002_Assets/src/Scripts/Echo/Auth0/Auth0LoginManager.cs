@@ -20,6 +20,7 @@ using Echo.Guide.Auth;
 using Echo.Platform;
 using UnityEngine.Localization;
 using OpenUtility.Data;
+using Debug = UnityEngine.Debug;
 
 namespace Echo.Auth
 {

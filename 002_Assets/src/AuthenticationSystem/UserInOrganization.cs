@@ -56,6 +56,19 @@ namespace Echo
             return this;
         }
 
+        public UserInOrganization SetProperties(FileContentInfo fileInfo)
+        {
+            organization = fileInfo.organization;
+            storage = fileInfo.fileStorageName;
+            blob_storage_sas_token = fileInfo.fileStorageSasToken;
+            licensetype = fileInfo.fileStorageEnvironment;
+            blob_storage_url = fileInfo.fileStorageUrl;
+            api_url = fileInfo.apiUrl;
+            streaming_api_url = fileInfo.streamingApiUrl;
+            api_access_token = fileInfo.apiAccessToken;
+            return this;
+        }
+
         public bool UsesPublicStorage()
         {
             return storage == ContentSystem.PUBLIC_STORAGE_NAME;

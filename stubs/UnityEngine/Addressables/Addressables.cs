@@ -59,8 +59,13 @@ namespace UnityEngine.AddressableAssets
         {
             AddressEntry entry = Find(key);
             var operation = new ResourceOperation<TObject> { DebugName = $"Resource<{typeof(TObject).Name}>({key})", TotalBytes = entry?.DownloadSize ?? 0 };
-            EngineLoop.Schedule(() =>
+            operation.Load = () =>
             {
+                if (operation.IsDone)
+                {
+                    return;
+                }
+
                 object asset = entry == null || entry.IsScene ? null : entry.LoadAsset(typeof(TObject));
                 if (asset is TObject result)
                 {
@@ -70,7 +75,8 @@ namespace UnityEngine.AddressableAssets
                 {
                     operation.Fail(new InvalidKeyException(key, typeof(TObject)));
                 }
-            });
+            };
+            EngineLoop.Schedule(operation.Load);
             return new AsyncOperationHandle<TObject>(operation);
         }
 

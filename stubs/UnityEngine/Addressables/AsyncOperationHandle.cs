@@ -43,6 +43,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool Released { get; set; }
 
+        /// <summary>Completes the operation now; WaitForCompletion runs it instead of waiting for a later frame.</summary>
+        public Action Load { get; set; }
+
         public abstract object ResultObject { get; }
 
         public DownloadStatus GetDownloadStatus()
@@ -216,6 +219,16 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsValid() => _operation != null && !_operation.Released;
 
         public DownloadStatus GetDownloadStatus() => Operation.GetDownloadStatus();
+
+        public TObject WaitForCompletion()
+        {
+            if (!Operation.IsDone)
+            {
+                Operation.Load?.Invoke();
+            }
+
+            return Result;
+        }
 
         public void Release() => Operation.Released = true;
 

@@ -137,6 +137,15 @@ namespace Echo
 
         protected override EchoAppType AppType => EchoAppType.EXPLORE;
 
+        protected override bool GetCanUseAIFeatures() => SessionType == ExploreSessionType.TEAM ? multiplayer.CanUseAI : base.GetCanUseAIFeatures();
+
+        protected override Shared.SubscriptionTier GetAppSubscriptionTier() =>
+            SessionType == ExploreSessionType.TEAM ? multiplayer.SharedSubscriptionTier : base.GetAppSubscriptionTier();
+
+        protected override string GetSessionId() => multiplayer.SessionId;
+
+        protected override bool IsInSharedSession() => SessionType == ExploreSessionType.TEAM;
+
         protected override void Awake()
         {
             base.Awake();

@@ -64,6 +64,10 @@ namespace Echo
 
         protected override EchoAppType AppType => EchoAppType.GUIDE;
 
+        protected override string GetSessionId() => multiplayer.SessionId;
+
+        protected override bool IsInSharedSession() => Photon.Pun.PhotonNetwork.InRoom;
+
         protected override void Awake()
         {
             base.Awake();

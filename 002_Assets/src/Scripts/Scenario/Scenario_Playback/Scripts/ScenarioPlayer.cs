@@ -100,7 +100,7 @@ namespace Echo.Scenario
 
         #region Setup
 
-        public void Initialize(ScenarioData scenarioData, InteractableData[] interactableData, int playerCount)
+        public void Initialize(ScenarioData scenarioData, InteractableData[] interactableData, int playerCount = 1)
         {
             if (Initialized)
             {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using Echo.Scenario;
 using Echo.Scenario.Progress;
 using TMPro;
@@ -9,6 +8,7 @@ using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 using Xunit;
+using static Echo.Tests.ExploreTestKit;
 
 namespace Echo.Tests
 {
@@ -17,21 +17,6 @@ namespace Echo.Tests
         private class App : EchoApp
         {
         }
-
-        private static FieldInfo FieldOf(object target, string field)
-        {
-            System.Type type = target.GetType();
-            while (type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) == null)
-            {
-                type = type.BaseType;
-            }
-
-            return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-        }
-
-        private static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
-
-        private static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);
 
         [Fact]
         public void ScreenSystemFadesTheDesktopScreenInAndHidesTheFader()
@@ -59,26 +44,6 @@ namespace Echo.Tests
             Assert.True(fade.IsFadedIn);
             Assert.False(faderObject.activeSelf);
         }
-
-        private static LocalizedString Localized(string key, string text)
-        {
-            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("en"));
-            LocalizationSettings.AddStringEntry("Explore", key, LocalizationSettings.SelectedLocale.Identifier.Code, text);
-            return new LocalizedString("Explore", key);
-        }
-
-        private static T BuildPopup<T>(GameObject popupObject) where T : Popup
-        {
-            popupObject.AddComponent<CanvasGroup>();
-            var popup = popupObject.AddComponent<T>();
-            Set(popup, "titleText", new GameObject("Title").AddComponent<TextMeshProUGUI>());
-            Set(popup, "popupText", new GameObject("Text").AddComponent<TextMeshProUGUI>());
-            Set(popup, "confirmButton", new GameObject("Confirm"));
-            Set(popup, "cancelButton", new GameObject("Cancel"));
-            return popup;
-        }
-
-        private static string Text(object target, string field) => Get<TMP_Text>(target, field).text;
 
         [Fact]
         public void PopupOpensWithLocalizedTextConfirmsOnceAndFadesOut()
@@ -256,8 +221,6 @@ namespace Echo.Tests
 
             Assert.Equal(Color.red, image.color);
         }
-
-        private static T Child<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
         private static ScenarioEntry Entry(string title, string description, int players, string lastUpdated = "")
         {

@@ -1,0 +1,68 @@
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using UnityEngine.UI;
+
+namespace Echo.Tests
+{
+    /// <summary>
+    /// Builds the Explore and Guide UI pieces as their scenes hold them: serialized references set, texts and buttons as children.
+    /// </summary>
+    internal static class ExploreTestKit
+    {
+        private static FieldInfo FieldOf(object target, string field)
+        {
+            System.Type type = target.GetType();
+            while (type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance) == null)
+            {
+                type = type.BaseType;
+            }
+
+            return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+        }
+
+        public static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
+
+        public static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);
+
+        public static string Text(object target, string field) => Get<TMP_Text>(target, field).text;
+
+        public static T Child<T>(string name, GameObject parent = null) where T : Component
+        {
+            var go = new GameObject(name);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent.transform);
+            }
+
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>A localized string whose entry holds the text in the selected locale.</summary>
+        public static LocalizedString Localized(string key, string text)
+        {
+            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("en"));
+            LocalizationSettings.AddStringEntry("Explore", key, LocalizationSettings.SelectedLocale.Identifier.Code, text);
+            return new LocalizedString("Explore", key);
+        }
+
+        public static T BuildPopup<T>(GameObject popupObject) where T : Popup
+        {
+            popupObject.AddComponent<CanvasGroup>();
+            var popup = popupObject.AddComponent<T>();
+            Set(popup, "titleText", Child<TextMeshProUGUI>("Title", popupObject));
+            Set(popup, "popupText", Child<TextMeshProUGUI>("Text", popupObject));
+            Set(popup, "confirmButton", new GameObject("Confirm"));
+            Set(popup, "cancelButton", new GameObject("Cancel"));
+            return popup;
+        }
+
+        public static FadeableElement Fadeable(string name, GameObject parent = null)
+        {
+            var element = Child<CanvasGroup>(name, parent).gameObject.AddComponent<FadeableElement>();
+            return element;
+        }
+    }
+}

@@ -271,6 +271,42 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void ControllerButtonTogglesTheVRMenuWhichShowsOnePageAtATime()
+        {
+            var root = new GameObject("VRMenu");
+            root.SetActive(false);
+            var menu = root.AddComponent<VRMenu>();
+            var menuObject = Child<CanvasGroup>("Window", root).gameObject;
+            menuObject.SetActive(false);
+            FadeableElement[] pages = { Fadeable("Main", menuObject), Fadeable("Settings", menuObject) };
+            Set(menu, "menuObject", menuObject);
+            Set(menu, "menuPages", pages);
+            Set(menu, "_leaveButton", Child<Button>("Leave", menuObject));
+            Set(menu, "_logoutButton", Child<Button>("Logout", menuObject));
+            Set(menu, "controllerBinding", GARRIREX.ControllerBinding.LeftGrip);
+            root.SetActive(true);
+
+            GARRIREX.InputBridge.Instance.LeftGrip = 1f;
+            EngineLoop.Run(1);
+            GARRIREX.InputBridge.Instance.LeftGrip = 0f;
+            EngineLoop.Run(20);
+            Assert.True(menu.IsOpened && menuObject.activeSelf);
+            Assert.True(pages[0].IsEnabled);
+            Assert.False(pages[1].IsEnabled);
+
+            menu.OpenPageByName("Settings");
+            Assert.False(pages[0].IsEnabled);
+            Assert.True(pages[1].IsEnabled);
+
+            GARRIREX.InputBridge.Instance.LeftGrip = 1f;
+            EngineLoop.Run(1);
+            GARRIREX.InputBridge.Instance.LeftGrip = 0f;
+            EngineLoop.Run(20);
+            Assert.False(menu.IsOpened);
+            Assert.False(menuObject.activeSelf);
+        }
+
+        [Fact]
         public void BillboardTurnsTowardsTheMainCameraAroundTheLockedAxis()
         {
             var cameraObject = new GameObject("Camera") { tag = "MainCamera" };

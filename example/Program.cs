@@ -1,13 +1,14 @@
 using System;
 using System.Linq;
+using EchoBackend;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace Echo.Example
 {
     /// <summary>
-    /// The start: does the host's part for one app. It builds the app's root object as its scene holds it,
-    /// runs the engine stand-in's player loop and ends when the app quits or after the given number of frames.
+    /// The start: does the host's part for one app. It starts the backend stand-in, builds the app's root object as
+    /// its scene holds it, runs the engine stand-in's player loop and ends when the app quits or after the given
+    /// number of frames. The log goes to the console.
     /// Usage: dotnet run --project example -- explore|guide|create|myecho [frames] [app arguments such as -desktop]
     /// </summary>
     public static class Program
@@ -19,10 +20,10 @@ namespace Echo.Example
 
             Func<GameObject> build = app switch
             {
-                "explore" => () => BuildRoot("EchoExplore"),
-                "guide" => () => BuildRoot("EchoGuide"),
-                "create" => () => BuildRoot("EchoCreate"),
-                "myecho" => () => BuildRoot("MyEcho"),
+                "explore" => AppRoots.BuildExplore,
+                "guide" => AppRoots.BuildGuide,
+                "create" => AppRoots.BuildCreate,
+                "myecho" => AppRoots.BuildMyEcho,
                 _ => null
             };
 
@@ -32,25 +33,17 @@ namespace Echo.Example
                 return 2;
             }
 
-            SceneManager.SetActiveScene(SceneManager.CreateScene(app == "explore" ? "EchoExplore" : app == "guide" ? "EchoGuide" : app == "create" ? "EchoCreate" : "MyEcho"));
-            GameObject root = build();
-            root.SetActive(true);
-            Debug.Log($"[Example] Started {root.name}; running up to {frames} frames");
+            using (BackendServer.Start())
+            {
+                GameObject root = build();
+                root.SetActive(true);
+                Debug.Log($"[Example] Started {root.name}; running up to {frames} frames");
 
-            EngineLoop.Run(frames);
-            Debug.Log(EngineLoop.HasQuit ? "[Example] The app quit" : $"[Example] Stopped after {Time.frameCount} frames");
+                EngineLoop.Run(frames);
+                Debug.Log(EngineLoop.HasQuit ? "[Example] The app quit" : $"[Example] Stopped after {Time.frameCount} frames");
+            }
+
             return 0;
-        }
-
-        /// <summary>
-        /// The app's root object with the parts of it that are in the build so far, inactive until it is complete,
-        /// as a scene holds it before it loads.
-        /// </summary>
-        private static GameObject BuildRoot(string name)
-        {
-            var root = new GameObject(name);
-            root.SetActive(false);
-            return root;
         }
     }
 }

@@ -1,0 +1,492 @@
+using System;
+using System.Reflection;
+using Echo.AI;
+using Echo.Audio;
+using Echo.Networking;
+using Echo.Platform.Systems;
+using Echo.Platorm.System;
+using Echo.Scenario;
+using Echo.Scenario.InputProviders;
+using Echo.Scenario.Progress;
+using Echo.Shared.Player;
+using Echo.Shared.ThirdParty.VRIF;
+using Echo.Thirdparty.VRIF;
+using ControllerHand = GARRIREX.ControllerHand;
+using Grabber = GARRIREX.Grabber;
+using HandController = GARRIREX.HandController;
+using Echo.Shared.Settings;
+using Echo.VoiceChat;
+using OpenUtility.Data;
+using Photon.Pun;
+using Photon.Voice.PUN;
+using Photon.Voice.Unity;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Echo.Example
+{
+    /// <summary>
+    /// The apps' root objects as their scenes hold them: the app component first, its systems on the root and its
+    /// children, the objects other code finds by tag, and the references the scene sets. Each root is built inactive
+    /// in its own scene, so that Awake runs once everything is in place, as when the scene loads.
+    /// </summary>
+    public static class AppRoots
+    {
+        public static GameObject BuildExplore()
+        {
+            GameObject root = NewRoot(EchoExplore.SCENE_NAME);
+            root.AddComponent<EchoExplore>();
+            root.AddComponent<ConnectionSystem>();
+            root.AddComponent<ExploreContentSystem>();
+            root.AddComponent<CacheSystem>();
+            var screen = root.AddComponent<ExploreScreenSystem>();
+            root.AddComponent<LocalizationSystem>();
+            root.AddComponent<AnalyticsSystem>();
+            root.AddComponent<AddressableContentSystem>();
+            AddLicensing(root, "echo-explore");
+            root.AddComponent<ScenarioSystem>();
+            root.AddComponent<ModelSystem>();
+            root.AddComponent<InteractableSystem>();
+            var authentication = root.AddComponent<AuthenticationSystem>();
+            root.AddComponent<ExploreMultiplayerSystem>();
+            root.AddComponent<ColorPresetSystem>();
+            root.AddComponent<PlayerSpawnSystem>();
+
+            GameObject providers = AddProviders(root);
+            providers.AddComponent<ExploreDataProvider>();
+            AddVoice(root);
+            Child(root, "Scenario").AddComponent<ScenarioPlayer>();
+
+            GameObject activity = Child(root, "UserActivityManager");
+            activity.AddComponent<UserActivityManager>();
+            var activityManager = ScriptableObject.CreateInstance<ScriptableGameObject>();
+            activityManager.name = activity.name;
+            activityManager.Value = activity;
+            Set(authentication, "_activityManager", activityManager);
+
+            GameObject ai = AddAI(root, typeof(AISystem), typeof(ExploreAIChatSystem), out AIChatMessageBoard board);
+            var chat = ai.GetComponent<ExploreAIChatSystem>();
+
+            GameObject desktop = Child(root, "Desktop");
+            GameObject desktopCanvas = Canvas(desktop, "Desktop Canvas");
+            Set(screen, "_screenFader", DesktopFader(desktopCanvas));
+            Set(chat, "_desktopChatViewer", ChatViewer(desktopCanvas, "Desktop Chat", board));
+            Set(chat, "_conversationalChatViewer", ChatViewer(desktopCanvas, "Conversational Chat", board));
+            DesktopPlayer(desktop, desktopCanvas, board);
+
+            GameObject vr = Child(root, "VR");
+            GameObject vrCamera = VRPlayer(vr, board);
+            Set(screen, "_vRScreenFader", VRFader(vrCamera));
+            Set(chat, "_vrChatViewer", ChatViewer(Canvas(vr, "VR Canvas"), "VR Chat", board));
+            Set(root.GetComponent<EchoExplore>(), "exploreModeObjects", new[] { desktop, vr });
+
+            Set(ai.AddComponent<ExploreAIPresentationSystem>(), "_chatSystem", chat);
+            ai.AddComponent<ExploreAICharacterSpawnSystem>();
+
+            RegisterPrefab(PlayerProxyPrefab());
+            return root;
+        }
+
+        public static GameObject BuildGuide()
+        {
+            GameObject root = NewRoot(EchoGuide.SCENE_NAME);
+            root.AddComponent<EchoGuide>();
+            root.AddComponent<ConnectionSystem>();
+            root.AddComponent<AuthenticationSystem>();
+            AddLicensing(root, "echo-guide");
+            root.AddComponent<ScenarioSystem>();
+            Set(root.AddComponent<LogSystem>(), "applicationName", EchoGuide.PRODUCT_NAME);
+            root.AddComponent<CacheSystem>();
+            root.AddComponent<ModelSystem>();
+            root.AddComponent<InteractableSystem>();
+            root.AddComponent<ColorPresetSystem>();
+            root.AddComponent<GuideMultiplayerSystem>();
+            root.AddComponent<AddressableContentSystem>();
+            var screen = root.AddComponent<ScreenSystem>();
+            root.AddComponent<AnalyticsSystem>();
+            root.AddComponent<GuideContentSystem>();
+
+            GameObject providers = AddProviders(root);
+            providers.AddComponent<GuideDataProvider>();
+            AddVoice(root);
+
+            GameObject canvas = Canvas(root, "Canvas");
+            Set(screen, "_screenFader", DesktopFader(canvas));
+
+            GameObject spectator = Child(root, "Spectator");
+            var spectating = spectator.AddComponent<SpectatorSystem>();
+            var views = new RawImage[6];
+            for (int i = 0; i < views.Length; i++)
+            {
+                views[i] = UI<RawImage>(canvas, $"View {i + 1}");
+            }
+
+            Set(spectating, "_views", views);
+            Set(spectating, "_spectatorClientPrefab", SpectatorClientPrefab());
+            var loadingScreen = UI<CanvasGroup>(canvas, "Loading Screen").gameObject.AddComponent<FadeableElement>();
+            Set(spectating, "_loadingScreen", loadingScreen);
+            Set(spectating, "_loadingIndicator", UI<Image>(loadingScreen.gameObject, "Loading Indicator"));
+
+            GameObject scenario = Child(root, "Scenario");
+            var scenarioPlayer = scenario.AddComponent<ScenarioPlayer>();
+            var progressTracker = scenario.AddComponent<ProgressTracker>();
+            Set(progressTracker, "_scenarioPlayer", scenarioPlayer);
+            var scenarioNetwork = scenario.AddComponent<ScenarioNetworkPlayer>();
+            Set(scenarioNetwork, "_scenarioPlayer", scenarioPlayer);
+            Set(scenarioNetwork, "_progressTracker", progressTracker);
+
+            AddAI(root, typeof(AISystem), typeof(GuideAIChatSystem), out _);
+            root.transform.Find("AI").gameObject.AddComponent<GuideAICharacterSpawnSystem>();
+
+            RegisterPrefab(NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)));
+            RegisterPrefab(NetworkPrefab("ScenarioSynchronizer"));
+            return root;
+        }
+
+        public static GameObject BuildCreate()
+        {
+            GameObject root = NewRoot("EchoCreate");
+            root.AddComponent<EchoCreate>();
+            root.AddComponent<ConnectionSystem>();
+            root.AddComponent<AuthenticationSystem>();
+            root.AddComponent<CacheSystem>();
+            AddLicensing(root, "echo-create");
+            root.AddComponent<ScenarioSystem>();
+            root.AddComponent<InteractableSystem>();
+            root.AddComponent<ModelSystem>();
+            root.AddComponent<ImageFileSystem>();
+            root.AddComponent<VideoFileSystem>();
+            root.AddComponent<AddressableContentSystem>();
+            Child(root, "Content").AddComponent<CreateContentSystem>();
+            AddCreateAI(root);
+            return root;
+        }
+
+        public static GameObject BuildMyEcho()
+        {
+            GameObject root = NewRoot("MyEcho");
+            root.AddComponent<MyEcho>();
+            root.AddComponent<ConnectionSystem>();
+            root.AddComponent<AuthenticationSystem>();
+            AddLicensing(root, "echo-myecho");
+            root.AddComponent<ColorPresetSystem>();
+            root.AddComponent<ScenarioSystem>();
+            root.AddComponent<CacheSystem>();
+            root.AddComponent<InteractableSystem>();
+            root.AddComponent<ModelSystem>();
+            root.AddComponent<ImageFileSystem>();
+            root.AddComponent<VideoFileSystem>();
+            root.AddComponent<LocalizationSystem>();
+            root.AddComponent<AddressableContentSystem>();
+            Child(root, "Content").AddComponent<MyEchoContentSystem>();
+            AddCreateAI(root);
+            return root;
+        }
+
+        /// <summary>
+        /// The app's scene, made active, and its root object in it, inactive until it is complete. The project's
+        /// locales are registered, as its Localization settings asset holds them.
+        /// </summary>
+        private static GameObject NewRoot(string sceneName)
+        {
+            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("en"));
+            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("nl"));
+            SceneManager.SetActiveScene(SceneManager.CreateScene(sceneName));
+            var root = new GameObject(sceneName);
+            root.SetActive(false);
+            return root;
+        }
+
+        private static GameObject Child(GameObject parent, string name, string tag = "Untagged")
+        {
+            var child = new GameObject(name) { tag = tag };
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        private static void AddLicensing(GameObject root, string productCode)
+        {
+            var licensing = root.AddComponent<LicenseSystem>();
+            Set(licensing, "liveProductCode", productCode);
+            Set(licensing, "developmentProductCode", productCode + "-dev");
+        }
+
+        /// <summary>
+        /// The object tagged "Provider": the app's platform data provider goes on it, beside the image and video file
+        /// systems, which provide the scenario's remote textures and videos.
+        /// </summary>
+        private static GameObject AddProviders(GameObject root)
+        {
+            GameObject providers = Child(root, "Providers", "Provider");
+            providers.AddComponent<ImageFileSystem>();
+            providers.AddComponent<VideoFileSystem>();
+            return providers;
+        }
+
+        private static void AddVoice(GameObject root)
+        {
+            GameObject voice = Child(root, "Voice");
+            var voiceChat = voice.AddComponent<VoiceChatSystem>();
+            Set(voiceChat, "_voiceClient", voice.AddComponent<PunVoiceClient>());
+            Set(voiceChat, "_recorder", voice.AddComponent<Recorder>());
+            Set(voiceChat, "_deviceProvider", voice.AddComponent<AudioDeviceProvider>());
+        }
+
+        /// <summary>
+        /// The object tagged "AI": the AI system with its settings assets, and the chat system with its message board.
+        /// </summary>
+        private static GameObject AddAI(GameObject root, Type aiSystem, Type chatSystem, out AIChatMessageBoard board)
+        {
+            GameObject ai = Child(root, "AI", "AI");
+            SetAISettings((AISystem)ai.AddComponent(aiSystem));
+            var chat = ai.AddComponent(chatSystem);
+            ai.AddComponent<AIChatSynchronizer>();
+            ai.AddComponent<AIChatExporter>();
+            board = Child(ai, "Chat").AddComponent<AIChatMessageBoard>();
+            Set(chat, "_messageBoard", board);
+            return ai;
+        }
+
+        private static void AddCreateAI(GameObject root)
+        {
+            SetAISettings(Child(root, "AI", "AI").AddComponent<CreateAISystem>());
+        }
+
+        private static void SetAISettings(AISystem ai)
+        {
+            var assistantSettings = ScriptableObject.CreateInstance<AssistantSettings>();
+            assistantSettings.name = "AssistantSettings";
+            var localizedStrings = ScriptableObject.CreateInstance<LocalizedStringGroup>();
+            localizedStrings.name = "LocalizedStringGroup";
+            Set(localizedStrings, "_table", new LocalizedStringTable("Text"));
+            Set(ai, "_baseAssistantSettings", assistantSettings);
+            Set(ai, "_localizedStrings", localizedStrings);
+        }
+
+        /// <summary>
+        /// The desktop player, tagged "Player": its controller walks it with its camera, points at the scenario's
+        /// interactables, talks with the AI characters, and opens the in-session menu.
+        /// </summary>
+        private static void DesktopPlayer(GameObject desktop, GameObject canvas, AIChatMessageBoard board)
+        {
+            GameObject player = Child(desktop, "Desktop Player", EchoExplore.PLAYER_TAG);
+            player.AddComponent<CharacterController>();
+            var camera = Child(player, "Camera").AddComponent<Camera>();
+            var interaction = player.AddComponent<DesktopPlayerInteractionDriver>();
+            Set(interaction, "_camera", camera);
+            Set(interaction, "_cursorPrefab", Prefab("Interaction Cursor"));
+            var conversation = player.AddComponent<PlayerConversationBehaviour>();
+            Set(conversation, "_messageBoard", board);
+            Set(conversation, "_eyesTransform", camera.transform);
+            Set(conversation, "_checkTransform", player.transform);
+
+            var menuPopup = UI<ExploreMainMenuPopup>(canvas, "Menu Popup");
+            GameObject panel = UI<CanvasGroup>(menuPopup.gameObject, "Panel").gameObject;
+            panel.SetActive(false);
+            Set(menuPopup, "popupObject", panel);
+            Set(menuPopup, "_leaveButton", UI<Button>(panel, "Leave"));
+            Set(menuPopup, "_resumeButton", UI<Button>(panel, "Resume"));
+            Set(menuPopup, "titleText", UI<TextMeshProUGUI>(panel, "Title"));
+            Set(menuPopup, "popupText", UI<TextMeshProUGUI>(panel, "Text"));
+
+            var controller = player.AddComponent<DesktopPlayerController>();
+            Set(controller, "_camera", camera);
+            Set(controller, "_menuPopup", menuPopup);
+            Set(controller, "_conversationBehaviour", conversation);
+            Set(controller, "_interactionDriver", interaction);
+            Set(controller, "_interactionCrosshair", UI<RectTransform>(canvas, "Crosshair"));
+            Set(controller, "_controls", DesktopPlayerControls.KEYBOARD_AND_MOUSE);
+            Set(controller, "_options", new PlayerInputControlOptions { enableInteraction = true });
+            Set(controller, "_standaloneProxy", StandaloneProxy(camera.transform, player.transform, player.transform, player.transform));
+        }
+
+        /// <summary>
+        /// The VR player, tagged "Player": a camera and two tracked hands whose index fingers touch the UI and the
+        /// interactables, the data its networked proxy copies, and its conversation with the AI characters.
+        /// Returns its camera.
+        /// </summary>
+        private static GameObject VRPlayer(GameObject vr, AIChatMessageBoard board)
+        {
+            GameObject player = Child(vr, "VR Player", EchoExplore.PLAYER_TAG);
+            player.AddComponent<CharacterController>();
+            GameObject camera = Child(player, "Camera");
+            camera.AddComponent<Camera>();
+            var controller = player.AddComponent<VRPlayerController>();
+            var data = player.AddComponent<VRIFPlayerDataProvider>();
+            var hands = new Transform[2];
+            foreach (string side in new[] { "left", "right" })
+            {
+                GameObject hand = Child(player, side == "left" ? "Left Hand" : "Right Hand");
+                var handController = hand.AddComponent<HandController>();
+                handController.grabber = Child(hand, "Grabber").AddComponent<Grabber>();
+                handController.grabber.HandSide = side == "left" ? ControllerHand.Left : ControllerHand.Right;
+                var device = hand.AddComponent<VRIFTrackedDeviceInfo>();
+                Set(device, "_controller", handController);
+                Set(data, $"_{side}HandController", handController);
+                Set(data, $"_{side}TrackedDeviceInfo", device);
+                Set(controller, $"_{side}Hand", hand.transform);
+                GameObject finger = Child(hand, "Index Finger");
+                finger.AddComponent<SphereCollider>();
+                Set(controller, $"_{side}FingerCollision", finger.AddComponent<RigidbodyCollisionStateProvider>());
+                hands[side == "left" ? 0 : 1] = hand.transform;
+            }
+
+            Set(controller, "_mainCamera", camera.transform);
+            Set(controller, "_observableDataProvider", data);
+            Set(controller, "_standaloneProxy", StandaloneProxy(camera.transform, hands[0], hands[1], player.transform));
+
+            var conversation = player.AddComponent<PlayerConversationBehaviour>();
+            Set(conversation, "_messageBoard", board);
+            Set(conversation, "_eyesTransform", camera.transform);
+            Set(conversation, "_checkTransform", player.transform);
+            return camera;
+        }
+
+        private static StandalonePlayerProxy StandaloneProxy(Transform head, Transform leftHand, Transform rightHand, Transform body)
+        {
+            var proxy = new StandalonePlayerProxy();
+            Set(proxy, "_head", head);
+            Set(proxy, "_leftHand", leftHand);
+            Set(proxy, "_rightHand", rightHand);
+            Set(proxy, "_body", body);
+            return proxy;
+        }
+
+        private static GameObject Canvas(GameObject parent, string name)
+        {
+            GameObject canvas = Child(parent, name);
+            canvas.AddComponent<RectTransform>();
+            canvas.AddComponent<Canvas>();
+            return canvas;
+        }
+
+        private static T UI<T>(GameObject parent, string name) where T : Component
+        {
+            GameObject element = Child(parent, name);
+            element.AddComponent<RectTransform>();
+            return element.AddComponent<T>();
+        }
+
+        private static ScreenFader DesktopFader(GameObject canvas)
+        {
+            var fader = UI<CanvasGroup>(canvas, "Screen Fader").gameObject;
+            fader.AddComponent<Image>().color = Color.black;
+            return fader.AddComponent<DesktopScreenFader>();
+        }
+
+        private static ScreenFader VRFader(GameObject camera)
+        {
+            GameObject fader = Child(camera, "Screen Fader");
+            var material = new Material(Shader.Find("Echo/ScreenFade")) { name = "ScreenFade" };
+            material.SetColor("_OverlayColor", Color.black);
+            fader.AddComponent<Renderer>().sharedMaterial = material;
+            return fader.AddComponent<VRScreenFader>();
+        }
+
+        /// <summary>
+        /// A chat window, closed until the app opens it: an input field, and a message text the window copies for each message.
+        /// </summary>
+        private static AIChatViewer ChatViewer(GameObject canvas, string name, AIChatMessageBoard board)
+        {
+            var viewer = UI<AIChatViewer>(canvas, name);
+            viewer.gameObject.SetActive(false);
+            Set(viewer, "_messageBoard", board);
+            Set(viewer, "_inputField", UI<TMP_InputField>(viewer.gameObject, "Input"));
+            Set(viewer, "_messageContainer", viewer.transform);
+            Set(viewer, "_messagePrefab", UI<TextMeshProUGUI>(viewer.gameObject, "Message"));
+            return viewer;
+        }
+
+        /// <summary>
+        /// A prefab as the project's assets hold it: inactive, outside the app's object tree.
+        /// </summary>
+        private static GameObject Prefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            return prefab;
+        }
+
+        private static void RegisterPrefab(GameObject prefab) => Resources.Register(prefab.name, prefab);
+
+        private static GameObject NetworkPrefab(string name, params Type[] components)
+        {
+            GameObject prefab = Prefab(name);
+            prefab.AddComponent<PhotonView>();
+            foreach (Type component in components)
+            {
+                prefab.AddComponent(component);
+            }
+
+            return prefab;
+        }
+
+        /// <summary>
+        /// The networked player: a head, a body and two hands with their renderers, and their transparent materials.
+        /// </summary>
+        private static GameObject PlayerProxyPrefab()
+        {
+            GameObject prefab = NetworkPrefab("PlayerProxy");
+            var proxy = prefab.AddComponent<PlayerProxyBehaviour>();
+            Set(proxy, "_views", prefab.GetComponents<PhotonView>());
+            var handRenderers = new Renderer[2];
+            foreach (string part in new[] { "_head", "_body", "_leftHand", "_rightHand" })
+            {
+                GameObject partObject = Child(prefab, part.TrimStart('_'));
+                var renderer = partObject.AddComponent<Renderer>();
+                renderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = partObject.name };
+                Set(proxy, part, partObject.transform);
+                switch (part)
+                {
+                    case "_head":
+                        Set(proxy, "_headRenderer", renderer);
+                        break;
+                    case "_body":
+                        Set(proxy, "_bodyRenderer", renderer);
+                        break;
+                    default:
+                        handRenderers[part == "_leftHand" ? 0 : 1] = renderer;
+                        break;
+                }
+            }
+
+            Set(proxy, "_handRenderers", handRenderers);
+            foreach (string material in new[] { "_transparentHeadMaterial", "_transparentBodyMaterial", "_transparentHandMaterial" })
+            {
+                Set(proxy, material, new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = material.TrimStart('_') });
+            }
+
+            return prefab;
+        }
+
+        private static SpectatorClient SpectatorClientPrefab()
+        {
+            GameObject prefab = Prefab("SpectatorClient");
+            var client = prefab.AddComponent<SpectatorClient>();
+            Set(client, "_camera", prefab.AddComponent<Camera>());
+            return client;
+        }
+
+        /// <summary>
+        /// Sets a serialized field, public or private, as the scene does.
+        /// </summary>
+        private static void Set(object target, string field, object value)
+        {
+            for (Type type = target.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (info != null)
+                {
+                    info.SetValue(target, value);
+                    return;
+                }
+            }
+
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+    }
+}

@@ -9,12 +9,9 @@ using Echo.Scenario;
 using Echo.Scenario.InputProviders;
 using Echo.Scenario.Progress;
 using Echo.Shared.Player;
+using Echo.Shared.Settings;
 using Echo.Shared.ThirdParty.VRIF;
 using Echo.Thirdparty.VRIF;
-using ControllerHand = GARRIREX.ControllerHand;
-using Grabber = GARRIREX.Grabber;
-using HandController = GARRIREX.HandController;
-using Echo.Shared.Settings;
 using Echo.VoiceChat;
 using OpenUtility.Data;
 using Photon.Pun;
@@ -26,6 +23,9 @@ using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using ControllerHand = GARRIREX.ControllerHand;
+using Grabber = GARRIREX.Grabber;
+using HandController = GARRIREX.HandController;
 
 namespace Echo.Example
 {
@@ -68,8 +68,7 @@ namespace Echo.Example
             activityManager.Value = activity;
             Set(authentication, "_activityManager", activityManager);
 
-            GameObject ai = AddAI(root, typeof(AISystem), typeof(ExploreAIChatSystem), out AIChatMessageBoard board);
-            var chat = ai.GetComponent<ExploreAIChatSystem>();
+            var chat = AddAI<ExploreAIChatSystem>(root, out AIChatMessageBoard board);
 
             GameObject desktop = Child(root, "Desktop");
             GameObject desktopCanvas = Canvas(desktop, "Desktop Canvas");
@@ -84,10 +83,10 @@ namespace Echo.Example
             Set(chat, "_vrChatViewer", ChatViewer(Canvas(vr, "VR Canvas"), "VR Chat", board));
             Set(root.GetComponent<EchoExplore>(), "exploreModeObjects", new[] { desktop, vr });
 
-            Set(ai.AddComponent<ExploreAIPresentationSystem>(), "_chatSystem", chat);
-            ai.AddComponent<ExploreAICharacterSpawnSystem>();
+            Set(chat.gameObject.AddComponent<ExploreAIPresentationSystem>(), "_chatSystem", chat);
+            chat.gameObject.AddComponent<ExploreAICharacterSpawnSystem>();
 
-            RegisterPrefab(PlayerProxyPrefab());
+            RegisterPhotonPrefabs();
             return root;
         }
 
@@ -139,11 +138,9 @@ namespace Echo.Example
             Set(scenarioNetwork, "_scenarioPlayer", scenarioPlayer);
             Set(scenarioNetwork, "_progressTracker", progressTracker);
 
-            AddAI(root, typeof(AISystem), typeof(GuideAIChatSystem), out _);
-            root.transform.Find("AI").gameObject.AddComponent<GuideAICharacterSpawnSystem>();
+            AddAI<GuideAIChatSystem>(root, out _).gameObject.AddComponent<GuideAICharacterSpawnSystem>();
 
-            RegisterPrefab(NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)));
-            RegisterPrefab(NetworkPrefab("ScenarioSynchronizer"));
+            RegisterPhotonPrefabs();
             return root;
         }
 
@@ -237,18 +234,19 @@ namespace Echo.Example
         }
 
         /// <summary>
-        /// The object tagged "AI": the AI system with its settings assets, and the chat system with its message board.
+        /// The object tagged "AI": the AI system with its settings assets, and the app's chat system with its
+        /// synchronizer, exporter and message board.
         /// </summary>
-        private static GameObject AddAI(GameObject root, Type aiSystem, Type chatSystem, out AIChatMessageBoard board)
+        private static T AddAI<T>(GameObject root, out AIChatMessageBoard board) where T : AIChatSystem
         {
             GameObject ai = Child(root, "AI", "AI");
-            SetAISettings((AISystem)ai.AddComponent(aiSystem));
-            var chat = ai.AddComponent(chatSystem);
+            SetAISettings(ai.AddComponent<AISystem>());
+            var chat = ai.AddComponent<T>();
             ai.AddComponent<AIChatSynchronizer>();
             ai.AddComponent<AIChatExporter>();
             board = Child(ai, "Chat").AddComponent<AIChatMessageBoard>();
             Set(chat, "_messageBoard", board);
-            return ai;
+            return chat;
         }
 
         private static void AddCreateAI(GameObject root)
@@ -411,7 +409,18 @@ namespace Echo.Example
             return prefab;
         }
 
-        private static void RegisterPrefab(GameObject prefab) => Resources.Register(prefab.name, prefab);
+        /// <summary>
+        /// The prefabs in the project's Resources folder that Photon instantiates by name, on the client that creates
+        /// them and on the others in the room: the explores' player proxies and the guide's scenario pointer and
+        /// synchronizer.
+        /// </summary>
+        private static void RegisterPhotonPrefabs()
+        {
+            foreach (GameObject prefab in new[] { PlayerProxyPrefab(), NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)), NetworkPrefab("ScenarioSynchronizer") })
+            {
+                Resources.Register(prefab.name, prefab);
+            }
+        }
 
         private static GameObject NetworkPrefab(string name, params Type[] components)
         {
@@ -433,35 +442,32 @@ namespace Echo.Example
             GameObject prefab = NetworkPrefab("PlayerProxy");
             var proxy = prefab.AddComponent<PlayerProxyBehaviour>();
             Set(proxy, "_views", prefab.GetComponents<PhotonView>());
-            var handRenderers = new Renderer[2];
-            foreach (string part in new[] { "_head", "_body", "_leftHand", "_rightHand" })
-            {
-                GameObject partObject = Child(prefab, part.TrimStart('_'));
-                var renderer = partObject.AddComponent<Renderer>();
-                renderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = partObject.name };
-                Set(proxy, part, partObject.transform);
-                switch (part)
-                {
-                    case "_head":
-                        Set(proxy, "_headRenderer", renderer);
-                        break;
-                    case "_body":
-                        Set(proxy, "_bodyRenderer", renderer);
-                        break;
-                    default:
-                        handRenderers[part == "_leftHand" ? 0 : 1] = renderer;
-                        break;
-                }
-            }
-
-            Set(proxy, "_handRenderers", handRenderers);
-            foreach (string material in new[] { "_transparentHeadMaterial", "_transparentBodyMaterial", "_transparentHandMaterial" })
-            {
-                Set(proxy, material, new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = material.TrimStart('_') });
-            }
-
+            Renderer head = ProxyPart(prefab, "Head"), body = ProxyPart(prefab, "Body");
+            Renderer leftHand = ProxyPart(prefab, "Left Hand"), rightHand = ProxyPart(prefab, "Right Hand");
+            Set(proxy, "_head", head.transform);
+            Set(proxy, "_body", body.transform);
+            Set(proxy, "_leftHand", leftHand.transform);
+            Set(proxy, "_rightHand", rightHand.transform);
+            Set(proxy, "_headRenderer", head);
+            Set(proxy, "_bodyRenderer", body);
+            Set(proxy, "_handRenderers", new[] { leftHand, rightHand });
+            Set(proxy, "_transparentHeadMaterial", BlankMaterial("Transparent Head"));
+            Set(proxy, "_transparentBodyMaterial", BlankMaterial("Transparent Body"));
+            Set(proxy, "_transparentHandMaterial", BlankMaterial("Transparent Hand"));
             return prefab;
         }
+
+        private static Renderer ProxyPart(GameObject proxy, string name)
+        {
+            var renderer = Child(proxy, name).AddComponent<Renderer>();
+            renderer.sharedMaterial = BlankMaterial(name);
+            return renderer;
+        }
+
+        /// <summary>
+        /// A blank placeholder for a material of the project's art.
+        /// </summary>
+        private static Material BlankMaterial(string name) => new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = name };
 
         private static SpectatorClient SpectatorClientPrefab()
         {

@@ -1,0 +1,104 @@
+using Echo.Auth;
+using Echo.Example;
+using OpenUtility.Data;
+using UnityEngine;
+using Xunit;
+using static Echo.Tests.ExploreTestKit;
+
+namespace Echo.Tests
+{
+    /// <summary>
+    /// The Explore menu on the running Explore app (in VR, as it starts without -desktop).
+    /// </summary>
+    public class ExploreMenuTests : BackendTestBase
+    {
+        private readonly GameObject _app;
+        private readonly ExploreMenuManager _menu;
+        private readonly ExploreMenuPage[] _pages;
+        private readonly FadeableElement _userProfile;
+        private readonly Auth0LoginManager _loginManager;
+
+        public ExploreMenuTests()
+        {
+            _app = AppRoots.BuildExplore();
+            _app.SetActive(true);
+            EngineLoop.Run(5);
+
+            var root = new GameObject("Menu");
+            root.SetActive(false);
+            _menu = root.AddComponent<ExploreMenuManager>();
+            _pages = new[] { Page(root, "[Login]"), Page(root, "[Scenarios]") };
+            _pages[0].gameObject.AddComponent<ExploreLoginPageDecorator>();
+            Set(_menu, "menuPages", _pages);
+            _menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
+            _userProfile = Fadeable("User Profile", root);
+            Set(_menu, "userProfile", _userProfile);
+
+            var login = new GameObject("Login");
+            login.SetActive(false);
+            _loginManager = login.AddComponent<Auth0LoginManager>();
+            Set(_menu, "_loginManager", _loginManager);
+            var activity = ScriptableObject.CreateInstance<ScriptableGameObject>();
+            activity.Value = _app.GetComponentInChildren<UserActivityManager>().gameObject;
+            Set(activity.Value.GetComponent<UserActivityManager>(), "_inactiveTimeThreshold", 1f);
+            Set(_menu, "_activityManager", activity);
+            root.SetActive(true);
+            EngineLoop.Run(30);
+        }
+
+        private static ExploreMenuPage Page(GameObject root, string name)
+        {
+            var page = Child<CanvasGroup>(name, root).gameObject.AddComponent<ExploreMenuPage>();
+            page.gameObject.SetActive(false);
+            return page;
+        }
+
+        [Fact]
+        public void LoginPageShowsTheProfileOnceSignedInAndInactivityReturnsToIt()
+        {
+            Assert.True(_pages[0].gameObject.activeSelf);
+            Assert.False(_pages[0].showUserProfile);
+
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            EchoExplore.authentication.LoginSuccess();
+            Assert.True(_userProfile.IsEnabled);
+
+            _menu.OpenPageByName("[Scenarios]");
+            EngineLoop.Run(30);
+            Assert.True(_pages[1].gameObject.activeSelf);
+            Assert.False(_pages[0].gameObject.activeSelf);
+
+            EngineLoop.Run(60);
+            Assert.True(_pages[1].gameObject.activeSelf);
+
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            UnityEngine.InputSystem.Keyboard.current.allKeys[0].SetPressed(true);
+            EngineLoop.Run(1);
+            UnityEngine.InputSystem.Keyboard.current.allKeys[0].SetPressed(false);
+            EngineLoop.Run(40);
+            Assert.True(_pages[1].gameObject.activeSelf);
+            EngineLoop.Run(40);
+            Assert.True(_pages[0].gameObject.activeSelf);
+            Assert.False(_pages[1].gameObject.activeSelf);
+
+            _userProfile.Enable(false);
+            EchoExplore.authentication.Logout();
+            Assert.False(_userProfile.IsEnabled);
+        }
+
+        [Fact]
+        public void InVRBackAndQuitActWithoutAPopup()
+        {
+            bool returnedHome = false;
+            _menu.onReturnHome += () => returnedHome = true;
+
+            _menu.RequestBack();
+            Assert.True(returnedHome);
+            Assert.False(_menu.defaultPopup.IsOpened);
+
+            _menu.RequestQuit();
+            EngineLoop.Run(2);
+            Assert.True(EngineLoop.HasQuit);
+        }
+    }
+}

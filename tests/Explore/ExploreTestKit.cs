@@ -59,6 +59,27 @@ namespace Echo.Tests
             return popup;
         }
 
+        /// <summary>The logbook list with its row and empty-row prefabs; rows are created under the list's own object.</summary>
+        public static ExploreLogbookTileList LogbookTileList(GameObject listObject, int fullListCount)
+        {
+            var rowPrefab = new GameObject("Row");
+            var row = rowPrefab.AddComponent<LogbookListEntry>();
+            row.toggle = rowPrefab.AddComponent<Toggle>();
+            Set(row, "_logbookEntryDuration", rowPrefab.AddComponent<TextMeshProUGUI>());
+            Set(row, "_logbookEntryScenario", Child<TextMeshProUGUI>("Scenario", rowPrefab));
+            var emptyPrefab = new GameObject("Empty");
+            var empty = emptyPrefab.AddComponent<Echo.Create.UI.EmptyLogbookListEntry>();
+            Set(empty, "_tileText", emptyPrefab.AddComponent<TextMeshProUGUI>());
+            Set(empty, "_nologbookentries", Localized("logbook.empty", "No sessions yet"));
+            listObject.AddComponent<ToggleGroup>();
+            var list = listObject.AddComponent<ExploreLogbookTileList>();
+            Set(list, "_fullListCount", fullListCount);
+            Set(list, "_logbookTileObject", rowPrefab);
+            Set(list, "_emptyLogbookTileObject", emptyPrefab);
+            Set(list, "_logbookTileParent", listObject.transform);
+            return list;
+        }
+
         public static FadeableElement Fadeable(string name, GameObject parent = null)
         {
             var element = Child<CanvasGroup>(name, parent).gameObject.AddComponent<FadeableElement>();

@@ -131,21 +131,8 @@ namespace Echo.Tests
         [Fact]
         public void LogbookListShowsNewestPlaythroughFirstPaddedWithEmptyRows()
         {
-            var rowPrefab = new GameObject("Row");
-            var row = rowPrefab.AddComponent<LogbookListEntry>();
-            row.toggle = rowPrefab.AddComponent<Toggle>();
-            Set(row, "_logbookEntryDuration", rowPrefab.AddComponent<TextMeshProUGUI>());
-            var emptyPrefab = new GameObject("Empty");
-            var empty = emptyPrefab.AddComponent<Echo.Create.UI.EmptyLogbookListEntry>();
-            Set(empty, "_tileText", emptyPrefab.AddComponent<TextMeshProUGUI>());
-            Set(empty, "_nologbookentries", Localized("logbook.empty", "No sessions yet"));
             var listObject = new GameObject("Logbook");
-            listObject.AddComponent<ToggleGroup>();
-            var list = listObject.AddComponent<ExploreLogbookTileList>();
-            Set(list, "_fullListCount", 3);
-            Set(list, "_logbookTileObject", rowPrefab);
-            Set(list, "_emptyLogbookTileObject", emptyPrefab);
-            Set(list, "_logbookTileParent", listObject.transform);
+            var list = LogbookTileList(listObject, 3);
             LogbookListEntry mailed = null;
             list.EmailButtonClicked += entry => mailed = entry;
 

@@ -1,6 +1,5 @@
 using Echo.Auth;
 using Echo.Example;
-using OpenUtility.Data;
 using UnityEngine;
 using Xunit;
 using static Echo.Tests.ExploreTestKit;
@@ -24,33 +23,13 @@ namespace Echo.Tests
             _app.SetActive(true);
             EngineLoop.Run(5);
 
-            var root = new GameObject("Menu");
-            root.SetActive(false);
-            _menu = root.AddComponent<ExploreMenuManager>();
-            _pages = new[] { Page(root, "[Login]"), Page(root, "[Scenarios]") };
+            Set(_app.GetComponentInChildren<UserActivityManager>(), "_inactiveTimeThreshold", 1f);
+            _menu = ExploreMenu(_app, out _pages, out _loginManager, "[Login]", "[Scenarios]");
             _pages[0].gameObject.AddComponent<ExploreLoginPageDecorator>();
-            Set(_menu, "menuPages", _pages);
-            _menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
-            _userProfile = Fadeable("User Profile", root);
+            _userProfile = Fadeable("User Profile", _menu.gameObject);
             Set(_menu, "userProfile", _userProfile);
-
-            var login = new GameObject("Login");
-            login.SetActive(false);
-            _loginManager = login.AddComponent<Auth0LoginManager>();
-            Set(_menu, "_loginManager", _loginManager);
-            var activity = ScriptableObject.CreateInstance<ScriptableGameObject>();
-            activity.Value = _app.GetComponentInChildren<UserActivityManager>().gameObject;
-            Set(activity.Value.GetComponent<UserActivityManager>(), "_inactiveTimeThreshold", 1f);
-            Set(_menu, "_activityManager", activity);
-            root.SetActive(true);
+            _menu.gameObject.SetActive(true);
             EngineLoop.Run(30);
-        }
-
-        private static ExploreMenuPage Page(GameObject root, string name)
-        {
-            var page = Child<CanvasGroup>(name, root).gameObject.AddComponent<ExploreMenuPage>();
-            page.gameObject.SetActive(false);
-            return page;
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System.Reflection;
+using Echo.Auth;
+using OpenUtility.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
@@ -78,6 +80,34 @@ namespace Echo.Tests
             Set(list, "_emptyLogbookTileObject", emptyPrefab);
             Set(list, "_logbookTileParent", listObject.transform);
             return list;
+        }
+
+        /// <summary>
+        /// The Explore menu, inactive, with its pages (inactive until opened), popup and login manager (not started: its state is
+        /// what a run sets), listening to the app's user activity manager.
+        /// </summary>
+        public static ExploreMenuManager ExploreMenu(GameObject app, out ExploreMenuPage[] pages, out Auth0LoginManager loginManager, params string[] pageNames)
+        {
+            var root = new GameObject("Menu");
+            root.SetActive(false);
+            var menu = root.AddComponent<ExploreMenuManager>();
+            pages = new ExploreMenuPage[pageNames.Length];
+            for (int i = 0; i < pageNames.Length; i++)
+            {
+                pages[i] = Child<CanvasGroup>(pageNames[i], root).gameObject.AddComponent<ExploreMenuPage>();
+                pages[i].gameObject.SetActive(false);
+            }
+
+            Set(menu, "menuPages", pages);
+            menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
+            var login = new GameObject("Login");
+            login.SetActive(false);
+            loginManager = login.AddComponent<Auth0LoginManager>();
+            Set(menu, "_loginManager", loginManager);
+            var activity = ScriptableObject.CreateInstance<ScriptableGameObject>();
+            activity.Value = app.GetComponentInChildren<UserActivityManager>().gameObject;
+            Set(menu, "_activityManager", activity);
+            return menu;
         }
 
         public static FadeableElement Fadeable(string name, GameObject parent = null)

@@ -1,0 +1,130 @@
+using System.Linq;
+using Echo.Auth;
+using Echo.Example;
+using Echo.Networking;
+using Echo.Scenario;
+using Echo.Shared.Api;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static Echo.Tests.ExploreTestKit;
+
+namespace Echo.Tests
+{
+    /// <summary>
+    /// An individual Explore session on the running Explore app: the selected scenario loaded behind the loading screen,
+    /// played from the session page and left again.
+    /// </summary>
+    public class ExploreSessionTests : BackendTestBase
+    {
+        private readonly ExploreMenuManager _menu;
+        private readonly ExploreMenuPage[] _pages;
+        private readonly Auth0LoginManager _loginManager;
+        private readonly ExploreLocalSessionLoadingScreen _loadingScreen;
+        private readonly Image _loadingIndicator;
+        private readonly ExploreIndividualSessionStatusUI _status;
+        private int _left;
+        private int _loaded;
+        private int _unloaded;
+
+        public ExploreSessionTests()
+        {
+            GameObject app = AppRoots.BuildExplore();
+            app.SetActive(true);
+            EngineLoop.Run(5);
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            DataRequestUpdate<ScenarioData>? scenarios = null;
+            bool models = false, interactables = false;
+            EchoExplore.scenario.DownloadScenarios(user, ScenarioDownloadOptions.ForUser(user), u => scenarios = u);
+            EchoExplore.models.DownloadModels(user, callback: r => models = r.success);
+            EchoExplore.interactables.DownloadInteractables(user, callback: r => interactables = r.success);
+            Assert.True(EngineLoop.RunUntil(() => scenarios?.IsDone == true && models && interactables, 500));
+
+            SceneManager.SetActiveScene(SceneManager.GetSceneByName(EchoExplore.SCENE_NAME));
+            _menu = ExploreMenu(app, out _pages, out _loginManager, "[Scenarios]", "[LoadingScreen]", "[Session]", "[Login]");
+            _loadingScreen = _pages[1].gameObject.AddComponent<ExploreLocalSessionLoadingScreen>();
+            _loadingIndicator = Child<Image>("Fill", _pages[1].gameObject);
+            Set(_loadingScreen, "loadingIndicator", _loadingIndicator);
+            Set(_loadingScreen, "_menuManager", _menu);
+            Set(_loadingScreen, "_loginManager", _loginManager);
+            Set(_loadingScreen, "_interactableSessionPage", _pages[2]);
+            var onLoaded = new UnityEvent();
+            onLoaded.AddListener(() => _loaded++);
+            Set(_loadingScreen, "onLoadingComplete", onLoaded);
+            var onUnloaded = new UnityEvent();
+            onUnloaded.AddListener(() => _unloaded++);
+            Set(_loadingScreen, "onUnloadingComplete", onUnloaded);
+            _status = _pages[2].gameObject.AddComponent<ExploreIndividualSessionStatusUI>();
+            Set(_status, "statusText", Child<TMPro.TextMeshProUGUI>("Status", _pages[2].gameObject));
+            foreach (var (field, key, text) in new[] { ("statusScenarioLoadedText", "status.loaded", "Ready to start"), ("statusScenarioStartText", "status.started", "Started"), ("statusScenarioStopText", "status.stopped", "Stopped") })
+            {
+                Set(_status, field, Localized(key, text));
+            }
+
+            var onLeave = new UnityEvent();
+            onLeave.AddListener(() => _left++);
+            Set(_status, "onLeaveSession", onLeave);
+            _menu.gameObject.SetActive(true);
+            EngineLoop.Run(30);
+
+            ScenarioData selected = EchoExplore.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == "Monitor alarm");
+            EchoExplore.scenario.SetSelectedScenario(selected);
+            EchoExplore.SetSessionType(ExploreSessionType.INDIVIDUAL);
+        }
+
+        private void RegisterScenesOfSelectedModel()
+        {
+            var loadInfo = new ScenarioLoadInfo { model = EchoExplore.models.GetLoadedModelByIdentifier(EchoExplore.scenario.SelectedScenario.modelIdentifier) };
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogModelSceneKey(loadInfo));
+        }
+
+        [Fact]
+        public void LoadingScreenLoadsTheSelectedScenarioOpensTheSessionAndUnloadsItAgain()
+        {
+            RegisterScenesOfSelectedModel();
+
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 500));
+            EngineLoop.Run(30);
+
+            Assert.True(_loadingIndicator.fillAmount >= 0.5f);
+            Assert.True(_pages[2].gameObject.activeSelf);
+            Assert.False(_pages[1].gameObject.activeSelf);
+            Assert.Equal(ExploreState.LOADED_SCENARIO, EchoExplore.CurrentState);
+            Assert.Equal(ScenarioPlayMode.LOCAL, EchoExplore.scenarioPlaying.CurrentPlayMode);
+            Assert.True(EchoExplore.HasLoadedOrIsLoadingScenarioScenes);
+            Assert.Equal("Ready to start", Text(_status, "statusText"));
+
+            EchoExplore.scenarioPlaying.StartScenario();
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 200));
+            Assert.Equal("Started", Text(_status, "statusText"));
+            _status.OnBackButtonPressed();
+            Assert.Equal(1, _left);
+            Assert.Equal(ExploreState.STOPPED_SCENARIO, EchoExplore.CurrentState);
+            Assert.Equal(ScenarioState.NONE, EchoExplore.scenarioPlaying.CurrentState);
+
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => _unloaded == 1, 500));
+            Assert.False(EchoExplore.HasLoadedOrIsLoadingScenarioScenes);
+            Assert.Equal(EchoApp.DEFAULT_LOBBY_SCENE_NAME, SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void AFailedSceneLoadReturnsASignedOutUserToTheLogin()
+        {
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => _pages[3].gameObject.activeSelf, 500));
+            EngineLoop.Run(30);
+
+            Assert.Equal(0, _loaded);
+            Assert.False(_pages[1].gameObject.activeSelf);
+            Assert.Equal(ScenarioState.NONE, EchoExplore.scenarioPlaying.CurrentState);
+        }
+    }
+}

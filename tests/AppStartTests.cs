@@ -13,13 +13,6 @@ namespace Echo.Tests
     /// </summary>
     public class AppStartTests : BackendTestBase
     {
-        private static GameObject Start(GameObject root)
-        {
-            root.SetActive(true);
-            EngineLoop.Run(5);
-            return root;
-        }
-
         [Fact]
         public void ExploreRegistersItsSystemsStartsInVRAndLoadsTheDefaultLobby()
         {

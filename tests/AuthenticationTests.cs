@@ -1,3 +1,4 @@
+using Echo.Example;
 using UnityEngine;
 using Xunit;
 
@@ -8,8 +9,7 @@ namespace Echo.Tests
         [Fact]
         public void SignInStoresTheUserWithTheOrganisationDetails()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
-            var authentication = app.GetComponent<AuthenticationSystem>();
+            var authentication = Start(AppRoots.BuildCreate()).GetComponent<AuthenticationSystem>();
 
             Assert.Equal("Success", SignIn(authentication, ANNA_TOKEN));
 
@@ -24,8 +24,7 @@ namespace Echo.Tests
         [Fact]
         public void SignInIsRefusedWithoutTheRoleTheAppNeeds()
         {
-            GameObject app = BuildApp(EchoAppType.GUIDE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
-            var authentication = app.GetComponent<AuthenticationSystem>();
+            var authentication = Start(AppRoots.BuildGuide()).GetComponent<AuthenticationSystem>();
             string failure = null;
             authentication.OnAuthFail += reason => failure = reason;
 
@@ -36,7 +35,7 @@ namespace Echo.Tests
         [Fact]
         public void ChangingOrganisationClearsTheRuntimeCacheAndLogoutForgetsTheUser()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(ColorPresetSystem));
+            GameObject app = Start(AppRoots.BuildMyEcho());
             var authentication = app.GetComponent<AuthenticationSystem>();
             var colors = app.GetComponent<ColorPresetSystem>();
             PlayerPrefs.SetString(AuthenticationSystem.LATEST_LOGGED_IN_ORGANISATION_KEY, "Another Organisation");

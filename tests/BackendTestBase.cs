@@ -38,7 +38,17 @@ namespace Echo.Tests
         }
 
         /// <summary>
-        /// An app root as its scene holds it: the app component and its systems on one object, activated together.
+        /// Activates an app root built as the start builds it (Echo.Example.AppRoots), as its scene loads.
+        /// </summary>
+        protected static GameObject Start(GameObject root)
+        {
+            root.SetActive(true);
+            EngineLoop.Run(5);
+            return root;
+        }
+
+        /// <summary>
+        /// An app root with only the given systems, for the tests that are not yet on the start's roots.
         /// </summary>
         protected static GameObject BuildApp(EchoAppType appType, params Type[] systems)
         {

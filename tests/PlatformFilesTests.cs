@@ -1,6 +1,7 @@
 using System.Collections;
 using System.IO;
 using Echo.Shared.Api;
+using Echo.Example;
 using UnityEngine;
 using Xunit;
 
@@ -13,8 +14,7 @@ namespace Echo.Tests
 
         public PlatformFilesTests()
         {
-            _app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(CacheSystem),
-                typeof(LicenseSystem), typeof(ImageFileSystem), typeof(VideoFileSystem));
+            _app = Start(AppRoots.BuildCreate());
             var authentication = _app.GetComponent<AuthenticationSystem>();
             SignIn(authentication, ANNA_TOKEN);
             _user = authentication.currentUser;

@@ -1,5 +1,6 @@
 using System.Linq;
 using OpenUtility.Data;
+using Echo.Example;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
@@ -9,10 +10,9 @@ namespace Echo.Tests
 {
     public class PlatformServicesTests : BackendTestBase
     {
-        private GameObject SignedInApp(params System.Type[] systems)
+        private static GameObject SignedIn(GameObject root)
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, new[] { typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(CacheSystem) }
-                .Concat(systems).ToArray());
+            GameObject app = Start(root);
             SignIn(app.GetComponent<AuthenticationSystem>(), ANNA_TOKEN);
             return app;
         }
@@ -20,7 +20,7 @@ namespace Echo.Tests
         [Fact]
         public void ConnectionAndLatestAppVersionAreCheckedOnline()
         {
-            var connection = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem)).GetComponent<ConnectionSystem>();
+            var connection = Start(AppRoots.BuildMyEcho()).GetComponent<ConnectionSystem>();
             bool? online = null;
             connection.ConnectionResult += result => online = result;
             connection.CheckConnection();
@@ -35,7 +35,7 @@ namespace Echo.Tests
         [Fact]
         public void AccountDetailsAreDownloadedForTheUser()
         {
-            var authentication = SignedInApp().GetComponent<AuthenticationSystem>();
+            var authentication = SignedIn(AppRoots.BuildMyEcho()).GetComponent<AuthenticationSystem>();
             DataRequestResult<CustomerAccountDetails>? result = null;
             authentication.DownloadAccountDetails(authentication.currentUser, r => result = r);
 
@@ -46,7 +46,7 @@ namespace Echo.Tests
         [Fact]
         public void AIInteractionsAreCountedAndPostedUntilTheDailyLimit()
         {
-            GameObject app = SignedInApp(typeof(AnalyticsSystem));
+            GameObject app = SignedIn(AppRoots.BuildExplore());
             var analytics = app.GetComponent<AnalyticsSystem>();
             UserInOrganization user = app.GetComponent<AuthenticationSystem>().currentUser;
             user.max_daily_ai_interactions = 2;
@@ -64,7 +64,7 @@ namespace Echo.Tests
         [Fact]
         public void LogLinesAreUploadedOnceSignedIn()
         {
-            GameObject app = SignedInApp(typeof(LogSystem));
+            GameObject app = SignedIn(AppRoots.BuildGuide());
             app.GetComponent<ConnectionSystem>().CheckConnection();
             Set(app.GetComponent<LogSystem>(), "m_UploadEverySeconds", 1f);
 
@@ -76,10 +76,7 @@ namespace Echo.Tests
         [Fact]
         public void SigningInSelectsTheUsersLanguage()
         {
-            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("en"));
-            LocalizationSettings.AvailableLocales.AddLocale(Locale.CreateLocale("nl"));
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(LocalizationSystem));
-            var authentication = app.GetComponent<AuthenticationSystem>();
+            var authentication = Start(AppRoots.BuildMyEcho()).GetComponent<AuthenticationSystem>();
             SignIn(authentication, ANNA_TOKEN);
 
             authentication.LoginSuccess();
@@ -90,7 +87,7 @@ namespace Echo.Tests
         [Fact]
         public void TheRefusedLicenceCheckClearsTheImageCache()
         {
-            GameObject app = SignedInApp(typeof(LicenseSystem), typeof(ImageFileSystem));
+            GameObject app = SignedIn(AppRoots.BuildCreate());
             var images = app.GetComponent<ImageFileSystem>();
             var licensing = app.GetComponent<LicenseSystem>();
             string failure = null;

@@ -754,11 +754,26 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>
+    /// The main thread's context: posted continuations run once per frame. While async void methods started on it are
+    /// in flight and nothing has been posted, a frame waits up to one frame time of real time for their continuations,
+    /// so that real-time waits (such as Task.Delay) pass over a number of frames as they do in the player.
+    /// </summary>
     internal sealed class EngineSynchronizationContext : SynchronizationContext
     {
         private readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> _queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
+        private readonly ManualResetEventSlim _posted = new ManualResetEventSlim(false);
+        private int _operations;
 
-        public override void Post(SendOrPostCallback d, object state) => _queue.Enqueue((d, state));
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            _queue.Enqueue((d, state));
+            _posted.Set();
+        }
+
+        public override void OperationStarted() => Interlocked.Increment(ref _operations);
+
+        public override void OperationCompleted() => Interlocked.Decrement(ref _operations);
 
         public override void Send(SendOrPostCallback d, object state)
         {
@@ -787,6 +802,12 @@ namespace UnityEngine
 
         internal void Execute()
         {
+            if (_queue.IsEmpty && Volatile.Read(ref _operations) > 0)
+            {
+                _posted.Wait(TimeSpan.FromSeconds(EngineLoop.FrameTime));
+            }
+
+            _posted.Reset();
             int count = _queue.Count;
             while (count-- > 0 && _queue.TryDequeue(out var item))
             {
@@ -803,6 +824,7 @@ namespace UnityEngine
 
         internal void Clear()
         {
+            Interlocked.Exchange(ref _operations, 0);
             while (_queue.TryDequeue(out _))
             {
             }

@@ -35,5 +35,43 @@ namespace Echo.Tests
             Assert.NotNull(EchoCreate.ai.CharacterSettings);
             Assert.True(EchoCreate.models.PreviewSettings.HasValue);
         }
+
+        [Fact]
+        public void ExploreDownloadsTheOrganisationThenLoadsItFromTheCacheAndLoadsItsContentCatalog()
+        {
+            Start(AppRoots.BuildExplore());
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+
+            Assert.Null(Run(EchoExplore.content.DownloadOrganisationData(user)));
+            int scenarioCount = EchoExplore.scenario.GetLoadedScenarios().Length;
+            Assert.NotEmpty(EchoExplore.scenario.GetLoadedPlayThroughData());
+
+            EngineLoop.Reset();
+            Start(AppRoots.BuildExplore());
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            user = EchoExplore.authentication.currentUser;
+            Assert.Empty(EchoExplore.models.GetLoadedModels());
+
+            Assert.Null(Run(EchoExplore.content.LoadOrganisationData(user)));
+            Assert.Equal(scenarioCount, EchoExplore.scenario.GetLoadedScenarios().Length);
+            Assert.Contains(EchoExplore.models.GetLoadedModels(), model => model.modelIdentifier == "hospital_ward");
+
+            Assert.Null(Run(EchoExplore.content.DownloadAddressableContent(user)));
+            Assert.Null(Run(EchoExplore.content.LoadAddressableContent(user)));
+            Assert.True(ContentSystem.CheckIfOrganizationUsesLobby());
+        }
+
+        [Fact]
+        public void AnUnknownOrganisationFailsTheDownloadAtItsFirstStep()
+        {
+            Start(AppRoots.BuildGuide());
+            SignIn(EchoGuide.authentication, ANNA_TOKEN);
+            UserInOrganization user = EchoGuide.authentication.currentUser;
+            user.database_password = "wrong";
+
+            Assert.NotNull(Run(EchoGuide.content.DownloadOrganisationData(user)));
+            Assert.Empty(EchoGuide.models.GetLoadedModels());
+        }
     }
 }

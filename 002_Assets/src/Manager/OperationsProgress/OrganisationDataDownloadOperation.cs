@@ -70,7 +70,10 @@ namespace Echo.Networking
                     if (update.IsDone)
                     {
                         if (update.success)
+                        {
+                            system.LoadAndSaveScenariosFromDownloadedJson(_user);
                             OnSuccess();
+                        }
                         else
                             OnFailed(GetLocalizedString(SCENARIO_ERROR_KEY));
                     }
@@ -205,7 +208,10 @@ namespace Echo.Networking
                 system.DownloadVoiceData(_user, result =>
                 {
                     if (result.success)
+                    {
+                        system.LoadAndSaveVoiceDataFromDownloadedJson(_user);
                         OnSuccess();
+                    }
                     else
                         OnFailed(GetLocalizedString(AI_VOICE_DATA_ERROR_KEY));
                 });

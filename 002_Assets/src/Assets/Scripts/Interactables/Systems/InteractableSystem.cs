@@ -280,6 +280,8 @@ namespace Echo {
             } else {
                 Debug.Log("[InteractableSystem] Successfully downloaded interactable list");
                 _downloadedInteractableJson = EncryptionUtility.DecryptString(request.downloadHandler.text);
+                if (type == ContentType.ORGANIZATION)
+                    EchoApp.GetSharedSystem<CacheSystem>().StoreTextToCache(user, _downloadedInteractableJson, CACHE_FILE_NAME);
                 LoadInteractableListFromJson(type, _downloadedInteractableJson, callback);
             }
         }

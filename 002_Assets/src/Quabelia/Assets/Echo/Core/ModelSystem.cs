@@ -210,6 +210,8 @@ namespace Echo
                 {
                     Debug.Log("[ModelSystem] Successfully downloaded model list");
                     var downloadedJson = EncryptionUtility.DecryptString(www.downloadHandler.text);
+                    if (type == ContentType.ORGANIZATION)
+                        EchoApp.GetSharedSystem<CacheSystem>().StoreTextToCache(user, downloadedJson, CACHE_FILE_NAME);
                     LoadModelListFromJson(downloadedJson, type, callback);
                 }
             }

@@ -73,5 +73,25 @@ namespace Echo.Tests
             Assert.NotNull(Run(EchoGuide.content.DownloadOrganisationData(user)));
             Assert.Empty(EchoGuide.models.GetLoadedModels());
         }
+
+        [Fact]
+        public void AGuestsContentMatchesOnceTheSessionsCatalogIsDownloadedButNotOfflineWithoutACache()
+        {
+            Start(AppRoots.BuildExplore());
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            UserInOrganization guest = UserInOrganization.Guest().SetProperties(new FileContentInfo(EchoExplore.authentication.currentUser));
+
+            var online = new ExploreAddressableGuestContentEvaluator(guest);
+            Assert.True(EngineLoop.RunUntil(() => !online.keepWaiting, 500));
+            Assert.False(online.ContentMismatch);
+
+            OpenUtility.Data.Addressable.AddressableContent.DeleteCacheFiles();
+            Set(EchoExplore.connection, "_forceOffline", true);
+            EchoExplore.connection.CheckConnection();
+            EngineLoop.Run(2);
+            var offline = new ExploreAddressableGuestContentEvaluator(guest);
+            Assert.True(EngineLoop.RunUntil(() => !offline.keepWaiting, 500));
+            Assert.True(offline.ContentMismatch);
+        }
     }
 }

@@ -143,6 +143,10 @@ namespace UnityEngine
             InputSystem.InputSystem.Reset();
             Physics.Reset();
             Analytics.AnalyticsSessionInfo.Reset();
+            Resources.Reset();
+            AddressableAssets.Addressables.Reset();
+            OpenUtility.Data.Addressable.AddressableContentManager.ClearRuntimeCache();
+            Localization.Settings.LocalizationSettings.Reset();
         }
 
         private static void EnterMainThread()

@@ -357,6 +357,8 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string path) where T : Object
             => _assets.Where(a => a.Key == path || a.Key.StartsWith(path.TrimEnd('/') + "/")).Select(a => a.Value).OfType<T>().ToArray();
 
+        internal static void Reset() => _assets.Clear();
+
         public static AsyncOperation UnloadUnusedAssets()
         {
             var operation = new AsyncOperation();

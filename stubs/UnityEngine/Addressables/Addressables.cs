@@ -55,6 +55,13 @@ namespace UnityEngine.AddressableAssets
         /// <summary>Stand-in only: makes the address load as a scene of that name, as a content catalog entry would.</summary>
         public static void RegisterScene(string key) => _registered.Add(new AddressEntry { Key = key, IsScene = true });
 
+        /// <summary>A new player run starts with no addresses registered.</summary>
+        internal static void Reset()
+        {
+            _registered.Clear();
+            _locators.Clear();
+        }
+
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
             AddressEntry entry = Find(key);

@@ -37,6 +37,8 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
 
         internal void Add(AddressEntry entry) => _entries[entry.Key] = entry;
 
+        internal void Clear() => _entries.Clear();
+
         internal bool Remove(string key) => _entries.Remove(key);
 
         internal bool TryGet(string key, out AddressEntry entry) => _entries.TryGetValue(key, out entry);

@@ -42,6 +42,12 @@ namespace UnityEngine.Localization.Settings
         private readonly Dictionary<(string table, string locale), StringTable> _tables = new Dictionary<(string, string), StringTable>();
         private readonly HashSet<string> _reportedMissing = new HashSet<string>();
 
+        internal void Clear()
+        {
+            _tables.Clear();
+            _reportedMissing.Clear();
+        }
+
         /// <summary>The table of the collection for the locale (the selected one when null); null when there is none.</summary>
         public StringTable GetTable(TableReference tableReference, Locale locale = null)
         {
@@ -56,7 +62,8 @@ namespace UnityEngine.Localization.Settings
 
         public string GetLocalizedString(TableReference tableReference, TableEntryReference tableEntryReference, Locale locale = null)
         {
-            StringTableEntry entry = GetTable(tableReference, locale)?.GetEntry(tableEntryReference.Key);
+            StringTableEntry entry = GetTable(tableReference, locale)?.GetEntry(tableEntryReference.ReferenceType == TableEntryReference.Type.Id
+                ? tableEntryReference.KeyId.ToString() : tableEntryReference.Key);
             if (entry != null)
             {
                 return entry.GetLocalizedString();
@@ -101,6 +108,15 @@ namespace UnityEngine.Localization.Settings
         private static ResourceOperation<LocalizationSettings> _initialization;
 
         public static event Action<Locale> SelectedLocaleChanged;
+
+        /// <summary>A new player run starts without the locales and tables a run registered.</summary>
+        internal static void Reset()
+        {
+            _availableLocales.Locales.Clear();
+            _stringDatabase.Clear();
+            _selectedLocale = null;
+            _initialization = null;
+        }
 
         /// <summary>True once the project's locales are registered (as the project's Localization settings asset would hold them).</summary>
         public static bool HasSettings => _availableLocales.Locales.Count > 0;

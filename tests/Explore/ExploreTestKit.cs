@@ -110,6 +110,31 @@ namespace Echo.Tests
             return menu;
         }
 
+        /// <summary>The guide's scenario info panel, inactive, with its texts, toggles, pages and thumbnail.</summary>
+        public static GuideScenarioInfoHolder GuideInfoHolder(out GameObject summaryPage, out GameObject interactablesPage)
+        {
+            var go = new GameObject("Info");
+            go.SetActive(false);
+            var holder = go.AddComponent<GuideScenarioInfoHolder>();
+            foreach (string field in new[] { "_scenarioSummaryTitle", "_scenarioSummaryModelTitle", "_scenarioDescription" })
+            {
+                Set(holder, field, Child<TextMeshProUGUI>(field, go));
+            }
+
+            foreach (string field in new[] { "_scenarioSummaryToggle", "_scenarioInteractablesToggle", "_scenarioSummaryPlayerCounter" })
+            {
+                Set(holder, field, Child<Toggle>(field, go));
+            }
+
+            summaryPage = new GameObject("Summary");
+            interactablesPage = new GameObject("Interactables");
+            Set(holder, "_scenarioSummaryPage", summaryPage);
+            Set(holder, "_scenarioInteractablesPage", interactablesPage);
+            Set(holder, "_scenarioModelThumbnail", Child<RawImage>("Thumbnail", go));
+            holder.backButton = Child<Button>("Back", go);
+            return holder;
+        }
+
         public static FadeableElement Fadeable(string name, GameObject parent = null)
         {
             var element = Child<CanvasGroup>(name, parent).gameObject.AddComponent<FadeableElement>();

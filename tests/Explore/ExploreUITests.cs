@@ -221,26 +221,9 @@ namespace Echo.Tests
         [Fact]
         public void GuideInfoPanelShowsTheScenarioAndFallsBackToTheNoDescriptionText()
         {
-            var go = new GameObject("Info");
-            go.SetActive(false);
-            var holder = go.AddComponent<GuideScenarioInfoHolder>();
-            foreach (string field in new[] { "_scenarioSummaryTitle", "_scenarioSummaryModelTitle", "_scenarioDescription" })
-            {
-                Set(holder, field, Child<TextMeshProUGUI>(field));
-            }
-
-            foreach (string field in new[] { "_scenarioSummaryToggle", "_scenarioInteractablesToggle", "_scenarioSummaryPlayerCounter" })
-            {
-                Set(holder, field, Child<Toggle>(field));
-            }
-
-            var summaryPage = new GameObject("Summary");
-            var interactablesPage = new GameObject("Interactables");
-            Set(holder, "_scenarioSummaryPage", summaryPage);
-            Set(holder, "_scenarioInteractablesPage", interactablesPage);
-            Set(holder, "_scenarioModelThumbnail", Child<RawImage>("Thumbnail"));
+            GuideScenarioInfoHolder holder = GuideInfoHolder(out GameObject summaryPage, out GameObject interactablesPage);
             Set(holder, "_scenarioNoDescription", Localized("scenario.nodescription", "No description yet"));
-            go.SetActive(true);
+            holder.gameObject.SetActive(true);
             ScenarioEntry entry = Entry("Fire drill", "", 3);
 
             holder.SetInfo(entry);

@@ -1,0 +1,103 @@
+using System.Linq;
+using Echo.Example;
+using Echo.Networking;
+using Echo.Scenario;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using Xunit;
+using static Echo.Tests.ExploreTestKit;
+
+namespace Echo.Tests
+{
+    /// <summary>
+    /// The guide starting a scenario for its participants on the running Guide app (one simulated participant).
+    /// </summary>
+    public class GuideScenarioLoadTests : BackendTestBase
+    {
+        private static void Run(ContentLoadOperation operation)
+        {
+            bool finished = false;
+            operation.Finished += () => finished = true;
+            operation.Start();
+            Assert.True(EngineLoop.RunUntil(() => finished, 3000));
+        }
+
+        [Fact]
+        public void GuideStartsAScenarioAfterConfirmingAndLoadsItsScenesBehindTheLoadingScreen()
+        {
+            GameObject app = AppRoots.BuildGuide();
+            Set(app.GetComponent<GuideMultiplayerSystem>(), "_fakePlayerCount", 1);
+            app.SetActive(true);
+            EngineLoop.Run(5);
+            SignIn(EchoGuide.authentication, ANNA_TOKEN);
+            UserInOrganization user = EchoGuide.authentication.currentUser;
+            Run(EchoGuide.content.DownloadOrganisationData(user));
+            Run(EchoGuide.content.DownloadAddressableContent(user));
+            Run(EchoGuide.content.LoadAddressableContent(user));
+            Assert.True(EngineLoop.RunUntil(() => Photon.Pun.PhotonNetwork.InRoom, 100));
+            ScenarioData selected = EchoGuide.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == "Monitor alarm");
+            EchoGuide.scenario.SetSelectedScenario(selected);
+            var loadInfo = new ScenarioLoadInfo { model = EchoGuide.models.GetLoadedModelByIdentifier(selected.modelIdentifier) };
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogModelSceneKey(loadInfo));
+
+            var menuObject = new GameObject("Menu");
+            menuObject.SetActive(false);
+            var menu = menuObject.AddComponent<GuideMenuManager>();
+            menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
+            GuideScenarioInfoHolder info = GuideInfoHolder(out _, out _);
+            info.gameObject.SetActive(true);
+            info.SetInfo(new ScenarioEntry { data = selected, modelName = "Hospital ward" });
+            var uiManager = new GameObject("Scenarios").AddComponent<GuideScenarioUIManager>();
+
+            var loadObject = new GameObject("Load");
+            loadObject.SetActive(false);
+            var load = loadObject.AddComponent<GuideScenarioLoadUI>();
+            var single = Child<Button>("Single", loadObject);
+            var multi = Child<Button>("Multi", loadObject);
+            var loadScene = Child<Button>("Load Scene", loadObject);
+            Set(load, "_loadSingleplayerButton", single);
+            Set(load, "_loadMultiplayerButton", multi);
+            Set(load, "_loadSceneButton", loadScene);
+            Set(load, "_loadSceneIndicator", new GameObject("Indicator"));
+            Set(load, "_loadSceneButtonText", Child<TextMeshProUGUI>("Load Text", loadObject));
+            Set(load, "_infoHolder", info);
+            Set(load, "_uiManager", uiManager);
+            Set(load, "_menuManager", menu);
+            Set(load, "_scenarioLoadingPopupSingleplayer", Localized("guide.single", "Start for each participant alone?"));
+            Set(load, "_lobbyLoadingButtonLoading", Localized("guide.lobby", "Returning to the lobby"));
+            int loaded = 0;
+            var onLoaded = new UnityEvent();
+            onLoaded.AddListener(() => loaded++);
+            Set(load, "_onLoadingComplete", onLoaded);
+            loadObject.SetActive(true);
+
+            load.LoadSinglePlayerScenario();
+            Assert.True(menu.defaultPopup.IsOpened);
+            Assert.True(Get<GameObject>(menu.defaultPopup, "cancelButton").activeSelf);
+            Assert.False(single.interactable);
+            menu.defaultPopup.Cancel();
+            Assert.True(single.interactable);
+
+            load.LoadSinglePlayerScenario();
+            menu.defaultPopup.Confirm();
+            Assert.True(uiManager.hasSelectedScenario);
+            Assert.Equal(ScenarioPlayMode.INDIVIDUAL, EchoGuide.scenarioPlaying.CurrentPlayMode);
+            Assert.Equal("Monitor alarm", EchoGuide.multiplayer.SharedScenarioLoadInfo.scenarioTitle);
+            Assert.False(info.backButton.interactable);
+
+            Assert.True(EngineLoop.RunUntil(() => loaded == 1, 500));
+            Assert.True(EchoGuide.HasLoadedScenarioScenes);
+            Assert.True(info.backButton.interactable);
+            Assert.False(Get<FadeableElement>(EchoGuide.spectating, "_loadingScreen").IsEnabled);
+
+            load.DisplayLobbyLoadingFeedback();
+            Assert.False(info.backButton.interactable);
+            Assert.False(single.gameObject.activeSelf);
+            Assert.Equal("Returning to the lobby", Text(load, "_loadSceneButtonText"));
+        }
+    }
+}

@@ -25,6 +25,30 @@ namespace Echo.Tests
             return type.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
         }
 
+        /// <summary>
+        /// Removes, from the type's static events, the handlers of objects destroyed by an earlier player run in this process
+        /// (a player runs once per process; the tests run many).
+        /// </summary>
+        public static void DropHandlersOfDestroyedObjects(System.Type type)
+        {
+            foreach (FieldInfo field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            {
+                if (field.GetValue(null) is System.Delegate handlers)
+                {
+                    System.Delegate kept = null;
+                    foreach (System.Delegate handler in handlers.GetInvocationList())
+                    {
+                        if (!(handler.Target is Object target) || target != null)
+                        {
+                            kept = System.Delegate.Combine(kept, handler);
+                        }
+                    }
+
+                    field.SetValue(null, kept);
+                }
+            }
+        }
+
         public static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
 
         public static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);

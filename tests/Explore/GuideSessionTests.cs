@@ -13,9 +13,9 @@ using static Echo.Tests.ExploreTestKit;
 namespace Echo.Tests
 {
     /// <summary>
-    /// The guide starting a scenario for its participants on the running Guide app (one simulated participant).
+    /// The guide's session on the running Guide app, signed in with its content loaded and its room created (one simulated participant).
     /// </summary>
-    public class GuideScenarioLoadTests : BackendTestBase
+    public class GuideSessionTests : BackendTestBase
     {
         private static void Run(ContentLoadOperation operation)
         {
@@ -25,9 +25,9 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => finished, 3000));
         }
 
-        [Fact]
-        public void GuideStartsAScenarioAfterConfirmingAndLoadsItsScenesBehindTheLoadingScreen()
+        public GuideSessionTests()
         {
+            DropHandlersOfDestroyedObjects(typeof(EchoGuide));
             GameObject app = AppRoots.BuildGuide();
             Set(app.GetComponent<GuideMultiplayerSystem>(), "_fakePlayerCount", 1);
             app.SetActive(true);
@@ -38,6 +38,11 @@ namespace Echo.Tests
             Run(EchoGuide.content.DownloadAddressableContent(user));
             Run(EchoGuide.content.LoadAddressableContent(user));
             Assert.True(EngineLoop.RunUntil(() => Photon.Pun.PhotonNetwork.InRoom, 100));
+        }
+
+        [Fact]
+        public void GuideStartsAScenarioAfterConfirmingAndLoadsItsScenesBehindTheLoadingScreen()
+        {
             ScenarioData selected = EchoGuide.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == "Monitor alarm");
             EchoGuide.scenario.SetSelectedScenario(selected);
             var loadInfo = new ScenarioLoadInfo { model = EchoGuide.models.GetLoadedModelByIdentifier(selected.modelIdentifier) };
@@ -98,6 +103,45 @@ namespace Echo.Tests
             Assert.False(info.backButton.interactable);
             Assert.False(single.gameObject.activeSelf);
             Assert.Equal("Returning to the lobby", Text(load, "_loadSceneButtonText"));
+        }
+
+        [Fact]
+        public void ClickingTheOverwatchViewPointsAtWhatTheCameraSeesOncePerInterval()
+        {
+            EchoGuide.LoadLobbyScene(null);
+            Assert.True(EngineLoop.RunUntil(() => EchoGuide.HasLoadedLobbyScene, 200));
+            var driverObject = new GameObject("Pointer Driver");
+            driverObject.SetActive(false);
+            var driver = driverObject.AddComponent<ScenarioPointerDriver>();
+            var camera = Child<Camera>("Overwatch Camera");
+            var viewPort = (RectTransform)Child<Image>("Overwatch View").transform;
+            viewPort.position = new Vector3(200f, 150f, 0f);
+            viewPort.sizeDelta = new Vector2(400f, 300f);
+            Set(driver, "_networkPlayer", EchoGuide.scenarioNetwork);
+            Set(driver, "_spectatorSystem", EchoGuide.spectating);
+            Set(driver, "_overwatchCamera", camera);
+            Set(driver, "_overwatchViewPort", viewPort);
+            Set(driver, "_layerMask", (LayerMask)(-1));
+            driverObject.SetActive(true);
+            var target = Child<SphereCollider>("Bed");
+            Physics.SetRaycastHit(target, new Vector3(1f, 0f, 4f), Vector3.up);
+            UnityEngine.InputSystem.Mouse.current.position.SetValue(new Vector2(250f, 160f));
+
+            driver.OnViewModeToggled(true);
+            driver.OnViewPortClicked();
+            EngineLoop.Run(2);
+
+            Assert.True(PUNSession.TryGetGuideProperty("ScenarioPointerPosition", out string pointer));
+            ScenarioPointerEventData data = ScenarioPointerEventData.Deserialize(pointer);
+            Assert.True(data.enable);
+            Assert.Equal(new Vector3(1f, 0f, 4f), data.position);
+            Assert.Equal(Vector3.up, data.normal);
+
+            Physics.SetRaycastHit(target, new Vector3(2f, 0f, 2f), Vector3.up);
+            driver.OnViewPortClicked();
+            EngineLoop.Run(2);
+            Assert.True(PUNSession.TryGetGuideProperty("ScenarioPointerPosition", out string unchanged));
+            Assert.Equal(pointer, unchanged);
         }
     }
 }

@@ -27,6 +27,7 @@ namespace Echo.Tests
         private readonly Image _loadingIndicator;
         private readonly ExploreIndividualSessionStatusUI _status;
         private int _left;
+        private readonly ExploreConversationalSessionStatusUI _conversation;
         private int _loaded;
         private int _unloaded;
 
@@ -45,7 +46,7 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => scenarios?.IsDone == true && models && interactables, 500));
 
             SceneManager.SetActiveScene(SceneManager.GetSceneByName(EchoExplore.SCENE_NAME));
-            _menu = ExploreMenu(app, out _pages, out _loginManager, "[Scenarios]", "[LoadingScreen]", "[Session]", "[Login]");
+            _menu = ExploreMenu(app, out _pages, out _loginManager, "[Scenarios]", "[LoadingScreen]", "[Session]", "[Login]", "[Conversation]");
             _loadingScreen = _pages[1].gameObject.AddComponent<ExploreLocalSessionLoadingScreen>();
             _loadingIndicator = Child<Image>("Fill", _pages[1].gameObject);
             Set(_loadingScreen, "loadingIndicator", _loadingIndicator);
@@ -68,12 +69,19 @@ namespace Echo.Tests
             var onLeave = new UnityEvent();
             onLeave.AddListener(() => _left++);
             Set(_status, "onLeaveSession", onLeave);
+            Set(_loadingScreen, "_conversationalSessionPage", (Optional<MenuPage>)_pages[4]);
+            _conversation = _pages[4].gameObject.AddComponent<ExploreConversationalSessionStatusUI>();
+            Set(_pages[4].gameObject.AddComponent<ExploreConversationalSessionPageDecorator>(), "_statusUI", _conversation);
             _menu.gameObject.SetActive(true);
             EngineLoop.Run(30);
 
-            ScenarioData selected = EchoExplore.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == "Monitor alarm");
-            EchoExplore.scenario.SetSelectedScenario(selected);
+            Select("Monitor alarm");
             EchoExplore.SetSessionType(ExploreSessionType.INDIVIDUAL);
+        }
+
+        private static void Select(string title)
+        {
+            EchoExplore.scenario.SetSelectedScenario(EchoExplore.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == title));
         }
 
         private void RegisterScenesOfSelectedModel()
@@ -113,6 +121,25 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => _unloaded == 1, 500));
             Assert.False(EchoExplore.HasLoadedOrIsLoadingScenarioScenes);
             Assert.Equal(EchoApp.DEFAULT_LOBBY_SCENE_NAME, SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void AConversationStartsByItselfAndGoingBackStopsItAndUnloadsItsScenes()
+        {
+            Select("Intake conversation");
+            RegisterScenesOfSelectedModel();
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
+            EngineLoop.Run(30);
+            Assert.True(_pages[4].gameObject.activeSelf);
+            Assert.False(_pages[2].gameObject.activeSelf);
+
+            _menu.PreviousPage();
+            Assert.Equal(ScenarioState.NONE, EchoExplore.scenarioPlaying.CurrentState);
+            Assert.True(EngineLoop.RunUntil(() => _unloaded == 1, 500));
+            Assert.False(EchoExplore.HasLoadedOrIsLoadingScenarioScenes);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using Echo.Auth;
 using Echo.Example;
 using Photon.Pun;
 using TMPro;
@@ -38,6 +39,42 @@ namespace Echo.Tests
             Assert.Equal(EchoExplore.authentication.currentUser.id, PhotonNetwork.LocalPlayer.CustomProperties["UserId"]);
 
             Assert.True(EngineLoop.RunUntil(() => succeeded == 1, 100));
+        }
+    
+        [Fact]
+        public void TeamSessionStatusShowsTheConnectionStateAndBackLeavesTheSession()
+        {
+            GameObject app = AppRoots.BuildExplore();
+            app.SetActive(true);
+            EngineLoop.Run(5);
+            ExploreMenuManager menu = ExploreMenu(app, out ExploreMenuPage[] pages, out Auth0LoginManager login, "[Cloud]", "[Team]");
+            var status = pages[1].gameObject.AddComponent<ExploreTeamSessionStatusUI>();
+            Set(pages[1].gameObject.AddComponent<ExploreTeamSessionPageDecorator>(), "_statusUI", status);
+            FadeableElement window = Fadeable("Status Window", pages[1].gameObject);
+            Set(status, "statusWindow", window);
+            Set(status, "statusTitle", Child<TextMeshProUGUI>("Title", window.gameObject));
+            Set(status, "statusText", Child<TextMeshProUGUI>("Text", window.gameObject));
+            Set(status, "statusBar", new GameObject("Bar"));
+            Set(status, "statusConnectingText", Localized("team.connecting", "Connecting to your guide"));
+            Set(status, "_exploreMenuManager", menu);
+            Set(status, "_loginManager", login);
+            int left = 0;
+            var onLeave = new UnityEvent();
+            onLeave.AddListener(() => left++);
+            Set(status, "onLeaveSession", onLeave);
+            menu.gameObject.SetActive(true);
+            EngineLoop.Run(30);
+
+            menu.OpenPageByName("[Team]");
+            EngineLoop.Run(30);
+            PhotonNetwork.ConnectUsingSettings();
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.WAITING_FOR_CONNECTION_WITH_GUIDE, 50));
+            Assert.Equal("Connecting to your guide", Text(status, "statusText"));
+            Assert.True(window.IsEnabled);
+
+            menu.PreviousPage();
+            Assert.Equal(1, left);
+            Assert.True(pages[1].gameObject.activeSelf);
         }
     }
 }

@@ -16,6 +16,7 @@ namespace Echo.Tests
         private readonly ExploreMenuPage[] _pages;
         private readonly FadeableElement _userProfile;
         private readonly Auth0LoginManager _loginManager;
+        private readonly FadeableElement _logo;
 
         public ExploreMenuTests()
         {
@@ -24,8 +25,13 @@ namespace Echo.Tests
             EngineLoop.Run(5);
 
             Set(_app.GetComponentInChildren<UserActivityManager>(), "_inactiveTimeThreshold", 1f);
-            _menu = ExploreMenu(_app, out _pages, out _loginManager, "[Login]", "[Scenarios]");
+            _menu = ExploreMenu(_app, out _pages, out _loginManager, "[Login]", "[Scenarios]", "[Account]");
             _pages[0].gameObject.AddComponent<ExploreLoginPageDecorator>();
+            Set(_pages[2].gameObject.AddComponent<ExploreRegisteredUserPageDecorator>(), "_loginManager", _loginManager);
+            Set(_loginManager, "_menuManager", _menu);
+            _logo = Fadeable("Organisation Logo", _menu.gameObject);
+            _logo.gameObject.AddComponent<UnityEngine.UI.Image>();
+            Set(_menu, "organisationLogo", _logo);
             _userProfile = Fadeable("User Profile", _menu.gameObject);
             Set(_menu, "userProfile", _userProfile);
             _menu.gameObject.SetActive(true);
@@ -63,6 +69,40 @@ namespace Echo.Tests
             _userProfile.Enable(false);
             EchoExplore.authentication.Logout();
             Assert.False(_userProfile.IsEnabled);
+        }
+
+        [Fact]
+        public void TheAccountPageAsksToLogOutWhenGoingBack()
+        {
+            _loginManager.contentPopupLogoutText = Localized("logout.text", "Log out of Echo?");
+            _menu.OpenPageByName("[Account]");
+            EngineLoop.Run(30);
+
+            _menu.PreviousPage();
+            EngineLoop.Run(2);
+            Assert.True(_menu.defaultPopup.IsOpened);
+            Assert.Equal("Log out of Echo?", Text(_menu.defaultPopup, "popupText"));
+            Assert.True(_pages[2].gameObject.activeSelf);
+            _menu.defaultPopup.Cancel();
+
+            _menu.OpenPageByName("[Scenarios]");
+            EngineLoop.Run(30);
+            _menu.PreviousPage();
+            EngineLoop.Run(30);
+            Assert.True(_pages[0].gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheHeaderShowsTheOrganisationsLogo()
+        {
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+
+            _menu.GetOrganisationLogoImage();
+
+            var image = _logo.GetComponent<UnityEngine.UI.Image>();
+            Assert.True(EngineLoop.RunUntil(() => image.sprite != null, 200));
+            Assert.True(image.enabled);
+            Assert.Equal(4, image.sprite.texture.width);
         }
 
         [Fact]

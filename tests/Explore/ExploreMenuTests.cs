@@ -106,6 +106,34 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void InSessionMenuResumesOrLeavesTheIndividualSession()
+        {
+            var popupObject = new GameObject("Session Menu");
+            popupObject.SetActive(false);
+            var sessionMenu = BuildPopup<ExploreMainMenuPopup>(popupObject);
+            var leave = Child<UnityEngine.UI.Button>("Leave", popupObject);
+            var resume = Child<UnityEngine.UI.Button>("Resume", popupObject);
+            Set(sessionMenu, "_leaveButton", leave);
+            Set(sessionMenu, "_resumeButton", resume);
+            Set(sessionMenu, "_exploreMenuManager", _menu);
+            popupObject.SetActive(true);
+            EchoExplore.SetSessionType(ExploreSessionType.INDIVIDUAL);
+            _menu.OpenPageByName("[Scenarios]");
+            EngineLoop.Run(30);
+            int resumed = 0;
+            sessionMenu.Resumed += () => resumed++;
+
+            resume.onClick.Invoke();
+            Assert.Equal(1, resumed);
+            Assert.True(_pages[1].gameObject.activeSelf);
+
+            leave.onClick.Invoke();
+            EngineLoop.Run(30);
+            Assert.True(_pages[0].gameObject.activeSelf);
+            Assert.False(_pages[1].gameObject.activeSelf);
+        }
+
+        [Fact]
         public void InVRBackAndQuitActWithoutAPopup()
         {
             bool returnedHome = false;

@@ -122,5 +122,29 @@ namespace Echo.Tests.Player
             Set(setup, "_startingItem", new Optional<Grabbable>(item));
             return (zone, item);
         }
+
+        [Fact(Skip = "Waits for TaggedGameObjects to look at the active tagged objects first: in VR mode it hands the spawn system the inactive desktop player")]
+        public void VRPlayerSpawnsItsProxyInTheGuidesRoomAboveTheSpawnPointAndTheProxyFollowsItsHead()
+        {
+            GameObject root = AppRoots.BuildExplore();
+            root.SetActive(true);
+            EngineLoop.Run(5);
+            var controller = root.GetComponentInChildren<VRPlayerController>();
+            EchoExplore.SetSessionType(ExploreSessionType.TEAM);
+            LoopbackServer.AddRemoteRoom("EchoRoom_1", new RoomOptions
+            {
+                MaxPlayers = 4, CustomRoomProperties = new Hashtable { ["DatabaseCredentials"] = Shared.Api.EncryptionUtility.EncryptString("{}") }
+            });
+
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Assert.True(EngineLoop.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.JoinedLobby, 20));
+            PhotonNetwork.JoinRoom("EchoRoom_1");
+            Assert.True(EngineLoop.RunUntil(() => controller.Proxy is PlayerProxyBehaviour, 20));
+
+            Assert.Equal(new Vector3(0f, VRPlayerController.REQUIRED_VERTICAL_OFFSET, 0f), controller.transform.position);
+            controller.PlayerCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            EngineLoop.Step();
+            Assert.Equal(controller.PlayerCamera.transform.position, ((PlayerProxyBehaviour)controller.Proxy).Head.position);
+        }
     }
 }

@@ -123,7 +123,7 @@ namespace Echo.Tests.Player
             return (zone, item);
         }
 
-        [Fact(Skip = "Waits for TaggedGameObjects to look at the active tagged objects first: in VR mode it hands the spawn system the inactive desktop player")]
+        [Fact]
         public void VRPlayerSpawnsItsProxyInTheGuidesRoomAboveTheSpawnPointAndTheProxyFollowsItsHead()
         {
             GameObject root = AppRoots.BuildExplore();

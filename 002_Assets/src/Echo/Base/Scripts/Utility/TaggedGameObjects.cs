@@ -5,8 +5,8 @@ using UnityEngine;
 namespace Echo.Shared
 {
     /// <summary>
-    /// Looks up components on the GameObjects that carry one tag (active or not): the AI characters ("AI"),
-    /// the player ("Player") and the app's data providers ("Provider").
+    /// Looks up components on the GameObjects that carry one tag, the active ones first, then the inactive ones:
+    /// the AI characters ("AI"), the player ("Player") and the app's data providers ("Provider").
     /// </summary>
     public static class TaggedGameObjects
     {
@@ -48,7 +48,8 @@ namespace Echo.Shared
             return Object.FindObjectsByType<Transform>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude,
                     FindObjectsSortMode.None)
                 .Where(t => t.CompareTag(tag))
-                .Select(t => t.gameObject);
+                .Select(t => t.gameObject)
+                .OrderBy(go => go.activeInHierarchy ? 0 : 1);
         }
 
         private static T Get<T>(string tag, bool includeInactive)

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CrazyMinnow.SALSA;
 using Cysharp.Threading.Tasks;
 using Echo.AI;
+using Echo.Example;
 using Echo.Generated;
 using Echo.Scenario;
 using Echo.Shared;
@@ -55,7 +56,8 @@ namespace Echo.Tests.AI
 
         private void BuildScene()
         {
-            GameObject app = BuildApp(EchoAppType.EXPLORE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            GameObject app = Start(AppRoots.BuildExplore());
+            app.transform.Find("AI").gameObject.SetActive(false); // the standalone character scene below has its own
             var authentication = app.GetComponent<AuthenticationSystem>();
             SignIn(authentication, ANNA_TOKEN);
             _user = authentication.currentUser;

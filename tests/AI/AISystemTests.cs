@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Echo.AI;
+using Echo.Example;
 using Echo.Scenario;
 using OpenAI.Assistants;
 using UnityEngine;
@@ -17,12 +18,11 @@ namespace Echo.Tests.AI
 
         private void StartAISystem()
         {
-            GameObject app = BuildApp(EchoAppType.EXPLORE, typeof(ConnectionSystem), typeof(AuthenticationSystem),
-                typeof(CacheSystem), typeof(AISystem));
+            GameObject app = Start(AppRoots.BuildExplore());
             var authentication = app.GetComponent<AuthenticationSystem>();
             SignIn(authentication, ANNA_TOKEN);
             _user = authentication.currentUser;
-            _ai = app.GetComponent<AISystem>();
+            _ai = app.GetComponentInChildren<AISystem>();
             var settings = ScriptableObject.CreateInstance<AssistantSettings>();
             settings.instructions = new List<string> { "Keep your answers short." };
             Set(_ai, "_baseAssistantSettings", settings);

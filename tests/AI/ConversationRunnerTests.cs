@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Echo.AI;
+using Echo.Example;
 using Echo.Scenario;
 using OpenAI.Assistants;
 using OpenAI.Audio;
@@ -21,11 +22,11 @@ namespace Echo.Tests.AI
 
         private void StartCharacter()
         {
-            GameObject app = BuildApp(EchoAppType.EXPLORE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(AISystem));
+            GameObject app = Start(AppRoots.BuildExplore());
             var authentication = app.GetComponent<AuthenticationSystem>();
             SignIn(authentication, ANNA_TOKEN);
             _user = authentication.currentUser;
-            _ai = app.GetComponent<AISystem>();
+            _ai = app.GetComponentInChildren<AISystem>();
             var settings = ScriptableObject.CreateInstance<AssistantSettings>();
             settings.instructions = new List<string>();
             Set(_ai, "_baseAssistantSettings", settings);

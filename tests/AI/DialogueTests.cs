@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
+using Echo.Example;
 using Echo.Shared.AI;
 using Newtonsoft.Json.Linq;
 using OpenAI;
@@ -32,7 +33,7 @@ namespace Echo.Tests.AI
         [Fact]
         public void TextAndSpeechDialoguesStreamTheCharacterReplyToItsReceivers()
         {
-            GameObject app = BuildApp(EchoAppType.EXPLORE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            GameObject app = Start(AppRoots.BuildExplore());
             SignIn(app.GetComponent<AuthenticationSystem>(), ANNA_TOKEN);
             UserInOrganization user = app.GetComponent<AuthenticationSystem>().currentUser;
             var configuration = ScriptableObject.CreateInstance<OpenAIConfiguration>();

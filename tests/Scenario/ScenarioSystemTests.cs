@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Linq;
+using Echo.Example;
 using Echo.Scenario;
 using Echo.Scenario.Progress;
 using Echo.Shared.Api;
@@ -15,9 +16,11 @@ namespace Echo.Tests.Scenario
         private ScenarioSystem _scenarios;
         private UserInOrganization _user;
 
+        private GameObject _app;
+
         private void SignInAs(string token)
         {
-            GameObject app = BuildApp(EchoAppType.EXPLORE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(CacheSystem), typeof(ScenarioSystem));
+            GameObject app = _app ??= Start(AppRoots.BuildCreate());
             SignIn(app.GetComponent<AuthenticationSystem>(), token);
             _user = app.GetComponent<AuthenticationSystem>().currentUser;
             _scenarios = app.GetComponent<ScenarioSystem>();

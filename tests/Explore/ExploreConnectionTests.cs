@@ -1,5 +1,4 @@
 using Echo.Auth;
-using Echo.Example;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
@@ -14,8 +13,7 @@ namespace Echo.Tests
         [Fact]
         public void CloudConnectionNamesThePlayerAfterTheUserAndReportsSuccessAfterItsDelay()
         {
-            AppRoots.BuildExplore().SetActive(true);
-            EngineLoop.Run(5);
+            StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
 
             var go = new GameObject("[Cloud]");
@@ -44,9 +42,7 @@ namespace Echo.Tests
         [Fact]
         public void TeamSessionStatusShowsTheConnectionStateAndBackLeavesTheSession()
         {
-            GameObject app = AppRoots.BuildExplore();
-            app.SetActive(true);
-            EngineLoop.Run(5);
+            GameObject app = StartExplore();
             ExploreMenuManager menu = ExploreMenu(app, out ExploreMenuPage[] pages, out Auth0LoginManager login, "[Cloud]", "[Team]");
             var status = pages[1].gameObject.AddComponent<ExploreTeamSessionStatusUI>();
             Set(pages[1].gameObject.AddComponent<ExploreTeamSessionPageDecorator>(), "_statusUI", status);

@@ -1,4 +1,3 @@
-using Echo.Example;
 using Echo.Scenario;
 using Echo.Shared.Api;
 using TMPro;
@@ -13,13 +12,12 @@ namespace Echo.Tests
         [Fact]
         public void LogbookListsTheUsersPlaythroughsAndMailsOne()
         {
-            AppRoots.BuildExplore().SetActive(true);
-            EngineLoop.Run(5);
+            StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
             DataRequestUpdate<ScenarioData>? update = null;
             UserInOrganization user = EchoExplore.authentication.currentUser;
             EchoExplore.scenario.DownloadScenarios(user, ScenarioDownloadOptions.ForUser(user), u => update = u);
-            Assert.True(EngineLoop.RunUntil(() => update?.IsDone == true, 500));
+            Assert.True(WaitForBackend(() => update?.IsDone == true));
 
             var menuObject = new GameObject("Menu");
             menuObject.SetActive(false);
@@ -37,7 +35,7 @@ namespace Echo.Tests
             page.SetActive(true);
 
             Assert.Equal("No sessions yet", listObject.transform.GetChild(0).GetComponent<TMP_Text>().text);
-            Assert.True(EngineLoop.RunUntil(() => listObject.transform.GetChild(0).GetComponent<LogbookListEntry>() != null, 500));
+            Assert.True(WaitForBackend(() => listObject.transform.GetChild(0).GetComponent<LogbookListEntry>() != null));
             EngineLoop.Run(1);
             Assert.Equal(3, listObject.transform.childCount);
             var row = listObject.transform.GetChild(0).GetComponent<LogbookListEntry>();
@@ -45,7 +43,7 @@ namespace Echo.Tests
             Assert.Equal("00:12:34", Text(row, "_logbookEntryDuration"));
 
             row.MailSessionData();
-            Assert.True(EngineLoop.RunUntil(() => menu.defaultPopup.IsOpened, 500));
+            Assert.True(WaitForBackend(() => menu.defaultPopup.IsOpened));
             Assert.True(EngineLoop.RunUntil(() => Text(menu.defaultPopup, "popupText") == "The session is in your mailbox", 50));
             Assert.False(Get<GameObject>(menu.defaultPopup, "cancelButton").activeSelf);
         }

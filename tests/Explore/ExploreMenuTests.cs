@@ -1,5 +1,4 @@
 using Echo.Auth;
-using Echo.Example;
 using UnityEngine;
 using Xunit;
 using static Echo.Tests.ExploreTestKit;
@@ -20,9 +19,7 @@ namespace Echo.Tests
 
         public ExploreMenuTests()
         {
-            _app = AppRoots.BuildExplore();
-            _app.SetActive(true);
-            EngineLoop.Run(5);
+            _app = StartExplore();
 
             Set(_app.GetComponentInChildren<UserActivityManager>(), "_inactiveTimeThreshold", 1f);
             _menu = ExploreMenu(_app, out _pages, out _loginManager, "[Login]", "[Scenarios]", "[Account]");
@@ -100,7 +97,7 @@ namespace Echo.Tests
             _menu.GetOrganisationLogoImage();
 
             var image = _logo.GetComponent<UnityEngine.UI.Image>();
-            Assert.True(EngineLoop.RunUntil(() => image.sprite != null, 200));
+            Assert.True(WaitForBackend(() => image.sprite != null));
             Assert.True(image.enabled);
             Assert.Equal(4, image.sprite.texture.width);
         }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Echo.Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -21,12 +20,11 @@ namespace Echo.Tests
 
         public ExploreScenarioListTests()
         {
-            AppRoots.BuildExplore().SetActive(true);
-            EngineLoop.Run(5);
+            StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
             bool modelsLoaded = false;
             EchoExplore.models.DownloadModels(EchoExplore.authentication.currentUser, callback: result => modelsLoaded = result.success);
-            Assert.True(EngineLoop.RunUntil(() => modelsLoaded, 500));
+            Assert.True(WaitForBackend(() => modelsLoaded));
 
             var page = new GameObject("[Scenarios]");
             page.SetActive(false);
@@ -99,7 +97,7 @@ namespace Echo.Tests
             _manager.ReloadScenarioList();
             Assert.False(_refreshButton.interactable);
             Assert.Equal("Loading scenarios", EmptyTileTexts()[0]);
-            Assert.True(EngineLoop.RunUntil(() => _refreshButton.interactable, 500));
+            Assert.True(WaitForBackend(() => _refreshButton.interactable));
             EngineLoop.Run(30);
         }
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using Echo.Auth;
-using Echo.Example;
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared.Api;
@@ -33,9 +32,7 @@ namespace Echo.Tests
 
         public ExploreSessionTests()
         {
-            GameObject app = AppRoots.BuildExplore();
-            app.SetActive(true);
-            EngineLoop.Run(5);
+            GameObject app = StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
             UserInOrganization user = EchoExplore.authentication.currentUser;
             DataRequestUpdate<ScenarioData>? scenarios = null;
@@ -43,7 +40,7 @@ namespace Echo.Tests
             EchoExplore.scenario.DownloadScenarios(user, ScenarioDownloadOptions.ForUser(user), u => scenarios = u);
             EchoExplore.models.DownloadModels(user, callback: r => models = r.success);
             EchoExplore.interactables.DownloadInteractables(user, callback: r => interactables = r.success);
-            Assert.True(EngineLoop.RunUntil(() => scenarios?.IsDone == true && models && interactables, 500));
+            Assert.True(WaitForBackend(() => scenarios?.IsDone == true && models && interactables));
 
             SceneManager.SetActiveScene(SceneManager.GetSceneByName(EchoExplore.SCENE_NAME));
             _menu = ExploreMenu(app, out _pages, out _loginManager, "[Scenarios]", "[LoadingScreen]", "[Session]", "[Login]", "[Conversation]");

@@ -1,5 +1,4 @@
 using System.Linq;
-using Echo.Example;
 using Echo.Scenario;
 using Echo.Shared.Api;
 using TMPro;
@@ -23,8 +22,7 @@ namespace Echo.Tests
 
         public ExploreSettingsTests()
         {
-            AppRoots.BuildExplore().SetActive(true);
-            EngineLoop.Run(5);
+            StartExplore();
 
             _page = new GameObject("[Settings]");
             _page.SetActive(false);
@@ -91,7 +89,7 @@ namespace Echo.Tests
             UserInOrganization user = EchoExplore.authentication.currentUser;
             DataRequestUpdate<ScenarioData>? update = null;
             EchoExplore.scenario.DownloadScenarios(user, ScenarioDownloadOptions.ForUser(user), u => update = u);
-            Assert.True(EngineLoop.RunUntil(() => update?.IsDone == true, 500));
+            Assert.True(WaitForBackend(() => update?.IsDone == true));
             EchoExplore.scenario.LoadAndSaveScenariosFromDownloadedJson(user);
             Assert.True(EchoExplore.caching.FileExists(user, "Scenario.cache"));
             PlayerPrefs.SetString("username", "anna");

@@ -49,6 +49,32 @@ namespace Echo.Tests
             }
         }
 
+        /// <summary>The Explore app as the start builds it, started (in VR); stale static-event handlers of earlier runs dropped first.</summary>
+        public static GameObject StartExplore()
+        {
+            DropHandlersOfDestroyedObjects(typeof(EchoExplore));
+            GameObject app = Echo.Example.AppRoots.BuildExplore();
+            app.SetActive(true);
+            EngineLoop.Run(5);
+            return app;
+        }
+
+        /// <summary>
+        /// Steps the player loop until the condition holds, giving the backend stand-in's HTTP answers real time (up to ten
+        /// seconds): the loop's frames pass much faster than a request.
+        /// </summary>
+        public static bool WaitForBackend(System.Func<bool> condition)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < System.TimeSpan.FromSeconds(10))
+            {
+                EngineLoop.Step();
+                System.Threading.Thread.Sleep(1);
+            }
+
+            return condition();
+        }
+
         public static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
 
         public static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);

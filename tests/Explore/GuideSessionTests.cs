@@ -20,9 +20,12 @@ namespace Echo.Tests
         private static void Run(ContentLoadOperation operation)
         {
             bool finished = false;
+            string failure = null;
             operation.Finished += () => finished = true;
+            operation.Failed += reason => failure = reason;
             operation.Start();
-            Assert.True(EngineLoop.RunUntil(() => finished, 3000));
+            Assert.True(WaitForBackend(() => finished || failure != null), "the operation neither finished nor failed");
+            Assert.Null(failure);
         }
 
         public GuideSessionTests()

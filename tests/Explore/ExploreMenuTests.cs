@@ -131,6 +131,19 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void InVRTheScreenFadesThroughTheHeadsetFader()
+        {
+            ScreenFader fade = EchoExplore.screen.Fade;
+            Assert.IsType<VRScreenFader>(fade);
+
+            fade.SetFadeDirectly(1f);
+            Assert.False(fade.IsFadedIn);
+            fade.FadeScreen(true);
+            EngineLoop.Run(100);
+            Assert.True(fade.IsFadedIn);
+        }
+
+        [Fact]
         public void InVRBackAndQuitActWithoutAPopup()
         {
             bool returnedHome = false;

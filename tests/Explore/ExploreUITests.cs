@@ -277,6 +277,29 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void RefreshFeedbackSpinsItsIconAndHoldsTheButtonUntilDone()
+        {
+            var go = new GameObject("Refresh");
+            go.SetActive(false);
+            var feedback = go.AddComponent<Echo.UI.OscillatingRotationApplier>();
+            var icon = new GameObject("Icon").transform;
+            var button = go.AddComponent<Button>();
+            Set(feedback, "_target", icon);
+            Set(feedback, "_button", button);
+            Set(feedback, "_disableButtonOnFeedback", true);
+            go.SetActive(true);
+
+            feedback.Enable(true);
+            EngineLoop.Run(10);
+            Assert.False(button.interactable);
+            Assert.NotEqual(0f, icon.eulerAngles.z);
+
+            feedback.Enable(false);
+            Assert.True(button.interactable);
+            Assert.Equal(0f, icon.eulerAngles.z);
+        }
+
+        [Fact]
         public void BillboardTurnsTowardsTheMainCameraAroundTheLockedAxis()
         {
             var cameraObject = new GameObject("Camera") { tag = "MainCamera" };

@@ -40,7 +40,7 @@ namespace Echo.Tests
         }
 
         /// <summary>The editor page under a Create menu with its popup, holding the node editor and the data entry catalogue.</summary>
-        protected static ScenarioEditorUIManager BuildEditor(string scenarioIdentifier)
+        protected static ScenarioEditorUIManager BuildEditor(string scenarioIdentifier, bool withLibrary = false)
         {
             EchoCreate.scenarios.SetSelectedScenario(EchoCreate.scenarios.GetLoadedScenarios().First(s => s.scenarioIdentifier == scenarioIdentifier));
 
@@ -79,9 +79,70 @@ namespace Echo.Tests
 
             Set(editor, "_createNodeEditor", nodeEditor);
             Set(editor, "_dataEntryManager", entries);
+            if (withLibrary)
+            {
+                Set(editor, "_libraryUIManager", BuildLibrary(page, editor));
+            }
+
             menuObject.SetActive(true);
             EngineLoop.Run(1);
             return editor;
+        }
+
+        /// <summary>The library side panel: its browser starts hidden, with its rows and empty rows as prefabs.</summary>
+        private static CreateLibraryUIManager BuildLibrary(GameObject page, ScenarioEditorUIManager editor)
+        {
+            var library = UI<CreateLibraryUIManager>(page, "Library");
+            var browser = UI<CreateLibraryBrowser>(library.gameObject, "Browser");
+            browser.gameObject.SetActive(false);
+            var scrollView = UI<ScrollRect>(browser.gameObject, "Scroll View");
+            scrollView.viewport = UI<RectTransform>(scrollView.gameObject, "Viewport");
+            scrollView.content = UI<VerticalLayoutGroup>(scrollView.viewport.gameObject, "Content").GetComponent<RectTransform>();
+            var imageSearch = UI<RawImage>(page, "Image Search").gameObject.AddComponent<ImageSearch>();
+            imageSearch.gameObject.SetActive(false);
+            Set(imageSearch, "_image", imageSearch.GetComponent<RawImage>());
+
+            var groupRow = Prefab<InteractableGroupListEntry>("Group Row");
+            Set(groupRow, "_title", UI<TextMeshProUGUI>(groupRow.gameObject, "Title"));
+            Set(groupRow, "_folderIcon", UI<Image>(groupRow.gameObject, "Folder").gameObject);
+            Set(groupRow, "_button", groupRow.gameObject.AddComponent<Button>());
+            var libraryRow = Prefab<DraggableLibraryListEntry>("Library Row");
+            Set(libraryRow, "_layoutElement", libraryRow.gameObject.AddComponent<LayoutElement>());
+            Set(libraryRow, "_title", UI<TextMeshProUGUI>(libraryRow.gameObject, "Title"));
+            var thumbnail = UI<RawImage>(libraryRow.gameObject, "Thumbnail");
+            Set(libraryRow, "_thumbnail", thumbnail);
+            Set(libraryRow, "_draggableThumbnail", thumbnail.gameObject.AddComponent<DraggableThumbnail>());
+            Set(libraryRow, "_toggle", libraryRow.gameObject.AddComponent<Toggle>());
+            var emptyRow = Prefab<EmptyLibraryListEntry>("Empty Row");
+            Set(emptyRow, "_layoutElement", emptyRow.gameObject.AddComponent<LayoutElement>());
+
+            Set(browser, "_interactableGroupListEntryPrefab", groupRow.gameObject);
+            Set(browser, "_libraryListEntryPrefab", libraryRow.gameObject);
+            Set(browser, "_emptyLibraryListEntryPrefab", emptyRow.gameObject);
+            Set(browser, "_navigationSection", UI<RectTransform>(browser.gameObject, "Navigation").gameObject);
+            Set(browser, "_selectedInteractableGroupTitle", UI<TextMeshProUGUI>(browser.gameObject, "Group Title"));
+            Set(browser, "_scrollView", scrollView);
+            Set(browser, "_optionsSection", UI<RectTransform>(browser.gameObject, "Options").gameObject);
+            Set(browser, "_searchBar", UI<RectTransform>(browser.gameObject, "Search").gameObject);
+            Set(browser, "_imageSearchToggle", UI<Toggle>(browser.gameObject, "Image Search Toggle"));
+            Set(browser, "_libraryUIManager", library);
+            Set(browser, "_scenarioEditorUIManager", editor);
+            Set(browser, "_imageSearch", imageSearch);
+
+            GameObject interactablePage = UI<RectTransform>(library.gameObject, "Interactable Page").gameObject;
+            interactablePage.SetActive(false);
+            Set(library, "_noSelectionPage", UI<RectTransform>(library.gameObject, "No Selection").gameObject);
+            Set(library, "_browser", browser);
+            Set(library, "_InteractablePage", interactablePage.AddComponent<CreateInteractableInformationPage>());
+            return library;
+        }
+
+        private static T Prefab<T>(string name) where T : Component
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            prefab.AddComponent<RectTransform>();
+            return prefab.AddComponent<T>();
         }
 
         protected static Popup BuildPopup(GameObject parent)

@@ -19,6 +19,7 @@ namespace Echo.Tests
         /// <summary>The simulation scenario whose creation data places the patient monitor at 100,-50.</summary>
         protected const string SIMULATION = "b605869decac46509c8818cadf22b873";
         protected const string MONITOR = "1e5612a862e744bea2445a9716ddae31";
+        protected const string PUMP = "85f0816a489347aea068befc0b9b55e2";
 
         protected static void StartCreateWithOrganisationData()
         {

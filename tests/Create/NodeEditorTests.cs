@@ -1,6 +1,7 @@
 using System.Linq;
 using Echo.Create.UI;
 using Echo.Scenario;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
@@ -63,6 +64,24 @@ namespace Echo.Tests
             nodeEditor.ZoomGridOut();
             EngineLoop.Run(20);
             Assert.Equal(0.9f, grid.localScale.x, 3);
+        }
+
+        [Fact]
+        public void SavingUploadsTheScenarioAndItsLayout()
+        {
+            StartCreateWithOrganisationData();
+            ScenarioEditorUIManager editor = BuildEditor(SIMULATION);
+            DropOnGrid(editor.NodeEditor, editor.DataEntries.GetDataEntry(PUMP), new Vector2(250f, 100f));
+
+            editor.SaveScenario();
+            editor.MenuManager.defaultPopup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => !editor.NodeEditor.builder.HasChanges, 1000));
+
+            JObject organization = (JObject)Backend.Snapshot()["organizations"][0];
+            JToken scenario = organization["scenarios"].First(s => (string)s["scenarioIdentifier"] == SIMULATION);
+            Assert.Contains(scenario["scenarioContent"]["interactables"], i => (string)i["interactableIdentifier"] == PUMP);
+            JToken layout = organization["creationData"].First(c => (string)c["scenarioIdentifier"] == SIMULATION);
+            Assert.Equal(2, layout["scenarioContent"]["interactables"].Count());
         }
     }
 }

@@ -146,7 +146,7 @@ namespace Echo.Tests
             return prefab.AddComponent<T>();
         }
 
-        protected static Popup BuildPopup(GameObject parent)
+        internal static Popup BuildPopup(GameObject parent)
         {
             var popup = UI<CanvasGroup>(parent, "Popup").gameObject.AddComponent<Popup>();
             Set(popup, "titleText", UI<TextMeshProUGUI>(popup.gameObject, "Title"));

@@ -102,5 +102,51 @@ namespace Echo.Tests
             Assert.Equal(LoginState.stateError, login.LoginState);
             Assert.Equal("This account has no access role for CREATE", SomethingWentWrong.text);
         }
+
+        private Auth0LoginManager SignedInWithStoredSession(GameObject app)
+        {
+            new PlayerPrefsCredentialsManager(null, "echo-create-desktop").SaveCredentials(new AccessTokenResponse { AccessToken = ANNA_TOKEN, ExpiresIn = 3600 }, "openid");
+            Auth0LoginManager login = BuildLogin();
+            login.StartLoginFlow();
+            Assert.True(EngineLoop.RunUntil(() => login.LoginState == LoginState.stateLoggedIn, 1000));
+            return login;
+        }
+
+        [Fact]
+        public void TheCreateLogoutPromptLogsOutOnlyOnceConfirmed()
+        {
+            Auth0LoginManager login = SignedInWithStoredSession(BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem)));
+            var menu = new GameObject("Create Menu").AddComponent<CreateMenuManager>();
+            menu.defaultPopup = CreateEditorTestBase.BuildPopup(menu.gameObject);
+            var prompt = menu.gameObject.AddComponent<Echo.Create.UI.CreateLoginUIManager>();
+            Set(prompt, "_menuManager", menu);
+            Set(prompt, "_auth0LoginManager", login);
+            bool left = false;
+
+            prompt.LogoutWithAction(() => left = true);
+            Assert.Equal(LoginState.stateLoggedIn, login.LoginState);
+            menu.defaultPopup.Confirm();
+
+            Assert.True(left);
+            Assert.Equal(LoginState.stateLoggedOut, login.LoginState);
+        }
+
+        [Fact]
+        public void InVRTheExploreLogoutLeavesWithoutAPrompt()
+        {
+            GameObject explore = Start(Echo.Example.AppRoots.BuildExplore());
+            Auth0LoginManager login = SignedInWithStoredSession(explore);
+            var menu = new GameObject("Explore Menu").AddComponent<ExploreMenuManager>();
+            menu.defaultPopup = CreateEditorTestBase.BuildPopup(menu.gameObject);
+            var prompt = menu.gameObject.AddComponent<Echo.UI.ExploreLoginUIManager>();
+            Set(prompt, "_menuManager", menu);
+            Set(prompt, "_auth0LoginManager", login);
+
+            prompt.LogoutWithPageTransitionPrompt("[Login]");
+
+            Assert.Equal(ExploreMode.VR, EchoExplore.CurrentExploreMode);
+            Assert.Equal(LoginState.stateLoggedOut, login.LoginState);
+            Assert.False(menu.defaultPopup.IsOpened);
+        }
     }
 }

@@ -136,8 +136,13 @@ namespace Echo.Tests
         {
             GameObject explore = Start(Echo.Example.AppRoots.BuildExplore());
             Auth0LoginManager login = SignedInWithStoredSession(explore);
-            var menu = new GameObject("Explore Menu").AddComponent<ExploreMenuManager>();
-            menu.defaultPopup = CreateEditorTestBase.BuildPopup(menu.gameObject);
+            var menuObject = new GameObject("Explore Menu");
+            menuObject.SetActive(false);
+            var menu = menuObject.AddComponent<ExploreMenuManager>();
+            menu.defaultPopup = CreateEditorTestBase.BuildPopup(menuObject);
+            Set(menu, "_activityManager", ScriptableObject.CreateInstance<ScriptableGameObject>());
+            Set(menu, "_loginManager", login);
+            menuObject.SetActive(true);
             var prompt = menu.gameObject.AddComponent<Echo.UI.ExploreLoginUIManager>();
             Set(prompt, "_menuManager", menu);
             Set(prompt, "_auth0LoginManager", login);

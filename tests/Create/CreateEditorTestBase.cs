@@ -32,7 +32,10 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => finished, 3000));
         }
 
-        protected static T UI<T>(GameObject parent, string name) where T : Component
+        protected static T UI<T>(GameObject parent, string name) where T : Component => Element<T>(parent, name);
+
+        /// <summary>A UI element: a child with a RectTransform and the given component.</summary>
+        internal static T Element<T>(GameObject parent, string name) where T : Component
         {
             var element = new GameObject(name);
             element.transform.SetParent(parent.transform, false);

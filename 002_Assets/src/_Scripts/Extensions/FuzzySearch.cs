@@ -14,7 +14,7 @@ namespace Echo
 
         /// <summary>
         /// Returns the objects whose names match the query, best match first: names that contain the query
-        /// (earliest occurrence first), then names with a word within <paramref name="maxDistance"/> edits of it.
+        /// (earliest occurrence first), then names whose whole or one of whose words is within <paramref name="maxDistance"/> edits of it.
         /// </summary>
         /// <param name="objects">The objects to search by name.</param>
         /// <param name="query">The search text; case is ignored.</param>
@@ -65,10 +65,11 @@ namespace Echo
             return found.Select(gameObject => components.First(component => component.gameObject == gameObject)).ToArray();
         }
 
+        /// <summary>The fewest edits between the query and the whole name or one of its words.</summary>
         private static int GetWordDistance(string name, string query, SearchType searchType)
         {
             int best = int.MaxValue;
-            foreach (string word in name.Split(WordSeparators, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string word in name.Split(WordSeparators, StringSplitOptions.RemoveEmptyEntries).Append(name))
             {
                 string compared = searchType == SearchType.AutoComplete && word.Length > query.Length
                     ? word.Substring(0, query.Length)

@@ -185,7 +185,7 @@ namespace Echo.Create.UI
             }
 
             _modeOpenedIn = ScenarioWizardMode.EDIT;
-            _scenarioData = entry.data.DeepCopy();
+            _scenarioData = entry.data;
             ScenarioContent data = _scenarioData.scenarioContent;
             ScenarioMetaData meta = data.meta;
             meta.interactionType = "conversational";

@@ -39,7 +39,7 @@ namespace Echo.My.UI
 
         void OnEnable()
         {
-            ReloadScenarioList();
+            StartCoroutine(ReloadScenarioListRoutine());
         }
 
         public void SetSelectedScenario(MyEchoScenarioListEntry entry)
@@ -77,11 +77,19 @@ namespace Echo.My.UI
         {
             popup.Close();
             _selectedScenario = null;
-            ReloadScenarioList();
+            StartCoroutine(ReloadScenarioListRoutine());
         }
 
-        private void ReloadScenarioList()
+        /// <summary>
+        /// Downloads the user's scenarios, showing the loading tiles meanwhile, and lists them.
+        /// </summary>
+        private IEnumerator ReloadScenarioListRoutine()
         {
+            _scenarioTileList.SetLoadingStyle();
+
+            UserInOrganization user = MyEcho.authentication.currentUser;
+            yield return MyEcho.scenarios.DownloadScenariosRoutine(user, ScenarioDownloadOptions.ForUser(user));
+
             LoadScenarioEntries();
             _scenarioTileList.FillScenarioList();
         }

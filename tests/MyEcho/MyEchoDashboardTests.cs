@@ -1,0 +1,80 @@
+using System.Linq;
+using Echo.Example;
+using Echo.My.UI;
+using Echo.Networking;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Echo.Tests
+{
+    public class MyEchoDashboardTests : BackendTestBase
+    {
+        private const string CHRIS_TOKEN = "individual.chris.b81e6f2a0c974d53";
+
+        private static T UI<T>(GameObject parent, string name) where T : Component => CreateEditorTestBase.Element<T>(parent, name);
+
+        private static GameObject Prefab<T>(System.Action<T> addParts) where T : Component
+        {
+            var prefab = new GameObject(typeof(T).Name);
+            prefab.SetActive(false);
+            prefab.AddComponent<RectTransform>();
+            addParts(prefab.AddComponent<T>());
+            return prefab;
+        }
+
+        private static MyEchoDashboardUIManager BuildDashboard()
+        {
+            var menuObject = new GameObject("MyEcho Menu");
+            menuObject.SetActive(false);
+            var menu = menuObject.AddComponent<MyEchoMenuManager>();
+            menu.defaultPopup = CreateEditorTestBase.BuildPopup(menuObject);
+            var tiles = UI<MyEchoScenarioTileList>(menuObject, "Scenario Tiles");
+            var scrollView = UI<ScrollRect>(tiles.gameObject, "Scroll View");
+            scrollView.content = UI<RectTransform>(scrollView.gameObject, "Content");
+            Set(tiles, "_scenarioScrollview", scrollView);
+            Set(tiles, "_searchInputField", UI<TMP_InputField>(tiles.gameObject, "Search"));
+            Set(tiles, "_sortDropdown", UI<TMP_Dropdown>(tiles.gameObject, "Sort"));
+            Set(tiles, "_scenarioTileObject", Prefab<MyEchoScenarioListEntry>(tile =>
+            {
+                Set(tile, "_scenarioModelImage", UI<Image>(tile.gameObject, "Model"));
+                Set(tile, "_scenarioCharacterImage", UI<Image>(tile.gameObject, "Character"));
+                Set(tile, "_scenarioCharacterNameText", UI<TextMeshProUGUI>(tile.gameObject, "Name"));
+                Set(tile, "_scenarioSummaryText", UI<TextMeshProUGUI>(tile.gameObject, "Summary"));
+                Set(tile, "_buttons", UI<RectTransform>(tile.gameObject, "Buttons").gameObject);
+            }));
+            Set(tiles, "_emptyScenarioTileObject", Prefab<EmptyScenarioTile>(tile => Set(tile, "_tileText", tile.gameObject.AddComponent<TextMeshProUGUI>())));
+            var dashboard = UI<MyEchoDashboardUIManager>(menuObject, "Dashboard");
+            Set(dashboard, "_scenarioTileList", tiles);
+            Set(tiles, "_dashboardManager", dashboard);
+            Set(menu, "_dashboard", dashboard);
+            menuObject.SetActive(true);
+            return dashboard;
+        }
+
+        [Fact]
+        public void TheDashboardListsTheUsersConversationsAndDeletesOneOnConfirmation()
+        {
+            Start(AppRoots.BuildMyEcho());
+            SignIn(MyEcho.authentication, CHRIS_TOKEN);
+            ContentLoadOperation download = MyEcho.content.DownloadOrganisationData(MyEcho.authentication.currentUser);
+            bool downloaded = false;
+            download.Finished += () => downloaded = true;
+            download.Start();
+            Assert.True(EngineLoop.RunUntil(() => downloaded, 3000));
+
+            MyEchoDashboardUIManager dashboard = BuildDashboard();
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
+            MyEchoScenarioListEntry tile = Assert.Single(dashboard.GetComponentInParent<MyEchoMenuManager>().GetComponentsInChildren<MyEchoScenarioListEntry>());
+            Assert.Equal("Job interview practice", tile.name);
+
+            tile.DeleteScenario();
+            dashboard.GetComponentInParent<MyEchoMenuManager>().defaultPopup.Confirm();
+
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 0, 1000));
+            Assert.Empty(dashboard.GetComponentInParent<MyEchoMenuManager>().GetComponentsInChildren<MyEchoScenarioListEntry>());
+            Assert.Empty(Backend.Snapshot()["organizations"][1]["scenarios"]);
+        }
+    }
+}

@@ -48,24 +48,6 @@ namespace Echo.Tests
         }
 
         /// <summary>
-        /// An app root with only the given systems, for the tests that are not yet on the start's roots.
-        /// </summary>
-        protected static GameObject BuildApp(EchoAppType appType, params Type[] systems)
-        {
-            TestApp.Type = appType;
-            var root = new GameObject("App");
-            root.SetActive(false);
-            root.AddComponent<TestApp>();
-            foreach (Type system in systems)
-            {
-                root.AddComponent(system);
-            }
-
-            root.SetActive(true);
-            return root;
-        }
-
-        /// <summary>
         /// Signs in as Auth0 would hand the user over, and stores the user and its organisation.
         /// </summary>
         protected static string SignIn(AuthenticationSystem authentication, string token)
@@ -91,13 +73,6 @@ namespace Echo.Tests
             }
 
             throw new MissingFieldException(target.GetType().Name, field);
-        }
-
-        private class TestApp : EchoApp
-        {
-            public static EchoAppType Type;
-
-            protected override EchoAppType AppType => Type;
         }
     }
 }

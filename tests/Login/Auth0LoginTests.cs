@@ -3,6 +3,7 @@ using System.Net.Http;
 using Auth0.Api.Credentials;
 using Auth0.AuthenticationApi.Models;
 using Echo.Auth;
+using Echo.Example;
 using Echo.Guide.Auth;
 using Echo.Platform;
 using OpenUtility.Data;
@@ -51,7 +52,7 @@ namespace Echo.Tests
         [Fact]
         public void TheDeviceCodeSignsTheUserInWithTheOrganisation()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            GameObject app = Start(AppRoots.BuildCreate());
             var authentication = app.GetComponent<AuthenticationSystem>();
             Auth0LoginManager login = BuildLogin();
 
@@ -69,7 +70,7 @@ namespace Echo.Tests
         [Fact]
         public void AStoredSessionIsRestoredAndLoggingOutEndsIt()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            GameObject app = Start(AppRoots.BuildCreate());
             var authentication = app.GetComponent<AuthenticationSystem>();
             var storedSession = new PlayerPrefsCredentialsManager(null, "echo-create-desktop");
             storedSession.SaveCredentials(new AccessTokenResponse { AccessToken = ANNA_TOKEN, IdToken = "id", ExpiresIn = 3600 }, "openid profile email offline_access");
@@ -90,7 +91,7 @@ namespace Echo.Tests
         [Fact]
         public void ASessionWithoutTheAppsRoleEndsInTheErrorState()
         {
-            BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            Start(AppRoots.BuildCreate());
             new PlayerPrefsCredentialsManager(null, "echo-create-desktop").SaveCredentials(new AccessTokenResponse { AccessToken = BRAM_TOKEN, ExpiresIn = 3600 }, "openid");
             Auth0LoginManager login = BuildLogin();
             bool failed = false;
@@ -115,7 +116,7 @@ namespace Echo.Tests
         [Fact]
         public void TheCreateLogoutPromptLogsOutOnlyOnceConfirmed()
         {
-            Auth0LoginManager login = SignedInWithStoredSession(BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem)));
+            Auth0LoginManager login = SignedInWithStoredSession(Start(AppRoots.BuildCreate()));
             var menu = new GameObject("Create Menu").AddComponent<CreateMenuManager>();
             menu.defaultPopup = CreateEditorTestBase.BuildPopup(menu.gameObject);
             var prompt = menu.gameObject.AddComponent<Echo.Create.UI.CreateLoginUIManager>();
@@ -134,7 +135,7 @@ namespace Echo.Tests
         [Fact]
         public void InVRTheExploreLogoutLeavesWithoutAPrompt()
         {
-            GameObject explore = Start(Echo.Example.AppRoots.BuildExplore());
+            GameObject explore = Start(AppRoots.BuildExplore());
             Auth0LoginManager login = SignedInWithStoredSession(explore);
             var menuObject = new GameObject("Explore Menu");
             menuObject.SetActive(false);

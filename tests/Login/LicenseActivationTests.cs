@@ -1,4 +1,5 @@
 using UnityEngine;
+using Echo.Example;
 using Xunit;
 
 namespace Echo.Tests
@@ -8,7 +9,7 @@ namespace Echo.Tests
         [Fact]
         public void TheLicenceServerRefusesActivatingTheUsersLicence()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem), typeof(CacheSystem), typeof(LicenseSystem));
+            GameObject app = Start(AppRoots.BuildCreate());
             SignIn(app.GetComponent<AuthenticationSystem>(), ANNA_TOKEN);
             var licensing = app.GetComponent<LicenseSystem>();
             int refused = 0, activated = 0;

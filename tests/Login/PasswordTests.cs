@@ -1,4 +1,5 @@
 using EchoBackend;
+using Echo.Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -41,7 +42,7 @@ namespace Echo.Tests
         [Fact]
         public void ChangingThePasswordUpdatesItForTheSignedInUser()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            GameObject app = Start(AppRoots.BuildCreate());
             SignIn(app.GetComponent<AuthenticationSystem>(), ANNA_TOKEN);
             bool succeeded = false;
             var onSuccess = new UnityEvent();
@@ -58,7 +59,7 @@ namespace Echo.Tests
         [Fact]
         public void AMismatchedRepeatSendsNothingAndAWrongOldPasswordFails()
         {
-            GameObject app = BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            GameObject app = Start(AppRoots.BuildCreate());
             SignIn(app.GetComponent<AuthenticationSystem>(), ANNA_TOKEN);
             bool failed = false;
             var onFailure = new UnityEvent();
@@ -80,7 +81,7 @@ namespace Echo.Tests
         [Fact]
         public void APasswordResetIsRequestedForAKnownUserOnly()
         {
-            BuildApp(EchoAppType.CREATE, typeof(ConnectionSystem), typeof(AuthenticationSystem));
+            Start(AppRoots.BuildCreate());
             int succeeded = 0, failed = 0;
             PasswordRecoveryUIManager Build(string username)
             {

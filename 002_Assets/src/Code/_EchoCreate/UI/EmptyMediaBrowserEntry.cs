@@ -16,14 +16,7 @@ namespace Echo
         /// <param name="index">The index of this entry among the empty entries.</param>
         public void SetStyleFromListIndex(int mediaCount, int index)
         {
-            if (mediaCount == 0 && index == 0 && !_noMediaText.IsEmpty)
-            {
-                LocalizationUtility.SetLocalizedString(_entryText, _noMediaText);
-            }
-            else
-            {
-                _entryText.text = string.Empty;
-            }
+            LocalizationUtility.SetLocalizedString(_entryText, mediaCount == 0 && index == 0 ? _noMediaText : null);
         }
     }
 }

@@ -22,14 +22,7 @@ namespace Echo.Create.UI
         /// <param name="index">The index of this tile among the empty tiles.</param>
         public void SetStyleFromListIndex(int scenarioEntryCount, int index)
         {
-            if (scenarioEntryCount == 0 && index == 0 && !_noScenariosText.IsEmpty)
-            {
-                LocalizationUtility.SetLocalizedString(_entryText, _noScenariosText);
-            }
-            else
-            {
-                _entryText.text = string.Empty;
-            }
+            LocalizationUtility.SetLocalizedString(_entryText, scenarioEntryCount == 0 && index == 0 ? _noScenariosText : null);
         }
 
         public void SetLoadingStyle()

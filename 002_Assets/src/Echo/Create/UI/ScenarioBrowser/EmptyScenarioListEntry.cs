@@ -27,14 +27,7 @@ namespace Echo.Create.UI
         public void SetStyleFromListIndex(int scenarioEntryCount, int index, bool isTemplateList)
         {
             LocalizedString emptyListText = isTemplateList ? _noTemplatesText : _noScenariosText;
-            if (scenarioEntryCount == 0 && index == 0 && !emptyListText.IsEmpty)
-            {
-                LocalizationUtility.SetLocalizedString(_entryText, emptyListText);
-            }
-            else
-            {
-                _entryText.text = string.Empty;
-            }
+            LocalizationUtility.SetLocalizedString(_entryText, scenarioEntryCount == 0 && index == 0 ? emptyListText : null);
         }
 
         public void SetLoadingStyle()

@@ -43,16 +43,7 @@ namespace Echo.Shared
         /// Cancels the task if it is active.
         /// </summary>
         /// <returns>Whether the task was active.</returns>
-        public bool CancelIfActive()
-        {
-            if (!IsActive)
-            {
-                return false;
-            }
-
-            Cancel();
-            return true;
-        }
+        public bool CancelIfActive() => _runner != null && _runner.Cancel();
 
         /// <summary>
         /// Completes when the task that is running now has ended (at once when none is).
@@ -103,16 +94,7 @@ namespace Echo.Shared
         }
 
         /// <inheritdoc cref="ManagedUniTask.CancelIfActive"/>
-        public bool CancelIfActive()
-        {
-            if (!IsActive)
-            {
-                return false;
-            }
-
-            Cancel();
-            return true;
-        }
+        public bool CancelIfActive() => _runner != null && _runner.Cancel();
 
         /// <inheritdoc cref="ManagedUniTask.WaitForCompletionAsync"/>
         public UniTask WaitForCompletionAsync()
@@ -143,16 +125,18 @@ namespace Echo.Shared
             Run(function, cancellationTokenSource, completion);
         }
 
-        public void Cancel()
+        /// <returns>Whether a run was active.</returns>
+        public bool Cancel()
         {
             CancellationTokenSource cancellationTokenSource = _cancellationTokenSource;
             if (cancellationTokenSource == null)
             {
-                return;
+                return false;
             }
 
             _cancellationTokenSource = null;
             cancellationTokenSource.Cancel();
+            return true;
         }
 
         public UniTask WaitForCompletionAsync()

@@ -24,14 +24,7 @@ namespace Echo
         /// <param name="index">The index of this tile among the empty tiles.</param>
         public void SetStyleFromListIndex(int scenarioCount, int index)
         {
-            if (scenarioCount == 0 && index == 0 && !_noScenariosText.IsEmpty)
-            {
-                LocalizationUtility.SetLocalizedString(_tileText, _noScenariosText);
-            }
-            else
-            {
-                _tileText.text = string.Empty;
-            }
+            LocalizationUtility.SetLocalizedString(_tileText, scenarioCount == 0 && index == 0 ? _noScenariosText : null);
         }
 
         public void SetLoadingStyle()

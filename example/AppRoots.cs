@@ -480,7 +480,7 @@ namespace Echo.Example
         /// <summary>
         /// Sets a serialized field, public or private, as the scene does.
         /// </summary>
-        private static void Set(object target, string field, object value)
+        public static void Set(object target, string field, object value)
         {
             for (Type type = target.GetType(); type != null; type = type.BaseType)
             {

@@ -1,4 +1,5 @@
 using System;
+using Echo.Example;
 using UnityEngine;
 using Xunit;
 
@@ -20,5 +21,10 @@ namespace Echo.Tests
         {
             EngineLoop.Reset();
         }
+
+        /// <summary>
+        /// Sets a serialized field, public or private, as the scene does.
+        /// </summary>
+        protected static void Set(object target, string field, object value) => AppRoots.Set(target, field, value);
     }
 }

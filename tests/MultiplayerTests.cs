@@ -205,8 +205,8 @@ namespace Echo.Tests
                     device.StartInteraction(TrackedDeviceInteraction.HELD_ITEM_INTERACTION);
                 }
 
-                VRIFInteractionTests.SetField(provider, $"_{hand}HandController", controller);
-                VRIFInteractionTests.SetField(provider, $"_{hand}TrackedDeviceInfo", device);
+                Set(provider, $"_{hand}HandController", controller);
+                Set(provider, $"_{hand}TrackedDeviceInfo", device);
                 animators[index] = new GameObject(hand + " proxy hand").AddComponent<Animator>();
                 animators[index].runtimeAnimatorController = RuntimeAnimatorController.Create("Hand",
                     new AnimatorControllerParameter { name = "Flex" },
@@ -214,8 +214,8 @@ namespace Echo.Tests
             }
 
             var synchronizer = new GameObject("Proxy").AddComponent<VRIFPlayerDataSynchronizer>();
-            VRIFInteractionTests.SetField(synchronizer, "_leftHandAnimator", animators[0]);
-            VRIFInteractionTests.SetField(synchronizer, "_rightHandAnimator", animators[1]);
+            Set(synchronizer, "_leftHandAnimator", animators[0]);
+            Set(synchronizer, "_rightHandAnimator", animators[1]);
             synchronizer.SynchronizeData(provider.GetObservableData());
 
             Assert.Equal((0.4f, 0.7f, 0.2f, 3), (animators[0].GetFloat("Flex"), animators[0].GetLayerWeight(2), animators[0].GetLayerWeight(1), animators[0].GetInteger("Pose")));

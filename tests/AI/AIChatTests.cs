@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Echo.AI;
 using Newtonsoft.Json.Linq;
 using TMPro;
@@ -10,9 +9,6 @@ namespace Echo.Tests.AI
 {
     public class AIChatTests : EngineTestBase
     {
-        private static void Set(object target, string field, object value)
-            => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-
         [Fact]
         public void TypedTextReachesTheBoardAndTheAnswerIsShownAndExportedFromItsBackup()
         {

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Echo.Shared.AI;
 using Echo.UI;
 using TMPro;
@@ -16,9 +15,6 @@ namespace Echo.Tests.AI
             gameObject.transform.SetParent(parent);
             return gameObject.AddComponent<T>();
         }
-
-        private static void Set(object target, string field, object value)
-            => target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
         [Fact]
         public void SlidesOfAPresentationAreAddedAndNavigated()

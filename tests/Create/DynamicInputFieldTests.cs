@@ -30,11 +30,6 @@ namespace Echo.Tests
             return field;
         }
 
-        private static void Set(object target, string field, object value)
-        {
-            target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
-        }
-
         [Fact]
         public void EnumAndKeyValueParametersAreChosenFromDropdownsThatReportTheActualValue()
         {

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Echo.Auth;
+using Echo.Example;
 using OpenUtility.Data;
 using TMPro;
 using UnityEngine;
@@ -75,8 +76,6 @@ namespace Echo.Tests
             return condition();
         }
 
-        public static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target, value);
-
         public static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target);
 
         public static string Text(object target, string field) => Get<TMP_Text>(target, field).text;
@@ -104,10 +103,10 @@ namespace Echo.Tests
         {
             popupObject.AddComponent<CanvasGroup>();
             var popup = popupObject.AddComponent<T>();
-            Set(popup, "titleText", Child<TextMeshProUGUI>("Title", popupObject));
-            Set(popup, "popupText", Child<TextMeshProUGUI>("Text", popupObject));
-            Set(popup, "confirmButton", new GameObject("Confirm"));
-            Set(popup, "cancelButton", new GameObject("Cancel"));
+            AppRoots.Set(popup, "titleText", Child<TextMeshProUGUI>("Title", popupObject));
+            AppRoots.Set(popup, "popupText", Child<TextMeshProUGUI>("Text", popupObject));
+            AppRoots.Set(popup, "confirmButton", new GameObject("Confirm"));
+            AppRoots.Set(popup, "cancelButton", new GameObject("Cancel"));
             return popup;
         }
 
@@ -117,18 +116,18 @@ namespace Echo.Tests
             var rowPrefab = new GameObject("Row");
             var row = rowPrefab.AddComponent<LogbookListEntry>();
             row.toggle = rowPrefab.AddComponent<Toggle>();
-            Set(row, "_logbookEntryDuration", rowPrefab.AddComponent<TextMeshProUGUI>());
-            Set(row, "_logbookEntryScenario", Child<TextMeshProUGUI>("Scenario", rowPrefab));
+            AppRoots.Set(row, "_logbookEntryDuration", rowPrefab.AddComponent<TextMeshProUGUI>());
+            AppRoots.Set(row, "_logbookEntryScenario", Child<TextMeshProUGUI>("Scenario", rowPrefab));
             var emptyPrefab = new GameObject("Empty");
             var empty = emptyPrefab.AddComponent<Echo.Create.UI.EmptyLogbookListEntry>();
-            Set(empty, "_tileText", emptyPrefab.AddComponent<TextMeshProUGUI>());
-            Set(empty, "_nologbookentries", Localized("logbook.empty", "No sessions yet"));
+            AppRoots.Set(empty, "_tileText", emptyPrefab.AddComponent<TextMeshProUGUI>());
+            AppRoots.Set(empty, "_nologbookentries", Localized("logbook.empty", "No sessions yet"));
             listObject.AddComponent<ToggleGroup>();
             var list = listObject.AddComponent<ExploreLogbookTileList>();
-            Set(list, "_fullListCount", fullListCount);
-            Set(list, "_logbookTileObject", rowPrefab);
-            Set(list, "_emptyLogbookTileObject", emptyPrefab);
-            Set(list, "_logbookTileParent", listObject.transform);
+            AppRoots.Set(list, "_fullListCount", fullListCount);
+            AppRoots.Set(list, "_logbookTileObject", rowPrefab);
+            AppRoots.Set(list, "_emptyLogbookTileObject", emptyPrefab);
+            AppRoots.Set(list, "_logbookTileParent", listObject.transform);
             return list;
         }
 
@@ -148,15 +147,15 @@ namespace Echo.Tests
                 pages[i].gameObject.SetActive(false);
             }
 
-            Set(menu, "menuPages", pages);
+            AppRoots.Set(menu, "menuPages", pages);
             menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
             var login = new GameObject("Login");
             login.SetActive(false);
             loginManager = login.AddComponent<Auth0LoginManager>();
-            Set(menu, "_loginManager", loginManager);
+            AppRoots.Set(menu, "_loginManager", loginManager);
             var activity = ScriptableObject.CreateInstance<ScriptableGameObject>();
             activity.Value = app.GetComponentInChildren<UserActivityManager>().gameObject;
-            Set(menu, "_activityManager", activity);
+            AppRoots.Set(menu, "_activityManager", activity);
             return menu;
         }
 
@@ -168,19 +167,19 @@ namespace Echo.Tests
             var holder = go.AddComponent<GuideScenarioInfoHolder>();
             foreach (string field in new[] { "_scenarioSummaryTitle", "_scenarioSummaryModelTitle", "_scenarioDescription" })
             {
-                Set(holder, field, Child<TextMeshProUGUI>(field, go));
+                AppRoots.Set(holder, field, Child<TextMeshProUGUI>(field, go));
             }
 
             foreach (string field in new[] { "_scenarioSummaryToggle", "_scenarioInteractablesToggle", "_scenarioSummaryPlayerCounter" })
             {
-                Set(holder, field, Child<Toggle>(field, go));
+                AppRoots.Set(holder, field, Child<Toggle>(field, go));
             }
 
             summaryPage = new GameObject("Summary");
             interactablesPage = new GameObject("Interactables");
-            Set(holder, "_scenarioSummaryPage", summaryPage);
-            Set(holder, "_scenarioInteractablesPage", interactablesPage);
-            Set(holder, "_scenarioModelThumbnail", Child<RawImage>("Thumbnail", go));
+            AppRoots.Set(holder, "_scenarioSummaryPage", summaryPage);
+            AppRoots.Set(holder, "_scenarioInteractablesPage", interactablesPage);
+            AppRoots.Set(holder, "_scenarioModelThumbnail", Child<RawImage>("Thumbnail", go));
             holder.backButton = Child<Button>("Back", go);
             return holder;
         }

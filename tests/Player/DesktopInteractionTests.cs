@@ -25,7 +25,7 @@ namespace Echo.Tests.Player
             sliderObject.transform.SetParent(sliderCanvas.transform);
             Slider uiSlider = sliderObject.AddComponent<Slider>();
             uiSlider.handleRect = (RectTransform)sliderObject.transform;
-            SetField(sliderObject.AddComponent<DefaultSlider>(), "_slider", uiSlider);
+            Set(sliderObject.AddComponent<DefaultSlider>(), "_slider", uiSlider);
             sliderObject.SetActive(true);
             return (sliderCanvas, uiSlider);
         }
@@ -41,9 +41,9 @@ namespace Echo.Tests.Player
             Lever lever = handle.AddComponent<Lever>();
             Outline outline = handle.AddComponent<Outline>();
             var provider = handle.AddComponent<DesktopHandleInteractionProvider>();
-            SetField(provider, "_outline", outline);
-            SetField(provider, "_interactionSliderObject", sliderCanvas);
-            SetField(provider, "_lever", lever);
+            Set(provider, "_outline", outline);
+            Set(provider, "_interactionSliderObject", sliderCanvas);
+            Set(provider, "_lever", lever);
             handle.SetActive(true);
             Camera camera = new GameObject("Camera").AddComponent<Camera>();
             lever.SetLeverAngle(lever.MaximumXRotation);
@@ -79,13 +79,13 @@ namespace Echo.Tests.Player
             Lever lever = leverObject.AddComponent<Lever>();
             Collider grip = leverObject.AddComponent<SphereCollider>();
             var input = parameter.gameObject.AddComponent<VRIFLeverInputProvider>();
-            SetField(input, "_lever", lever);
-            SetField(parameter, "_handle", input);
+            Set(input, "_lever", lever);
+            Set(parameter, "_handle", input);
             (GameObject sliderCanvas, Slider _) = CreateSlider();
             var desktop = leverObject.AddComponent<DesktopHandleInteractionProvider>();
-            SetField(desktop, "_outline", leverObject.AddComponent<Outline>());
-            SetField(desktop, "_interactionSliderObject", sliderCanvas);
-            SetField(desktop, "_lever", lever);
+            Set(desktop, "_outline", leverObject.AddComponent<Outline>());
+            Set(desktop, "_interactionSliderObject", sliderCanvas);
+            Set(desktop, "_lever", lever);
             scene.Load();
             new GameObject("EventSystem").AddComponent<EventSystem>();
 
@@ -93,9 +93,9 @@ namespace Echo.Tests.Player
             player.SetActive(false);
             Camera camera = player.AddComponent<Camera>();
             var driver = player.AddComponent<DesktopPlayerInteractionDriver>();
-            SetField(driver, "_camera", camera);
-            SetField(driver, "_cursorPrefab", new GameObject("CursorPrefab"));
-            SetField(driver, "_layerMask", (LayerMask)(-1));
+            Set(driver, "_camera", camera);
+            Set(driver, "_cursorPrefab", new GameObject("CursorPrefab"));
+            Set(driver, "_layerMask", (LayerMask)(-1));
             player.SetActive(true);
             int selections = 0;
             driver.StartedSelecting += () => selections++;
@@ -130,9 +130,9 @@ namespace Echo.Tests.Player
             knob.transform.SetParent(origin, false);
             knob.AddComponent<Image>();
             var slider = sliderObject.AddComponent<CircularSlider>();
-            SetField(slider, "_handleOrigin", origin);
-            SetField(slider, "_minAngle", 0f);
-            SetField(slider, "_maxAngle", -270f);
+            Set(slider, "_handleOrigin", origin);
+            Set(slider, "_minAngle", 0f);
+            Set(slider, "_maxAngle", -270f);
             var handle = knob.AddComponent<CircularSliderHandle>();
             sliderObject.SetActive(true);
             var values = new List<float>();
@@ -140,8 +140,8 @@ namespace Echo.Tests.Player
             var drag = new PointerEventData(EventSystem.current) { position = new Vector2(99f, 100f) };
 
             handle.OnDrag(drag);
-            SetField(slider, "_useWholeNumbers", true);
-            SetField(slider, "_maxValue", 3);
+            Set(slider, "_useWholeNumbers", true);
+            Set(slider, "_maxValue", 3);
             slider.SetValueWithoutNotify(2f);
 
             Assert.Equal(2, values.Count);

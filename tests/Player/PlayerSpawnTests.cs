@@ -15,7 +15,7 @@ namespace Echo.Tests.Player
             var second = new GameObject("Spawn2");
             second.SetActive(false);
             second.transform.SetPositionAndRotation(new Vector3(3f, 0f, 4f), Quaternion.Euler(0f, 90f, 0f));
-            SetField(second.AddComponent<PlayerSpawnPoint>(), "_requiredPlayerNumber", 2);
+            Set(second.AddComponent<PlayerSpawnPoint>(), "_requiredPlayerNumber", 2);
             second.SetActive(true);
 
             Assert.Equal(2, EchoActorSpawnPoint.GetSpawnPoints<PlayerSpawnPoint>().Count);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using Echo.Scenario;
 using Echo.Scenario.InputProviders;
 using Echo.Shared.ThirdParty.VRIF;
@@ -13,21 +12,6 @@ namespace Echo.Tests.Player
 {
     public class VRIFInteractionTests : EngineTestBase
     {
-        internal static void SetField(object target, string name, object value)
-        {
-            for (System.Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    field.SetValue(target, value);
-                    return;
-                }
-            }
-
-            throw new System.MissingFieldException(target.GetType().Name, name);
-        }
-
         [Fact]
         public void SnappingAnItemStartsAndPerformsTheInteractionAndDetachingEndsIt()
         {
@@ -97,7 +81,7 @@ namespace Echo.Tests.Player
             controllerObject.SetActive(false);
             HandController hand = controllerObject.AddComponent<HandController>();
             var device = controllerObject.AddComponent<VRIFTrackedDeviceInfo>();
-            SetField(device, "_controller", hand);
+            Set(device, "_controller", hand);
             var grabberObject = new GameObject("Grabber");
             grabberObject.transform.SetParent(controllerObject.transform);
             GrabbablesInTrigger trigger = grabberObject.AddComponent<GrabbablesInTrigger>();
@@ -115,8 +99,8 @@ namespace Echo.Tests.Player
             tip.transform.SetParent(syringe.transform);
             Collider tipCollider = tip.AddComponent<SphereCollider>();
             var point = tip.AddComponent<VRIFGrabbableCollisionInputPoint>();
-            SetField(point, "_grabbable", syringe);
-            SetField(point, "_outline", syringe.GetComponent<VRIFGrabbableCollisionOutline>());
+            Set(point, "_grabbable", syringe);
+            Set(point, "_outline", syringe.GetComponent<VRIFGrabbableCollisionOutline>());
             tip.SetActive(true);
             trigger.SetClosestGrabbable(syringe);
             grabber.TryGrab();
@@ -127,13 +111,13 @@ namespace Echo.Tests.Player
             var collisions = port.AddComponent<RigidbodyCollisionStateProvider>();
             var ring = port.AddComponent<InteractableRingDisplay>();
             GameObject selectionRing = new GameObject("SelectionRing"), interactionRing = new GameObject("InteractionRing");
-            SetField(ring, "_selectionRing", selectionRing);
-            SetField(ring, "_interactionRing", interactionRing);
+            Set(ring, "_selectionRing", selectionRing);
+            Set(ring, "_interactionRing", interactionRing);
             var input = port.AddComponent<VRIFGrabbableCollisionInputProvider>();
             var triggerAction = new InputAction("RightTrigger");
-            SetField(input, "_rightHandTriggerAction", triggerAction);
-            SetField(input, "_collisionStateProvider", collisions);
-            SetField(input, "_ringDisplay", ring);
+            Set(input, "_rightHandTriggerAction", triggerAction);
+            Set(input, "_collisionStateProvider", collisions);
+            Set(input, "_ringDisplay", ring);
             port.SetActive(true);
             var states = new List<XRInteractionState>();
             input.InteractionStateChanged += states.Add;
@@ -163,19 +147,19 @@ namespace Echo.Tests.Player
             var scene = new ScenarioScene();
             var fields = new Newtonsoft.Json.Linq.JObject { ["defaultValue"] = "Locked", ["dataType"] = (int)ParameterDataType.STRING };
             ParameterText door = scene.AddInteractable<ParameterText>("Door", "State", fields, "Locked", "Locked");
-            SetField(door, "_textMesh", door.gameObject.AddComponent<TMPro.TextMeshProUGUI>());
+            Set(door, "_textMesh", door.gameObject.AddComponent<TMPro.TextMeshProUGUI>());
             (VRIFExtendedGrabbable key, _) = CreateItem("Key");
             SnapZone zone = new GameObject("Lock").AddComponent<SnapZone>();
             var outputs = new GameObject("Outputs");
             outputs.transform.SetParent(scene.root.transform);
             var grabbable = outputs.AddComponent<VRIFExpectStringForGrabbable>();
-            SetField(grabbable, "_parameter", door);
-            SetField(grabbable, "_expectedValues", new[] { "Open" });
-            SetField(grabbable, "_grabbable", key);
+            Set(grabbable, "_parameter", door);
+            Set(grabbable, "_expectedValues", new[] { "Open" });
+            Set(grabbable, "_grabbable", key);
             var removal = outputs.AddComponent<VRIFExpectStringForSnapZoneRemoval>();
-            SetField(removal, "_parameter", door);
-            SetField(removal, "_expectedValues", new[] { "Open" });
-            SetField(removal, "_snapZone", zone);
+            Set(removal, "_parameter", door);
+            Set(removal, "_expectedValues", new[] { "Open" });
+            Set(removal, "_snapZone", zone);
             scene.Load();
             scene.player.StartScenario();
 
@@ -204,7 +188,7 @@ namespace Echo.Tests.Player
             hinge.SnapDegrees = 45f;
             hinge.SnapGraphics = new GameObject("KnobGraphics").transform;
             var input = knob.AddComponent<VRIFRotaryKnobInputProvider>();
-            SetField(input, "_hingeHelper", hinge);
+            Set(input, "_hingeHelper", hinge);
             knob.SetActive(true);
             var angles = new List<float>();
             input.onUpdate.AddListener(angles.Add);
@@ -221,14 +205,14 @@ namespace Echo.Tests.Player
             UnityEngine.UI.Slider uiSlider = sliderObject.AddComponent<UnityEngine.UI.Slider>();
             uiSlider.wholeNumbers = true;
             uiSlider.maxValue = 4f;
-            SetField(sliderObject.AddComponent<Echo.Shared.Player.DefaultSlider>(), "_slider", uiSlider);
+            Set(sliderObject.AddComponent<Echo.Shared.Player.DefaultSlider>(), "_slider", uiSlider);
             sliderObject.SetActive(true);
             var desktopObject = new GameObject("DesktopKnob");
             desktopObject.SetActive(false);
             var desktop = desktopObject.AddComponent<Echo.Shared.Player.DesktopRotaryKnobInteractionProvider>();
-            SetField(desktop, "_outline", desktopObject.AddComponent<Outline>());
-            SetField(desktop, "_interactionSliderObject", canvas);
-            SetField(desktop, "_knobInput", input);
+            Set(desktop, "_outline", desktopObject.AddComponent<Outline>());
+            Set(desktop, "_interactionSliderObject", canvas);
+            Set(desktop, "_knobInput", input);
             desktopObject.SetActive(true);
             EngineLoop.Step();
 
@@ -244,7 +228,7 @@ namespace Echo.Tests.Player
             Lever lever = leverObject.AddComponent<Lever>();
             leverObject.SetActive(false);
             var handle = leverObject.AddComponent<VRIFLeverInputProvider>();
-            SetField(handle, "_lever", lever);
+            Set(handle, "_lever", lever);
             leverObject.SetActive(true);
             var events = new List<string>();
             handle.onMinEvent.AddListener(() => events.Add("min"));
@@ -259,7 +243,7 @@ namespace Echo.Tests.Player
             GARRIREX.Button button = buttonObject.AddComponent<GARRIREX.Button>();
             buttonObject.SetActive(false);
             var input = buttonObject.AddComponent<VRIFButtonInputProvider>();
-            SetField(input, "_button", button);
+            Set(input, "_button", button);
             buttonObject.SetActive(true);
 
             button.onButtonDown.Invoke();

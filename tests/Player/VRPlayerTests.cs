@@ -35,10 +35,10 @@ namespace Echo.Tests.Player
             var controller = player.AddComponent<SharedFirstPersonVRController>();
             (HandController left, _, RigidbodyCollisionStateProvider leftCollisions) = CreateHand(player.transform, ControllerHand.Left);
             (HandController right, Collider rightFinger, RigidbodyCollisionStateProvider rightCollisions) = CreateHand(player.transform, ControllerHand.Right);
-            SetField(controller, "_leftHandObject", left.gameObject);
-            SetField(controller, "_rightHandObject", right.gameObject);
-            SetField(controller, "_leftFingerCollision", leftCollisions);
-            SetField(controller, "_rightFingerCollision", rightCollisions);
+            Set(controller, "_leftHandObject", left.gameObject);
+            Set(controller, "_rightHandObject", right.gameObject);
+            Set(controller, "_leftFingerCollision", leftCollisions);
+            Set(controller, "_rightFingerCollision", rightCollisions);
             player.SetActive(true);
             var haptics = new GameObject("Haptics").AddComponent<VRIFHapticsProvider>();
             Collider panel = new GameObject("Panel").AddComponent<SphereCollider>();

@@ -30,7 +30,7 @@ namespace Echo.Tests.Player
             hand.SetActive(false);
             HandController controller = hand.AddComponent<HandController>();
             hand.AddComponent<HandCollision>().HandControl = controller;
-            SetField(hand.AddComponent<VRIFHandCollisionInfo>(), "_uiTouchInteractor", interactor);
+            Set(hand.AddComponent<VRIFHandCollisionInfo>(), "_uiTouchInteractor", interactor);
             hand.SetActive(true);
 
             EngineLoop.Run(3);

@@ -32,7 +32,7 @@ namespace Echo.Tests.Scenario
             ParameterToggleGameObjects lamp = _scene.AddInteractable<ParameterToggleGameObjects>("Lamp", "Power", Fields(false, ParameterDataType.BOOLEAN), false, false);
             var light = new GameObject("Light");
             light.transform.SetParent(lamp.transform);
-            ScenarioScene.Set(lamp, "_onGameObjects", new[] { light });
+            Set(lamp, "_onGameObjects", new[] { light });
             return (lamp, light);
         }
 
@@ -43,8 +43,8 @@ namespace Echo.Tests.Scenario
             ParameterUIButton parameterButton = _scene.AddInteractable<ParameterUIButton>("Switch", "Button", Fields("Released", ParameterDataType.STRING, true), "Released", "Released");
             Button button = parameterButton.gameObject.AddComponent<Button>();
             UIButtonInputProvider provider = parameterButton.gameObject.AddComponent<UIButtonInputProvider>();
-            ScenarioScene.Set(provider, "_button", button);
-            ScenarioScene.Set(parameterButton, "_inputProvider", provider);
+            Set(provider, "_button", button);
+            Set(parameterButton, "_inputProvider", provider);
 
             _scene.AddRelation(
                 new JObject { ["conditional"] = "and", ["conditions"] = new JArray(ScenarioScene.Condition(parameterButton, "equals", "Pressed")) },
@@ -59,7 +59,7 @@ namespace Echo.Tests.Scenario
             fields["minValue"] = 0f;
             fields["maxValue"] = 10f;
             ParameterScaleTransform table = _scene.AddInteractable<ParameterScaleTransform>("Table", "Height", fields, start, end, duration);
-            ScenarioScene.Set(table, "_maxScale", 10f);
+            Set(table, "_maxScale", 10f);
             return table;
         }
 
@@ -67,7 +67,7 @@ namespace Echo.Tests.Scenario
         {
             ParameterDeviceButton button = _scene.AddInteractable<ParameterDeviceButton>("Pedal", "Button", Fields("Released", ParameterDataType.STRING, true), "Released", "Released");
             DeviceButtonInputProvider provider = button.gameObject.AddComponent<DeviceButtonInputProvider>();
-            ScenarioScene.Set(button, "_inputProvider", provider);
+            Set(button, "_inputProvider", provider);
             return (button, (InputAction)typeof(DeviceButtonInputProvider).GetField("_inputAction", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(provider));
         }
 
@@ -169,19 +169,19 @@ namespace Echo.Tests.Scenario
             ParameterUIToggle doorSwitch = _scene.AddInteractable<ParameterUIToggle>("Switch", "Toggle", Fields(false, ParameterDataType.BOOLEAN, true), false, false);
             Toggle toggle = doorSwitch.gameObject.AddComponent<Toggle>();
             UIToggleInputProvider provider = doorSwitch.gameObject.AddComponent<UIToggleInputProvider>();
-            ScenarioScene.Set(provider, "_toggle", toggle);
-            ScenarioScene.Set(doorSwitch, "_inputProvider", provider);
+            Set(provider, "_toggle", toggle);
+            Set(doorSwitch, "_inputProvider", provider);
 
             var angle = Fields(0f, ParameterDataType.FLOAT);
             angle["minValue"] = 0f;
             angle["maxValue"] = 90f;
             ParameterRotateTransform door = _scene.AddInteractable<ParameterRotateTransform>("Door", "Angle", angle, 0f, 0f);
-            ScenarioScene.Set(door, "_axis", TransformAxis.Y);
-            ScenarioScene.Set(door, "_maxAngle", 90f);
+            Set(door, "_axis", TransformAxis.Y);
+            Set(door, "_maxAngle", 90f);
 
             ParameterText sign = _scene.AddInteractable<ParameterText>("Sign", "Text", Fields("Closed", ParameterDataType.STRING), "Closed", "Closed");
             TMP_Text text = sign.gameObject.AddComponent<TextMeshProUGUI>();
-            ScenarioScene.Set(sign, "_textMesh", text);
+            Set(sign, "_textMesh", text);
 
             _scene.AddRelation(new JArray(ScenarioScene.Condition(doorSwitch, "equals", true)),
                 ScenarioScene.Action(door, 90f, duration: 1f, fallbackDuration: 0.5f), ScenarioScene.Action(sign, "Open"));
@@ -212,9 +212,9 @@ namespace Echo.Tests.Scenario
             RigidbodyCollisionStateProvider collisions = table.gameObject.AddComponent<RigidbodyCollisionStateProvider>();
             Collider tableCollider = table.gameObject.AddComponent<SphereCollider>();
             CollisionConstraint constraint = table.gameObject.AddComponent<CollisionConstraint>();
-            ScenarioScene.Set(constraint, "_stateProviders", new CollisionStateProvider[] { collisions });
+            Set(constraint, "_stateProviders", new CollisionStateProvider[] { collisions });
             var removeAction = new InputAction("Remove");
-            ScenarioScene.Set(constraint, "_removeAction", removeAction);
+            Set(constraint, "_removeAction", removeAction);
             Collider ceiling = new GameObject("Ceiling").AddComponent<SphereCollider>();
             _scene.Load();
             _scene.player.StartScenario();
@@ -252,8 +252,8 @@ namespace Echo.Tests.Scenario
         {
             AddTable(0f, 10f, 1f);
             ProgressTracker tracker = _scene.root.AddComponent<ProgressTracker>();
-            ScenarioScene.Set(tracker, "_scenarioPlayer", _scene.player);
-            ScenarioScene.Set(tracker, "_tracking", ProgressTrackingType.PLAY_TIME);
+            Set(tracker, "_scenarioPlayer", _scene.player);
+            Set(tracker, "_tracking", ProgressTrackingType.PLAY_TIME);
             _scene.Load();
             var recorded = new Player { Id = "p1" };
 
@@ -274,7 +274,7 @@ namespace Echo.Tests.Scenario
         public void OutputProvidersAndAReloadGoThroughTheStandaloneDataProvider()
         {
             ParameterText sign = _scene.AddInteractable<ParameterText>("Sign", "Text", Fields("Idle", ParameterDataType.STRING), "Idle", "Idle");
-            ScenarioScene.Set(sign, "_textMesh", sign.gameObject.AddComponent<TextMeshProUGUI>());
+            Set(sign, "_textMesh", sign.gameObject.AddComponent<TextMeshProUGUI>());
             var providers = new GameObject("Providers") { tag = "Provider" };
             providers.transform.SetParent(_scene.root.transform);
             StandaloneScenarioDataProvider data = providers.AddComponent<StandaloneScenarioDataProvider>();
@@ -283,8 +283,8 @@ namespace Echo.Tests.Scenario
             display.transform.SetParent(_scene.root.transform);
             TMP_Text text = display.AddComponent<TextMeshProUGUI>();
             TextMeshOutputProvider output = display.AddComponent<TextMeshOutputProvider>();
-            ScenarioScene.Set(output, "_parameter", sign);
-            ScenarioScene.Set(output, "_textMesh", text);
+            Set(output, "_parameter", sign);
+            Set(output, "_textMesh", text);
             _scene.Load();
             data.Initialize(_scene.player);
             _scene.player.StartScenario();
@@ -310,7 +310,7 @@ namespace Echo.Tests.Scenario
             ParameterCollision sensor = _scene.AddInteractable<ParameterCollision>("Sensor", "Collision", Fields("None", ParameterDataType.STRING, true), "None", "None");
             RigidbodyCollisionStateProvider collisions = sensor.gameObject.AddComponent<RigidbodyCollisionStateProvider>();
             Collider sensorCollider = sensor.gameObject.AddComponent<SphereCollider>();
-            ScenarioScene.Set(sensor, "_stateProviders", new CollisionStateProvider[] { collisions });
+            Set(sensor, "_stateProviders", new CollisionStateProvider[] { collisions });
             Collider hand = new GameObject("Hand").AddComponent<SphereCollider>();
             _scene.AddRelation(new JArray(ScenarioScene.Condition(sensor, "equals", "Colliding")), ScenarioScene.Action(lamp, true));
             _scene.Load();

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using Echo.Example;
 using Echo.Scenario;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -26,21 +26,6 @@ namespace Echo.Tests.Scenario
             player.transform.SetParent(root.transform);
         }
 
-        public static void Set(object target, string field, object value)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (info != null)
-                {
-                    info.SetValue(target, value);
-                    return;
-                }
-            }
-
-            throw new ArgumentException($"{target.GetType().Name} has no field {field}");
-        }
-
         /// <summary>
         /// Adds an interactable with one parameter component; <paramref name="fields"/> are the parameter's default
         /// fields, <paramref name="start"/> and <paramref name="end"/> its scenario values.
@@ -53,13 +38,13 @@ namespace Echo.Tests.Scenario
             go.transform.SetParent(root.transform);
 
             T parameter = go.AddComponent<T>();
-            Set(parameter.GetBaseInstance(), "title", parameterTitle);
+            AppRoots.Set(parameter.GetBaseInstance(), "title", parameterTitle);
 
             InteractableComponent component = go.AddComponent<InteractableComponent>();
-            Set(component.Instance, "_interactableIdentifier", id);
-            Set(component.Instance, "_referenceId", title);
-            Set(component.Instance, "_title", title);
-            Set(component, "_parameterComponents", new ParameterComponentBase[] { parameter });
+            AppRoots.Set(component.Instance, "_interactableIdentifier", id);
+            AppRoots.Set(component.Instance, "_referenceId", title);
+            AppRoots.Set(component.Instance, "_title", title);
+            AppRoots.Set(component, "_parameterComponents", new ParameterComponentBase[] { parameter });
 
             fields["configurable"] = true;
             interactables.Add(Interactable(id, title, parameterTitle, fields));

@@ -12,6 +12,7 @@ using Echo.Shared.Player;
 using Echo.Shared.Settings;
 using Echo.Shared.ThirdParty.VRIF;
 using Echo.Thirdparty.VRIF;
+using Echo.UI;
 using Echo.VoiceChat;
 using OpenUtility.Data;
 using Photon.Pun;
@@ -74,13 +75,15 @@ namespace Echo.Example
             GameObject desktopCanvas = Canvas(desktop, "Desktop Canvas");
             Set(screen, "_screenFader", DesktopFader(desktopCanvas));
             Set(chat, "_desktopChatViewer", ChatViewer(desktopCanvas, "Desktop Chat", board));
-            Set(chat, "_conversationalChatViewer", ChatViewer(desktopCanvas, "Conversational Chat", board));
             DesktopPlayer(desktop, desktopCanvas, board);
 
             GameObject vr = Child(root, "VR");
             GameObject vrCamera = VRPlayer(vr, board);
             Set(screen, "_vRScreenFader", VRFader(vrCamera));
             Set(chat, "_vrChatViewer", ChatViewer(Canvas(vr, "VR Canvas"), "VR Chat", board));
+
+            // A conversational scenario has its own chat window in either mode, on a canvas of its own.
+            Set(chat, "_conversationalChatViewer", ChatViewer(Canvas(root, "Conversational Canvas"), "Conversational Chat", board));
             Set(root.GetComponent<EchoExplore>(), "exploreModeObjects", new[] { desktop, vr });
 
             Set(chat.gameObject.AddComponent<ExploreAIPresentationSystem>(), "_chatSystem", chat);
@@ -386,7 +389,8 @@ namespace Echo.Example
         }
 
         /// <summary>
-        /// A chat window, closed until the app opens it: an input field, and a message text the window copies for each message.
+        /// A chat window, closed until the app opens it: an input field, the list of messages with the message text the
+        /// window copies into it for each message, and the presentation viewer that shows the AI character's slides.
         /// </summary>
         private static AIChatViewer ChatViewer(GameObject canvas, string name, AIChatMessageBoard board)
         {
@@ -394,9 +398,38 @@ namespace Echo.Example
             viewer.gameObject.SetActive(false);
             Set(viewer, "_messageBoard", board);
             Set(viewer, "_inputField", UI<TMP_InputField>(viewer.gameObject, "Input"));
-            Set(viewer, "_messageContainer", viewer.transform);
+            Set(viewer, "_messageContainer", UI<RectTransform>(viewer.gameObject, "Messages"));
             Set(viewer, "_messagePrefab", UI<TextMeshProUGUI>(viewer.gameObject, "Message"));
+            AddPresentationViewer(viewer.gameObject);
             return viewer;
+        }
+
+        /// <summary>
+        /// The presentation viewer of a chat window, hidden until a presentation is prepared: its loading indicator, the
+        /// slides and their navigation, and the slide prefab (a title with a text or an image) it copies for each slide.
+        /// </summary>
+        private static void AddPresentationViewer(GameObject window)
+        {
+            var viewer = window.AddComponent<AIPresentationViewer>();
+            GameObject presentation = UI<LayoutElement>(window, "Presentation").gameObject;
+            presentation.SetActive(false);
+            Set(viewer, "_presentationObject", presentation);
+            Set(viewer, "_presentationContent", UI<RectTransform>(presentation, "Slides").gameObject);
+            Set(viewer, "_presentationLoadingIndicator", UI<Image>(presentation, "Loading Indicator").gameObject);
+            GameObject navigation = UI<RectTransform>(presentation, "Navigation").gameObject;
+            Set(viewer, "_presentationNavigation", navigation);
+            Set(viewer, "_previousSlideButton", UI<Button>(navigation, "Previous"));
+            Set(viewer, "_nextSlideButton", UI<Button>(navigation, "Next"));
+            Set(viewer, "_slideNavigationCounter", UI<TextMeshProUGUI>(navigation, "Counter"));
+
+            // The slide prefab is active, as its asset is, so that each copy shows.
+            GameObject slidePrefab = new GameObject("Presentation Slide");
+            slidePrefab.AddComponent<RectTransform>();
+            var slide = slidePrefab.AddComponent<SlidePresentationViewer>();
+            Set(slide, "_title", UI<TextMeshProUGUI>(slidePrefab, "Title"));
+            Set(slide, "_text", UI<TextMeshProUGUI>(slidePrefab, "Text"));
+            Set(slide, "_image", UI<RawImage>(slidePrefab, "Image"));
+            Set(viewer, "_presentationSlidePrefab", slidePrefab);
         }
 
         /// <summary>

@@ -90,6 +90,11 @@ namespace EchoBackend
         private static BackendServer StartWith(string json)
         {
             BackendStore store = BackendStore.Load(json);
+            foreach (JObject organization in store.Organizations)
+            {
+                StreamingApi.SeedAssistants(organization);
+            }
+
             for (int attempt = 0; ; attempt++)
             {
                 int port = FreePort();

@@ -596,8 +596,12 @@ namespace EchoBackend
                 return Fail(400, "Missing input parameter: assistant_id, file_name or file_base64.");
             }
 
-            JObject stores = organization["assistantFiles"] as JObject ?? new JObject();
-            organization["assistantFiles"] = stores;
+            if (!(organization["assistantFiles"] is JObject stores))
+            {
+                stores = new JObject();
+                organization["assistantFiles"] = stores;
+            }
+
             JArray files = BackendStore.List(stores, assistant);
             Replace(files, Find(files, "file_name", fileName), new JObject
             {

@@ -2,7 +2,9 @@
 // The answers are derived from the request and the in-memory OpenAI state (stubs/OpenAI): the request runs the character's
 // thread, whose reply follows OpenAIAccount's rule, and that reply is spoken a sentence at a time as silent 16-bit 24 kHz
 // PCM whose length follows the text. A recording is heard as the text queued with OpenAI's AudioEndpoint.QueueTranscription.
-// Actions give an output derived from their request (no mail is sent, no web is searched) and then the thread's reply.
+// A run that calls a tool (OpenAIAccount's rule) sends the call as a thread.message.action and ends without text. A tool output
+// (thread_run/tool_output) or an action's output, derived from its request (no mail is sent, no web is searched), is
+// submitted to the run waiting for it (run_id, call_id), whose reply then follows.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +47,7 @@ namespace EchoBackend
                     string transcription = AudioEndpoint.NextTranscription();
                     return Dialogue(parameters, transcription, new JObject { ["type"] = "transcription", ["text"] = transcription });
                 case "thread_run/tool_output":
-                    return Dialogue(parameters, (string)parameters["tool_output"], null, false);
+                    return ToolOutput(parameters, (string)parameters["tool_output"], new List<JObject>());
                 case "actions/presentation/bulletpoints":
                     toolOutput = string.Join("\n", Lines((string)parameters["message"]).Select(line => "- " + line));
                     return Action(parameters, CharacterFunction("do_presentation", "bullet points", toolOutput));
@@ -60,10 +62,21 @@ namespace EchoBackend
                     mail["application"] = parameters["application"];
                     return Action(parameters, mail);
                 case "actions/web/search":
-                    return Dialogue(parameters, (string)parameters["query"], null, false);
+                    return ToolOutput(parameters, (string)parameters["query"], new List<JObject>());
                 default:
                     return BackendResponse.Text(404, "Not Found");
             }
+        }
+
+        /// <summary>
+        /// Seeds the OpenAI account of the organisation's key with the assistants of its data ("assistants", as the service
+        /// gives them) and their files ("assistantFiles", the vector stores of UploadFileForAICharacter).
+        /// </summary>
+        internal static void SeedAssistants(JObject organization)
+        {
+            JObject stores = organization["assistantFiles"] as JObject ?? new JObject();
+            AccountOf(organization)?.Seed((organization["assistants"] as JArray ?? new JArray()).OfType<JObject>(),
+                stores.Properties().SelectMany(store => store.Value.Select(file => (store.Name, (string)file["file_name"]))));
         }
 
         /// <summary>
@@ -72,15 +85,12 @@ namespace EchoBackend
         /// </summary>
         internal static void ShareAssistantFile(JObject organization, string assistantId, string fileName, bool uploaded)
         {
-            JToken content = organization["organization_content"];
-            JObject organizationContent = content as JObject ?? (content?.Type == JTokenType.String ? JObject.Parse((string)content) : null);
-            string apiKey = (string)organizationContent?["openAiKey"];
-            if (string.IsNullOrEmpty(apiKey))
+            OpenAIAccount account = AccountOf(organization);
+            if (account == null)
             {
                 return;
             }
 
-            OpenAIAccount account = OpenAIAccount.For(apiKey);
             if (uploaded)
             {
                 account.AddFile(assistantId + "_" + fileName, "assistants");
@@ -91,8 +101,17 @@ namespace EchoBackend
             }
         }
 
-        /// <summary>Runs the character's thread on the input and streams the run, its sentences and its end.</summary>
-        private static BackendResponse Dialogue(JObject parameters, string input, JObject first, bool isUserMessage = true)
+        /// <summary>The OpenAI account of the organisation's key, or null when it has none.</summary>
+        private static OpenAIAccount AccountOf(JObject organization)
+        {
+            JToken content = organization["organization_content"];
+            JObject organizationContent = content as JObject ?? (content?.Type == JTokenType.String ? JObject.Parse((string)content) : null);
+            string apiKey = (string)organizationContent?["openAiKey"];
+            return string.IsNullOrEmpty(apiKey) ? null : OpenAIAccount.For(apiKey);
+        }
+
+        /// <summary>Runs the character's thread on the user's input and streams the run, then its sentences or its tool call, and its end.</summary>
+        private static BackendResponse Dialogue(JObject parameters, string input, JObject first)
         {
             var events = new List<JObject>();
             if (first != null)
@@ -100,31 +119,43 @@ namespace EchoBackend
                 events.Add(first);
             }
 
-            return Stream(parameters, input, isUserMessage, events);
+            return Stream(parameters, account => account.Run((string)parameters["thread_id"], (string)parameters["assistant_id"], input ?? string.Empty), events);
         }
 
-        /// <summary>Streams the action's output, then the thread's reply to it.</summary>
+        /// <summary>Streams the action's output, then the reply of the run it was submitted to.</summary>
         private static BackendResponse Action(JObject parameters, JObject output)
         {
             output["action_id"] = parameters["call_id"];
-            return Stream(parameters, output["output"].ToString(), false, new List<JObject> { output });
+            return ToolOutput(parameters, output["output"].ToString(), new List<JObject> { output });
         }
 
-        private static BackendResponse Stream(JObject parameters, string input, bool isUserMessage, List<JObject> events)
+        /// <summary>Submits a tool output to the run waiting for it and streams the run's reply.</summary>
+        private static BackendResponse ToolOutput(JObject parameters, string output, List<JObject> events)
         {
-            (string runId, string reply) run;
+            string runId = (string)parameters["run_id"];
+            return Stream(parameters, account => (runId, account.SubmitToolOutput((string)parameters["thread_id"], runId, (string)parameters["call_id"], output ?? string.Empty), null), events);
+        }
+
+        private static BackendResponse Stream(JObject parameters, Func<OpenAIAccount, (string runId, string reply, JObject toolCall)> run, List<JObject> events)
+        {
+            (string runId, string reply, JObject toolCall) result;
             try
             {
-                OpenAIAccount account = OpenAIAccount.For((string)parameters["api_key"]);
-                run = account.Run((string)parameters["thread_id"], (string)parameters["assistant_id"], input ?? string.Empty, isUserMessage);
+                result = run(OpenAIAccount.For((string)parameters["api_key"]));
             }
             catch (RestException exception)
             {
                 return BackendResponse.Text((int)exception.Response.Code, exception.Message);
             }
 
-            events.Insert(0, new JObject { ["type"] = "thread.run.created", ["run_id"] = run.runId });
-            string[] sentences = Regex.Matches(run.reply, @"[^.!?]+[.!?]*\s*").Select(m => m.Value).ToArray();
+            events.Insert(0, new JObject { ["type"] = "thread.run.created", ["run_id"] = result.runId });
+            if (result.toolCall != null)
+            {
+                events.Add(new JObject { ["type"] = "thread.message.action", ["run_id"] = result.runId, ["calls"] = new JArray(result.toolCall) });
+                events.Add(new JObject { ["type"] = "thread.message.end", ["run_id"] = result.runId });
+            }
+
+            string[] sentences = result.toolCall != null ? new string[0] : Regex.Matches(result.reply, @"[^.!?]+[.!?]*\s*").Select(m => m.Value).ToArray();
             for (int i = 0; i < sentences.Length; i++)
             {
                 var sentence = new JObject
@@ -135,7 +166,7 @@ namespace EchoBackend
                 };
                 if (i == sentences.Length - 1)
                 {
-                    sentence["run_id"] = run.runId;
+                    sentence["run_id"] = result.runId;
                 }
 
                 events.Add(sentence);

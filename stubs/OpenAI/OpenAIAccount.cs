@@ -1,10 +1,21 @@
 // Stand-in for the OpenAI service behind com.openai.unity: one in-memory account per API key holding assistants, threads, messages, runs and files.
+// The backend stand-in seeds the accounts of its organisations' keys with the assistants and assistant files its data file holds.
 // A language model can't be had, so the reply of a run or chat completion is derived from its input:
 // it is "You said: " followed by the latest input (the last user message, or a submitted tool output), with a full
-// stop added when it has no end-of-sentence mark, streamed a word at a time. The stand-in's model never calls tools.
+// stop added when it has no end-of-sentence mark, streamed a word at a time.
+// Tool calls: a run of the backend's streaming API (Run) calls a function tool of its assistant when the user's message names
+// the tool, by its name or the last word of its name ("do_presentation" or "presentation", "send_email" or "email", "search_web"
+// or "web"; whole words, any case), and gives every parameter the tool requires; the first such tool of the assistant is called.
+// Its arguments are taken from the message per parameter of the tool's schema: a parameter with an enum takes the first of its
+// values the message holds ("bullet points"); any other takes the text after its name and a colon ("topic: heart failure") up
+// to the next comma or line end, without an end-of-sentence mark; a parameter the message doesn't give is left out. That run
+// requires action and completes with its reply once the tool's output is submitted (SubmitToolOutput). Runs through the SDK's
+// ThreadsEndpoint.CreateRunAsync, whose callers submit no tool outputs, answer in text.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Utilities.WebRequestRest;
 
 namespace OpenAI
@@ -67,33 +78,124 @@ namespace OpenAI
         }
 
         /// <summary>
-        /// Runs the thread of an assistant on an input, as the backend's streaming API does: a user message is added to
-        /// the thread, then the reply; the run is completed at once. Returns the run id and the reply.
+        /// Runs the thread of an assistant on a user message, as the backend's streaming API does: the message is added to
+        /// the thread, then the reply, and the run is completed at once; or the run calls a tool named in the message (see
+        /// the top of this file) and waits for its output. Returns the run id and either the reply or the tool call
+        /// ({"id", "name", "arguments"}).
         /// </summary>
-        internal (string runId, string reply) Run(string threadId, string assistantId, string input, bool isUserMessage)
+        internal (string runId, string reply, JObject toolCall) Run(string threadId, string assistantId, string userMessage)
         {
             lock (gate)
             {
                 List<Threads.MessageResponse> messages = Threads.ThreadsEndpoint.Messages(this, threadId, "POST");
-                if (assistantId == null || !assistants.ContainsKey(assistantId))
+                if (assistantId == null || !assistants.TryGetValue(assistantId, out Assistants.AssistantResponse assistant))
                 {
                     throw NotFound("POST", $"https://api.openai.com/v1/threads/{threadId}/runs", $"assistant with id '{assistantId}'");
                 }
 
                 var run = new Threads.RunResponse(NewId("run"), threadId, assistantId);
                 runs.Add(run.Id, run);
-                if (isUserMessage)
+                messages.Add(new Threads.MessageResponse(threadId, Role.User, userMessage, null, null));
+                JObject toolCall = ToolCall(assistant, userMessage);
+                if (toolCall != null)
                 {
-                    messages.Add(new Threads.MessageResponse(threadId, Role.User, input, null, null));
+                    run.RequireAction(toolCall);
+                    return (run.Id, null, toolCall);
                 }
 
-                string reply = Reply(input);
-                var message = new Threads.MessageResponse(threadId, Role.Assistant, reply, assistantId, run.Id);
-                message.Complete();
-                messages.Add(message);
-                run.Complete();
-                return (run.Id, reply);
+                return (run.Id, Complete(run, userMessage), null);
             }
+        }
+
+        /// <summary>Submits the output of the tool call a run waits for; the run completes with its reply to the output.</summary>
+        internal string SubmitToolOutput(string threadId, string runId, string callId, string output)
+        {
+            lock (gate)
+            {
+                string url = $"https://api.openai.com/v1/threads/{threadId}/runs/{runId}/submit_tool_outputs";
+                if (runId == null || !runs.TryGetValue(runId, out Threads.RunResponse run) || run.ThreadId != threadId)
+                {
+                    throw NotFound("POST", url, $"run with id '{runId}'");
+                }
+
+                if (run.Status != Threads.RunStatus.RequiresAction || (string)run.RequiredToolCall["id"] != callId)
+                {
+                    throw Error("POST", url, 400, $"Run {runId} does not wait for the output of tool call '{callId}'.");
+                }
+
+                return Complete(run, output);
+            }
+        }
+
+        /// <summary>Seeds the account with assistants as the service gives them (JSON) and with their files.</summary>
+        internal void Seed(IEnumerable<JObject> seededAssistants, IEnumerable<(string assistantId, string fileName)> seededFiles)
+        {
+            lock (gate)
+            {
+                foreach (JObject json in seededAssistants)
+                {
+                    var assistant = json.ToObject<Assistants.AssistantResponse>();
+                    assistants[assistant.Id] = assistant;
+                    files.RemoveAll(f => f.FileName.StartsWith(assistant.Id + "_", StringComparison.Ordinal));
+                }
+
+                foreach ((string assistantId, string fileName) in seededFiles)
+                {
+                    AddFile(assistantId + "_" + fileName, "assistants");
+                }
+            }
+        }
+
+        private string Complete(Threads.RunResponse run, string input)
+        {
+            string reply = Reply(input);
+            var message = new Threads.MessageResponse(run.ThreadId, Role.Assistant, reply, run.AssistantId, run.Id);
+            message.Complete();
+            Threads.ThreadsEndpoint.Messages(this, run.ThreadId, "POST").Add(message);
+            run.Complete();
+            return reply;
+        }
+
+        /// <summary>The call of the first function tool of the assistant that the message names with its required arguments.</summary>
+        private static JObject ToolCall(Assistants.AssistantResponse assistant, string message)
+        {
+            foreach (Function function in assistant.Tools.Select(tool => tool.Function).Where(function => function != null))
+            {
+                string word = function.Name.Substring(function.Name.LastIndexOf('_') + 1);
+                if (!Regex.IsMatch(message, $@"\b({Regex.Escape(function.Name)}|{Regex.Escape(word)})\b", RegexOptions.IgnoreCase))
+                {
+                    continue;
+                }
+
+                var arguments = new JObject();
+                foreach (JProperty parameter in (function.Parameters?["properties"] as JObject ?? new JObject()).Properties())
+                {
+                    string value = Argument(message, parameter.Name, parameter.Value["enum"] as JArray);
+                    if (value != null)
+                    {
+                        arguments[parameter.Name] = value;
+                    }
+                }
+
+                if ((function.Parameters?["required"] as JArray ?? new JArray()).All(name => arguments.ContainsKey((string)name)))
+                {
+                    return new JObject { ["id"] = NewId("call"), ["name"] = function.Name, ["arguments"] = arguments };
+                }
+            }
+
+            return null;
+        }
+
+        private static string Argument(string message, string name, JArray values)
+        {
+            if (values != null)
+            {
+                return values.Select(value => (string)value).FirstOrDefault(value => message.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0);
+            }
+
+            Match text = Regex.Match(message, Regex.Escape(name) + @":\s*([^,\n]*)", RegexOptions.IgnoreCase);
+            string value = text.Success ? text.Groups[1].Value.Trim().TrimEnd('.', '!', '?').Trim() : string.Empty;
+            return value.Length > 0 ? value : null;
         }
 
         /// <summary>Adds a file to the account, as an upload through the backend does.</summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CrazyMinnow.SALSA;
 using Cysharp.Threading.Tasks;
 using Echo.AI;
 using Echo.Example;
@@ -11,14 +10,12 @@ using Echo.Scenario;
 using Echo.Shared;
 using Echo.Shared.AI;
 using Echo.Shared.Settings;
-using Echo.UI;
 using Newtonsoft.Json.Linq;
 using OpenAI.Assistants;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Echo.Tests.AI
@@ -52,7 +49,6 @@ namespace Echo.Tests.AI
         private AILocalCharacterComponent _character;
         private AudioSource _voice;
         private Animator _animator;
-        private GameObject _slides;
 
         private void BuildScene()
         {
@@ -96,30 +92,6 @@ namespace Echo.Tests.AI
             Set(_viewer, "_inputField", input);
             Set(_viewer, "_messageContainer", viewer.transform);
             Set(_viewer, "_messagePrefab", new GameObject("Message").AddComponent<TextMeshProUGUI>());
-            var presentation = new GameObject("Presentation");
-            presentation.transform.SetParent(ai.transform);
-            var slide = new GameObject("Slide").AddComponent<SlidePresentationViewer>();
-            T SlidePart<T>(string name) where T : Component
-            {
-                var part = new GameObject(name);
-                part.transform.SetParent(slide.transform);
-                return part.AddComponent<T>();
-            }
-
-            Set(slide, "_title", SlidePart<TextMeshProUGUI>("Title"));
-            Set(slide, "_text", SlidePart<TextMeshProUGUI>("Text"));
-            Set(slide, "_image", SlidePart<RawImage>("Image"));
-            var presentationViewer = presentation.AddComponent<AIPresentationViewer>();
-            _slides = new GameObject("Slides");
-            Set(presentationViewer, "_presentationObject", new GameObject("View").AddComponent<LayoutElement>().gameObject);
-            Set(presentationViewer, "_presentationContent", _slides);
-            Set(presentationViewer, "_presentationLoadingIndicator", new GameObject("Loading"));
-            Set(presentationViewer, "_presentationSlidePrefab", slide.gameObject);
-            Set(presentationViewer, "_presentationNavigation", new GameObject("Navigation"));
-            Set(presentationViewer, "_previousSlideButton", new GameObject("Previous").AddComponent<Button>());
-            Set(presentationViewer, "_nextSlideButton", new GameObject("Next").AddComponent<Button>());
-            Set(presentationViewer, "_slideNavigationCounter", new GameObject("Counter").AddComponent<TextMeshProUGUI>());
-            Set(presentation.AddComponent<StandaloneAIPresentationProvider>(), "_presentationViewer", presentationViewer);
             ai.SetActive(true);
 
             var provider = new GameObject("Provider") { tag = "Provider" };
@@ -154,26 +126,10 @@ namespace Echo.Tests.AI
             WaitFor(() => prepared);
             AICharacterData data = scenario.scenarioContent.aiCharacters[0];
 
-            var character = new GameObject("Sophie");
-            character.SetActive(false);
-            var skin = new GameObject("Skin");
-            skin.transform.SetParent(character.transform);
-            _animator = skin.AddComponent<Animator>();
-            _animator.runtimeAnimatorController = RuntimeAnimatorController.Create("Character",
-                new AnimatorControllerParameter { name = "Talk", type = AnimatorControllerParameterType.Bool });
-            skin.AddComponent<Salsa>();
-            skin.AddComponent<Eyes>();
-            var voice = new GameObject("Voice");
-            voice.transform.SetParent(character.transform);
-            _voice = voice.AddComponent<AudioSource>();
-            voice.AddComponent<SalsaCustomAudioProcessor>();
-            _character = character.AddComponent<AILocalCharacterComponent>();
-            Set(_character, "_audioSource", _voice);
-            Set(_character, "_skin", skin);
-            character.AddComponent<AILocalConversationBehaviour>();
-            character.AddComponent<AILocalLipSynchronizer>();
-            character.AddComponent<AIActionBehaviour>();
-            character.SetActive(true);
+            _character = ExploreTestKit.LocalAICharacter("Sophie");
+            _animator = _character.GetComponentInChildren<Animator>(true);
+            _voice = _character.LocalAudioSource;
+            _character.gameObject.SetActive(true);
             EngineLoop.Step();
 
             _character.OnLocalInstantiate(_ai.GetLoadedAssistantByCharacterId(data.characterIdentifier), data,
@@ -237,32 +193,6 @@ namespace Echo.Tests.AI
 
             _character.EndConversation();
             WaitFor(() => _character.State == AICharacterState.IDLE);
-        }
-
-        [Fact]
-        public void PresentationTheCharacterCallsForIsPreparedAndShown()
-        {
-            BuildScene();
-            SpawnCharacter();
-            _viewer.Open();
-            _character.StartConversation(new GameObject("Player").AddComponent<Player>());
-            AIConversationBehaviour conversation = _character.ConversationBehaviour;
-            var actions = _character.GetComponent<AIActionBehaviour>();
-            JObject request = JObject.Parse("{\"calls\":[{\"id\":\"call_1\",\"name\":\"do_presentation\"," +
-                "\"arguments\":{\"topic\":\"Pumps\",\"format\":\"bullet points\"}}]}");
-
-            // As AICharacterAPI hands a streamed tool call on to the character's receivers.
-            conversation.OnExchangeStarted(MessageType.TEXT);
-            actions.OnActionRequestReceived(request);
-            conversation.OnActionRequestReceived(request);
-            conversation.OnExchangeCompleted();
-            WaitFor(() => _slides.transform.childCount == 1, 4000);
-
-            Transform slide = _slides.transform.GetChild(0);
-            Assert.Equal("Pumps", slide.GetChild(0).GetComponent<TMP_Text>().text);
-            Assert.StartsWith("- The topic: Pumps", slide.GetChild(1).GetComponent<TMP_Text>().text);
-            string setupMessage = _ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString();
-            Assert.Contains(setupMessage, _board.GetAIMessages(conversation.ChatUser).Select(m => m.text));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 namespace Echo.Tests
 {
     /// <summary>
-    /// The Create app signed in as Anna with the organisation's data downloaded, and the parts of its scenario editor page.
+    /// The Create app signed in (as Anna unless another user is named) with the organisation's data downloaded, and the parts of its scenario editor page.
     /// </summary>
     public abstract class CreateEditorTestBase : BackendTestBase
     {
@@ -21,10 +21,10 @@ namespace Echo.Tests
         protected const string MONITOR = "1e5612a862e744bea2445a9716ddae31";
         protected const string PUMP = "85f0816a489347aea068befc0b9b55e2";
 
-        protected static void StartCreateWithOrganisationData()
+        protected static void StartCreateWithOrganisationData(string token = ANNA_TOKEN)
         {
             Start(AppRoots.BuildCreate());
-            SignIn(EchoCreate.authentication, ANNA_TOKEN);
+            SignIn(EchoCreate.authentication, token);
             ContentLoadOperation download = EchoCreate.content.DownloadOrganisationData(EchoCreate.authentication.currentUser);
             bool finished = false;
             download.Finished += () => finished = true;

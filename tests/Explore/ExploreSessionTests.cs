@@ -1,8 +1,15 @@
+using System.Collections;
 using System.Linq;
+using System.Threading.Tasks;
+using Echo.AI;
 using Echo.Auth;
 using Echo.Networking;
 using Echo.Scenario;
+using Echo.Shared;
 using Echo.Shared.Api;
+using Echo.Shared.AI;
+using Echo.UI;
+using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
@@ -149,6 +156,67 @@ namespace Echo.Tests
             Assert.Equal(0, _loaded);
             Assert.False(_pages[1].gameObject.activeSelf);
             Assert.Equal(ScenarioState.NONE, EchoExplore.scenarioPlaying.CurrentState);
+        }
+
+        [Fact]
+        public void ATraineeWhoAsksTheCharacterForAPresentationSeesItsSlideInTheChatWindowAndTheCharacterIsFreeAfterItsReply()
+        {
+            Select("Intake conversation");
+            RegisterScenesOfSelectedModel();
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
+            AICharacterData nurse = scenario.scenarioContent.aiCharacters[0];
+
+            // Behind the licence check: the AI jobs of the organisation download and the session's loading, as a licence allows them.
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            AISystem ai = EchoExplore.ai;
+            EchoExplore.analytics.Initialize(user);
+            AICharacterVoice[] voices = null;
+            ai.DownloadVoiceData(user, result => voices = result.data);
+            Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
+            Task elevenLabs = ai.InitializeElevenLabsAsync(user.organization_content.elevenLabsKey);
+            Assert.True(WaitForBackend(() => voices != null && openAI.IsCompleted && elevenLabs.IsCompleted));
+            Task assistants = ai.DownloadAssistantsForScenariosAsync(new[] { scenario });
+            Assert.True(WaitForBackend(() => assistants.IsCompleted));
+            Assert.Equal(nurse.assistantIdentifier, ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier)?.Id);
+            bool sessionCreated = false;
+            IEnumerator CreateSession()
+            {
+                yield return ai.CreateSessionDataForScenarioRoutine(user, scenario);
+                sessionCreated = true;
+            }
+
+            ai.StartCoroutine(CreateSession());
+            Assert.True(WaitForBackend(() => sessionCreated));
+
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
+
+            // The nurse, spawned as the spawn system does with a licence, in front of the player.
+            Transform eyes = TaggedGameObjects.Player.GetComponent<PlayerConversationBehaviour>().EyesTransform;
+            AILocalCharacterComponent character = LocalAICharacter("Sophie");
+            character.transform.position = eyes.position + eyes.forward * 2f;
+            character.gameObject.SetActive(true);
+            EngineLoop.Step();
+            character.OnLocalInstantiate(ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier), nurse, ai.GetLoadedSessionDataByCharacterId(nurse.characterIdentifier));
+            AIChatViewer window = EchoExplore.aiChat.ChatViewer;
+            Assert.True(WaitForBackend(() => window.IsOpened && character.State == AICharacterState.IN_CONVERSATION));
+
+            var input = Get<TMP_InputField>(window, "_inputField");
+            input.onSubmit.Invoke("Could you give me a presentation in bullet points, topic: the admission?");
+            Transform slides = Get<GameObject>(window.GetComponent<AIPresentationViewer>(), "_presentationContent").transform;
+            Assert.True(WaitForBackend(() => slides.childCount == 1));
+            Assert.True(EngineLoop.RunUntil(() => !character.IsBusy && input.interactable, 2000));
+
+            Assert.Same(window.GetComponent<AIPresentationViewer>(), EchoExplore.aiChat.GetComponent<ExploreAIPresentationSystem>().PresentationViewer);
+            Transform slide = slides.GetChild(0);
+            Assert.True(slide.gameObject.activeInHierarchy);
+            Assert.Equal("the admission", slide.GetChild(0).GetComponent<TMP_Text>().text);
+            string bulletPoints = slide.GetChild(1).GetComponent<TMP_Text>().text;
+            Assert.StartsWith("- The topic: the admission", bulletPoints);
+            string[] replies = EchoExplore.aiChat.MessageBoard.GetAIMessages(character.ConversationBehaviour.ChatUser).Skip(1).Select(m => m.text).ToArray();
+            Assert.Equal(new[] { ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString(), "You said: " + bulletPoints }, replies);
+            Assert.False(EchoExplore.aiChat.MessageBoard.HasPendingPartialText);
         }
     }
 }

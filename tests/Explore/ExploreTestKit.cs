@@ -1,4 +1,6 @@
 using System.Reflection;
+using CrazyMinnow.SALSA;
+using Echo.AI;
 using Echo.Auth;
 using Echo.Example;
 using OpenUtility.Data;
@@ -188,6 +190,33 @@ namespace Echo.Tests
         {
             var element = Child<CanvasGroup>(name, parent).gameObject.AddComponent<FadeableElement>();
             return element;
+        }
+
+        /// <summary>
+        /// An AI character as its prefab holds it, inactive, tagged "AI": a skin with its animator (a "Talk" flag), SALSA
+        /// and eyes, a voice, and the local character component with its conversation, lip-sync and action behaviours.
+        /// </summary>
+        public static AILocalCharacterComponent LocalAICharacter(string name)
+        {
+            var character = new GameObject(name) { tag = "AI" };
+            character.SetActive(false);
+            var skin = new GameObject("Skin");
+            skin.transform.SetParent(character.transform);
+            skin.AddComponent<Animator>().runtimeAnimatorController = RuntimeAnimatorController.Create("Character",
+                new AnimatorControllerParameter { name = "Talk", type = AnimatorControllerParameterType.Bool });
+            skin.AddComponent<Salsa>();
+            skin.AddComponent<Eyes>();
+            var voice = new GameObject("Voice");
+            voice.transform.SetParent(character.transform);
+            var audioSource = voice.AddComponent<AudioSource>();
+            voice.AddComponent<SalsaCustomAudioProcessor>();
+            var component = character.AddComponent<AILocalCharacterComponent>();
+            AppRoots.Set(component, "_audioSource", audioSource);
+            AppRoots.Set(component, "_skin", skin);
+            character.AddComponent<AILocalConversationBehaviour>();
+            character.AddComponent<AILocalLipSynchronizer>();
+            character.AddComponent<AIActionBehaviour>();
+            return component;
         }
     }
 }

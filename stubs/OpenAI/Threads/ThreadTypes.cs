@@ -98,9 +98,19 @@ namespace OpenAI.Threads
 
         public RunStatus Status { get; private set; } = RunStatus.Queued;
 
+        /// <summary>The tool call the run waits for the output of ({"id", "name", "arguments"}), while it requires action.</summary>
+        internal JObject RequiredToolCall { get; private set; }
+
+        internal void RequireAction(JObject toolCall)
+        {
+            Status = RunStatus.RequiresAction;
+            RequiredToolCall = toolCall;
+        }
+
         internal void Complete()
         {
             Status = RunStatus.Completed;
+            RequiredToolCall = null;
             _completedAt = OpenAIAccount.Now;
         }
 

@@ -50,7 +50,8 @@ namespace Echo.UI
         private const float MINIMIZED_HEIGHT = 48f;
         private const float EXPAND_ANIMATION_DURATION = 0.35f;
 
-        private LayoutElement _layoutElement;
+        // Read when used: the view is cleared also while its chat window was never opened (before Start).
+        private LayoutElement _layoutElement => _presentationObject.GetComponent<LayoutElement>();
         private readonly List<GameObject> _presentationslides = new();
         private int _currentSlideIndex;
 
@@ -62,8 +63,6 @@ namespace Echo.UI
 
         private void Start()
         {
-            _layoutElement = _presentationObject.GetComponent<LayoutElement>();
-
             // Add any slides that are already in the content view to 'slides'
             foreach (Transform slide in _presentationContent.transform)
             {

@@ -429,9 +429,10 @@ namespace Echo.AI
                 return;
             }
 
-            // Do not post complete message if we are still posting partial text with delay or acting.
+            // Do not post complete message if we are still posting partial text with delay, nor an empty one while acting
+            // (the end of the run that asked for the action); the reply given while acting is posted.
             if (!_postingPartialTextDelayed.IsActive
-                && IsNotActing())
+                && (IsNotActing() || !string.IsNullOrEmpty(text)))
             {
                 _messageBoard.PostPartialMessageEndAsAI(ChatUser, text);
             }

@@ -65,6 +65,26 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void PublicAIImagesAreFoundForAnOrganisationWhoseTokenDiffersInLengthFromThePublicOne()
+        {
+            // Bram's organisation signs its storage with a token of another length than the public storage of his licence.
+            EngineLoop.Reset();
+            Start(AppRoots.BuildExplore());
+            SignIn(EchoExplore.authentication, BRAM_TOKEN);
+            UserInOrganization bram = EchoExplore.authentication.currentUser;
+
+            // As Explore's media download asks for them once the licence allows AI; both ask for the public storage.
+            RemoteFileDownloadStatus models = default, interactables = default;
+            EchoExplore.images.DownloadPublicImages(bram, PublicContentType.AI, ImageType.ModelImage, s => models = s);
+            EchoExplore.images.DownloadPublicImages(bram, PublicContentType.AI, ImageType.InteractableImage, s => interactables = s);
+            Assert.True(ExploreTestKit.WaitForBackend(() => models.isDone && interactables.isDone));
+
+            Assert.True(models.result.success && interactables.result.success);
+            Assert.NotNull(EchoExplore.images.GetTexture("office.png"));
+            Assert.NotNull(EchoExplore.images.GetTexture("whiteboard.png"));
+        }
+
+        [Fact]
         public void VideosAreDownloadedToFilesThatThePlayersCanOpen()
         {
             var videos = _app.GetComponent<VideoFileSystem>();

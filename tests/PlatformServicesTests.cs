@@ -54,10 +54,17 @@ namespace Echo.Tests
             EngineLoop.Run(5);
 
             analytics.IncrementAICharacterInteraction("session-1");
+            Assert.True(ExploreTestKit.WaitForBackend(() => analytics.AICharacterInteractionAmount == 1));
             analytics.IncrementAICharacterInteraction("session-1");
             Assert.False(EchoApp.GetHasReachedDailyAIInteractionLimit());
-            EngineLoop.RunUntil(() => analytics.AICharacterInteractionAmount == 2, 2000);
+            Assert.True(ExploreTestKit.WaitForBackend(() => analytics.AICharacterInteractionAmount == 2));
+            Assert.True(EchoApp.GetHasReachedDailyAIInteractionLimit());
 
+            // The next session reads the day's count back from the backend.
+            analytics.DeInitialize();
+            bool initialized = false;
+            analytics.Initialize(user, () => initialized = true);
+            Assert.True(ExploreTestKit.WaitForBackend(() => initialized));
             Assert.True(EchoApp.GetHasReachedDailyAIInteractionLimit());
         }
 

@@ -641,8 +641,12 @@ namespace EchoBackend
             }
 
             int amount = (int?)call.Body["interaction_amount"] ?? 0;
-            JObject counts = organization["aiInteractions"] as JObject ?? new JObject();
-            organization["aiInteractions"] = counts;
+            if (!(organization["aiInteractions"] is JObject counts))
+            {
+                counts = new JObject();
+                organization["aiInteractions"] = counts;
+            }
+
             string today = Now().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             int total = ((int?)counts[today] ?? 0) + amount;
             counts[today] = total;

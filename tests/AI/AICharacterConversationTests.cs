@@ -240,6 +240,18 @@ namespace Echo.Tests.AI
         }
 
         [Fact]
+        public void AConversationEndedBeforeAnyExchangeEnds()
+        {
+            BuildScene();
+            SpawnCharacter();
+            _viewer.Open();
+            _character.StartConversation(new GameObject("Player").AddComponent<Player>());
+
+            _character.EndConversation();
+            WaitFor(() => _character.State == AICharacterState.IDLE);
+        }
+
+        [Fact]
         public void PresentationTheCharacterCallsForIsPreparedAndShown()
         {
             BuildScene();

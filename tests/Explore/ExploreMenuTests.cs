@@ -136,7 +136,9 @@ namespace Echo.Tests
             ScreenFader fade = EchoExplore.screen.Fade;
             Assert.IsType<VRScreenFader>(fade);
 
-            fade.SetFadeDirectly(1f);
+            bool covered = false;
+            fade.FadeScreen(false, true, () => covered = true);
+            Assert.True(covered);
             Assert.False(fade.IsFadedIn);
             fade.FadeScreen(true);
             EngineLoop.Run(100);

@@ -85,7 +85,7 @@ namespace Echo.AI
                
         public ChatUser ChatUser { get; private set; }
 
-        public bool CompleteResponseProcessed { get; private set; }
+        public bool CompleteResponseProcessed { get; private set; } = true;
 
 
         public bool GivingActionSetupFeedback

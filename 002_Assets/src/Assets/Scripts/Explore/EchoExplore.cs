@@ -699,6 +699,7 @@ namespace Echo
             if (UserType == ExploreUserType.REGISTERED && SessionType == ExploreSessionType.INDIVIDUAL)
             {
                 _providerGameObject.AddComponent<StandaloneScenarioDataProvider>();
+                analytics.Initialize(authentication.currentUser);
             }
         }
 
@@ -707,6 +708,7 @@ namespace Echo
             if (UserType == ExploreUserType.REGISTERED && SessionType == ExploreSessionType.INDIVIDUAL)
             {
                 Destroy(_providerGameObject.GetComponent(typeof(StandaloneScenarioDataProvider)));
+                analytics.DeInitialize();
             }
         }
 

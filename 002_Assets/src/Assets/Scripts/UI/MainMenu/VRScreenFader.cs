@@ -39,7 +39,8 @@ namespace Echo
 
             if (instant)
             {
-                _fadeMaterial.SetFloat(ALPHA_PROPERTY_NAME, startAlpha);
+                _fadeMaterial.SetFloat(ALPHA_PROPERTY_NAME, targetAlpha);
+                callback?.Invoke();
                 return;
             }
 

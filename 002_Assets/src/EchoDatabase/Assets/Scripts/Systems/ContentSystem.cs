@@ -141,7 +141,7 @@ namespace Echo
             
             PublicContentType contentType = (PublicContentType)Enum.Parse(typeof(PublicContentType), contentTypeString.ToUpper());
                 
-            publicStorageInfo.Add(contentType, new RemoteStorageInfo(fileUrl, fileBlobName, sasToken));
+            publicStorageInfo[contentType] = new RemoteStorageInfo(fileUrl, fileBlobName, sasToken);
         }
         
         /// <summary>

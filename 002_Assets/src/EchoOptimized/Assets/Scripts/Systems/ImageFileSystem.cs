@@ -489,7 +489,7 @@ namespace Echo
             StorageFileRequestInfo[] requestInfo =
                 GetFileRequestInfoFromFilePathsForUser(user, publicStorageInfo, filePaths);
 
-            yield return DownloadFilesRoutine(user, requestInfo, imageDownloadOptions, callback);
+            yield return DownloadFilesRoutine(user, requestInfo, imageDownloadOptions, callback, publicStorageInfo);
         }
 
         private IEnumerator DownloadRoutineInternal(
@@ -526,7 +526,8 @@ namespace Echo
             UserInOrganization user,
             StorageFileRequestInfo[] requestInfo,
             ImageDownloadOptions options,
-            RemoteFileDownloadUpdate callback)
+            RemoteFileDownloadUpdate callback,
+            RemoteStorageInfo? storageInfo = null)
         {
             RemoteFileDownloadOperation operation = WebRequestUtility.GetBytesFromMultipleUrls(requestInfo, callback);
             yield return operation;
@@ -535,7 +536,7 @@ namespace Echo
             {
                 string url = kvp.Key;
                 StorageFileInfo fileInfo = kvp.Value;
-                AddLoadedBytesToCache(user, url, options, fileInfo);
+                AddLoadedBytesToCache(user, url, options, fileInfo, storageInfo);
 
                 yield return null;
             }
@@ -709,10 +710,13 @@ namespace Echo
             UserInOrganization user,
             string url,
             ImageDownloadOptions options,
-            StorageFileInfo fileInfo)
+            StorageFileInfo fileInfo,
+            RemoteStorageInfo? storageInfo = null)
         {
             byte[] downloadData = fileInfo.data;
-            string fileName = AzureWebRequest.GetFileNameFromAzureUrl(user, url);
+            string fileName = storageInfo.HasValue
+                ? AzureWebRequest.GetFileNameFromAzureUrl(storageInfo.Value, url)
+                : AzureWebRequest.GetFileNameFromAzureUrl(user, url);
 
             if (downloadData == null || downloadData.Length == 0)
             {

@@ -1,7 +1,12 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using Echo.AI;
 using Echo.Auth;
 using Echo.Networking;
 using Echo.Scenario;
+using Echo.Shared;
+using Echo.Shared.AI;
 using Echo.Shared.Api;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -137,6 +142,60 @@ namespace Echo.Tests
             Assert.Equal(ScenarioState.NONE, EchoExplore.scenarioPlaying.CurrentState);
             Assert.True(EngineLoop.RunUntil(() => _unloaded == 1, 500));
             Assert.False(EchoExplore.HasLoadedOrIsLoadingScenarioScenes);
+        }
+
+        [Fact]
+        public void AnAIInteractionOfTheSessionIsCountedAndTheChatInputComesBack()
+        {
+            // Behind the licence check: the AI keys, assistants and threads that the loading screen prepares once it passes.
+            Select("Intake conversation");
+            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            AISystem ai = EchoExplore.ai;
+            Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
+            Task elevenLabs = ai.InitializeElevenLabsAsync(user.organization_content.elevenLabsKey);
+            Assert.True(WaitForBackend(() => openAI.IsCompleted && elevenLabs.IsCompleted));
+            bool prepared = false;
+            IEnumerator<object> Prepare()
+            {
+                yield return ai.CreateOrModifyAssistantsForScenarioRoutine(user.organization, scenario, CreateOrModifyAssistantOptions.Empty, null);
+                yield return ai.CreateSessionDataForScenarioRoutine(user, scenario);
+                prepared = true;
+            }
+
+            ai.StartCoroutine(Prepare());
+            Assert.True(WaitForBackend(() => prepared));
+
+            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
+            RegisterScenesOfSelectedModel();
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
+
+            // The start puts the conversational chat window on the desktop canvas, which is off in VR: it is shown in VR here.
+            AIChatViewer chat = EchoExplore.aiChat.ChatViewer;
+            chat.transform.SetParent(Get<AIChatViewer>(EchoExplore.aiChat, "_vrChatViewer").transform.parent);
+
+            // The nurse where the spawn system would place her, in sight of the player (a bare character: the start has no prefab).
+            AICharacterData nurse = scenario.scenarioContent.aiCharacters[0];
+            var character = new GameObject("Nurse");
+            character.SetActive(false);
+            var component = character.AddComponent<AILocalCharacterComponent>();
+            Set(component, "_skin", Child<CrazyMinnow.SALSA.Eyes>("Skin", character).gameObject);
+            Set(component, "_audioSource", Child<AudioSource>("Voice", character));
+            character.transform.SetParent(TaggedGameObjects.AI.GetComponent<Transform>());
+            Transform eyes = TaggedGameObjects.Player.GetComponent<PlayerConversationBehaviour>().EyesTransform;
+            character.transform.position = eyes.position + eyes.forward * 2f;
+            character.SetActive(true);
+            component.OnLocalInstantiate(ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier), nurse,
+                ai.GetLoadedSessionDataByCharacterId(nurse.characterIdentifier));
+            Assert.True(EngineLoop.RunUntil(() => chat.IsOpened && component.State == AICharacterState.IN_CONVERSATION, 100));
+
+            var input = Get<TMPro.TMP_InputField>(chat, "_inputField");
+            input.onSubmit.Invoke("I have had a headache for two days.");
+            Assert.False(input.interactable);
+            Assert.True(WaitForBackend(() => input.interactable));
+            Assert.True(WaitForBackend(() => EchoExplore.analytics.AICharacterInteractionAmount == 1));
         }
 
         [Fact]

@@ -59,7 +59,8 @@ namespace Echo.Example
             GameObject providers = AddProviders(root);
             providers.AddComponent<ExploreDataProvider>();
             AddVoice(root);
-            Child(root, "Scenario").AddComponent<ScenarioPlayer>();
+            GameObject scenario = Child(root, "Scenario");
+            Set(scenario.AddComponent<ExploreScenarioNetworkPlayer>(), "_scenarioPlayer", scenario.AddComponent<ScenarioPlayer>());
 
             GameObject activity = Child(root, "UserActivityManager");
             activity.AddComponent<UserActivityManager>();
@@ -416,7 +417,7 @@ namespace Echo.Example
         /// </summary>
         private static void RegisterPhotonPrefabs()
         {
-            foreach (GameObject prefab in new[] { PlayerProxyPrefab(), NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)), NetworkPrefab("ScenarioSynchronizer") })
+            foreach (GameObject prefab in new[] { PlayerProxyPrefab(), NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)), NetworkPrefab("ScenarioSynchronizer", typeof(ScenarioSynchronizer)) })
             {
                 Resources.Register(prefab.name, prefab);
             }

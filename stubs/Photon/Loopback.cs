@@ -31,7 +31,7 @@ namespace Photon.Realtime
         /// <summary>Stand-in only: another client joins the room; the clients of this process in it are called back on a later frame.</summary>
         public static Player AddRemotePlayer(Room room, string nickName)
         {
-            var player = new Player(nickName, false) { ActorNumber = room.nextActorNumber++, room = room };
+            var player = new Player(nickName, null) { ActorNumber = room.nextActorNumber++, room = room };
             room.Players[player.ActorNumber] = player;
             if (room.MasterClientId == 0)
             {

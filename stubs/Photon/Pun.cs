@@ -71,6 +71,10 @@ namespace Photon.Pun
     {
         public const int MAX_VIEW_IDS = 1000;
 
+        /// <summary>The stand-in's own events that carry a network object's creation and removal to the other clients in the room.</summary>
+        internal const byte INSTANTIATION_EVENT = 202;
+        internal const byte DESTRUCTION_EVENT = 204;
+
         private static LoadBalancingClient _client;
         private static int _lastUsedViewSubId;
         private static int _lastUsedRoomViewSubId;
@@ -86,7 +90,9 @@ namespace Photon.Pun
             };
         }
 
-        public static LoadBalancingClient NetworkingClient => _client ??= new LoadBalancingClient();
+        public static LoadBalancingClient NetworkingClient => _client ??= CreateClient();
+
+        internal static bool IsNetworkingClient(LoadBalancingClient client) => client != null && client == _client;
 
         public static ClientState NetworkClientState => NetworkingClient.State;
 
@@ -143,7 +149,7 @@ namespace Photon.Pun
                 return null;
             }
 
-            return NetworkInstantiate(prefabName, position, rotation, group, data, LocalPlayer.ActorNumber);
+            return NetworkInstantiate(prefabName, position, rotation, group, data, LocalPlayer.ActorNumber, null);
         }
 
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
@@ -154,7 +160,7 @@ namespace Photon.Pun
                 return null;
             }
 
-            return NetworkInstantiate(prefabName, position, rotation, group, data, 0);
+            return NetworkInstantiate(prefabName, position, rotation, group, data, 0, null);
         }
 
         public static void Destroy(GameObject targetGo)
@@ -178,7 +184,38 @@ namespace Photon.Pun
                 return;
             }
 
+            if (InRoom)
+            {
+                CurrentRoom.cachedEvents.RemoveAll(cached => cached.Code == INSTANTIATION_EVENT && ((int[])((object[])cached.CustomData)[5]).Contains(view.ViewID));
+                RaiseEvent(DESTRUCTION_EVENT, view.ViewID, new RaiseEventOptions(), SendOptions.SendReliable);
+            }
+
             UnityEngine.Object.Destroy(targetGo);
+        }
+
+        /// <summary>The content of the event that creates a network object on the other clients: what they need to create the same object.</summary>
+        internal static object[] InstantiationContent(string prefabName, Vector3 position, Quaternion rotation, byte group, object[] data, int[] viewIds)
+            => new object[] { prefabName, position, rotation, group, data, viewIds };
+
+        private static LoadBalancingClient CreateClient()
+        {
+            var client = new LoadBalancingClient();
+            client.EventReceived += OnNetworkObjectEvent;
+            return client;
+        }
+
+        /// <summary>Creates or removes here the network objects that another client of the room created or removed.</summary>
+        private static void OnNetworkObjectEvent(EventData data)
+        {
+            if (data.Code == INSTANTIATION_EVENT)
+            {
+                var content = (object[])data.CustomData;
+                NetworkInstantiate((string)content[0], (Vector3)content[1], (Quaternion)content[2], (byte)content[3], (object[])content[4], 0, (int[])content[5]);
+            }
+            else if (data.Code == DESTRUCTION_EVENT && PhotonView.Find((int)data.CustomData) is PhotonView view)
+            {
+                UnityEngine.Object.Destroy(view.gameObject);
+            }
         }
 
         public static bool AllocateViewID(PhotonView view)
@@ -206,7 +243,12 @@ namespace Photon.Pun
             return viewId;
         }
 
-        private static GameObject NetworkInstantiate(string prefabName, Vector3 position, Quaternion rotation, byte group, object[] data, int ownerId)
+        /// <summary>
+        /// Creates the prefab's object with view ids of the owner's (<paramref name="ownerId"/>), announced to the room's other
+        /// clients and kept in the room's cache for those who join later; or, with the <paramref name="viewIds"/> another client
+        /// announced, the same object here.
+        /// </summary>
+        private static GameObject NetworkInstantiate(string prefabName, Vector3 position, Quaternion rotation, byte group, object[] data, int ownerId, int[] viewIds)
         {
             var prefab = Resources.Load<GameObject>(prefabName);
             if (prefab == null)
@@ -218,12 +260,20 @@ namespace Photon.Pun
             GameObject instance = UnityEngine.Object.Instantiate(prefab, position, rotation);
             instance.name = prefab.name + "(Clone)";
             PhotonView[] views = instance.GetComponentsInChildren<PhotonView>(true);
-            foreach (PhotonView view in views)
+            bool announce = viewIds == null;
+            viewIds ??= views.Select(_ => AllocateViewID(ownerId)).ToArray();
+            for (int i = 0; i < views.Length; i++)
             {
-                view.ViewID = 0;
-                view.ViewID = AllocateViewID(ownerId);
-                view.InstantiationData = data;
-                view.Group = group;
+                views[i].ViewID = 0;
+                views[i].ViewID = viewIds[i];
+                views[i].InstantiationData = data;
+                views[i].Group = group;
+            }
+
+            if (announce)
+            {
+                var options = new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache };
+                RaiseEvent(INSTANTIATION_EVENT, InstantiationContent(prefabName, position, rotation, group, data, viewIds), options, SendOptions.SendReliable);
             }
 
             instance.SetActive(true);

@@ -75,16 +75,20 @@ namespace Photon.Realtime
     {
         internal Room room;
 
-        internal Player(string nickName, bool isLocal)
+        private readonly LoadBalancingClient _client;
+
+        /// <param name="client">The client this player is the local player of; null for another process's player.</param>
+        internal Player(string nickName, LoadBalancingClient client)
         {
             _nickName = nickName;
-            IsLocal = isLocal;
+            _client = client;
         }
 
         /// <summary>The player's number in its room; -1 while the player is in no room.</summary>
         public int ActorNumber { get; internal set; } = -1;
 
-        public bool IsLocal { get; }
+        /// <summary>Whether this is the local player of the client that PhotonNetwork uses in this process.</summary>
+        public bool IsLocal => Photon.Pun.PhotonNetwork.IsNetworkingClient(_client);
 
         private string _nickName;
 
@@ -112,7 +116,7 @@ namespace Photon.Realtime
 
             if (room == null)
             {
-                if (!IsLocal)
+                if (_client == null)
                 {
                     return false;
                 }
@@ -227,11 +231,11 @@ namespace Photon.Realtime
             return true;
         }
 
-        internal void Dispatch<T>(Action<T> call) where T : class
+        internal void Dispatch<T>(Action<T> call, LoadBalancingClient except = null) where T : class
         {
             foreach (LoadBalancingClient client in clients.ToList())
             {
-                if (client.CurrentRoom == this)
+                if (client.CurrentRoom == this && client != except)
                 {
                     client.Dispatch(call);
                 }
@@ -315,7 +319,7 @@ namespace Photon.Realtime
 
         public LoadBalancingClient()
         {
-            LocalPlayer = new Player(string.Empty, true);
+            LocalPlayer = new Player(string.Empty, this);
             LoopbackServer.Register(this);
         }
 
@@ -631,6 +635,8 @@ namespace Photon.Realtime
             CurrentRoom = room;
             State = ClientState.Joined;
             LoopbackServer.ListChanged(room);
+            Player entered = LocalPlayer;
+            LoopbackServer.Later(() => room.Dispatch<IInRoomCallbacks>(callbacks => callbacks.OnPlayerEnteredRoom(entered), this));
         }
 
         private void ExitRoom()
@@ -643,11 +649,27 @@ namespace Photon.Realtime
 
             room.Players.Remove(LocalPlayer.ActorNumber);
             room.clients.Remove(this);
+            var left = new Player(LocalPlayer.NickName, null) { ActorNumber = LocalPlayer.ActorNumber };
+            Player.Merge(left.CustomProperties, LocalPlayer.CustomProperties);
             LocalPlayer.room = null;
             LocalPlayer.ActorNumber = -1;
             CurrentRoom = null;
             EnabledInterestGroups = Array.Empty<byte>();
             LoopbackServer.RemoveIfEmpty(room);
+            Player newMaster = room.MasterClientId == left.ActorNumber ? room.Players.Values.OrderBy(player => player.ActorNumber).FirstOrDefault() : null;
+            if (newMaster != null)
+            {
+                room.MasterClientId = newMaster.ActorNumber;
+            }
+
+            LoopbackServer.Later(() =>
+            {
+                room.Dispatch<IInRoomCallbacks>(callbacks => callbacks.OnPlayerLeftRoom(left));
+                if (newMaster != null)
+                {
+                    room.Dispatch<IInRoomCallbacks>(callbacks => callbacks.OnMasterClientSwitched(newMaster));
+                }
+            });
         }
     }
 }

@@ -1,7 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
 using Echo.Example;
 using Echo.Networking;
 using Echo.Scenario;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -17,6 +21,8 @@ namespace Echo.Tests
     /// </summary>
     public class GuideSessionTests : BackendTestBase
     {
+        private int _loaded;
+
         private static void Run(ContentLoadOperation operation)
         {
             bool finished = false;
@@ -43,8 +49,10 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => Photon.Pun.PhotonNetwork.InRoom, 100));
         }
 
-        [Fact]
-        public void GuideStartsAScenarioAfterConfirmingAndLoadsItsScenesBehindTheLoadingScreen()
+        /// <summary>
+        /// The scenario page's load buttons for "Monitor alarm", selected, with its scenes registered.
+        /// </summary>
+        private (GuideScenarioLoadUI load, GuideMenuManager menu, GuideScenarioInfoHolder info, Button single) BuildScenarioLoadUI()
         {
             ScenarioData selected = EchoGuide.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == "Monitor alarm");
             EchoGuide.scenario.SetSelectedScenario(selected);
@@ -77,12 +85,17 @@ namespace Echo.Tests
             Set(load, "_menuManager", menu);
             Set(load, "_scenarioLoadingPopupSingleplayer", Localized("guide.single", "Start for each participant alone?"));
             Set(load, "_lobbyLoadingButtonLoading", Localized("guide.lobby", "Returning to the lobby"));
-            int loaded = 0;
             var onLoaded = new UnityEvent();
-            onLoaded.AddListener(() => loaded++);
+            onLoaded.AddListener(() => _loaded++);
             Set(load, "_onLoadingComplete", onLoaded);
             loadObject.SetActive(true);
+            return (load, menu, info, single);
+        }
 
+        [Fact]
+        public void GuideStartsAScenarioAfterConfirmingAndLoadsItsScenesBehindTheLoadingScreen()
+        {
+            (GuideScenarioLoadUI load, GuideMenuManager menu, GuideScenarioInfoHolder info, Button single) = BuildScenarioLoadUI();
             load.LoadSinglePlayerScenario();
             Assert.True(menu.defaultPopup.IsOpened);
             Assert.True(Get<GameObject>(menu.defaultPopup, "cancelButton").activeSelf);
@@ -92,12 +105,12 @@ namespace Echo.Tests
 
             load.LoadSinglePlayerScenario();
             menu.defaultPopup.Confirm();
-            Assert.True(uiManager.hasSelectedScenario);
+            Assert.True(Get<GuideScenarioUIManager>(load, "_uiManager").hasSelectedScenario);
             Assert.Equal(ScenarioPlayMode.INDIVIDUAL, EchoGuide.scenarioPlaying.CurrentPlayMode);
             Assert.Equal("Monitor alarm", EchoGuide.multiplayer.SharedScenarioLoadInfo.scenarioTitle);
             Assert.False(info.backButton.interactable);
 
-            Assert.True(EngineLoop.RunUntil(() => loaded == 1, 500));
+            Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 500));
             Assert.True(EchoGuide.HasLoadedScenarioScenes);
             Assert.True(info.backButton.interactable);
             Assert.False(Get<FadeableElement>(EchoGuide.spectating, "_loadingScreen").IsEnabled);
@@ -106,6 +119,49 @@ namespace Echo.Tests
             Assert.False(info.backButton.interactable);
             Assert.False(single.gameObject.activeSelf);
             Assert.Equal("Returning to the lobby", Text(load, "_loadSceneButtonText"));
+        }
+
+        [Fact]
+        public void AGroupScenarioInitializesOnceTheExploreIsReadyAndFinishesLoadingOnceItIsInitialized()
+        {
+            (GuideScenarioLoadUI load, GuideMenuManager menu, _, _) = BuildScenarioLoadUI();
+            var explore = new LoadBalancingClient();
+            var received = new List<byte>();
+            void Answer(MultiplayerEvent answer) => explore.RaiseEvent((byte)answer, null, new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
+            explore.EventReceived += data =>
+            {
+                received.Add(data.Code);
+                if (data.Code == (byte)MultiplayerEvent.PREPARE_SCENARIO)
+                {
+                    Answer(MultiplayerEvent.EXPLORE_COMPLETED_SCENARIO_PREPARATION_PROCESS);
+                }
+                else if (data.Code == (byte)MultiplayerEvent.START_SCENARIO_SCENE_LOAD)
+                {
+                    Answer(MultiplayerEvent.EXPLORE_LOADED_SCENARIO);
+                }
+            };
+            explore.ConnectToMasterServer();
+            Assert.True(EngineLoop.RunUntil(() => explore.IsConnectedAndReady, 10));
+            explore.JoinRoom(PhotonNetwork.CurrentRoom.Name);
+            Assert.True(EngineLoop.RunUntil(() => EchoGuide.multiplayer.HasExploresInLobby, 10));
+            Assert.Equal(1, EchoGuide.multiplayer.ExploresConnected);
+
+            load.LoadMultiplayerScenario();
+            menu.defaultPopup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => received.Contains(PhotonNetwork.INSTANTIATION_EVENT), 500));
+            EngineLoop.Run(20);
+            Assert.False(EchoGuide.scenarioPlaying.Initialized);
+
+            Answer(MultiplayerEvent.CLIENT_SYNCHRONIZATION_READY);
+            Assert.True(EngineLoop.RunUntil(() => received.Contains((byte)MultiplayerEvent.GUIDE_INITIALIZED_SCENARIO_SCENE), 20));
+            Assert.True(EchoGuide.scenarioPlaying.Initialized);
+            Assert.Equal(ScenarioPlayMode.GROUP, EchoGuide.scenarioPlaying.CurrentLoadContext.playMode);
+            Assert.Equal(1, EchoGuide.scenarioPlaying.CurrentLoadContext.playerCount);
+            EngineLoop.Run(20);
+            Assert.Equal(0, _loaded);
+
+            Answer(MultiplayerEvent.EXPLORE_INITIALIZED_SCENARIO_SCENE);
+            Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 100));
         }
 
         [Fact]

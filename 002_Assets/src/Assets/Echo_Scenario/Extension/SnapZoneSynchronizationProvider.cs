@@ -22,6 +22,16 @@ namespace Echo.Scenario.Extension {
         public override void OnOwnershipUnavailable() { }
         public override void OnOwnershipAvailable() { }
 
+        /// <summary>
+        /// Snaps the object of the transform synchronizer into the zone, as another client did.
+        /// </summary>
+        public abstract void Snap(TransformSynchronizationProvider transformSynchronizer);
+
+        /// <summary>
+        /// Detaches the zone's object, as another client did.
+        /// </summary>
+        public abstract void Detach();
+
         protected void InvokeOnSnapEvent(string transformSynchronizerId) {
             if (!_canInvokeEvents) {
                 return;

@@ -438,6 +438,11 @@ namespace Echo
                 Destroy(standaloneProvider);
             }
 
+            if (type == ExploreSessionType.INDIVIDUAL && _providerGameObject.TryGetComponent(out NetworkScenarioDataProvider networkProvider))
+            {
+                Destroy(networkProvider);
+            }
+
             SessionType = type;
         }
 
@@ -700,6 +705,11 @@ namespace Echo
             {
                 _providerGameObject.AddComponent<StandaloneScenarioDataProvider>();
             }
+
+            if (SessionType == ExploreSessionType.TEAM)
+            {
+                _providerGameObject.AddComponent<NetworkScenarioDataProvider>();
+            }
         }
 
         private static void DisableProviders()
@@ -707,6 +717,11 @@ namespace Echo
             if (UserType == ExploreUserType.REGISTERED && SessionType == ExploreSessionType.INDIVIDUAL)
             {
                 Destroy(_providerGameObject.GetComponent(typeof(StandaloneScenarioDataProvider)));
+            }
+
+            if (SessionType == ExploreSessionType.TEAM)
+            {
+                Destroy(_providerGameObject.GetComponent(typeof(NetworkScenarioDataProvider)));
             }
         }
 

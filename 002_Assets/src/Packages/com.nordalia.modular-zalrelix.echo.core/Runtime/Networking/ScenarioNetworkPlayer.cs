@@ -2,14 +2,17 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Echo.AI;
 using Echo.Scenario;
 using Echo.Scenario.Extension;
 using Echo.Scenario.Progress;
+using Echo.Shared;
 using Echo.Shared.Api;
 using OpenUtility.Data;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -148,10 +151,29 @@ namespace Echo.Networking
                 InteractableUtility.GetInteractableDataForScenario(selectedScenario, interactables);
 
             _scenarioPlayer.Initialize(selectedScenario, scenarioInteractables, exploreCount);
+            foreach (var scenarioInstance in _scenarioPlayer.LoadedInstances)
+            {
+                scenarioInstance.Changed += OnScenarioInstanceChanged;
+            }
+
             SetLinkedScenarioInstanceForCurrentPlayMode();
             SetInterestGroupsForCurrentPlayMode();
             _scenarioPlayer.LoadScenario();
             SetupProgressTrackerForScenario();
+        }
+
+        /// <summary>
+        /// Sends the changes that the scenario instances process to the explores; the local ones (interpolations) each
+        /// client makes itself.
+        /// </summary>
+        private void OnScenarioInstanceChanged(JObject change)
+        {
+            if (change["changeType"].EnumValue<ChangeType>().IsLocalChange())
+            {
+                return;
+            }
+
+            EchoNetwork.RaiseScenarioChanged(Encoding.UTF8.GetBytes(change.ToString(Formatting.None)));
         }
 
         private void OnAllPlayersInitializedScenario()

@@ -29,6 +29,16 @@ namespace Echo.Shared.ThirdParty
             _snapZone.OnDetachEvent.RemoveListener(OnDetachEvent);
         }
 
+        public override void Snap(TransformSynchronizationProvider transformSynchronizer)
+        {
+            _snapZone.GrabGrabbable(transformSynchronizer.GetComponent<Grabbable>());
+        }
+
+        public override void Detach()
+        {
+            _snapZone.ReleaseAll();
+        }
+
         private void OnSnapEvent(Grabbable grabbable)
         {
             TransformSynchronizationProvider transformSynchronizationProvider = grabbable.GetComponent<TransformSynchronizationProvider>();

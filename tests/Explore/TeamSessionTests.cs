@@ -1,0 +1,171 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Echo.Networking;
+using Echo.Scenario;
+using Echo.Scenario.InputProviders;
+using Echo.Shared;
+using Echo.Tests.Scenario;
+using ExitGames.Client.Photon;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
+using Xunit;
+using static Echo.Tests.ExploreTestKit;
+
+namespace Echo.Tests
+{
+    /// <summary>
+    /// The Explore app in a team session: a second loopback client in the room is the guide.
+    /// </summary>
+    public class TeamSessionTests : BackendTestBase
+    {
+        private readonly LoadBalancingClient _guide = new LoadBalancingClient();
+        private readonly List<EventData> _received = new List<EventData>();
+        private ParameterScaleTransform _bed;
+        private ParameterUIButton _call;
+        private Button _button;
+
+        public TeamSessionTests()
+        {
+            StartExplore();
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            bool models = false, interactables = false;
+            EchoExplore.models.DownloadModels(user, callback: r => models = r.success);
+            EchoExplore.interactables.DownloadInteractables(user, callback: r => interactables = r.success);
+            Assert.True(WaitForBackend(() => models && interactables));
+            EchoExplore.SetSessionType(ExploreSessionType.TEAM);
+
+            _guide.EventReceived += _received.Add;
+            _guide.ConnectToMasterServer();
+            Assert.True(EngineLoop.RunUntil(() => _guide.IsConnectedAndReady, 10));
+            _guide.CreateRoom("EchoRoom_1", new RoomOptions { CustomRoomProperties = new Hashtable { ["DatabaseCredentials"] = Shared.Api.EncryptionUtility.EncryptString("{}") } });
+            Assert.True(EngineLoop.RunUntil(() => _guide.CurrentRoom != null, 10));
+
+            PhotonNetwork.ConnectUsingSettings();
+            Assert.True(EngineLoop.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.JoinedLobby, 20));
+            PhotonNetwork.JoinRoom("EchoRoom_1");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.WAITING_FOR_SCENARIO, 50));
+        }
+
+        private void Send(MultiplayerEvent code, object content = null)
+        {
+            _guide.RaiseEvent((byte)code, content, RaiseEventOptions.Default, SendOptions.SendReliable);
+        }
+
+        /// <summary>A change of one of the guide's scenario instances, as its ScenarioNetworkPlayer sends it.</summary>
+        private void SendChange(ParameterComponentBase parameter, string fieldName, ChangeType type, JToken value, int scenarioInstanceIndex = 0)
+        {
+            var change = new JObject
+            {
+                ["scenarioInstanceIndex"] = scenarioInstanceIndex,
+                ["ownerActorNumber"] = 1,
+                ["interactableIdentifier"] = ScenarioScene.IdOf(parameter),
+                ["parameterTitle"] = parameter.GetBaseInstance().Title,
+                ["fieldName"] = fieldName,
+                ["changeType"] = (int)type,
+                ["value"] = value
+            };
+            Send(MultiplayerEvent.SCENARIO_CHANGED, new object[] { PhotonNetwork.Time, Encoding.UTF8.GetBytes(change.ToString()) });
+        }
+
+        private bool Answered(MultiplayerEvent code) => EngineLoop.RunUntil(() => _received.Any(data => data.Code == (byte)code), 200);
+
+        private ChangeInfo LastRequest()
+        {
+            return JsonConvert.DeserializeObject<ChangeInfo>((string)_received.Last(data => data.Code == (byte)MultiplayerEvent.REQUEST_PARAMETER_UPDATE).CustomData);
+        }
+
+        /// <summary>
+        /// The guide prepares and loads a scenario with a bed and a nurse call button, and initializes it with the explore
+        /// in the given scenario instance; the explore answers each step. Returns the scenario data provider it gets.
+        /// </summary>
+        private IScenarioDataProvider JoinGuidesScenario(ScenarioLoadContext loadContext, int scenarioInstanceIndex, bool callRaisesTheBed = false)
+        {
+            var loadInfo = new ScenarioLoadInfo { scenarioTitle = "Night shift", model = EchoExplore.models.GetLoadedModels().First(), playMode = loadContext.playMode };
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogModelSceneKey(loadInfo));
+            IScenarioDataProvider provided = null;
+            SharedCallbacks.ScenarioDataProvided += provider => provided = provider;
+
+            Send(MultiplayerEvent.PREPARE_SCENARIO, JsonConvert.SerializeObject(loadInfo));
+            Assert.True(Answered(MultiplayerEvent.EXPLORE_COMPLETED_SCENARIO_PREPARATION_PROCESS));
+            Send(MultiplayerEvent.START_SCENARIO_SCENE_LOAD);
+            Assert.True(Answered(MultiplayerEvent.EXPLORE_LOADED_SCENARIO));
+            var scene = new ScenarioScene();
+            var bedFields = new JObject { ["defaultValue"] = 0f, ["minValue"] = 0f, ["maxValue"] = 10f, ["dataType"] = (int)ParameterDataType.FLOAT };
+            _bed = scene.AddInteractable<ParameterScaleTransform>("Bed", "Height", bedFields, 0f, 0f);
+            Set(_bed, "_maxScale", 10f);
+            _call = scene.AddInteractable<ParameterUIButton>("Nurse call", "Button", new JObject { ["defaultValue"] = "Released" }, "Released", "Released");
+            _button = _call.gameObject.AddComponent<Button>();
+            UIButtonInputProvider input = _call.gameObject.AddComponent<UIButtonInputProvider>();
+            Set(input, "_button", _button);
+            Set(_call, "_inputProvider", input);
+            if (callRaisesTheBed)
+            {
+                scene.AddRelation(new JArray(ScenarioScene.Condition(_call, "equals", "Pressed")), ScenarioScene.Action(_bed, 8f));
+            }
+
+            scene.root.SetActive(true);
+
+            object synchronizer = PhotonNetwork.InstantiationContent("ScenarioSynchronizer", Vector3.zero, Quaternion.identity, 0, null, new[] { 1 });
+            _guide.RaiseEvent(PhotonNetwork.INSTANTIATION_EVENT, synchronizer, new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache }, SendOptions.SendReliable);
+            Assert.True(Answered(MultiplayerEvent.CLIENT_SYNCHRONIZATION_READY));
+            Assert.False(EchoExplore.scenarioPlaying.Initialized);
+
+            Send(MultiplayerEvent.GUIDE_INITIALIZING_SCENARIO_SCENE, Encoding.UTF8.GetBytes(scene.relations.ToString()));
+            SendChange(_bed, "maxValue", ChangeType.INITIALIZATION_VALUE, 10f, scenarioInstanceIndex);
+            SendChange(_bed, "currentValue", ChangeType.INITIALIZATION_VALUE, 2f, scenarioInstanceIndex);
+            string[] guids = { ScenarioScene.IdOf(_bed), ScenarioScene.IdOf(_call) };
+            Send(MultiplayerEvent.GUIDE_INITIALIZED_SCENARIO_SCENE, new object[] { guids, scenarioInstanceIndex, true, JsonConvert.SerializeObject(loadContext) });
+            Assert.True(Answered(MultiplayerEvent.EXPLORE_INITIALIZED_SCENARIO_SCENE));
+            Assert.True(EchoExplore.scenarioPlaying.Initialized);
+            Assert.Equal(2f, _bed.transform.localScale.y);
+
+            Send(MultiplayerEvent.STARTING_SCENARIO);
+            Send(MultiplayerEvent.STARTED_SCENARIO, PhotonNetwork.Time);
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 20));
+            return provided;
+        }
+
+        [Fact]
+        public void TheExploreJoinsTheGuidesGroupScenarioShowsItsChangesAndSendsTheTraineesInput()
+        {
+            IScenarioDataProvider provider = JoinGuidesScenario(new ScenarioLoadContext(1, ScenarioPlayMode.GROUP), 0);
+            Assert.Equal(ScenarioPlayMode.GROUP, EchoExplore.scenarioPlaying.CurrentLoadContext.playMode);
+            Assert.Equal(ParameterController.EXPLORE, _call.Instance.Controller);
+            Assert.IsType<NetworkScenarioDataProvider>(provider);
+            Assert.Equal(new ScenarioPlayerData(2, 2, 2), provider.GetPlayerData());
+
+            SendChange(_bed, "currentValue", ChangeType.CONDITION_ACTION, ScenarioScene.Action(_bed, 6f));
+            Assert.True(EngineLoop.RunUntil(() => _bed.transform.localScale.y == 6f, 20));
+
+            _button.onClick.Invoke();
+            Assert.True(Answered(MultiplayerEvent.REQUEST_PARAMETER_UPDATE));
+            ChangeInfo request = LastRequest();
+            Assert.Equal((ScenarioScene.IdOf(_call), "Button", ChangeType.USER_VALUE, 2), (request.interactableIdentifier, request.parameterTitle, request.changeType, request.ownerActorNumber));
+            Assert.Equal("Pressed", (string)request.value);
+        }
+
+        [Fact]
+        public void InIndividualPlayTheExploreFollowsOnlyItsInstanceAndEvaluatesTheTraineesRelationsItself()
+        {
+            JoinGuidesScenario(new ScenarioLoadContext(2, ScenarioPlayMode.INDIVIDUAL), 1, callRaisesTheBed: true);
+
+            SendChange(_bed, "currentValue", ChangeType.CONDITION_ACTION, ScenarioScene.Action(_bed, 6f), 0);
+            EngineLoop.Run(10);
+            Assert.Equal(2f, _bed.transform.localScale.y);
+
+            _button.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => _bed.transform.localScale.y == 8f, 20));
+            Assert.True(Answered(MultiplayerEvent.REQUEST_PARAMETER_UPDATE));
+            ChangeInfo request = LastRequest();
+            Assert.Equal((ScenarioScene.IdOf(_bed), ChangeType.CONDITION_ACTION, 1), (request.interactableIdentifier, request.changeType, request.scenarioInstanceIndex));
+        }
+    }
+}

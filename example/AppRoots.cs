@@ -58,6 +58,7 @@ namespace Echo.Example
 
             GameObject providers = AddProviders(root);
             providers.AddComponent<ExploreDataProvider>();
+            providers.AddComponent<NetworkMultiplayerDataProvider>();
             AddVoice(root);
             GameObject scenario = Child(root, "Scenario");
             Set(scenario.AddComponent<ExploreScenarioNetworkPlayer>(), "_scenarioPlayer", scenario.AddComponent<ScenarioPlayer>());
@@ -112,6 +113,7 @@ namespace Echo.Example
 
             GameObject providers = AddProviders(root);
             providers.AddComponent<GuideDataProvider>();
+            providers.AddComponent<NetworkMultiplayerDataProvider>();
             AddVoice(root);
 
             GameObject canvas = Canvas(root, "Canvas");
@@ -441,6 +443,7 @@ namespace Echo.Example
         private static GameObject PlayerProxyPrefab()
         {
             GameObject prefab = NetworkPrefab("PlayerProxy");
+            prefab.tag = EchoExplore.PLAYER_TAG;
             var proxy = prefab.AddComponent<PlayerProxyBehaviour>();
             Set(proxy, "_views", prefab.GetComponents<PhotonView>());
             Renderer head = ProxyPart(prefab, "Head"), body = ProxyPart(prefab, "Body");

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using Echo.AI;
 using Echo.Example;
 using Echo.Networking;
 using Echo.Scenario;
+using Echo.Shared.Player;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
@@ -121,47 +123,138 @@ namespace Echo.Tests
             Assert.Equal("Returning to the lobby", Text(load, "_loadSceneButtonText"));
         }
 
+        /// <summary>
+        /// A second loopback client in the guide's room as an Explore: it answers the preparation and the scene load as
+        /// the Explore app does, and with <paramref name="answersSynchronization"/> also the synchronizer's arrival and the
+        /// initialization; with <paramref name="proxy"/> it creates its player proxy.
+        /// </summary>
+        private sealed class Explore
+        {
+            public readonly LoadBalancingClient client = new LoadBalancingClient();
+            public readonly List<byte> received = new List<byte>();
+
+            public Explore(bool answersSynchronization, bool proxy)
+            {
+                client.EventReceived += data =>
+                {
+                    received.Add(data.Code);
+                    switch ((MultiplayerEvent)data.Code)
+                    {
+                        case MultiplayerEvent.PREPARE_SCENARIO:
+                            Answer(MultiplayerEvent.EXPLORE_COMPLETED_SCENARIO_PREPARATION_PROCESS);
+                            break;
+                        case MultiplayerEvent.START_SCENARIO_SCENE_LOAD:
+                            Answer(MultiplayerEvent.EXPLORE_LOADED_SCENARIO);
+                            break;
+                        case MultiplayerEvent.GUIDE_INITIALIZED_SCENARIO_SCENE when answersSynchronization:
+                            Answer(MultiplayerEvent.EXPLORE_INITIALIZED_SCENARIO_SCENE);
+                            break;
+                        case (MultiplayerEvent)PhotonNetwork.INSTANTIATION_EVENT when answersSynchronization && (string)((object[])data.CustomData)[0] == "ScenarioSynchronizer":
+                            Answer(MultiplayerEvent.CLIENT_SYNCHRONIZATION_READY);
+                            break;
+                    }
+                };
+                client.ConnectToMasterServer();
+                Assert.True(EngineLoop.RunUntil(() => client.IsConnectedAndReady, 10));
+                client.JoinRoom(PhotonNetwork.CurrentRoom.Name);
+                Assert.True(EngineLoop.RunUntil(() => EchoGuide.multiplayer.HasExploresInLobby && client.CurrentRoom != null, 10));
+                if (proxy)
+                {
+                    int viewId = client.LocalPlayer.ActorNumber * PhotonNetwork.MAX_VIEW_IDS + 1;
+                    object content = PhotonNetwork.InstantiationContent("PlayerProxy", Vector3.zero, Quaternion.identity, 0, null, new[] { viewId });
+                    client.RaiseEvent(PhotonNetwork.INSTANTIATION_EVENT, content, new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache }, SendOptions.SendReliable);
+                    Assert.True(EngineLoop.RunUntil(() => PhotonView.Find(viewId) != null, 10));
+                }
+            }
+
+            public int ActorNumber => client.LocalPlayer.ActorNumber;
+
+            public void Answer(MultiplayerEvent answer)
+            {
+                client.RaiseEvent((byte)answer, null, new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
+            }
+        }
+
         [Fact]
         public void AGroupScenarioInitializesOnceTheExploreIsReadyAndFinishesLoadingOnceItIsInitialized()
         {
             (GuideScenarioLoadUI load, GuideMenuManager menu, _, _) = BuildScenarioLoadUI();
-            var explore = new LoadBalancingClient();
-            var received = new List<byte>();
-            void Answer(MultiplayerEvent answer) => explore.RaiseEvent((byte)answer, null, new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
-            explore.EventReceived += data =>
-            {
-                received.Add(data.Code);
-                if (data.Code == (byte)MultiplayerEvent.PREPARE_SCENARIO)
-                {
-                    Answer(MultiplayerEvent.EXPLORE_COMPLETED_SCENARIO_PREPARATION_PROCESS);
-                }
-                else if (data.Code == (byte)MultiplayerEvent.START_SCENARIO_SCENE_LOAD)
-                {
-                    Answer(MultiplayerEvent.EXPLORE_LOADED_SCENARIO);
-                }
-            };
-            explore.ConnectToMasterServer();
-            Assert.True(EngineLoop.RunUntil(() => explore.IsConnectedAndReady, 10));
-            explore.JoinRoom(PhotonNetwork.CurrentRoom.Name);
-            Assert.True(EngineLoop.RunUntil(() => EchoGuide.multiplayer.HasExploresInLobby, 10));
+            var explore = new Explore(false, false);
             Assert.Equal(1, EchoGuide.multiplayer.ExploresConnected);
 
             load.LoadMultiplayerScenario();
             menu.defaultPopup.Confirm();
-            Assert.True(EngineLoop.RunUntil(() => received.Contains(PhotonNetwork.INSTANTIATION_EVENT), 500));
+            Assert.True(EngineLoop.RunUntil(() => explore.received.Contains(PhotonNetwork.INSTANTIATION_EVENT), 500));
             EngineLoop.Run(20);
             Assert.False(EchoGuide.scenarioPlaying.Initialized);
 
-            Answer(MultiplayerEvent.CLIENT_SYNCHRONIZATION_READY);
-            Assert.True(EngineLoop.RunUntil(() => received.Contains((byte)MultiplayerEvent.GUIDE_INITIALIZED_SCENARIO_SCENE), 20));
+            explore.Answer(MultiplayerEvent.CLIENT_SYNCHRONIZATION_READY);
+            Assert.True(EngineLoop.RunUntil(() => explore.received.Contains((byte)MultiplayerEvent.GUIDE_INITIALIZED_SCENARIO_SCENE), 20));
             Assert.True(EchoGuide.scenarioPlaying.Initialized);
             Assert.Equal(ScenarioPlayMode.GROUP, EchoGuide.scenarioPlaying.CurrentLoadContext.playMode);
             Assert.Equal(1, EchoGuide.scenarioPlaying.CurrentLoadContext.playerCount);
             EngineLoop.Run(20);
             Assert.Equal(0, _loaded);
 
-            Answer(MultiplayerEvent.EXPLORE_INITIALIZED_SCENARIO_SCENE);
+            explore.Answer(MultiplayerEvent.EXPLORE_INITIALIZED_SCENARIO_SCENE);
             Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 100));
+        }
+
+        [Fact]
+        public void AnExploresPlayerProxyIsSetUpAndListed()
+        {
+            var explore = new Explore(false, true);
+            var proxy = PhotonView.Find(explore.ActorNumber * PhotonNetwork.MAX_VIEW_IDS + 1).GetComponent<PlayerProxyBehaviour>();
+            Assert.True(proxy.Rendered);
+            Assert.Equal("Player", proxy.tag);
+
+            EchoGuide.players.SetTransparencyForAllExceptPlayer(1);
+            Assert.True(proxy.Transparent);
+        }
+
+        [Fact]
+        public void TheGuideFollowsTheExploreOfTheClickedViewWhoseInstanceItLinksInIndividualPlay()
+        {
+            (GuideScenarioLoadUI load, GuideMenuManager menu, _, _) = BuildScenarioLoadUI();
+            var first = new Explore(true, true);
+            var second = new Explore(true, true);
+            Assert.True(EngineLoop.RunUntil(() => EchoGuide.spectating.GetSpectatorClient(second.ActorNumber) != null, 10));
+            load.LoadSinglePlayerScenario();
+            menu.defaultPopup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 500));
+            Assert.Equal(0, EchoGuide.scenarioPlaying.CurrentlyLinkedScenarioInstanceIndex);
+
+            EchoGuide.spectating.FocusView(EchoGuide.spectating.GetSpectatorClient(second.ActorNumber).ViewIndex);
+
+            Assert.Equal(second.ActorNumber, EchoGuide.spectating.FocusedClientNr);
+            Assert.Equal(1, EchoGuide.scenarioPlaying.CurrentlyLinkedScenarioInstanceIndex);
+            Assert.True(PlayerProxyRegistry.Find(first.ActorNumber) is PlayerProxyBehaviour { Transparent: true });
+            Assert.True(PlayerProxyRegistry.Find(second.ActorNumber) is PlayerProxyBehaviour { Transparent: false });
+        }
+
+        [Fact]
+        public void AnAICharacterInTheGuidesRoomKeepsTheConversationOfAnExploreWhoIsTalkingToIt()
+        {
+            var explore = new Explore(false, false);
+            var characterObject = new GameObject("Nurse");
+            characterObject.SetActive(false);
+            var view = characterObject.AddComponent<PhotonView>();
+            view.ViewID = explore.ActorNumber * PhotonNetwork.MAX_VIEW_IDS + 2;
+            view.OwnershipTransfer = OwnershipOption.Takeover;
+            var character = characterObject.AddComponent<AIMultiplayerCharacterComponent>();
+            characterObject.SetActive(true);
+            explore.client.LocalPlayer.SetCustomProperties(new Hashtable { [AIMultiplayerCharacterComponent.IS_CONVERSING_WITH_AI_PROPERTY] = true });
+            EngineLoop.Run(2);
+
+            character.StartConversation(null);
+            EngineLoop.Run(2);
+            Assert.Equal(explore.ActorNumber, view.OwnerActorNr);
+
+            explore.client.LocalPlayer.SetCustomProperties(new Hashtable { [AIMultiplayerCharacterComponent.IS_CONVERSING_WITH_AI_PROPERTY] = false });
+            EngineLoop.Run(2);
+            character.StartConversation(null);
+            EngineLoop.Run(2);
+            Assert.Equal(1, view.OwnerActorNr);
         }
 
         [Fact]

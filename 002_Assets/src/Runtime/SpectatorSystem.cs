@@ -67,6 +67,21 @@ namespace Echo
             }
         }
 
+        /// <summary>
+        /// Follows the explore shown in the view of the grid that the guide clicked; an empty view changes nothing.
+        /// </summary>
+        public void FocusView(int viewIndex)
+        {
+            SpectatorClient client = _clients.Values.FirstOrDefault(c => c != null && c.ViewIndex == viewIndex);
+            if (client == null || client.ActorNumber == FocusedClientNr)
+            {
+                return;
+            }
+
+            FocusedClientNr = client.ActorNumber;
+            FocusedClientChanged?.Invoke(FocusedClientNr);
+        }
+
         public int GetActorOfFirstOccupiedView()
         {
             SpectatorClient first = _clients.Values.Where(client => client != null).OrderBy(client => client.ViewIndex).FirstOrDefault();

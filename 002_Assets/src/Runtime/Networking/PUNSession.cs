@@ -67,6 +67,11 @@ namespace Echo.Networking
             return GetValue(guide.CustomProperties, key, out value);
         }
 
+        public static bool TryGetProperty<T>(Player player, string key, out T value)
+        {
+            return GetValue(player.CustomProperties, key, out value);
+        }
+
         public static void SetGuideProperty(string key, object value)
         {
             Player guide = GetGuide();

@@ -50,6 +50,7 @@ namespace Echo.Networking
             EchoGuide.ReturningToLobby += OnReturningToLobby;
             EchoGuide.multiplayer.SessionUpdate += OnSessionUpdate;
             EchoGuide.multiplayer.CreatedRoom += OnCreatedRoom;
+            EchoGuide.spectating.FocusedClientChanged += OnFocusedClientChanged;
         }
 
         public void SetLinkedScenarioInstance(int newActorNumber)
@@ -101,6 +102,14 @@ namespace Echo.Networking
                     _extendedInteractableComponents.Clear();
                     _playersSynchronizationReady.Clear();
                     break;
+            }
+        }
+
+        private void OnFocusedClientChanged(int actorNumber)
+        {
+            if (_scenarioPlayer.Initialized && _scenarioPlayer.CurrentPlayMode == ScenarioPlayMode.INDIVIDUAL)
+            {
+                SetLinkedScenarioInstance(actorNumber == -1 ? EchoGuide.spectating.GetActorOfFirstOccupiedView() : actorNumber);
             }
         }
 

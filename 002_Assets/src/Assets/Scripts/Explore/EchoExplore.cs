@@ -438,6 +438,11 @@ namespace Echo
                 Destroy(standaloneProvider);
             }
 
+            if (type == ExploreSessionType.INDIVIDUAL && _providerGameObject.TryGetComponent(out NetworkScenarioDataProvider networkProvider))
+            {
+                Destroy(networkProvider);
+            }
+
             SessionType = type;
         }
 
@@ -701,6 +706,11 @@ namespace Echo
                 _providerGameObject.AddComponent<StandaloneScenarioDataProvider>();
                 analytics.Initialize(authentication.currentUser);
             }
+
+            if (SessionType == ExploreSessionType.TEAM)
+            {
+                _providerGameObject.AddComponent<NetworkScenarioDataProvider>();
+            }
         }
 
         private static void DisableProviders()
@@ -709,6 +719,11 @@ namespace Echo
             {
                 Destroy(_providerGameObject.GetComponent(typeof(StandaloneScenarioDataProvider)));
                 analytics.DeInitialize();
+            }
+
+            if (SessionType == ExploreSessionType.TEAM)
+            {
+                Destroy(_providerGameObject.GetComponent(typeof(NetworkScenarioDataProvider)));
             }
         }
 

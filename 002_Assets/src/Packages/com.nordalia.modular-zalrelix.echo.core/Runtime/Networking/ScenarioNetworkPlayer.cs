@@ -2,14 +2,17 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Echo.AI;
 using Echo.Scenario;
 using Echo.Scenario.Extension;
 using Echo.Scenario.Progress;
+using Echo.Shared;
 using Echo.Shared.Api;
 using OpenUtility.Data;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -47,6 +50,7 @@ namespace Echo.Networking
             EchoGuide.ReturningToLobby += OnReturningToLobby;
             EchoGuide.multiplayer.SessionUpdate += OnSessionUpdate;
             EchoGuide.multiplayer.CreatedRoom += OnCreatedRoom;
+            EchoGuide.spectating.FocusedClientChanged += OnFocusedClientChanged;
         }
 
         public void SetLinkedScenarioInstance(int newActorNumber)
@@ -101,6 +105,14 @@ namespace Echo.Networking
             }
         }
 
+        private void OnFocusedClientChanged(int actorNumber)
+        {
+            if (_scenarioPlayer.Initialized && _scenarioPlayer.CurrentPlayMode == ScenarioPlayMode.INDIVIDUAL)
+            {
+                SetLinkedScenarioInstance(actorNumber == -1 ? EchoGuide.spectating.GetActorOfFirstOccupiedView() : actorNumber);
+            }
+        }
+
         private void OnCreatedRoom(string sessionId)
         {
             // This only makes sense with an active guide, also it causes an error on the explore.
@@ -148,10 +160,29 @@ namespace Echo.Networking
                 InteractableUtility.GetInteractableDataForScenario(selectedScenario, interactables);
 
             _scenarioPlayer.Initialize(selectedScenario, scenarioInteractables, exploreCount);
+            foreach (var scenarioInstance in _scenarioPlayer.LoadedInstances)
+            {
+                scenarioInstance.Changed += OnScenarioInstanceChanged;
+            }
+
             SetLinkedScenarioInstanceForCurrentPlayMode();
             SetInterestGroupsForCurrentPlayMode();
             _scenarioPlayer.LoadScenario();
             SetupProgressTrackerForScenario();
+        }
+
+        /// <summary>
+        /// Sends the changes that the scenario instances process to the explores; the local ones (interpolations) each
+        /// client makes itself.
+        /// </summary>
+        private void OnScenarioInstanceChanged(JObject change)
+        {
+            if (change["changeType"].EnumValue<ChangeType>().IsLocalChange())
+            {
+                return;
+            }
+
+            EchoNetwork.RaiseScenarioChanged(Encoding.UTF8.GetBytes(change.ToString(Formatting.None)));
         }
 
         private void OnAllPlayersInitializedScenario()

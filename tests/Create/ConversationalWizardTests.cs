@@ -2,7 +2,6 @@ using System.Linq;
 using Echo.AI;
 using Echo.Create.UI;
 using Newtonsoft.Json.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -19,17 +18,7 @@ namespace Echo.Tests
             var menuObject = new GameObject("Create Menu");
             var menu = menuObject.AddComponent<CreateMenuManager>();
             menu.defaultPopup = BuildPopup(menuObject);
-            GameObject wizardObject = UI<RectTransform>(menuObject, "[ScenarioWizardConversation]").gameObject;
-            wizardObject.SetActive(false);
-            var wizard = wizardObject.AddComponent<ConversationalScenarioWizard>();
-            Set(wizard, "_pages", Enumerable.Range(0, 5).Select(i => UI<RectTransform>(wizardObject, "Page " + i).gameObject).ToArray());
-            Set(wizard, "_previousButton", UI<Button>(wizardObject, "Previous"));
-            Set(wizard, "_nextButton", UI<Button>(wizardObject, "Next"));
-            Set(wizard, "_saveButton", UI<Button>(wizardObject, "Save"));
-            Set(wizard, "_title", UI<TextMeshProUGUI>(wizardObject, "Title"));
-            Set(wizard, "_subTitle", UI<TextMeshProUGUI>(wizardObject, "Subtitle"));
-            Set(wizard, "_breadcrumbs", Enumerable.Range(0, 9).Select(i => UI<Button>(wizardObject, "Crumb " + i)).ToArray());
-            return wizard;
+            return AddWizard<ConversationalScenarioWizard>(UI<RectTransform>(menuObject, "[ScenarioWizardConversation]").gameObject);
         }
 
         private JToken[] Saved(string collection, string titleOrIdentifier)

@@ -79,6 +79,11 @@ namespace Echo.Tests
                 Set(node, "_title", UI<TextMeshProUGUI>(node.gameObject, "Title"));
                 Set(node, "_thumbnail", UI<Image>(node.gameObject, "Thumbnail").gameObject);
             }));
+            Set(nodeEditor, "_aiCharacterNodePrefab", NodePrefab<CreateAICharacterNode>(node =>
+            {
+                Set(node, "_header", UI<TextMeshProUGUI>(node.gameObject, "Header"));
+                Set(node, "_thumbnail", UI<Image>(node.gameObject, "Thumbnail"));
+            }));
             Set(nodeEditor, "_relationLinePrefab", RelationLinePrefab());
 
             Set(editor, "_createNodeEditor", nodeEditor);
@@ -147,6 +152,21 @@ namespace Echo.Tests
             prefab.SetActive(false);
             prefab.AddComponent<RectTransform>();
             return prefab.AddComponent<T>();
+        }
+
+        /// <summary>A conversational wizard on the given object, inactive until its page opens: five pages, the navigation, titles and breadcrumbs.</summary>
+        internal static T AddWizard<T>(GameObject wizardObject) where T : Component
+        {
+            wizardObject.SetActive(false);
+            var wizard = wizardObject.AddComponent<T>();
+            Set(wizard, "_pages", Enumerable.Range(0, 5).Select(i => UI<RectTransform>(wizardObject, "Page " + i).gameObject).ToArray());
+            Set(wizard, "_previousButton", UI<Button>(wizardObject, "Previous"));
+            Set(wizard, "_nextButton", UI<Button>(wizardObject, "Next"));
+            Set(wizard, "_saveButton", UI<Button>(wizardObject, "Save"));
+            Set(wizard, "_title", UI<TextMeshProUGUI>(wizardObject, "Title"));
+            Set(wizard, "_subTitle", UI<TextMeshProUGUI>(wizardObject, "Subtitle"));
+            Set(wizard, "_breadcrumbs", Enumerable.Range(0, 9).Select(i => UI<Button>(wizardObject, "Crumb " + i)).ToArray());
+            return wizard;
         }
 
         internal static Popup BuildPopup(GameObject parent)

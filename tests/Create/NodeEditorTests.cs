@@ -83,5 +83,17 @@ namespace Echo.Tests
             JToken layout = organization["creationData"].First(c => (string)c["scenarioIdentifier"] == SIMULATION);
             Assert.Equal(2, layout["scenarioContent"]["interactables"].Count());
         }
+
+        [Fact]
+        public void AConversationOpensWithItsCharactersNode()
+        {
+            const string SOPHIE = "4b29c2cad14d444cb2ff7b0d516b5012";
+            StartCreateWithOrganisationData();
+            ScenarioEditorUIManager editor = BuildEditor("f8c4143260a94c0ea0756ac5274056f8");
+
+            var node = Assert.IsType<CreateAICharacterNode>(editor.NodeEditor.GetNode(SOPHIE));
+            Assert.Equal("Sophie", node.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            Assert.Equal(SOPHIE, Assert.Single(editor.NodeEditor.builder.Build().creationData.scenarioContent.aiCharacters).characterIdentifier);
+        }
     }
 }

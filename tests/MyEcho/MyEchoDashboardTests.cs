@@ -1,4 +1,5 @@
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Echo.Example;
 using Echo.My.UI;
 using Echo.Networking;
@@ -45,16 +46,20 @@ namespace Echo.Tests
                 Set(tile, "_buttons", UI<RectTransform>(tile.gameObject, "Buttons").gameObject);
             }));
             Set(tiles, "_emptyScenarioTileObject", Prefab<EmptyScenarioTile>(tile => Set(tile, "_tileText", tile.gameObject.AddComponent<TextMeshProUGUI>())));
-            var dashboard = UI<MyEchoDashboardUIManager>(menuObject, "Dashboard");
+            var dashboardPage = UI<CanvasGroup>(menuObject, "[Dashboard]").gameObject.AddComponent<MyEchoMenuPage>();
+            tiles.transform.SetParent(dashboardPage.transform, false);
+            var dashboard = UI<MyEchoDashboardUIManager>(dashboardPage.gameObject, "Dashboard");
             Set(dashboard, "_scenarioTileList", tiles);
             Set(tiles, "_dashboardManager", dashboard);
             Set(menu, "_dashboard", dashboard);
+            var wizardPage = UI<CanvasGroup>(menuObject, "[ScenarioWizardConversation]").gameObject.AddComponent<MyEchoMenuPage>();
+            Set(menu, "_scenarioWizard", CreateEditorTestBase.AddWizard<MyEchoScenarioWizard>(wizardPage.gameObject));
+            Set(menu, "menuPages", new[] { dashboardPage, wizardPage });
             menuObject.SetActive(true);
             return dashboard;
         }
 
-        [Fact]
-        public void TheDashboardListsTheUsersConversationsAndDeletesOneOnConfirmation()
+        private static void StartSignedInAsChris()
         {
             Start(AppRoots.BuildMyEcho());
             SignIn(MyEcho.authentication, CHRIS_TOKEN);
@@ -63,6 +68,12 @@ namespace Echo.Tests
             download.Finished += () => downloaded = true;
             download.Start();
             Assert.True(EngineLoop.RunUntil(() => downloaded, 3000));
+        }
+
+        [Fact]
+        public void TheDashboardListsTheUsersConversationsAndDeletesOneOnConfirmation()
+        {
+            StartSignedInAsChris();
 
             MyEchoDashboardUIManager dashboard = BuildDashboard();
             Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
@@ -75,6 +86,30 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 0, 1000));
             Assert.Empty(dashboard.GetComponentInParent<MyEchoMenuManager>().GetComponentsInChildren<MyEchoScenarioListEntry>());
             Assert.Empty(Backend.Snapshot()["organizations"][1]["scenarios"]);
+        }
+
+        [Fact]
+        public void ATilesEditOpensTheWizardWithItsCharacterAndSavingUpdatesTheScenario()
+        {
+            StartSignedInAsChris();
+            MyEchoDashboardUIManager dashboard = BuildDashboard();
+            MyEchoMenuManager menu = dashboard.GetComponentInParent<MyEchoMenuManager>();
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
+
+            menu.GetComponentsInChildren<MyEchoScenarioListEntry>().Single().EditScenario();
+            EngineLoop.Run(30);
+
+            MyEchoScenarioWizard wizard = menu.GetComponentInChildren<MyEchoScenarioWizard>();
+            Assert.NotNull(wizard);
+            Assert.Equal("Mark", wizard.CharacterContent.name);
+            wizard.UpdateCharacterBackstory("Mark has hired engineers for twelve years.");
+            wizard.UploadFile("hiring-guide.txt", new byte[] { 1, 2, 3 });
+            wizard.SaveScenario();
+
+            Assert.True(EngineLoop.RunUntil(() => dashboard.gameObject.activeInHierarchy && !wizard.gameObject.activeInHierarchy, 1000));
+            JToken character = Backend.Snapshot()["organizations"][1]["scenarios"].Single()["scenarioContent"]["aiCharacters"].Single();
+            Assert.Equal("Mark has hired engineers for twelve years.", (string)character["characterContent"]["backstory"]);
+            Assert.Equal("hiring-guide.txt", (string)Backend.Snapshot()["organizations"][1]["assistantFiles"]["asst_individual_recruiter"].Single()["file_name"]);
         }
     }
 }

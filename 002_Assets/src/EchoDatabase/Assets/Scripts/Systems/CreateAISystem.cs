@@ -100,7 +100,7 @@ namespace Echo
         
         public IEnumerator UploadVectorStoreFileForAssistantRoutine(string assistantId, string fileName, byte[] data, Action<RequestResult> callback)
         {
-            UserInOrganization user = EchoCreate.authentication.currentUser;
+            UserInOrganization user = EchoApp.GetSharedSystem<AuthenticationSystem>().currentUser;
 
             JObject parameters = new JObject
             {
@@ -136,7 +136,7 @@ namespace Echo
 
         public IEnumerator DeleteVectorStoreFileForAssistantRoutine(string assistantId, string fileName, Action<RequestResult> callback = null, bool? deleteVectorStoreIfEmpty = null)
         {
-            UserInOrganization user = EchoCreate.authentication.currentUser;
+            UserInOrganization user = EchoApp.GetSharedSystem<AuthenticationSystem>().currentUser;
             JObject parameters = new()
             {
                 ["assistant_id"] = assistantId,

@@ -94,6 +94,25 @@ namespace Echo.Create.UI
         
         private void LoadAICharacterCreateDataEntries()
         {
+            var selectedScenario = EchoCreate.scenarios.SelectedScenario;
+            var previewModels = EchoCreate.ai.CharacterPreviewSettings.Value?.PreviewModels ?? new AvatarPreviewModel[0];
+
+            foreach (var characterData in selectedScenario.scenarioContent.aiCharacters)
+            {
+                var previewModel = System.Array.Find(previewModels, p => p.type == characterData.characterContent.type);
+
+                var dataEntry = new AICharacterCreateDataEntry
+                {
+                    title = characterData.characterContent.name,
+                    data = new AICharacterCreateData
+                    {
+                        characterIdentifier = characterData.characterIdentifier,
+                        characterType = characterData.characterContent.type
+                    },
+                    thumbnail = previewModel?.icon != null ? previewModel.icon.texture : null
+                };
+                _createDataEntries.Add(dataEntry);
+            }
         }
         
         private void LoadDefaultScenarioToolCreateDataEntries()

@@ -1,4 +1,3 @@
-using Echo.Create.UI;
 using Echo.My.UI;
 using UnityEngine;
 
@@ -17,7 +16,7 @@ namespace Echo
 		#region Scenario Wizard
 
 		[Header("Scenario Wizard")]
-		[SerializeField] private ConversationalScenarioWizard _scenarioWizard;
+		[SerializeField] private MyEchoScenarioWizard _scenarioWizard;
 
 		public void OpenScenarioWizardInEditingMode(AICharacterScenarioEntry entry)
 		{

@@ -7,6 +7,7 @@ using Echo.AI;
 using Echo.Scenario;
 using Echo.Shared.Api;
 using ElevenLabs.Voices;
+using OpenUtility.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
@@ -183,7 +184,7 @@ namespace Echo.My.UI
                     return;
                 }
                 
-                MyEcho.ai.DeleteFileForForAssistant(assistantId, _fileUpload.Value.fileName, callback);
+                MyEcho.ai.DeleteVectorStoreFileForForAssistant(assistantId, _fileUpload.Value.fileName, callback);
             }
             else
             {
@@ -215,7 +216,7 @@ namespace Echo.My.UI
                     yield break;
                 }
                 
-                yield return MyEcho.ai.DeleteFileForForAssistant(assistantId, _fileUpload.Value.fileName);
+                yield return MyEcho.ai.DeleteVectorStoreFileForForAssistant(assistantId, _fileUpload.Value.fileName);
             }
             else
             {
@@ -345,7 +346,7 @@ namespace Echo.My.UI
             string scenarioTitle = _scenarioData.scenarioContent.meta.title;
             if (_modeOpenedIn == ScenarioWizardMode.CREATE)
             {
-                ScenarioEntry existingScenario = MyEcho.scenarios.GetScenarioByTitle(scenarioTitle);
+                ScenarioData existingScenario = MyEcho.scenarios.GetScenarioByTitle(scenarioTitle);
                 if (!string.IsNullOrEmpty(existingScenario.scenarioIdentifier))
                 {
                     popup.OpenWithLocalizedText(_popupWarningTitle, _popupWarningDuplicateScenarioText);
@@ -415,7 +416,7 @@ namespace Echo.My.UI
                 if (_fileUpload.Value.RequiresUpload)
                 {
                     string assistantId = _scenarioData.scenarioContent.aiCharacters[0].assistantIdentifier;
-                    yield return MyEcho.ai.UploadFileForAssistantRoutine(
+                    yield return MyEcho.ai.UploadVectorStoreFileForAssistantRoutine(
                         assistantId,
                         _fileUpload.Value.fileName,
                         _fileUpload.Value.data,
@@ -455,7 +456,7 @@ namespace Echo.My.UI
             for (int i = 0; i < voices.Length; i++)
             {
                 string voiceId = voices[i].voiceIdentifier;
-                string identifier = LocalizationSystem.IdentifierFromISO639(voices[i].language);
+                string identifier = LocalizationUtility.IdentifierFromISO639(voices[i].language);
                 var locale = LocalizationSettings.AvailableLocales.GetLocale(identifier);
                 string localizedContent = await LocalizationSettings.StringDatabase.GetLocalizedStringAsync(table, entry, locale).Task;
                 Voice elevenLabsVoice = MyEcho.ai.GetLoadedVoiceById(voiceId);

@@ -22,7 +22,9 @@ namespace Echo.Tests
             dropdown = Element<TMP_Dropdown>(fieldObject, "Dropdown");
             Set(field, "_entryTypeInputField", input);
             Set(field, "_entryTypeDropdown", dropdown);
-            Set(field, "_wildcardToggle", Element<Toggle>(fieldObject, "Wildcard"));
+            var wildcardToggle = Element<Toggle>(fieldObject, "Wildcard");
+            wildcardToggle.onValueChanged.AddListener(field.OnWildcardInputToggled);
+            Set(field, "_wildcardToggle", wildcardToggle);
             Set(field, "_wildcardToggleIcon", Element<Image>(fieldObject, "Wildcard Icon").gameObject);
             Set(field, "_mediaBrowserButton", Element<Button>(fieldObject, "Media"));
             Set(field, "_valueChanged", valueChanged);
@@ -51,6 +53,26 @@ namespace Echo.Tests
             Assert.Equal((1, "9"), (dropdown.value, reported));
             dropdown.value = 0;
             Assert.Equal("1.5", reported);
+        }
+
+        [Fact]
+        public void AFloatWithWildcardsIsChosenOffOrOnOrTypedOnceTheToggleTurnsToTheNumber()
+        {
+            var valueChanged = new UnityEvent<string>();
+            string reported = null;
+            valueChanged.AddListener(value => reported = value);
+            CreateDynamicInputField field = BuildField(valueChanged, out TMP_Dropdown dropdown);
+            var rate = new ParameterData { title = "Rate", fields = JObject.Parse(@"{ ""configurable"": true, ""mediaUsage"": 0, ""dataType"": 0, ""defaultValue"": 10.0, ""wildcards"": { ""false-float"": 0.0, ""true-float"": 2.5 } }") };
+            field.Initialize(rate, ParameterDataType.FLOAT);
+            dropdown.value = 1;
+            Assert.Equal("2.5", reported);
+
+            field.GetComponentInChildren<Toggle>().isOn = true;
+            var input = field.GetComponentInChildren<TMP_InputField>();
+            Assert.False(dropdown.gameObject.activeSelf);
+            input.text = string.Empty;
+            input.SimulateTyping("42.5");
+            Assert.Equal("42.5", reported);
         }
     }
 }

@@ -1,7 +1,10 @@
 using System.Linq;
 using Echo.Create.UI;
+using Echo.Shared.Settings;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Localization;
 using UnityEngine.UI;
 using Xunit;
 
@@ -9,6 +12,19 @@ namespace Echo.Tests
 {
     public class ScenarioBrowserTests : CreateEditorTestBase
     {
+        /// <summary>The concept scenario with the infusion pump.</summary>
+        private const string INFUSION = "3106add207c9408aa3df9d7acea2216c";
+
+        /// <summary>The entry prefab's call in the scene: its toggle selects the entry's scenario.</summary>
+        private class EntryToggleCall : MonoBehaviour
+        {
+            private void Awake()
+            {
+                var entry = GetComponent<ScenarioBrowserEntryBase>();
+                entry.scenarioEntryToggle.onValueChanged.AddListener(entry.SelectScenario);
+            }
+        }
+
         private static T Part<T>(Component owner, string field, string name) where T : Component
         {
             var part = UI<T>(owner.gameObject, name);
@@ -24,6 +40,7 @@ namespace Echo.Tests
             prefab.AddComponent<LayoutElement>();
             T entry = prefab.AddComponent<T>();
             entry.scenarioEntryToggle = UI<Toggle>(prefab, "Toggle");
+            prefab.AddComponent<EntryToggleCall>();
             Set(entry, "_scenarioEntryButtons", UI<RectTransform>(prefab, "Buttons").gameObject);
             Part<TMP_Dropdown>(entry, "_optionDots", "Options");
             Set(entry, "_scenarioEntryIcons", new[] { UI<Image>(prefab, "Simulation").gameObject, UI<Image>(prefab, "Conversation").gameObject });
@@ -95,6 +112,8 @@ namespace Echo.Tests
             searchBar.searchInputField = UI<TMP_InputField>(searchBar.gameObject, "Search");
             searchBar.sortingDropdown = UI<TMP_Dropdown>(searchBar.gameObject, "Sorting");
             searchBar.typesDropdown = UI<TMP_Dropdown>(searchBar.gameObject, "Types");
+            searchBar.typesDropdown.AddOptions(new[] { "Concept", "Templates", "Live" }.ToList());
+            searchBar.typesDropdown.onValueChanged.AddListener(list.FilterScenarioListByType);
             Set(searchBar, "_clearButton", UI<Button>(searchBar.gameObject, "Clear").gameObject);
             Set(list, "_searchBar", searchBar);
 
@@ -113,7 +132,11 @@ namespace Echo.Tests
             Set(browser, "_scenarioList", list);
             browser.scenarioInfo = info;
             Set(browser, "_noScenarioObject", UI<RectTransform>(browser.gameObject, "No Scenario").gameObject);
+            var strings = ScriptableObject.CreateInstance<LocalizedStringGroup>();
+            Set(strings, "_table", new LocalizedStringTable("EchoCreate"));
+            Set(browser, "_localizedStrings", strings);
             menuObject.SetActive(true);
+            EngineLoop.Run(1);
             return browser;
         }
 
@@ -147,6 +170,60 @@ namespace Echo.Tests
             intake.SelectScenario(true);
             Assert.IsType<AICharacterScenarioEntry>(browser.scenarioInfo.DisplayedEntry);
             Assert.Equal("Intake conversation", browser.scenarioInfo.GetComponentInChildren<TMP_InputField>().text);
+        }
+
+        private JToken Stored(string scenarioIdentifier)
+        {
+            return Backend.Snapshot()["organizations"][0]["scenarios"].Single(s => (string)s["scenarioIdentifier"] == scenarioIdentifier);
+        }
+
+        private static Popup SelectInfusionConcept(ScenarioBrowserManager browser)
+        {
+            browser.InitializeScenarioList();
+            browser.GetComponentsInChildren<ScenarioBrowserListEntry>().Single().scenarioEntryToggle.isOn = true;
+            return browser.GetComponentInParent<CreateMenuManager>().defaultPopup;
+        }
+
+        [Fact]
+        public void APublishedConceptIsShownLiveAndUnpublishesBackToTheConcepts()
+        {
+            StartCreateWithOrganisationData();
+            ScenarioBrowserManager browser = BuildBrowser();
+            Popup popup = SelectInfusionConcept(browser);
+
+            browser.ActivateScenario();
+            popup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => (bool)Stored(INFUSION)["published"] && browser.scenarioInfo.DisplayedEntry.data.published, 500));
+            Assert.Equal(new[] { "Intake conversation", "Infusion setup", "Monitor alarm" }, ListedTitles(browser));
+
+            browser.DeactivateScenario();
+            popup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => !(bool)Stored(INFUSION)["published"] && ListedTitles(browser).Length == 1, 500));
+            Assert.Equal(INFUSION, browser.scenarioInfo.DisplayedEntry.data.scenarioIdentifier);
+        }
+
+        [Fact]
+        public void ARenameToATakenTitleIsCancelledAndALaterRenameAndDescriptionAreBothStored()
+        {
+            StartCreateWithOrganisationData();
+            ScenarioBrowserManager browser = BuildBrowser();
+            Popup popup = SelectInfusionConcept(browser);
+            CreateScenarioInfo info = browser.scenarioInfo;
+            TMP_InputField title = info.GetComponentsInChildren<TMP_InputField>().First(field => field.name == "Title");
+
+            title.text = "Monitor alarm";
+            info.SaveTitle();
+            popup.Cancel();
+            Assert.Equal("Infusion setup", title.text);
+
+            title.text = "Infusion pump setup";
+            info.SaveTitle();
+            Assert.True(EngineLoop.RunUntil(() => info.DisplayedEntry.data.scenarioContent.meta.title == "Infusion pump setup", 500));
+            info.GetComponentsInChildren<TMP_InputField>().First(field => field.name == "Description").text = "Set up the pump for a new patient.";
+            info.SaveDescription();
+
+            Assert.True(EngineLoop.RunUntil(() => (string)Stored(INFUSION)["scenarioContent"]["meta"]["description"] == "Set up the pump for a new patient.", 500));
+            Assert.Equal("Infusion pump setup", (string)Stored(INFUSION)["scenarioContent"]["meta"]["title"]);
         }
     }
 }

@@ -95,12 +95,13 @@ namespace Echo.Tests
             MyEchoDashboardUIManager dashboard = BuildDashboard();
             MyEchoMenuManager menu = dashboard.GetComponentInParent<MyEchoMenuManager>();
             Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
+            EngineLoop.Run(30);
 
             menu.GetComponentsInChildren<MyEchoScenarioListEntry>().Single().EditScenario();
             EngineLoop.Run(30);
 
             MyEchoScenarioWizard wizard = menu.GetComponentInChildren<MyEchoScenarioWizard>();
-            Assert.NotNull(wizard);
+            Assert.False(dashboard.gameObject.activeInHierarchy);
             Assert.Equal("Mark", wizard.CharacterContent.name);
             wizard.UpdateCharacterBackstory("Mark has hired engineers for twelve years.");
             wizard.UploadFile("hiring-guide.txt", new byte[] { 1, 2, 3 });

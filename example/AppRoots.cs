@@ -59,8 +59,10 @@ namespace Echo.Example
 
             GameObject providers = AddProviders(root);
             providers.AddComponent<ExploreDataProvider>();
+            providers.AddComponent<NetworkMultiplayerDataProvider>();
             AddVoice(root);
-            Child(root, "Scenario").AddComponent<ScenarioPlayer>();
+            GameObject scenario = Child(root, "Scenario");
+            Set(scenario.AddComponent<ExploreScenarioNetworkPlayer>(), "_scenarioPlayer", scenario.AddComponent<ScenarioPlayer>());
 
             GameObject activity = Child(root, "UserActivityManager");
             activity.AddComponent<UserActivityManager>();
@@ -114,6 +116,7 @@ namespace Echo.Example
 
             GameObject providers = AddProviders(root);
             providers.AddComponent<GuideDataProvider>();
+            providers.AddComponent<NetworkMultiplayerDataProvider>();
             AddVoice(root);
 
             GameObject canvas = Canvas(root, "Canvas");
@@ -449,7 +452,7 @@ namespace Echo.Example
         /// </summary>
         private static void RegisterPhotonPrefabs()
         {
-            foreach (GameObject prefab in new[] { PlayerProxyPrefab(), NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)), NetworkPrefab("ScenarioSynchronizer") })
+            foreach (GameObject prefab in new[] { PlayerProxyPrefab(), NetworkPrefab("ScenarioPointer", typeof(ScenarioPointer)), NetworkPrefab("ScenarioSynchronizer", typeof(ScenarioSynchronizer)) })
             {
                 Resources.Register(prefab.name, prefab);
             }
@@ -473,6 +476,7 @@ namespace Echo.Example
         private static GameObject PlayerProxyPrefab()
         {
             GameObject prefab = NetworkPrefab("PlayerProxy");
+            prefab.tag = EchoExplore.PLAYER_TAG;
             var proxy = prefab.AddComponent<PlayerProxyBehaviour>();
             Set(proxy, "_views", prefab.GetComponents<PhotonView>());
             Renderer head = ProxyPart(prefab, "Head"), body = ProxyPart(prefab, "Body");

@@ -196,6 +196,18 @@ namespace Echo.Tests.AI
         }
 
         [Fact]
+        public void AConversationEndedBeforeAnyExchangeEnds()
+        {
+            BuildScene();
+            SpawnCharacter();
+            _viewer.Open();
+            _character.StartConversation(new GameObject("Player").AddComponent<Player>());
+
+            _character.EndConversation();
+            WaitFor(() => _character.State == AICharacterState.IDLE);
+        }
+
+        [Fact]
         public void CharacterGivesItsLateReactionWhenTheAnswerTakesLong()
         {
             BuildScene();

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Echo.AI;
@@ -6,8 +7,8 @@ using Echo.Auth;
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Shared;
-using Echo.Shared.Api;
 using Echo.Shared.AI;
+using Echo.Shared.Api;
 using Echo.UI;
 using TMPro;
 using UnityEngine;
@@ -147,6 +148,58 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void AnAIInteractionOfTheSessionIsCountedAndTheChatInputComesBack()
+        {
+            // Behind the licence check: the AI keys, assistants and threads that the loading screen prepares once it passes.
+            Select("Intake conversation");
+            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            AISystem ai = EchoExplore.ai;
+            Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
+            Task elevenLabs = ai.InitializeElevenLabsAsync(user.organization_content.elevenLabsKey);
+            Assert.True(WaitForBackend(() => openAI.IsCompleted && elevenLabs.IsCompleted));
+            bool prepared = false;
+            IEnumerator<object> Prepare()
+            {
+                yield return ai.CreateOrModifyAssistantsForScenarioRoutine(user.organization, scenario, CreateOrModifyAssistantOptions.Empty, null);
+                yield return ai.CreateSessionDataForScenarioRoutine(user, scenario);
+                prepared = true;
+            }
+
+            ai.StartCoroutine(Prepare());
+            Assert.True(WaitForBackend(() => prepared));
+
+            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
+            RegisterScenesOfSelectedModel();
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
+
+            AIChatViewer chat = EchoExplore.aiChat.ChatViewer;
+
+            // The nurse where the spawn system would place her, in sight of the player (a bare character: the start has no prefab).
+            AICharacterData nurse = scenario.scenarioContent.aiCharacters[0];
+            var character = new GameObject("Nurse");
+            character.SetActive(false);
+            var component = character.AddComponent<AILocalCharacterComponent>();
+            Set(component, "_skin", Child<CrazyMinnow.SALSA.Eyes>("Skin", character).gameObject);
+            Set(component, "_audioSource", Child<AudioSource>("Voice", character));
+            character.transform.SetParent(TaggedGameObjects.AI.GetComponent<Transform>());
+            Transform eyes = TaggedGameObjects.Player.GetComponent<PlayerConversationBehaviour>().EyesTransform;
+            character.transform.position = eyes.position + eyes.forward * 2f;
+            character.SetActive(true);
+            component.OnLocalInstantiate(ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier), nurse,
+                ai.GetLoadedSessionDataByCharacterId(nurse.characterIdentifier));
+            Assert.True(EngineLoop.RunUntil(() => chat.IsOpened && component.State == AICharacterState.IN_CONVERSATION, 100));
+
+            var input = Get<TMPro.TMP_InputField>(chat, "_inputField");
+            input.onSubmit.Invoke("I have had a headache for two days.");
+            Assert.False(input.interactable);
+            Assert.True(WaitForBackend(() => input.interactable));
+            Assert.True(WaitForBackend(() => EchoExplore.analytics.AICharacterInteractionAmount == 1));
+        }
+
+        [Fact]
         public void AFailedSceneLoadReturnsASignedOutUserToTheLogin()
         {
             _menu.OpenPageByName("[LoadingScreen]");
@@ -170,7 +223,6 @@ namespace Echo.Tests
             // Behind the licence check: the AI jobs of the organisation download and the session's loading, as a licence allows them.
             UserInOrganization user = EchoExplore.authentication.currentUser;
             AISystem ai = EchoExplore.ai;
-            EchoExplore.analytics.Initialize(user);
             AICharacterVoice[] voices = null;
             ai.DownloadVoiceData(user, result => voices = result.data);
             Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
@@ -189,6 +241,7 @@ namespace Echo.Tests
             ai.StartCoroutine(CreateSession());
             Assert.True(WaitForBackend(() => sessionCreated));
 
+            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
             _menu.OpenPageByName("[LoadingScreen]");
             Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
 

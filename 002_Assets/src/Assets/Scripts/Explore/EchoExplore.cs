@@ -438,6 +438,11 @@ namespace Echo
                 Destroy(standaloneProvider);
             }
 
+            if (type == ExploreSessionType.INDIVIDUAL && _providerGameObject.TryGetComponent(out NetworkScenarioDataProvider networkProvider))
+            {
+                Destroy(networkProvider);
+            }
+
             SessionType = type;
         }
 
@@ -699,6 +704,12 @@ namespace Echo
             if (UserType == ExploreUserType.REGISTERED && SessionType == ExploreSessionType.INDIVIDUAL)
             {
                 _providerGameObject.AddComponent<StandaloneScenarioDataProvider>();
+                analytics.Initialize(authentication.currentUser);
+            }
+
+            if (SessionType == ExploreSessionType.TEAM)
+            {
+                _providerGameObject.AddComponent<NetworkScenarioDataProvider>();
             }
         }
 
@@ -707,6 +718,12 @@ namespace Echo
             if (UserType == ExploreUserType.REGISTERED && SessionType == ExploreSessionType.INDIVIDUAL)
             {
                 Destroy(_providerGameObject.GetComponent(typeof(StandaloneScenarioDataProvider)));
+                analytics.DeInitialize();
+            }
+
+            if (SessionType == ExploreSessionType.TEAM)
+            {
+                Destroy(_providerGameObject.GetComponent(typeof(NetworkScenarioDataProvider)));
             }
         }
 

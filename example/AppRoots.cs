@@ -491,7 +491,23 @@ namespace Echo.Example
             Set(proxy, "_transparentHeadMaterial", BlankMaterial("Transparent Head"));
             Set(proxy, "_transparentBodyMaterial", BlankMaterial("Transparent Body"));
             Set(proxy, "_transparentHandMaterial", BlankMaterial("Transparent Hand"));
+            var synchronizer = prefab.AddComponent<VRIFPlayerDataSynchronizer>();
+            Set(synchronizer, "_leftHandAnimator", HandAnimator(leftHand));
+            Set(synchronizer, "_rightHandAnimator", HandAnimator(rightHand));
+            Set(proxy, "_dataSynchronizer", synchronizer);
             return prefab;
+        }
+
+        /// <summary>
+        /// A hand's animator with the VRIF hand controller's grip (Flex) and pose parameters.
+        /// </summary>
+        private static Animator HandAnimator(Renderer hand)
+        {
+            var animator = hand.gameObject.AddComponent<Animator>();
+            animator.runtimeAnimatorController = RuntimeAnimatorController.Create("Hand",
+                new AnimatorControllerParameter { name = "Flex", type = AnimatorControllerParameterType.Float },
+                new AnimatorControllerParameter { name = "Pose", type = AnimatorControllerParameterType.Int });
+            return animator;
         }
 
         private static Renderer ProxyPart(GameObject proxy, string name)

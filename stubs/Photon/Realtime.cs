@@ -615,7 +615,7 @@ namespace Photon.Realtime
         {
             Enter(room);
             Dispatch<IMatchmakingCallbacks>(callbacks => callbacks.OnJoinedRoom());
-            foreach (EventData cached in room.cachedEvents.ToList())
+            foreach (EventData cached in room.cachedEvents.Where(data => data.Sender != LocalPlayer.ActorNumber).ToList())
             {
                 Receive(cached);
             }

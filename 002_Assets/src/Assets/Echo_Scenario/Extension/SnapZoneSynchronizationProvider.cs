@@ -32,6 +32,28 @@ namespace Echo.Scenario.Extension {
         /// </summary>
         public abstract void Detach();
 
+        /// <summary>
+        /// Applies another client's snap or detach (RaiseParameterNetworkExtensionUpdate) to the snap zone it names.
+        /// </summary>
+        public static void ApplyNetworkExtensionUpdate(object[] update) {
+            var snapZone = NetworkExtension.GetSynchronizationProvider<SnapZoneSynchronizationProvider>((string)update[1]);
+            if (snapZone == null) {
+                return;
+            }
+
+            snapZone.EnableEvents(false);
+            switch ((NetworkExtensionUpdate)update[0]) {
+                case NetworkExtensionUpdate.SNAP_ZONE_SNAP:
+                    snapZone.Snap(NetworkExtension.GetSynchronizationProvider<TransformSynchronizationProvider>((string)update[2]));
+                    break;
+                case NetworkExtensionUpdate.SNAP_ZONE_DETACH:
+                    snapZone.Detach();
+                    break;
+            }
+
+            snapZone.EnableEvents(true);
+        }
+
         protected void InvokeOnSnapEvent(string transformSynchronizerId) {
             if (!_canInvokeEvents) {
                 return;

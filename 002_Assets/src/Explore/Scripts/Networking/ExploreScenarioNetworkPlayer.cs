@@ -107,7 +107,7 @@ namespace Echo.Networking
                     OnNetworkExtension((object[])data.CustomData);
                     break;
                 case MultiplayerEvent.PARAMETER_NETWORK_EXTENSION_UPDATE:
-                    OnNetworkExtensionUpdate((object[])data.CustomData);
+                    SnapZoneSynchronizationProvider.ApplyNetworkExtensionUpdate((object[])data.CustomData);
                     break;
                 case MultiplayerEvent.RETURN_TO_LOBBY:
                     ResetScenario();
@@ -142,7 +142,9 @@ namespace Echo.Networking
 
             foreach (InteractableInstance interactable in GetScenarioInteractables())
             {
+                interactable.UnLink();
                 interactable.InitializeParametersForParticipant(PhotonNetwork.LocalPlayer.ActorNumber);
+                interactable.Link(ParameterController.EXPLORE);
             }
 
             if (_loadContext.playMode == ScenarioPlayMode.INDIVIDUAL)
@@ -233,28 +235,6 @@ namespace Echo.Networking
             {
                 component.AlignNetworkExtension(component.GetParameter(parameterTitle), viewId, _loadContext);
             }
-        }
-
-        private void OnNetworkExtensionUpdate(object[] update)
-        {
-            var snapZone = NetworkExtension.GetSynchronizationProvider<SnapZoneSynchronizationProvider>((string)update[1]);
-            if (snapZone == null)
-            {
-                return;
-            }
-
-            snapZone.EnableEvents(false);
-            switch ((NetworkExtensionUpdate)update[0])
-            {
-                case NetworkExtensionUpdate.SNAP_ZONE_SNAP:
-                    snapZone.Snap(NetworkExtension.GetSynchronizationProvider<TransformSynchronizationProvider>((string)update[2]));
-                    break;
-                case NetworkExtensionUpdate.SNAP_ZONE_DETACH:
-                    snapZone.Detach();
-                    break;
-            }
-
-            snapZone.EnableEvents(true);
         }
 
         private void ResetScenario()

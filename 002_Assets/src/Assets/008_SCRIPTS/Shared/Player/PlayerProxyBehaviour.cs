@@ -198,6 +198,17 @@ public class PlayerProxyBehaviour : MonoBehaviour, IPunInstantiateMagicCallback,
         // Async instantiation assigns the correct view at the time of OnPhotonInstantiate.
         PhotonView view = info.photonView;
 
+        // Keep the proxy in the app's scene: the lobby it is made in unloads once the scenario's scenes are loaded.
+        switch (EchoApp.GetAppType())
+        {
+            case EchoAppType.GUIDE:
+                EchoGuide.MoveGameObjectToScene(gameObject);
+                break;
+            case EchoAppType.EXPLORE:
+                EchoExplore.MoveGameObjectToScene(gameObject);
+                break;
+        }
+
         if (!view.gameObject.CompareTag("Player"))
         {
             return;

@@ -365,6 +365,9 @@ namespace Echo.Networking
                 case MultiplayerEvent.RETURN_TO_LOBBY:
                     OnReturnToLobby();
                     break;
+                case MultiplayerEvent.PARAMETER_NETWORK_EXTENSION_UPDATE:
+                    SnapZoneSynchronizationProvider.ApplyNetworkExtensionUpdate((object[])data.CustomData);
+                    break;
             }
         }
 

@@ -4,6 +4,8 @@ using Echo.AI;
 using Echo.Example;
 using Echo.Networking;
 using Echo.Scenario;
+using Echo.Scenario.Extension;
+using Echo.Shared.ThirdParty;
 using Echo.Shared.Player;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -14,6 +16,8 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
+using Grabbable = GARRIREX.Grabbable;
+using SnapZone = GARRIREX.SnapZone;
 using static Echo.Tests.ExploreTestKit;
 
 namespace Echo.Tests
@@ -230,6 +234,49 @@ namespace Echo.Tests
             Assert.Equal(1, EchoGuide.scenarioPlaying.CurrentlyLinkedScenarioInstanceIndex);
             Assert.True(PlayerProxyRegistry.Find(first.ActorNumber) is PlayerProxyBehaviour { Transparent: true });
             Assert.True(PlayerProxyRegistry.Find(second.ActorNumber) is PlayerProxyBehaviour { Transparent: false });
+        }
+
+        [Fact]
+        public void OnceTheScenarioScenesReplaceTheLobbyTheGuideStillHasTheTraineesProxyAndViewAndFocusesItOnAClick()
+        {
+            (GuideScenarioLoadUI load, GuideMenuManager menu, _, _) = BuildScenarioLoadUI();
+            EchoGuide.LoadLobbyScene(null);
+            Assert.True(EngineLoop.RunUntil(() => EchoGuide.HasLoadedLobbyScene, 200));
+            var explore = new Explore(true, true);
+            Assert.True(EngineLoop.RunUntil(() => EchoGuide.spectating.GetSpectatorClient(explore.ActorNumber) != null, 10));
+            load.LoadMultiplayerScenario();
+            menu.defaultPopup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 500));
+            Assert.False(EchoGuide.HasLoadedLobbyScene);
+
+            Assert.NotNull(PlayerProxyRegistry.Find(explore.ActorNumber));
+            EchoGuide.spectating.FocusView(EchoGuide.spectating.GetSpectatorClient(explore.ActorNumber).ViewIndex);
+            Assert.Equal(explore.ActorNumber, EchoGuide.spectating.FocusedClientNr);
+        }
+
+        [Fact]
+        public void ATraineesSnapIsShownInTheGuidesSnapZone()
+        {
+            (GuideScenarioLoadUI load, GuideMenuManager menu, _, _) = BuildScenarioLoadUI();
+            var tray = new GameObject("Tray") { tag = InteractableComponent.TAG_NAME };
+            tray.SetActive(false);
+            var zone = Child<SnapZone>("Zone", tray);
+            var zoneProvider = zone.gameObject.AddComponent<VRIFSnapZoneSynchronizationProvider>();
+            var cup = Child<Grabbable>("Cup", tray);
+            var cupProvider = cup.gameObject.AddComponent<TransformSynchronizationProvider>();
+            Set(tray.AddComponent<NetworkExtension>(), "_synchronizationProviders", new NetworkSynchronizationProvider[] { zoneProvider, cupProvider });
+            var interactable = tray.AddComponent<InteractableComponent>();
+            Set(interactable, "_useNetworkExtension", true);
+            Set(interactable.Instance, "_interactableIdentifier", System.Guid.NewGuid().ToString("N"));
+            tray.SetActive(true);
+            var explore = new Explore(true, false);
+            load.LoadMultiplayerScenario();
+            menu.defaultPopup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => _loaded == 1, 500));
+
+            var snap = new object[] { NetworkExtensionUpdate.SNAP_ZONE_SNAP, zoneProvider.Identifier, cupProvider.Identifier };
+            explore.client.RaiseEvent((byte)MultiplayerEvent.PARAMETER_NETWORK_EXTENSION_UPDATE, snap, RaiseEventOptions.Default, SendOptions.SendReliable);
+            Assert.True(EngineLoop.RunUntil(() => zone.HeldItem == cup, 10));
         }
 
         [Fact]

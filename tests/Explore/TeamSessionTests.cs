@@ -13,6 +13,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 using static Echo.Tests.ExploreTestKit;
@@ -29,6 +30,7 @@ namespace Echo.Tests
         private ParameterScaleTransform _bed;
         private ParameterUIButton _call;
         private Button _button;
+        private ParameterDeviceButton _pedal;
 
         public TeamSessionTests()
         {
@@ -106,6 +108,8 @@ namespace Echo.Tests
             UIButtonInputProvider input = _call.gameObject.AddComponent<UIButtonInputProvider>();
             Set(input, "_button", _button);
             Set(_call, "_inputProvider", input);
+            _pedal = scene.AddInteractable<ParameterDeviceButton>("Pedal", "Button", new JObject { ["defaultValue"] = "Released" }, "Released", "Released");
+            Set(_pedal, "_inputProvider", _pedal.gameObject.AddComponent<DeviceButtonInputProvider>());
             if (callRaisesTheBed)
             {
                 scene.AddRelation(new JArray(ScenarioScene.Condition(_call, "equals", "Pressed")), ScenarioScene.Action(_bed, 8f));
@@ -121,7 +125,7 @@ namespace Echo.Tests
             Send(MultiplayerEvent.GUIDE_INITIALIZING_SCENARIO_SCENE, Encoding.UTF8.GetBytes(scene.relations.ToString()));
             SendChange(_bed, "maxValue", ChangeType.INITIALIZATION_VALUE, 10f, scenarioInstanceIndex);
             SendChange(_bed, "currentValue", ChangeType.INITIALIZATION_VALUE, 2f, scenarioInstanceIndex);
-            string[] guids = { ScenarioScene.IdOf(_bed), ScenarioScene.IdOf(_call) };
+            string[] guids = { ScenarioScene.IdOf(_bed), ScenarioScene.IdOf(_call), ScenarioScene.IdOf(_pedal) };
             Send(MultiplayerEvent.GUIDE_INITIALIZED_SCENARIO_SCENE, new object[] { guids, scenarioInstanceIndex, true, JsonConvert.SerializeObject(loadContext) });
             Assert.True(Answered(MultiplayerEvent.EXPLORE_INITIALIZED_SCENARIO_SCENE));
             Assert.True(EchoExplore.scenarioPlaying.Initialized);
@@ -149,6 +153,24 @@ namespace Echo.Tests
             Assert.True(Answered(MultiplayerEvent.REQUEST_PARAMETER_UPDATE));
             ChangeInfo request = LastRequest();
             Assert.Equal((ScenarioScene.IdOf(_call), "Button", ChangeType.USER_VALUE, 2), (request.interactableIdentifier, request.parameterTitle, request.changeType, request.ownerActorNumber));
+            Assert.Equal("Pressed", (string)request.value);
+        }
+
+        [Fact]
+        public void TheExploreHoldsOneProxyOfItsOwnInTheRoom()
+        {
+            Assert.Single(Object.FindObjectsByType<PlayerProxyBehaviour>(FindObjectsSortMode.None), proxy => proxy.View.IsMine);
+        }
+
+        [Fact]
+        public void ATraineesDeviceButtonPressInTheGuidesScenarioIsSentToTheGuide()
+        {
+            JoinGuidesScenario(new ScenarioLoadContext(1, ScenarioPlayMode.GROUP), 0);
+
+            Get<InputAction>(_pedal.GetInputProvider(), "_inputAction").Press();
+            Assert.True(Answered(MultiplayerEvent.REQUEST_PARAMETER_UPDATE));
+            ChangeInfo request = JsonConvert.DeserializeObject<ChangeInfo>((string)_received.First(data => data.Code == (byte)MultiplayerEvent.REQUEST_PARAMETER_UPDATE).CustomData);
+            Assert.Equal((ScenarioScene.IdOf(_pedal), ChangeType.USER_VALUE, 2), (request.interactableIdentifier, request.changeType, request.ownerActorNumber));
             Assert.Equal("Pressed", (string)request.value);
         }
 

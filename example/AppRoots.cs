@@ -140,6 +140,7 @@ namespace Echo.Example
             var scenarioPlayer = scenario.AddComponent<ScenarioPlayer>();
             var progressTracker = scenario.AddComponent<ProgressTracker>();
             Set(progressTracker, "_scenarioPlayer", scenarioPlayer);
+            Set(progressTracker, "_tracking", ProgressTrackingType.PLAY_TIME);
             var scenarioNetwork = scenario.AddComponent<ScenarioNetworkPlayer>();
             Set(scenarioNetwork, "_scenarioPlayer", scenarioPlayer);
             Set(scenarioNetwork, "_progressTracker", progressTracker);
@@ -279,9 +280,10 @@ namespace Echo.Example
         {
             GameObject player = Child(desktop, "Desktop Player", EchoExplore.PLAYER_TAG);
             player.AddComponent<CharacterController>();
-            var camera = Child(player, "Camera").AddComponent<Camera>();
+            var camera = Child(player, "Camera", "MainCamera").AddComponent<Camera>();
             var interaction = player.AddComponent<DesktopPlayerInteractionDriver>();
             Set(interaction, "_camera", camera);
+            Set(interaction, "_layerMask", (LayerMask)(1 << LayerMask.NameToLayer("Default") | 1 << LayerMask.NameToLayer("InteractableCollision")));
             Set(interaction, "_cursorPrefab", Prefab("Interaction Cursor"));
             var conversation = player.AddComponent<PlayerConversationBehaviour>();
             Set(conversation, "_messageBoard", board);
@@ -317,7 +319,7 @@ namespace Echo.Example
         {
             GameObject player = Child(vr, "VR Player", EchoExplore.PLAYER_TAG);
             player.AddComponent<CharacterController>();
-            GameObject camera = Child(player, "Camera");
+            GameObject camera = Child(player, "Camera", "MainCamera");
             camera.AddComponent<Camera>();
             var controller = player.AddComponent<VRPlayerController>();
             var data = player.AddComponent<VRIFPlayerDataProvider>();
@@ -400,7 +402,9 @@ namespace Echo.Example
             var viewer = UI<AIChatViewer>(canvas, name);
             viewer.gameObject.SetActive(false);
             Set(viewer, "_messageBoard", board);
-            Set(viewer, "_inputField", UI<TMP_InputField>(viewer.gameObject, "Input"));
+            var input = UI<TMP_InputField>(viewer.gameObject, "Input");
+            input.placeholder = UI<TextMeshProUGUI>(input.gameObject, "Placeholder");
+            Set(viewer, "_inputField", input);
             Set(viewer, "_messageContainer", UI<RectTransform>(viewer.gameObject, "Messages"));
             Set(viewer, "_messagePrefab", UI<TextMeshProUGUI>(viewer.gameObject, "Message"));
             AddPresentationViewer(viewer.gameObject);

@@ -68,16 +68,15 @@ namespace Echo.Tests.Player
             Assert.False(outline.enabled);
         }
 
-        [Fact]
-        public void PointingAtAnInteractableSelectsItsDesktopProviderAndClicksUseIt()
+        /// <summary>A lever interactable whose grip the desktop player can point at, with its desktop provider.</summary>
+        internal static DesktopHandleInteractionProvider AddLever(ScenarioScene scene, out Collider grip)
         {
-            var scene = new ScenarioScene();
             var fields = new JObject { ["defaultValue"] = "AtMin", ["dataType"] = (int)ParameterDataType.STRING, ["generatesUserValues"] = true };
             var parameter = scene.AddInteractable<ParameterPhysicalHandle>("Lever", "Handle", fields, "AtMin", "AtMin");
             var leverObject = new GameObject("LeverHandle");
             leverObject.transform.SetParent(parameter.transform);
             Lever lever = leverObject.AddComponent<Lever>();
-            Collider grip = leverObject.AddComponent<SphereCollider>();
+            grip = leverObject.AddComponent<SphereCollider>();
             var input = parameter.gameObject.AddComponent<VRIFLeverInputProvider>();
             Set(input, "_lever", lever);
             Set(parameter, "_handle", input);
@@ -86,6 +85,15 @@ namespace Echo.Tests.Player
             Set(desktop, "_outline", leverObject.AddComponent<Outline>());
             Set(desktop, "_interactionSliderObject", sliderCanvas);
             Set(desktop, "_lever", lever);
+            return desktop;
+        }
+
+        [Fact]
+        public void PointingAtAnInteractableSelectsItsDesktopProviderAndClicksUseIt()
+        {
+            var scene = new ScenarioScene();
+            DesktopHandleInteractionProvider desktop = AddLever(scene, out Collider grip);
+            var sliderCanvas = ExploreTestKit.Get<GameObject>(desktop, "_interactionSliderObject");
             scene.Load();
             new GameObject("EventSystem").AddComponent<EventSystem>();
 

@@ -1,5 +1,9 @@
 using Echo.Example;
 using Echo.Networking;
+using Echo.Scenario;
+using Echo.Scenario.InputProviders;
+using Echo.Shared.ThirdParty.VRIF;
+using Newtonsoft.Json.Linq;
 using Echo.Shared.Player;
 using Echo.Shared.ThirdParty;
 using GARRIREX;
@@ -108,6 +112,140 @@ namespace Echo.Tests.Player
             Assert.False(guideZone.enabled);
             Assert.Null(guideZone.HeldItem);
             Assert.False(controller.GetComponent<CharacterController>().enabled);
+        }
+
+        private static void LoadScenarioScenes()
+        {
+            var loadInfo = new ScenarioLoadInfo { model = new Echo.Scenario.ModelData { modelIdentifier = "model-1" } };
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
+            Addressables.RegisterScene(ContentSystem.GetFullCatalogModelSceneKey(loadInfo));
+            EchoExplore.LoadScenarioForOrganization(loadInfo);
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.LOADED_SCENARIO, 20));
+        }
+
+        private static GameObject MenuButton(GameObject menu, string name, float y)
+        {
+            var button = new GameObject(name);
+            button.transform.SetParent(menu.transform);
+            button.AddComponent<RectTransform>().localPosition = new Vector3(0f, y, 0f);
+            button.AddComponent<UnityEngine.UI.Button>();
+            return button;
+        }
+
+        /// <summary>The navigation parameter's elements (its private Element structs): each title with its object.</summary>
+        private static System.Array MenuElements(params (string title, GameObject gameObject)[] elements)
+        {
+            System.Type type = typeof(ParameterElementNavigation).GetNestedType("Element", System.Reflection.BindingFlags.NonPublic);
+            var array = System.Array.CreateInstance(type, elements.Length);
+            for (int i = 0; i < elements.Length; i++)
+            {
+                object element = System.Activator.CreateInstance(type);
+                type.GetField("title").SetValue(element, elements[i].title);
+                type.GetField("gameObject").SetValue(element, elements[i].gameObject);
+                array.SetValue(element, i);
+            }
+
+            return array;
+        }
+
+        [Fact]
+        public void APauseAndContinueKeepTheMenusPageAndTheKnobsFirstTurnCounts()
+        {
+            DesktopPlayerController controller = StartOnDesktop();
+            EchoExplore.SetSessionType(ExploreSessionType.INDIVIDUAL);
+            UnityEngine.SceneManagement.SceneManager.SetActiveScene(controller.gameObject.scene); // the scenario's objects outlast the lobby
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var scene = new Echo.Tests.Scenario.ScenarioScene(EchoExplore.scenarioPlaying);
+            var menuFields = new JObject { ["defaultValue"] = "Home", ["dataType"] = (int)ParameterDataType.STRING, ["generatesUserValues"] = true };
+            var menu = scene.AddInteractable<ParameterElementNavigation>("Menu", "Page", menuFields, "Home", "Home");
+            GameObject home = MenuButton(menu.gameObject, "Home", 0f), settings = MenuButton(menu.gameObject, "Settings", -100f);
+            var navigation = menu.gameObject.AddComponent<UIElementNavigation>();
+            Set(navigation, "_firstSelectedGameObject", home);
+            Set(menu, "_inputProvider", navigation);
+            Set(menu, "_elements", MenuElements(("Home", home), ("Settings", settings)));
+            var knobFields = new JObject { ["defaultValue"] = 0f, ["minValue"] = 0f, ["maxValue"] = 4f, ["dataType"] = (int)ParameterDataType.FLOAT, ["generatesUserValues"] = true };
+            var knob = scene.AddInteractable<ParameterPhysicalRotaryKnob>("Dialysis Unit", "Flow", knobFields, 0f, 0f);
+            knob.Instance.maxValue = 4f;
+            HingeJoint joint = knob.gameObject.AddComponent<HingeJoint>();
+            joint.useLimits = true;
+            joint.limits = new JointLimits { min = -90f, max = 90f };
+            HingeHelper hinge = knob.gameObject.AddComponent<HingeHelper>();
+            hinge.SnapToDegrees = true;
+            hinge.SnapDegrees = 45f;
+            var turn = knob.gameObject.AddComponent<VRIFRotaryKnobInputProvider>();
+            Set(turn, "_hingeHelper", hinge);
+            Set(knob, "_rotaryKnob", turn);
+            scene.root.SetActive(true);
+            EngineLoop.Step();
+
+            LoadScenarioScenes();
+            scene.Load();
+            EchoExplore.scenarioPlaying.StartScenario();
+            EngineLoop.Run(5);
+            hinge.OnSnapChange(-45f);
+            ExploreTestKit.Get<InputAction>(navigation, "_navigateDownKey").Press();
+            Assert.Equal(1f, knob.Instance.currentValue);
+            Assert.Equal("Settings", menu.Instance.currentValue);
+
+            EchoExplore.scenarioPlaying.PauseScenario();
+            Assert.False(controller.GetComponent<DesktopPlayerInteractionDriver>().Enabled);
+            EchoExplore.scenarioPlaying.ContinueScenario();
+            EngineLoop.Run(10);
+
+            Assert.Equal("Settings", menu.Instance.currentValue);
+            Assert.True(controller.GetComponent<DesktopPlayerInteractionDriver>().Enabled);
+        }
+
+        [Fact]
+        public void TheStartedDesktopPlayerPointsAtAnInteractable()
+        {
+            DesktopPlayerController controller = StartOnDesktop();
+            var scene = new Echo.Tests.Scenario.ScenarioScene();
+            DesktopHandleInteractionProvider lever = DesktopInteractionTests.AddLever(scene, out Collider grip);
+            scene.Load();
+
+            Physics.SetRaycastHit(grip, controller.PlayerCamera.transform.position + Vector3.forward, Vector3.back);
+            EngineLoop.Run(3);
+
+            Assert.True(lever.Selected);
+        }
+
+        [Fact]
+        public void WalkingToTheRightCameraNodeMovesThePlayerThereAndRemapsTheHyperHandlesFPDButtons()
+        {
+            DesktopPlayerController controller = StartOnDesktop();
+            var scene = new Echo.Tests.Scenario.ScenarioScene();
+            var fields = new JObject { ["defaultValue"] = false, ["dataType"] = (int)ParameterDataType.BOOLEAN, ["generatesUserValues"] = true };
+            var ceilingTravel = scene.AddInteractable<ParameterDeviceToggleButton>("Ceiling Travel", "Selected", fields, true, true);
+            var nodes = new ScenarioWalkNode[4];
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                nodes[i] = new GameObject($"Camera Node {i}").AddComponent<ScenarioWalkNode>();
+                nodes[i].transform.position = new Vector3(i, 0f, 2f);
+            }
+
+            var hyperHandle = new GameObject("HyperHandle");
+            hyperHandle.SetActive(false);
+            var buttons = new[] { hyperHandle.AddComponent<Shared.ThirdParty.Canon.HyperHandleFPDUpDownButton>(), hyperHandle.AddComponent<Shared.ThirdParty.Canon.HyperHandleFPDUpDownButton>() };
+            foreach (var button in buttons)
+            {
+                Set(button, "_others", buttons);
+                Set(button, "_ceilingTravel", ceilingTravel);
+                Set(button, "_cameraLeft", nodes[0]);
+                Set(button, "_cameraRear", nodes[1]);
+                Set(button, "_cameraTop", nodes[2]);
+                Set(button, "_cameraRight", nodes[3]);
+            }
+
+            hyperHandle.SetActive(true);
+            scene.Load();
+
+            nodes[3].Walk();
+            ExploreTestKit.Get<InputAction>(buttons[0], "_inputAction").Press();
+
+            Assert.Equal(nodes[3].transform.position, controller.transform.position);
+            Assert.Equal(ButtonState.Held, buttons[1].CurrentState);
+            Assert.NotEqual(ButtonState.Held, buttons[0].CurrentState);
         }
 
         private static (SnapZone zone, Grabbable item) AddZone(GameObject content, EchoAppType platform)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Echo.Example;
 using Echo.Scenario;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -25,6 +26,37 @@ namespace Echo.Tests.Scenario
         }
 
         private FloatInstance Value(string name) => (FloatInstance)_instances[name == "A" ? 0 : 1].GetParameter("Value");
+
+        /// <summary>An interactable as the scene holds it, with a float parameter of each title.</summary>
+        private static InteractableInstance Device(string title, params string[] parameterTitles)
+        {
+            var device = new GameObject(title) { tag = InteractableComponent.TAG_NAME };
+            var parameters = new ParameterComponentBase[parameterTitles.Length];
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                parameters[i] = device.AddComponent<ParameterScaleTransform>();
+                AppRoots.Set(parameters[i].GetBaseInstance(), "title", parameterTitles[i]);
+            }
+
+            var component = device.AddComponent<InteractableComponent>();
+            AppRoots.Set(component.Instance, "_interactableIdentifier", System.Guid.NewGuid().ToString("N"));
+            AppRoots.Set(component, "_parameterComponents", parameters);
+            return InteractableInstance.FromComponent(component);
+        }
+
+        [Fact]
+        public void TheBiplanePivotTurnsTo180OnlyWithTheBiplaneAtItsLongitudinalEnd()
+        {
+            InteractableInstance biplane = Device("Biplane", "Base Longitudinal Position", "Arm Rotation", "Pivot Rotation");
+            InteractableInstance corePlus = Device("Core+", "Base Rotation", "Pivot Rotation", "Column Rotation");
+            var autoPosition = new Echo.Shared.ThirdParty.Canon.BiplaneAutoPosition71(corePlus, biplane);
+
+            autoPosition.SetAction(biplane.GetParameter("Pivot Rotation"), new ConditionActionData { parameterTitle = "Pivot Rotation", newEndValue = new JValue(180f) });
+            Assert.True(autoPosition.IsConstrained);
+
+            ((FloatInstance)biplane.GetParameter("Base Longitudinal Position")).currentValue = 75f;
+            Assert.False(autoPosition.IsConstrained);
+        }
 
         /// <summary>
         /// Conditions written as "A greater_than 3": the interactable, the comparison and the number.

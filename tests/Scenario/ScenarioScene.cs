@@ -19,11 +19,15 @@ namespace Echo.Tests.Scenario
         public readonly List<JObject> scenarioInteractables = new List<JObject>();
         public readonly JArray relations = new JArray();
 
-        public ScenarioScene()
+        /// <param name="appPlayer">The running app's scenario player, which then plays this scene; by default the scene has its own.</param>
+        public ScenarioScene(ScenarioPlayer appPlayer = null)
         {
             root.SetActive(false);
-            player = new GameObject("ScenarioPlayer").AddComponent<ScenarioPlayer>();
-            player.transform.SetParent(root.transform);
+            player = appPlayer ?? new GameObject("ScenarioPlayer").AddComponent<ScenarioPlayer>();
+            if (appPlayer == null)
+            {
+                player.transform.SetParent(root.transform);
+            }
         }
 
         /// <summary>

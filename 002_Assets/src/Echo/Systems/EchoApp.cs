@@ -3,8 +3,8 @@ using System.Collections;
 using System.Globalization;
 using System.Linq;
 using Echo.Scenario;
-using Echo.Scenario.InputProviders;
 using Echo.Shared;
+using Echo.Shared.Player;
 using UnityEngine;
 
 namespace Echo
@@ -149,14 +149,19 @@ namespace Echo
         }
 
         /// <summary>
-        /// Lets the user's input reach the scenario, or stops it, by enabling or disabling the scenario's
-        /// input providers.
+        /// Lets the user's input reach the scenario, or stops it, by switching the local player's interaction (its VRIF
+        /// grabbers and desktop interaction driver); the scenario's input providers stay on and keep their state.
         /// </summary>
         protected static void EnableInteraction(bool enable)
         {
-            foreach (ParameterInputProvider inputProvider in FindObjectsByType<ParameterInputProvider>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            foreach (GARRIREX.Grabber grabber in TaggedGameObjects.Player.GetComponentsInChildren<GARRIREX.Grabber>())
             {
-                inputProvider.enabled = enable;
+                grabber.enabled = enable;
+            }
+
+            foreach (DesktopPlayerInteractionDriver driver in TaggedGameObjects.Player.GetComponentsInChildren<DesktopPlayerInteractionDriver>())
+            {
+                driver.Enable(enable);
             }
         }
 

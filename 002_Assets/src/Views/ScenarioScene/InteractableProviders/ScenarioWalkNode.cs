@@ -1,4 +1,6 @@
 using System;
+using Echo.Shared;
+using Echo.Shared.Player;
 using UnityEngine;
 
 namespace Echo.Scenario
@@ -12,5 +14,14 @@ namespace Echo.Scenario
         /// Raised when the player starts moving to this node.
         /// </summary>
         public event Action PlayerStartedMove;
+
+        /// <summary>
+        /// Moves the local player to this node (called when the node is clicked).
+        /// </summary>
+        public void Walk()
+        {
+            PlayerStartedMove?.Invoke();
+            TaggedGameObjects.Player.GetComponent<IPlayerController>().SetPositionAndRotation(transform.position, transform.rotation);
+        }
     }
 }

@@ -25,6 +25,15 @@ namespace Echo.Shared.ThirdParty.Canon
         public virtual bool IsConstrained => _instance == null;
 
         /// <summary>
+        /// Sets the parameter that the action moves and the action, whose move <see cref="IsConstrained"/> then judges.
+        /// </summary>
+        public void SetAction(ParameterInstance instance, ConditionActionData actionData)
+        {
+            _instance = instance;
+            _actionData = actionData;
+        }
+
+        /// <summary>
         /// How many of the given parameters have completed their move to the value: they rest at it, with no action
         /// running.
         /// </summary>

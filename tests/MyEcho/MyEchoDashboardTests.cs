@@ -1,8 +1,10 @@
 using System.Linq;
+using Echo.AI;
 using Newtonsoft.Json.Linq;
 using Echo.Example;
 using Echo.My.UI;
 using Echo.Networking;
+using Echo.Scenario;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -71,6 +73,18 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void TheDashboardListsTheUsersConversationWithItsModelAfterTheContentDownload()
+        {
+            StartSignedInAsChris();
+
+            MyEchoDashboardUIManager dashboard = BuildDashboard();
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
+            MyEchoScenarioListEntry tile = dashboard.GetComponentInParent<MyEchoMenuManager>().GetComponentInChildren<MyEchoScenarioListEntry>();
+            Assert.Equal(("Job interview practice", "Office"), (tile.name, tile.EntryData.modelName));
+            Assert.NotNull(tile.GetComponentsInChildren<Image>().Single(image => image.name == "Model").sprite);
+        }
+
+        [Fact]
         public void TheDashboardListsTheUsersConversationsAndDeletesOneOnConfirmation()
         {
             StartSignedInAsChris();
@@ -86,6 +100,31 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 0, 1000));
             Assert.Empty(dashboard.GetComponentInParent<MyEchoMenuManager>().GetComponentsInChildren<MyEchoScenarioListEntry>());
             Assert.Empty(Backend.Snapshot()["organizations"][1]["scenarios"]);
+        }
+
+        [Fact]
+        public void ANewConversationSavedInTheWizardGetsAnAssistantAndIsListed()
+        {
+            StartSignedInAsChris();
+            MyEchoDashboardUIManager dashboard = BuildDashboard();
+            MyEchoMenuManager menu = dashboard.GetComponentInParent<MyEchoMenuManager>();
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
+            EngineLoop.Run(30);
+            MyEchoScenarioWizard wizard = menu.GetComponentInChildren<MyEchoScenarioWizard>(true);
+            wizard.SetupCreateMode();
+            menu.OpenPageByName("[ScenarioWizardConversation]");
+            EngineLoop.Run(30);
+
+            wizard.UpdateModelIdentifier("office");
+            wizard.UpdateCharacterType(AICharacterType.Female_Casual_0185);
+            wizard.UpdateCharacterName("Nadia");
+            wizard.UpdateCharacterBackstory("Nadia leads the sales team of a bicycle shop.");
+            wizard.SaveScenario();
+
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 2, 1000));
+            AICharacterData nadia = dashboard.scenarioList.Single(entry => entry.data.scenarioContent.meta.title == "Nadia").data.scenarioContent.aiCharacters.Single();
+            Assert.NotEmpty(nadia.assistantIdentifier);
+            Assert.Equal(nadia.assistantIdentifier, MyEcho.ai.GetLoadedAssistantByCharacterId(nadia.characterIdentifier)?.Id);
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 
 namespace Echo.Networking
 {
-    public class MyEchoOrganisationDataDownloadOperation : OrganisationDataDownloadOperation
+    public class MyEchoOrganisationDataDownloadOperation : CreateOrganisationDataDownloadOperation
     {
         public MyEchoOrganisationDataDownloadOperation(UserInOrganization user) : base(user)
         {
@@ -10,6 +10,7 @@ namespace Echo.Networking
         protected override void LoadSubOperations()
         {
             AddSubOperation(GetLocalizedString(ACCOUNT_DETAILS_OPERATION_KEY), DownloadAccountDetails);
+            base.LoadSubOperations();
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Echo.My.UI
             _scenarioTileList.SetLoadingStyle();
 
             UserInOrganization user = MyEcho.authentication.currentUser;
-            yield return MyEcho.scenarios.DownloadScenariosRoutine(user, ScenarioDownloadOptions.ForUser(user));
+            yield return MyEcho.scenarios.DownloadScenariosRoutine(user, ScenarioDownloadOptions.Default);
 
             LoadScenarioEntries();
             _scenarioTileList.FillScenarioList();

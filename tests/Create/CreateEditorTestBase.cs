@@ -6,6 +6,7 @@ using Echo.Networking;
 using Echo.Scenario;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
 
@@ -41,6 +42,22 @@ namespace Echo.Tests
             element.transform.SetParent(parent.transform, false);
             element.AddComponent<RectTransform>();
             return element.AddComponent<T>();
+        }
+
+        /// <summary>A value field of the parameter panels: its input, dropdown, wildcard toggle and media button.</summary>
+        protected static CreateDynamicInputField DynamicField(GameObject parent, string name)
+        {
+            GameObject fieldObject = UI<RectTransform>(parent, name).gameObject;
+            var field = fieldObject.AddComponent<CreateDynamicInputField>();
+            var input = UI<TMP_InputField>(fieldObject, "Input");
+            input.placeholder = UI<TextMeshProUGUI>(input.gameObject, "Placeholder");
+            Set(field, "_entryTypeInputField", input);
+            Set(field, "_entryTypeDropdown", UI<TMP_Dropdown>(fieldObject, "Dropdown"));
+            Set(field, "_wildcardToggle", UI<Toggle>(fieldObject, "Wildcard"));
+            Set(field, "_wildcardToggleIcon", UI<Image>(fieldObject, "Wildcard Icon").gameObject);
+            Set(field, "_mediaBrowserButton", UI<Button>(fieldObject, "Media"));
+            Set(field, "_valueChanged", new UnityEvent<string>());
+            return field;
         }
 
         /// <summary>The editor page under a Create menu with its popup, holding the node editor and the data entry catalogue.</summary>

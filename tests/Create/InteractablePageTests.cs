@@ -4,7 +4,6 @@ using Echo.Scenario;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
 
@@ -12,21 +11,6 @@ namespace Echo.Tests
 {
     public class InteractablePageTests : CreateEditorTestBase
     {
-        private static CreateDynamicInputField DynamicField(GameObject parent, string name)
-        {
-            GameObject fieldObject = UI<RectTransform>(parent, name).gameObject;
-            var field = fieldObject.AddComponent<CreateDynamicInputField>();
-            var input = UI<TMP_InputField>(fieldObject, "Input");
-            input.placeholder = UI<TextMeshProUGUI>(input.gameObject, "Placeholder");
-            Set(field, "_entryTypeInputField", input);
-            Set(field, "_entryTypeDropdown", UI<TMP_Dropdown>(fieldObject, "Dropdown"));
-            Set(field, "_wildcardToggle", UI<Toggle>(fieldObject, "Wildcard"));
-            Set(field, "_wildcardToggleIcon", UI<Image>(fieldObject, "Wildcard Icon").gameObject);
-            Set(field, "_mediaBrowserButton", UI<Button>(fieldObject, "Media"));
-            Set(field, "_valueChanged", new UnityEvent<string>());
-            return field;
-        }
-
         private static CreateInteractableInformationPage BuildPage(ScenarioEditorUIManager editor, out TMP_Dropdown parameters, out TMP_Dropdown progressTypes)
         {
             GameObject pageObject = UI<RectTransform>(editor.gameObject, "Interactable Page").gameObject;

@@ -4,6 +4,8 @@ using Echo.Scenario;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using TMPro;
 using Xunit;
 
 namespace Echo.Tests
@@ -17,6 +19,70 @@ namespace Echo.Tests
             int nodes = nodeEditor.GetComponentsInChildren<CreateNodeBase>().Length;
             nodeEditor.OnDrop(new PointerEventData(null) { pointerDrag = thumbnail.gameObject, position = position });
             return nodeEditor.GetComponentsInChildren<CreateNodeBase>().Skip(nodes).FirstOrDefault();
+        }
+
+        /// <summary>The relation editor's list, loading screen and toggle; its list holds a pooled relation entry with its default condition and action.</summary>
+        private static RelationEditor WireRelationEditor(ScenarioEditorUIManager editor)
+        {
+            RelationEditor relationEditor = editor.RelationEditor;
+            GameObject editorObject = relationEditor.gameObject;
+            var scrollView = UI<ScrollRect>(editorObject, "Scroll View");
+            scrollView.content = UI<RectTransform>(scrollView.gameObject, "Content");
+            var entry = UI<RelationListEntry>(scrollView.content.gameObject, "Relation");
+            entry.gameObject.SetActive(false);
+            for (int i = 0; i < 6; i++)
+            {
+                UI<RectTransform>(scrollView.content.gameObject, "List Footer " + i);
+            }
+
+            Set(relationEditor, "_scrollRect", scrollView);
+            Set(relationEditor, "_toggle", UI<Toggle>(editorObject, "Toggle"));
+            Set(relationEditor, "_loadingScreen", UI<CanvasGroup>(editorObject, "Loading Screen").gameObject.AddComponent<FadeableElement>());
+            Set(relationEditor, "_relationList", UI<CanvasGroup>(editorObject, "Relation List"));
+            Set(relationEditor, "_loadingText", UI<TextMeshProUGUI>(editorObject, "Loading Text"));
+            Set(relationEditor, "_loadingImage", UI<Image>(editorObject, "Loading Image"));
+            Set(relationEditor, "_scenarioEditorUIManager", editor);
+
+            GameObject prefab = entry.gameObject;
+            prefab.AddComponent<LayoutElement>();
+            Set(entry, "_titleText", UI<TextMeshProUGUI>(prefab, "Title"));
+            var condition = UI<RelationConditionListEntry>(UI<RectTransform>(prefab, "Conditions").gameObject, "Condition");
+            var action = UI<RelationActionListEntry>(UI<RectTransform>(prefab, "Actions").gameObject, "Action");
+            foreach (string dropdown in new[] { "_interactableDropdown", "_parameterDropdown", "_comparisonDropdown" })
+            {
+                Set(condition, dropdown, UI<TMP_Dropdown>(condition.gameObject, dropdown));
+            }
+
+            Set(condition, "_valueInputField", DynamicField(condition.gameObject, "Value"));
+            foreach (string toggle in new[] { "_conditionalAnd", "_conditionalOr" })
+            {
+                Set(condition, toggle + "Toggle", UI<Toggle>(condition.gameObject, toggle));
+                Set(condition, toggle + "LabelToggle", UI<SetColorPresetToggle>(condition.gameObject, toggle + "Label"));
+            }
+
+            foreach (string dropdown in new[] { "_interactableDropdown", "_parameterDropdown", "_behaviourDropdown" })
+            {
+                Set(action, dropdown, UI<TMP_Dropdown>(action.gameObject, dropdown));
+            }
+
+            var progressTypes = UI<TMP_Dropdown>(action.gameObject, "Progress Types");
+            progressTypes.AddOptions(new System.Collections.Generic.List<string> { "Duration", "Speed" });
+            Set(action, "_dropdownProgressType", progressTypes);
+            var duration = UI<TMP_InputField>(action.gameObject, "Duration");
+            duration.placeholder = UI<TextMeshProUGUI>(duration.gameObject, "Placeholder");
+            Set(action, "_inputDurationOrSpeedValue", duration);
+            Set(action, "_inputDelayValue", UI<TMP_InputField>(action.gameObject, "Delay"));
+            Set(action, "_inputEndValue", DynamicField(action.gameObject, "End"));
+            Set(action, "_endValueLabelText", UI<TextMeshProUGUI>(action.gameObject, "End Label"));
+            UI<Button>(condition.transform.parent.gameObject, "Add Condition");
+            UI<Button>(action.transform.parent.gameObject, "Add Action");
+            Set(entry, "_conditionsList", condition.transform.parent);
+            Set(entry, "_actionsList", action.transform.parent);
+            Set(entry, "_conditionEntry", condition.gameObject);
+            Set(entry, "_actionEntry", action.gameObject);
+            Set(entry, "_defaultConditionEntry", condition);
+            Set(entry, "_defaultActionEntry", action);
+            return relationEditor;
         }
 
         [Fact]
@@ -94,6 +160,25 @@ namespace Echo.Tests
             var node = Assert.IsType<CreateAICharacterNode>(editor.NodeEditor.GetNode(SOPHIE));
             Assert.Equal("Sophie", node.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
             Assert.Equal(SOPHIE, Assert.Single(editor.NodeEditor.builder.Build().creationData.scenarioContent.aiCharacters).characterIdentifier);
+        }
+
+        [Fact]
+        public void TheSeedsMonitorNodeShowsItsRelation()
+        {
+            StartCreateWithOrganisationData();
+            ScenarioEditorUIManager editor = BuildEditor(SIMULATION);
+            RelationEditor relationEditor = WireRelationEditor(editor);
+
+            editor.NodeEditor.SetSelectedNode(editor.NodeEditor.GetNode(MONITOR));
+            relationEditor.ToggleWindow(true);
+
+            Toggle toggle = relationEditor.GetComponentsInChildren<Toggle>().Single(t => t.name == "Toggle");
+            Assert.True(EngineLoop.RunUntil(() => toggle.interactable, 200));
+            RelationListEntry relation = relationEditor.GetComponentInChildren<RelationListEntry>();
+            Assert.Equal(MONITOR, relation.RelationIdentifier);
+            TMP_Dropdown[] dropdowns = relation.GetComponentsInChildren<TMP_Dropdown>().Where(d => d.name == "_parameterDropdown").ToArray();
+            Assert.Equal(new[] { "Power", "Heart rate" }, dropdowns.Select(d => d.options[d.value].text));
+            Assert.Equal("130", relation.GetComponentsInChildren<TMP_InputField>().Single(i => i.transform.parent.name == "End").text);
         }
     }
 }

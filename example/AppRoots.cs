@@ -2,6 +2,8 @@ using System;
 using System.Reflection;
 using Echo.AI;
 using Echo.Audio;
+using Echo.Auth;
+using Echo.Guide.Auth;
 using Echo.Networking;
 using Echo.Platform.Systems;
 using Echo.Platorm.System;
@@ -70,6 +72,7 @@ namespace Echo.Example
             activityManager.name = activity.name;
             activityManager.Value = activity;
             Set(authentication, "_activityManager", activityManager);
+            ExploreMenuManager menu = ExploreMenu(Canvas(root, "Menu Canvas"), activityManager, out ExploreMenuPage[] pages, "[Login]", "[LoadingScreen]");
 
             var chat = AddAI<ExploreAIChatSystem>(root, out AIChatMessageBoard board);
 
@@ -77,7 +80,7 @@ namespace Echo.Example
             GameObject desktopCanvas = Canvas(desktop, "Desktop Canvas");
             Set(screen, "_screenFader", DesktopFader(desktopCanvas));
             Set(chat, "_desktopChatViewer", ChatViewer(desktopCanvas, "Desktop Chat", board));
-            DesktopPlayer(desktop, desktopCanvas, board);
+            DesktopPlayer(desktop, desktopCanvas, board, menu, ExploreLogin(menu, pages[0].gameObject, activityManager));
 
             GameObject vr = Child(root, "VR");
             GameObject vrCamera = VRPlayer(vr, board);
@@ -276,7 +279,7 @@ namespace Echo.Example
         /// The desktop player, tagged "Player": its controller walks it with its camera, points at the scenario's
         /// interactables, talks with the AI characters, and opens the in-session menu.
         /// </summary>
-        private static void DesktopPlayer(GameObject desktop, GameObject canvas, AIChatMessageBoard board)
+        private static void DesktopPlayer(GameObject desktop, GameObject canvas, AIChatMessageBoard board, ExploreMenuManager menu, ExploreLoginUIManager login)
         {
             GameObject player = Child(desktop, "Desktop Player", EchoExplore.PLAYER_TAG);
             player.AddComponent<CharacterController>();
@@ -298,6 +301,8 @@ namespace Echo.Example
             Set(menuPopup, "_resumeButton", UI<Button>(panel, "Resume"));
             Set(menuPopup, "titleText", UI<TextMeshProUGUI>(panel, "Title"));
             Set(menuPopup, "popupText", UI<TextMeshProUGUI>(panel, "Text"));
+            Set(menuPopup, "_exploreMenuManager", menu);
+            Set(menuPopup, "_loginManager", login);
 
             var controller = player.AddComponent<DesktopPlayerController>();
             Set(controller, "_camera", camera);
@@ -350,6 +355,51 @@ namespace Echo.Example
             Set(conversation, "_eyesTransform", camera.transform);
             Set(conversation, "_checkTransform", player.transform);
             return camera;
+        }
+
+        /// <summary>
+        /// The Explore menu on its object: its pages, inactive until opened (the first opens at start), the popup that asks
+        /// before going back or logging out, and the user activity manager whose inactivity returns it to the login page.
+        /// </summary>
+        public static ExploreMenuManager ExploreMenu(GameObject menuObject, ScriptableGameObject activityManager, out ExploreMenuPage[] pages, params string[] pageNames)
+        {
+            var menu = menuObject.AddComponent<ExploreMenuManager>();
+            pages = new ExploreMenuPage[pageNames.Length];
+            for (int i = 0; i < pageNames.Length; i++)
+            {
+                pages[i] = UI<CanvasGroup>(menuObject, pageNames[i]).gameObject.AddComponent<ExploreMenuPage>();
+                pages[i].gameObject.SetActive(false);
+            }
+
+            Set(menu, "menuPages", pages);
+            GameObject popup = UI<CanvasGroup>(menuObject, "Popup").gameObject;
+            popup.SetActive(false);
+            menu.defaultPopup = popup.AddComponent<Popup>();
+            Set(menu.defaultPopup, "titleText", UI<TextMeshProUGUI>(popup, "Title"));
+            Set(menu.defaultPopup, "popupText", UI<TextMeshProUGUI>(popup, "Text"));
+            Set(menu.defaultPopup, "confirmButton", UI<Button>(popup, "Confirm").gameObject);
+            Set(menu.defaultPopup, "cancelButton", UI<Button>(popup, "Cancel").gameObject);
+            Set(menu, "_activityManager", activityManager);
+            return menu;
+        }
+
+        /// <summary>
+        /// The login page's Auth0 sign-in (its settings asset, status text and the activity manager whose inactivity logs
+        /// out), and the menu's login UI manager, which asks before logging out and then opens a page.
+        /// </summary>
+        private static ExploreLoginUIManager ExploreLogin(ExploreMenuManager menu, GameObject loginPage, ScriptableGameObject activityManager)
+        {
+            var auth0 = loginPage.AddComponent<Auth0LoginManager>();
+            auth0.appAuth0Settings = ScriptableObject.CreateInstance<Auth0Settings>();
+            auth0.appAuth0Settings.Domain = "echo.eu.auth0.example";
+            auth0.appAuth0Settings.ClientIdNative = "echo-explore-desktop";
+            Set(auth0, "loginStatusText", UI<TextMeshProUGUI>(loginPage, "Status"));
+            Set(auth0, "_activityManager", activityManager);
+            Set(menu, "_loginManager", auth0);
+            var login = menu.gameObject.AddComponent<ExploreLoginUIManager>();
+            Set(login, "_menuManager", menu);
+            Set(login, "_auth0LoginManager", auth0);
+            return login;
         }
 
         private static StandalonePlayerProxy StandaloneProxy(Transform head, Transform leftHand, Transform rightHand, Transform body)

@@ -141,23 +141,11 @@ namespace Echo.Tests
         {
             var root = new GameObject("Menu");
             root.SetActive(false);
-            var menu = root.AddComponent<ExploreMenuManager>();
-            pages = new ExploreMenuPage[pageNames.Length];
-            for (int i = 0; i < pageNames.Length; i++)
-            {
-                pages[i] = Child<CanvasGroup>(pageNames[i], root).gameObject.AddComponent<ExploreMenuPage>();
-                pages[i].gameObject.SetActive(false);
-            }
-
-            AppRoots.Set(menu, "menuPages", pages);
-            menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
+            ExploreMenuManager menu = AppRoots.ExploreMenu(root, Get<ScriptableGameObject>(app.GetComponent<AuthenticationSystem>(), "_activityManager"), out pages, pageNames);
             var login = new GameObject("Login");
             login.SetActive(false);
             loginManager = login.AddComponent<Auth0LoginManager>();
             AppRoots.Set(menu, "_loginManager", loginManager);
-            var activity = ScriptableObject.CreateInstance<ScriptableGameObject>();
-            activity.Value = app.GetComponentInChildren<UserActivityManager>().gameObject;
-            AppRoots.Set(menu, "_activityManager", activity);
             return menu;
         }
 

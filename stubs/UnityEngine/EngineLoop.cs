@@ -147,6 +147,7 @@ namespace UnityEngine
             AddressableAssets.Addressables.Reset();
             OpenUtility.Data.Addressable.AddressableContentManager.ClearRuntimeCache();
             Localization.Settings.LocalizationSettings.Reset();
+            Networking.RequestPump.Reset();
         }
 
         private static void EnterMainThread()

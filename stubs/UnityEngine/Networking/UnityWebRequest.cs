@@ -580,6 +580,13 @@ namespace UnityEngine.Networking
 
         public static void Signal() => _signal.Set();
 
+        /// <summary>A new player run tracks no request and has no pump scheduled (EngineLoop.Reset drops the scheduled one).</summary>
+        internal static void Reset()
+        {
+            _inFlight.Clear();
+            _scheduledFrame = -1;
+        }
+
         private static void Ensure()
         {
             int frame = Time.frameCount;

@@ -1,9 +1,11 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Echo.AI;
 using Echo.Example;
+using Echo.Networking;
 using Echo.Scenario;
 using OpenAI.Assistants;
 using UnityEngine;
@@ -124,6 +126,44 @@ namespace Echo.Tests.AI
             EngineLoop.RunUntil(() => leftover.IsCompleted, 500);
             Assert.True(leftover.IsFaulted);
             Assert.Empty(PlayerPrefUtility.GetStrings(AISystem.CREATED_THREAD_IDS_KEY));
+        }
+
+        /// <summary>The signed-in user's organisation download, as the Explore's content manager starts it.</summary>
+        private void DownloadOrganisationData()
+        {
+            _user = EchoExplore.authentication.currentUser;
+            ContentLoadOperation download = EchoExplore.content.DownloadOrganisationData(_user);
+            string failure = null;
+            bool finished = false;
+            download.Failed += error => failure = error;
+            download.Finished += () => finished = true;
+            download.Start();
+            EngineLoop.RunUntil(() => finished || failure != null, 3000);
+            Assert.Null(failure);
+        }
+
+        [Fact]
+        public void AfterALogoutTheNextOrganisationsCharacterAnswersWithItsOwnAssistant()
+        {
+            StartAISystem();
+            DownloadOrganisationData();
+            Assert.Equal(_user.organization_content.openAiKey, _ai.AzureGPT4Configuration.ApiKey);
+            EchoExplore.authentication.Logout();
+            SignIn(EchoExplore.authentication, "individual.chris.b81e6f2a0c974d53");
+            DownloadOrganisationData();
+
+            // Behind the licence check: the session's threads, as the loading screen prepares them once it passes.
+            ScenarioData scenario = EchoExplore.scenario.GetLoadedScenarios().Single();
+            Run(_ai.CreateSessionDataForScenarioRoutine(_user, scenario));
+            string mark = scenario.scenarioContent.aiCharacters[0].characterIdentifier;
+            AssistantResponse assistant = _ai.GetLoadedAssistantByCharacterId(mark);
+            Assert.Equal("asst_individual_recruiter", assistant.Id);
+            string answer = null;
+            var processor = new ConversationProcessor(_ai);
+            processor.ResponseTextProcessed += text => answer = text;
+            Task exchange = processor.GetTextExchanger(assistant, "Why this job?", _ai.GetLoadedSessionDataByCharacterId(mark)).RunAsync(CancellationToken.None);
+            EngineLoop.RunUntil(() => exchange.IsCompleted, 500);
+            Assert.Equal("You said: Why this job?", answer);
         }
 
         [Fact]

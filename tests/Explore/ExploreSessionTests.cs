@@ -220,38 +220,14 @@ namespace Echo.Tests
             ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
             AICharacterData nurse = scenario.scenarioContent.aiCharacters[0];
 
-            // Behind the licence check: the AI jobs of the organisation download and the session's loading, as a licence allows them.
-            UserInOrganization user = EchoExplore.authentication.currentUser;
-            AISystem ai = EchoExplore.ai;
-            AICharacterVoice[] voices = null;
-            ai.DownloadVoiceData(user, result => voices = result.data);
-            Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
-            Task elevenLabs = ai.InitializeElevenLabsAsync(user.organization_content.elevenLabsKey);
-            Assert.True(WaitForBackend(() => voices != null && openAI.IsCompleted && elevenLabs.IsCompleted));
-            Task assistants = ai.DownloadAssistantsForScenariosAsync(new[] { scenario });
-            Assert.True(WaitForBackend(() => assistants.IsCompleted));
-            Assert.Equal(nurse.assistantIdentifier, ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier)?.Id);
-            bool sessionCreated = false;
-            IEnumerator CreateSession()
-            {
-                yield return ai.CreateSessionDataForScenarioRoutine(user, scenario);
-                sessionCreated = true;
-            }
-
-            ai.StartCoroutine(CreateSession());
-            Assert.True(WaitForBackend(() => sessionCreated));
+            PrepareAI(scenario);
+            Assert.Equal(nurse.assistantIdentifier, EchoExplore.ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier)?.Id);
 
             EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
             _menu.OpenPageByName("[LoadingScreen]");
             Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
 
-            // The nurse, spawned as the spawn system does with a licence, in front of the player.
-            Transform eyes = TaggedGameObjects.Player.GetComponent<PlayerConversationBehaviour>().EyesTransform;
-            AILocalCharacterComponent character = LocalAICharacter("Sophie");
-            character.transform.position = eyes.position + eyes.forward * 2f;
-            character.gameObject.SetActive(true);
-            EngineLoop.Step();
-            character.OnLocalInstantiate(ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier), nurse, ai.GetLoadedSessionDataByCharacterId(nurse.characterIdentifier));
+            AILocalCharacterComponent character = SpawnInFrontOfPlayer(nurse);
             AIChatViewer window = EchoExplore.aiChat.ChatViewer;
             Assert.True(WaitForBackend(() => window.IsOpened && character.State == AICharacterState.IN_CONVERSATION));
 
@@ -268,7 +244,7 @@ namespace Echo.Tests
             string bulletPoints = slide.GetChild(1).GetComponent<TMP_Text>().text;
             Assert.StartsWith("- The topic: the admission", bulletPoints);
             string[] replies = EchoExplore.aiChat.MessageBoard.GetAIMessages(character.ConversationBehaviour.ChatUser).Skip(1).Select(m => m.text).ToArray();
-            Assert.Equal(new[] { ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString(), "You said: " + bulletPoints }, replies);
+            Assert.Equal(new[] { EchoExplore.ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString(), "You said: " + bulletPoints }, replies);
             Assert.False(EchoExplore.aiChat.MessageBoard.HasPendingPartialText);
         }
     }

@@ -1,14 +1,19 @@
+using System.Collections;
 using System.Reflection;
+using System.Threading.Tasks;
 using CrazyMinnow.SALSA;
 using Echo.AI;
 using Echo.Auth;
 using Echo.Example;
+using Echo.Scenario;
+using Echo.Shared;
 using OpenUtility.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
+using Xunit;
 
 namespace Echo.Tests
 {
@@ -217,6 +222,45 @@ namespace Echo.Tests
             character.AddComponent<AILocalLipSynchronizer>();
             character.AddComponent<AIActionBehaviour>();
             return component;
+        }
+
+        /// <summary>
+        /// Behind the licence check: the AI jobs of the signed-in user's organisation download and the session's loading
+        /// for the scenario (keys, voices, its characters' assistants and threads), as a licence allows them.
+        /// </summary>
+        public static void PrepareAI(ScenarioData scenario)
+        {
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            AISystem ai = EchoExplore.ai;
+            AICharacterVoice[] voices = null;
+            ai.DownloadVoiceData(user, result => voices = result.data);
+            Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
+            Task elevenLabs = ai.InitializeElevenLabsAsync(user.organization_content.elevenLabsKey);
+            Assert.True(WaitForBackend(() => voices != null && openAI.IsCompleted && elevenLabs.IsCompleted));
+            Task assistants = ai.DownloadAssistantsForScenariosAsync(new[] { scenario });
+            Assert.True(WaitForBackend(() => assistants.IsCompleted));
+            bool sessionCreated = false;
+            IEnumerator CreateSession()
+            {
+                yield return ai.CreateSessionDataForScenarioRoutine(user, scenario);
+                sessionCreated = true;
+            }
+
+            ai.StartCoroutine(CreateSession());
+            Assert.True(WaitForBackend(() => sessionCreated));
+        }
+
+        /// <summary>The character, spawned as the spawn system does with a licence, in front of the player.</summary>
+        public static AILocalCharacterComponent SpawnInFrontOfPlayer(AICharacterData data)
+        {
+            Transform eyes = TaggedGameObjects.Player.GetComponent<PlayerConversationBehaviour>().EyesTransform;
+            AILocalCharacterComponent character = LocalAICharacter(data.characterContent.name);
+            character.transform.position = eyes.position + eyes.forward * 2f;
+            character.gameObject.SetActive(true);
+            EngineLoop.Step();
+            character.OnLocalInstantiate(EchoExplore.ai.GetLoadedAssistantByCharacterId(data.characterIdentifier), data,
+                EchoExplore.ai.GetLoadedSessionDataByCharacterId(data.characterIdentifier));
+            return character;
         }
     }
 }

@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Echo.AI;
 using Echo.Networking;
 using Echo.Scenario;
 using Echo.Scenario.InputProviders;
 using Echo.Shared;
+using Echo.Shared.Api;
 using Echo.Tests.Scenario;
 using ExitGames.Client.Photon;
 using Newtonsoft.Json;
@@ -150,6 +152,21 @@ namespace Echo.Tests
             ChangeInfo request = LastRequest();
             Assert.Equal((ScenarioScene.IdOf(_call), "Button", ChangeType.USER_VALUE, 2), (request.interactableIdentifier, request.parameterTitle, request.changeType, request.ownerActorNumber));
             Assert.Equal("Pressed", (string)request.value);
+        }
+
+        [Fact]
+        public void ATraineeStartsAConversationWithAnAICharacterOfTheGuidesScenario()
+        {
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            DataRequestUpdate<ScenarioData>? scenarios = null;
+            EchoExplore.scenario.DownloadScenarios(user, ScenarioDownloadOptions.ForUser(user), u => scenarios = u);
+            Assert.True(WaitForBackend(() => scenarios?.IsDone == true));
+            ScenarioData intake = EchoExplore.scenario.GetLoadedScenarios().First(s => s.scenarioContent.meta.title == "Intake conversation");
+            PrepareAI(intake);
+            JoinGuidesScenario(new ScenarioLoadContext(1, ScenarioPlayMode.GROUP), 0);
+
+            AILocalCharacterComponent nurse = SpawnInFrontOfPlayer(intake.scenarioContent.aiCharacters[0]);
+            Assert.True(WaitForBackend(() => EchoExplore.aiChat.ChatViewer.IsOpened && nurse.State == AICharacterState.IN_CONVERSATION));
         }
 
         [Fact]

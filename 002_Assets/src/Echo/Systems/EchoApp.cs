@@ -140,12 +140,21 @@ namespace Echo
         }
 
         /// <summary>
-        /// Whether the scenario of the app's <see cref="ScenarioPlayer"/> is being played.
+        /// Whether the scenario of the app's <see cref="ScenarioPlayer"/>, or a shared one the app plays, is being played.
         /// </summary>
         public static bool GetIsPlayingScenario()
         {
             ScenarioPlayer scenarioPlayer = GetSharedSystem<ScenarioPlayer>(false);
-            return scenarioPlayer != null && scenarioPlayer.CurrentState == ScenarioState.STARTED;
+            return scenarioPlayer != null && scenarioPlayer.CurrentState == ScenarioState.STARTED
+                || Instance != null && Instance.IsPlayingSharedScenario();
+        }
+
+        /// <summary>
+        /// Whether the app plays a scenario that another app's <see cref="ScenarioPlayer"/> runs.
+        /// </summary>
+        protected virtual bool IsPlayingSharedScenario()
+        {
+            return false;
         }
 
         /// <summary>

@@ -1463,7 +1463,10 @@ namespace Echo
         private void OnLoggedOut()
         {
             _loadedAssistants.Clear();
+            _loadedVoices.Clear();
             CharacterSettings = null;
+            InitializedOpenAI = false;
+            InitializedElevenLabs = false;
         }
 
         private struct LocalizedPresetAssistantInfo

@@ -146,6 +146,8 @@ namespace Echo
 
         protected override bool IsInSharedSession() => SessionType == ExploreSessionType.TEAM;
 
+        protected override bool IsPlayingSharedScenario() => SessionType == ExploreSessionType.TEAM && CurrentState == ExploreState.PLAYING_SCENARIO;
+
         protected override void Awake()
         {
             base.Awake();

@@ -63,6 +63,12 @@ namespace Echo.Example
             AddVoice(root);
             GameObject scenario = Child(root, "Scenario");
             Set(scenario.AddComponent<ExploreScenarioNetworkPlayer>(), "_scenarioPlayer", scenario.AddComponent<ScenarioPlayer>());
+            var progressTracker = scenario.AddComponent<ProgressTracker>();
+            Set(progressTracker, "_scenarioPlayer", scenario.GetComponent<ScenarioPlayer>());
+            Set(progressTracker, "_tracking", ProgressTrackingType.PLAY_TIME);
+            var recorder = scenario.AddComponent<IndividualSessionRecorder>();
+            Set(recorder, "_scenarioPlayer", scenario.GetComponent<ScenarioPlayer>());
+            Set(recorder, "_progressTracker", progressTracker);
 
             GameObject activity = Child(root, "UserActivityManager");
             activity.AddComponent<UserActivityManager>();

@@ -23,22 +23,14 @@ namespace Echo.Tests
             menuObject.SetActive(false);
             var menu = menuObject.AddComponent<ExploreMenuManager>();
             menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
-            var page = new GameObject("[Logbook]");
-            page.SetActive(false);
-            var logbook = page.AddComponent<ExploreLogbookUIManager>();
-            var listObject = new GameObject("List");
-            listObject.transform.SetParent(page.transform);
-            Set(logbook, "_tileList", LogbookTileList(listObject, 3));
-            Set(logbook, "_manager", menu);
-            Set(logbook, "_emailSendFeedbackTitle", Localized("logbook.mail.title", "Sent"));
-            Set(logbook, "_emailSendFeedbackText", Localized("logbook.mail.text", "The session is in your mailbox"));
+            Transform listObject = LogbookPage(menu, out GameObject page);
             page.SetActive(true);
 
-            Assert.Equal("No sessions yet", listObject.transform.GetChild(0).GetComponent<TMP_Text>().text);
-            Assert.True(WaitForBackend(() => listObject.transform.GetChild(0).GetComponent<LogbookListEntry>() != null));
+            Assert.Equal("No sessions yet", listObject.GetChild(0).GetComponent<TMP_Text>().text);
+            Assert.True(WaitForBackend(() => listObject.GetChild(0).GetComponent<LogbookListEntry>() != null));
             EngineLoop.Run(1);
-            Assert.Equal(3, listObject.transform.childCount);
-            var row = listObject.transform.GetChild(0).GetComponent<LogbookListEntry>();
+            Assert.Equal(3, listObject.childCount);
+            var row = listObject.GetChild(0).GetComponent<LogbookListEntry>();
             Assert.Equal("Monitor alarm", Text(row, "_logbookEntryScenario"));
             Assert.Equal("00:12:34", Text(row, "_logbookEntryDuration"));
 

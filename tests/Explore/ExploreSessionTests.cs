@@ -10,6 +10,7 @@ using Echo.Shared;
 using Echo.Shared.AI;
 using Echo.Shared.Api;
 using Echo.UI;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -94,6 +95,21 @@ namespace Echo.Tests
             var loadInfo = new ScenarioLoadInfo { model = EchoExplore.models.GetLoadedModelByIdentifier(EchoExplore.scenario.SelectedScenario.modelIdentifier) };
             Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
             Addressables.RegisterScene(ContentSystem.GetFullCatalogModelSceneKey(loadInfo));
+        }
+
+        /// <summary>The intake conversation, with its AI prepared behind the licence check, loaded and played by a signed-in user.</summary>
+        private ScenarioData PlayIntakeConversation()
+        {
+            Select("Intake conversation");
+            RegisterScenesOfSelectedModel();
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
+            PrepareAI(scenario);
+
+            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
+            return scenario;
         }
 
         [Fact]
@@ -200,6 +216,38 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void AConversationWithTheCharacterEndsWithItsPlaythroughUploadedALogbookRowAndItsDialoguesExported()
+        {
+            Transform logbook = LogbookPage(_menu, out GameObject logbookPage);
+            logbookPage.SetActive(true);
+            Assert.True(WaitForBackend(() => logbook.GetComponentsInChildren<LogbookListEntry>().Length == 1));
+            logbookPage.SetActive(false);
+
+            ScenarioData scenario = PlayIntakeConversation();
+            // Behind the licence check: the chat's export, as the chat system enables it once a licence allows the AI.
+            EchoExplore.aiChat.GetComponentInChildren<AIChatMessageBoard>().EnableExport(EchoExplore.authentication.currentUser,
+                EchoExplore.aiChat.GetComponent<AIChatExporter>());
+            SpawnInFrontOfPlayer(scenario.scenarioContent.aiCharacters[0]);
+            AIChatViewer window = EchoExplore.aiChat.ChatViewer;
+            Assert.True(WaitForBackend(() => window.IsOpened));
+            var input = Get<TMP_InputField>(window, "_inputField");
+            input.onSubmit.Invoke("I have had a headache for two days.");
+            Assert.True(WaitForBackend(() => input.interactable));
+            EngineLoop.Run(Mathf.CeilToInt(5f / EngineLoop.FrameTime)); // the progress tracker's minimum recording time
+
+            _conversation.OnBackButtonPressed();
+            JArray playthroughs = null;
+            Assert.True(WaitForBackend(() => (playthroughs = (JArray)Backend.Snapshot()["organizations"][0]["playthroughs"]).Count == 2
+                && ((JArray)playthroughs[1]["dialogues"]).Count == 1));
+            Assert.Equal(scenario.scenarioIdentifier, (string)playthroughs[1]["playThroughContent"]["scenarioIdentifier"]);
+            Assert.Contains("I have had a headache for two days.", (string)playthroughs[1]["dialogues"][0]["content"]);
+            logbookPage.SetActive(true);
+            EngineLoop.Run(1);
+            Assert.Equal(2, logbook.GetComponentsInChildren<LogbookListEntry>().Length);
+            Assert.Equal("Intake conversation", Text(logbook.GetChild(0).GetComponent<LogbookListEntry>(), "_logbookEntryScenario"));
+        }
+
+        [Fact]
         public void AFailedSceneLoadReturnsASignedOutUserToTheLogin()
         {
             _menu.OpenPageByName("[LoadingScreen]");
@@ -214,18 +262,8 @@ namespace Echo.Tests
         [Fact]
         public void ATraineeWhoAsksTheCharacterForAPresentationSeesItsSlideInTheChatWindowAndTheCharacterIsFreeAfterItsReply()
         {
-            Select("Intake conversation");
-            RegisterScenesOfSelectedModel();
-            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
-            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
-            AICharacterData nurse = scenario.scenarioContent.aiCharacters[0];
-
-            PrepareAI(scenario);
+            AICharacterData nurse = PlayIntakeConversation().scenarioContent.aiCharacters[0];
             Assert.Equal(nurse.assistantIdentifier, EchoExplore.ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier)?.Id);
-
-            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
-            _menu.OpenPageByName("[LoadingScreen]");
-            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
 
             AILocalCharacterComponent character = SpawnInFrontOfPlayer(nurse);
             AIChatViewer window = EchoExplore.aiChat.ChatViewer;

@@ -138,6 +138,21 @@ namespace Echo.Tests
             return list;
         }
 
+        /// <summary>The logbook page of the menu, inactive until opened, with a list of three rows. Returns its list.</summary>
+        public static Transform LogbookPage(ExploreMenuManager menu, out GameObject page)
+        {
+            page = new GameObject("[Logbook]");
+            page.SetActive(false);
+            var logbook = page.AddComponent<ExploreLogbookUIManager>();
+            var listObject = new GameObject("List");
+            listObject.transform.SetParent(page.transform);
+            AppRoots.Set(logbook, "_tileList", LogbookTileList(listObject, 3));
+            AppRoots.Set(logbook, "_manager", menu);
+            AppRoots.Set(logbook, "_emailSendFeedbackTitle", Localized("logbook.mail.title", "Sent"));
+            AppRoots.Set(logbook, "_emailSendFeedbackText", Localized("logbook.mail.text", "The session is in your mailbox"));
+            return listObject.transform;
+        }
+
         /// <summary>
         /// The Explore menu, inactive, with its pages (inactive until opened), popup and login manager (not started: its state is
         /// what a run sets), listening to the app's user activity manager.

@@ -138,7 +138,7 @@ namespace Echo.Tests.AI
             download.Failed += error => failure = error;
             download.Finished += () => finished = true;
             download.Start();
-            EngineLoop.RunUntil(() => finished || failure != null, 3000);
+            Assert.True(ExploreTestKit.WaitForBackend(() => finished || failure != null));
             Assert.Null(failure);
         }
 
@@ -162,7 +162,7 @@ namespace Echo.Tests.AI
             var processor = new ConversationProcessor(_ai);
             processor.ResponseTextProcessed += text => answer = text;
             Task exchange = processor.GetTextExchanger(assistant, "Why this job?", _ai.GetLoadedSessionDataByCharacterId(mark)).RunAsync(CancellationToken.None);
-            EngineLoop.RunUntil(() => exchange.IsCompleted, 500);
+            Assert.True(ExploreTestKit.WaitForBackend(() => exchange.IsCompleted));
             Assert.Equal("You said: Why this job?", answer);
         }
 

@@ -167,6 +167,9 @@ namespace Echo.Tests
 
             AILocalCharacterComponent nurse = SpawnInFrontOfPlayer(intake.scenarioContent.aiCharacters[0]);
             Assert.True(WaitForBackend(() => EchoExplore.aiChat.ChatViewer.IsOpened && nurse.State == AICharacterState.IN_CONVERSATION));
+
+            Send(MultiplayerEvent.STOPPED_SCENARIO);
+            Assert.True(EngineLoop.RunUntil(() => nurse.State == AICharacterState.STOPPED, 20));
         }
 
         [Fact]

@@ -52,10 +52,10 @@ namespace Echo.Tests
         protected static string SignIn(AuthenticationSystem authentication, string token)
         {
             Task<UserInfo> userInfo = new AuthenticationApiClient("echo.eu.auth0.example").GetUserInfoAsync(token);
-            EngineLoop.RunUntil(() => userInfo.IsCompleted, 500);
+            ExploreTestKit.WaitForBackend(() => userInfo.IsCompleted);
             string answer = null;
             authentication.StoreDetails(userInfo.Result, token, result => answer = result);
-            EngineLoop.RunUntil(() => answer != null, 500);
+            ExploreTestKit.WaitForBackend(() => answer != null);
             return answer;
         }
     }

@@ -10,6 +10,7 @@ using Echo.Shared;
 using Echo.Shared.AI;
 using Echo.Shared.Api;
 using Echo.UI;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -94,6 +95,21 @@ namespace Echo.Tests
             var loadInfo = new ScenarioLoadInfo { model = EchoExplore.models.GetLoadedModelByIdentifier(EchoExplore.scenario.SelectedScenario.modelIdentifier) };
             Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
             Addressables.RegisterScene(ContentSystem.GetFullCatalogModelSceneKey(loadInfo));
+        }
+
+        /// <summary>The intake conversation, with its AI prepared behind the licence check, loaded and played by a signed-in user.</summary>
+        private ScenarioData PlayIntakeConversation()
+        {
+            Select("Intake conversation");
+            RegisterScenesOfSelectedModel();
+            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
+            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
+            PrepareAI(scenario);
+
+            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
+            _menu.OpenPageByName("[LoadingScreen]");
+            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
+            return scenario;
         }
 
         [Fact]
@@ -200,6 +216,38 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void AConversationWithTheCharacterEndsWithItsPlaythroughUploadedALogbookRowAndItsDialoguesExported()
+        {
+            Transform logbook = LogbookPage(_menu, out GameObject logbookPage);
+            logbookPage.SetActive(true);
+            Assert.True(WaitForBackend(() => logbook.GetComponentsInChildren<LogbookListEntry>().Length == 1));
+            logbookPage.SetActive(false);
+
+            ScenarioData scenario = PlayIntakeConversation();
+            // Behind the licence check: the chat's export, as the chat system enables it once a licence allows the AI.
+            EchoExplore.aiChat.GetComponentInChildren<AIChatMessageBoard>().EnableExport(EchoExplore.authentication.currentUser,
+                EchoExplore.aiChat.GetComponent<AIChatExporter>());
+            SpawnInFrontOfPlayer(scenario.scenarioContent.aiCharacters[0]);
+            AIChatViewer window = EchoExplore.aiChat.ChatViewer;
+            Assert.True(WaitForBackend(() => window.IsOpened));
+            var input = Get<TMP_InputField>(window, "_inputField");
+            input.onSubmit.Invoke("I have had a headache for two days.");
+            Assert.True(WaitForBackend(() => input.interactable));
+            EngineLoop.Run(Mathf.CeilToInt(5f / EngineLoop.FrameTime)); // the progress tracker's minimum recording time
+
+            _conversation.OnBackButtonPressed();
+            JArray playthroughs = null;
+            Assert.True(WaitForBackend(() => (playthroughs = (JArray)Backend.Snapshot()["organizations"][0]["playthroughs"]).Count == 2
+                && ((JArray)playthroughs[1]["dialogues"]).Count == 1));
+            Assert.Equal(scenario.scenarioIdentifier, (string)playthroughs[1]["playThroughContent"]["scenarioIdentifier"]);
+            Assert.Contains("I have had a headache for two days.", (string)playthroughs[1]["dialogues"][0]["content"]);
+            logbookPage.SetActive(true);
+            EngineLoop.Run(1);
+            Assert.Equal(2, logbook.GetComponentsInChildren<LogbookListEntry>().Length);
+            Assert.Equal("Intake conversation", Text(logbook.GetChild(0).GetComponent<LogbookListEntry>(), "_logbookEntryScenario"));
+        }
+
+        [Fact]
         public void AFailedSceneLoadReturnsASignedOutUserToTheLogin()
         {
             _menu.OpenPageByName("[LoadingScreen]");
@@ -214,44 +262,10 @@ namespace Echo.Tests
         [Fact]
         public void ATraineeWhoAsksTheCharacterForAPresentationSeesItsSlideInTheChatWindowAndTheCharacterIsFreeAfterItsReply()
         {
-            Select("Intake conversation");
-            RegisterScenesOfSelectedModel();
-            Set(_loginManager, "_currentLoginState", LoginState.stateLoggedIn);
-            ScenarioData scenario = EchoExplore.scenario.SelectedScenario;
-            AICharacterData nurse = scenario.scenarioContent.aiCharacters[0];
+            AICharacterData nurse = PlayIntakeConversation().scenarioContent.aiCharacters[0];
+            Assert.Equal(nurse.assistantIdentifier, EchoExplore.ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier)?.Id);
 
-            // Behind the licence check: the AI jobs of the organisation download and the session's loading, as a licence allows them.
-            UserInOrganization user = EchoExplore.authentication.currentUser;
-            AISystem ai = EchoExplore.ai;
-            AICharacterVoice[] voices = null;
-            ai.DownloadVoiceData(user, result => voices = result.data);
-            Task openAI = ai.InitializeOpenAIAsync(user.organization_content.openAiKey);
-            Task elevenLabs = ai.InitializeElevenLabsAsync(user.organization_content.elevenLabsKey);
-            Assert.True(WaitForBackend(() => voices != null && openAI.IsCompleted && elevenLabs.IsCompleted));
-            Task assistants = ai.DownloadAssistantsForScenariosAsync(new[] { scenario });
-            Assert.True(WaitForBackend(() => assistants.IsCompleted));
-            Assert.Equal(nurse.assistantIdentifier, ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier)?.Id);
-            bool sessionCreated = false;
-            IEnumerator CreateSession()
-            {
-                yield return ai.CreateSessionDataForScenarioRoutine(user, scenario);
-                sessionCreated = true;
-            }
-
-            ai.StartCoroutine(CreateSession());
-            Assert.True(WaitForBackend(() => sessionCreated));
-
-            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
-            _menu.OpenPageByName("[LoadingScreen]");
-            Assert.True(EngineLoop.RunUntil(() => EchoExplore.CurrentState == ExploreState.PLAYING_SCENARIO, 500));
-
-            // The nurse, spawned as the spawn system does with a licence, in front of the player.
-            Transform eyes = TaggedGameObjects.Player.GetComponent<PlayerConversationBehaviour>().EyesTransform;
-            AILocalCharacterComponent character = LocalAICharacter("Sophie");
-            character.transform.position = eyes.position + eyes.forward * 2f;
-            character.gameObject.SetActive(true);
-            EngineLoop.Step();
-            character.OnLocalInstantiate(ai.GetLoadedAssistantByCharacterId(nurse.characterIdentifier), nurse, ai.GetLoadedSessionDataByCharacterId(nurse.characterIdentifier));
+            AILocalCharacterComponent character = SpawnInFrontOfPlayer(nurse);
             AIChatViewer window = EchoExplore.aiChat.ChatViewer;
             Assert.True(WaitForBackend(() => window.IsOpened && character.State == AICharacterState.IN_CONVERSATION));
 
@@ -268,7 +282,7 @@ namespace Echo.Tests
             string bulletPoints = slide.GetChild(1).GetComponent<TMP_Text>().text;
             Assert.StartsWith("- The topic: the admission", bulletPoints);
             string[] replies = EchoExplore.aiChat.MessageBoard.GetAIMessages(character.ConversationBehaviour.ChatUser).Skip(1).Select(m => m.text).ToArray();
-            Assert.Equal(new[] { ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString(), "You said: " + bulletPoints }, replies);
+            Assert.Equal(new[] { EchoExplore.ai.GetLocalizedResponseString(LocalizedAIResponse.PRESENTATION_SETUP_RESPONSE).GetLocalizedString(), "You said: " + bulletPoints }, replies);
             Assert.False(EchoExplore.aiChat.MessageBoard.HasPendingPartialText);
         }
     }

@@ -159,6 +159,7 @@ namespace Echo.Tests
 
             var node = Assert.IsType<CreateAICharacterNode>(editor.NodeEditor.GetNode(SOPHIE));
             Assert.Equal("Sophie", node.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            Assert.NotNull(ExploreTestKit.Get<Image>(node, "_thumbnail").sprite);
             Assert.Equal(SOPHIE, Assert.Single(editor.NodeEditor.builder.Build().creationData.scenarioContent.aiCharacters).characterIdentifier);
         }
 

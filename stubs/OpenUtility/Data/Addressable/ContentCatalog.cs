@@ -157,9 +157,35 @@ namespace OpenUtility.Data.Addressable
                 JsonUtility.FromJsonOverwrite(data, asset);
             }
 
+            AddBlankArt(asset, key);
             asset.name = key;
             ScriptableObject.OnCreated(asset);
             return asset;
+        }
+
+        /// <summary>
+        /// The bundle's art, which the data can't hold: each sprite of the asset and of its serialized entries is a blank placeholder.
+        /// </summary>
+        private static void AddBlankArt(object target, string name)
+        {
+            foreach (FieldInfo field in target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                object value = field.GetValue(target);
+                if (field.FieldType == typeof(Sprite) && value == null)
+                {
+                    field.SetValue(target, Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), Vector2.zero));
+                }
+                else if (value is Array entries && field.FieldType.GetElementType().IsDefined(typeof(SerializableAttribute), false))
+                {
+                    foreach (object entry in entries)
+                    {
+                        if (entry != null)
+                        {
+                            AddBlankArt(entry, name);
+                        }
+                    }
+                }
+            }
         }
 
         private static Type FindType(string fullName)

@@ -378,15 +378,21 @@ namespace Echo.Example
             }
 
             Set(menu, "menuPages", pages);
-            GameObject popup = UI<CanvasGroup>(menuObject, "Popup").gameObject;
-            popup.SetActive(false);
-            menu.defaultPopup = popup.AddComponent<Popup>();
-            Set(menu.defaultPopup, "titleText", UI<TextMeshProUGUI>(popup, "Title"));
-            Set(menu.defaultPopup, "popupText", UI<TextMeshProUGUI>(popup, "Text"));
-            Set(menu.defaultPopup, "confirmButton", UI<Button>(popup, "Confirm").gameObject);
-            Set(menu.defaultPopup, "cancelButton", UI<Button>(popup, "Cancel").gameObject);
+            menu.defaultPopup = MenuPopup(menuObject);
+            menu.defaultPopup.gameObject.SetActive(false);
             Set(menu, "_activityManager", activityManager);
             return menu;
+        }
+
+        /// <summary>A menu's popup: its title, text, and confirm and cancel buttons.</summary>
+        public static Popup MenuPopup(GameObject parent)
+        {
+            var popup = UI<CanvasGroup>(parent, "Popup").gameObject.AddComponent<Popup>();
+            Set(popup, "titleText", UI<TextMeshProUGUI>(popup.gameObject, "Title"));
+            Set(popup, "popupText", UI<TextMeshProUGUI>(popup.gameObject, "Text"));
+            Set(popup, "confirmButton", UI<Button>(popup.gameObject, "Confirm").gameObject);
+            Set(popup, "cancelButton", UI<Button>(popup.gameObject, "Cancel").gameObject);
+            return popup;
         }
 
         /// <summary>

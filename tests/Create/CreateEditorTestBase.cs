@@ -186,15 +186,7 @@ namespace Echo.Tests
             return wizard;
         }
 
-        internal static Popup BuildPopup(GameObject parent)
-        {
-            var popup = UI<CanvasGroup>(parent, "Popup").gameObject.AddComponent<Popup>();
-            Set(popup, "titleText", UI<TextMeshProUGUI>(popup.gameObject, "Title"));
-            Set(popup, "popupText", UI<TextMeshProUGUI>(popup.gameObject, "Text"));
-            Set(popup, "confirmButton", UI<Button>(popup.gameObject, "Confirm").gameObject);
-            Set(popup, "cancelButton", UI<Button>(popup.gameObject, "Cancel").gameObject);
-            return popup;
-        }
+        internal static Popup BuildPopup(GameObject parent) => AppRoots.MenuPopup(parent);
 
         private static GameObject NodePrefab<T>(Action<T> addParts) where T : CreateNodeBase
         {

@@ -8,6 +8,7 @@ using Echo.Networking;
 using Echo.Platform.Systems;
 using Echo.Platorm.System;
 using Echo.Scenario;
+using Echo.Scenario.Extension;
 using Echo.Scenario.InputProviders;
 using Echo.Scenario.Progress;
 using Echo.Shared.Player;
@@ -537,7 +538,8 @@ namespace Echo.Example
         }
 
         /// <summary>
-        /// The networked player: a head, a body and two hands with their renderers, and their transparent materials.
+        /// The networked player: a head, a body and two hands with their renderers, and their transparent materials; the
+        /// head's and hands' poses and the hands' animators are what its view sends to the other clients.
         /// </summary>
         private static GameObject PlayerProxyPrefab()
         {
@@ -557,6 +559,11 @@ namespace Echo.Example
             Set(proxy, "_transparentHeadMaterial", BlankMaterial("Transparent Head"));
             Set(proxy, "_transparentBodyMaterial", BlankMaterial("Transparent Body"));
             Set(proxy, "_transparentHandMaterial", BlankMaterial("Transparent Hand"));
+            foreach (Renderer part in new[] { head, leftHand, rightHand })
+            {
+                part.gameObject.AddComponent<PhotonCustomTransformView>().UseLocal = false;
+            }
+
             var synchronizer = prefab.AddComponent<VRIFPlayerDataSynchronizer>();
             Set(synchronizer, "_leftHandAnimator", HandAnimator(leftHand));
             Set(synchronizer, "_rightHandAnimator", HandAnimator(rightHand));
@@ -565,7 +572,8 @@ namespace Echo.Example
         }
 
         /// <summary>
-        /// A hand's animator with the VRIF hand controller's grip (Flex) and pose parameters.
+        /// A hand's animator with the VRIF hand controller's grip (Flex) and pose parameters, and its view of the grip, the
+        /// pose and the weights of the thumb and point layers.
         /// </summary>
         private static Animator HandAnimator(Renderer hand)
         {
@@ -573,6 +581,14 @@ namespace Echo.Example
             animator.runtimeAnimatorController = RuntimeAnimatorController.Create("Hand",
                 new AnimatorControllerParameter { name = "Flex", type = AnimatorControllerParameterType.Float },
                 new AnimatorControllerParameter { name = "Pose", type = AnimatorControllerParameterType.Int });
+            var view = hand.gameObject.AddComponent<PhotonAnimatorView>();
+            view.SetParameterSynchronized("Flex", PhotonAnimatorView.ParameterType.Float, PhotonAnimatorView.SynchronizeType.Discrete);
+            view.SetParameterSynchronized("Pose", PhotonAnimatorView.ParameterType.Int, PhotonAnimatorView.SynchronizeType.Discrete);
+            for (int layer = 0; layer < 3; layer++)
+            {
+                view.SetLayerSynchronized(layer, PhotonAnimatorView.SynchronizeType.Discrete);
+            }
+
             return animator;
         }
 

@@ -106,7 +106,7 @@ namespace Photon.Realtime
                     : options.Receivers == ReceiverGroup.All
                       || options.Receivers == ReceiverGroup.Others && client != sender
                       || options.Receivers == ReceiverGroup.MasterClient && room.MasterClientId == actor;
-                if (addressed)
+                if (addressed && (options.InterestGroup == 0 || client.EnabledInterestGroups.Contains(options.InterestGroup)))
                 {
                     Later(() =>
                     {
@@ -141,9 +141,11 @@ namespace Photon.Realtime
             Resetting?.Invoke();
         }
 
-        /// <summary>Lives as long as the player run; its end ends every connection and room.</summary>
+        /// <summary>Lives as long as the player run; its end ends every connection and room. It is also PUN's handler, which sends the views' values.</summary>
         private sealed class LoopbackHandler : MonoBehaviour
         {
+            private void LateUpdate() => Photon.Pun.PhotonNetwork.RunViewUpdate();
+
             private void OnDestroy()
             {
                 if (_handler == this)

@@ -1,4 +1,4 @@
-// Stand-in for Photon PUN (Photon.Pun): PhotonNetwork over the loopback server, PhotonView ownership and ids, network instantiation from Resources.
+// Stand-in for Photon PUN (Photon.Pun): PhotonNetwork over the loopback server, PhotonView ownership, ids and serialization, network instantiation from Resources, the animator view.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,9 +75,16 @@ namespace Photon.Pun
         internal const byte INSTANTIATION_EVENT = 202;
         internal const byte DESTRUCTION_EVENT = 204;
 
+        /// <summary>The stand-in's own event that carries a view's observed values from the client that controls it to the others.</summary>
+        internal const byte SERIALIZATION_EVENT = 201;
+
+        /// <summary>The network objects here, created on this client or another, with the actor number of their creator (0: the room's).</summary>
+        private static readonly Dictionary<GameObject, int> _instantiated = new Dictionary<GameObject, int>();
+
         private static LoadBalancingClient _client;
         private static int _lastUsedViewSubId;
         private static int _lastUsedRoomViewSubId;
+        private static double _nextSendTime;
 
         static PhotonNetwork()
         {
@@ -86,6 +93,8 @@ namespace Photon.Pun
                 _client = null;
                 _lastUsedViewSubId = 0;
                 _lastUsedRoomViewSubId = 0;
+                _nextSendTime = 0;
+                _instantiated.Clear();
                 PhotonView.views.Clear();
             };
         }
@@ -201,10 +210,14 @@ namespace Photon.Pun
         {
             var client = new LoadBalancingClient();
             client.EventReceived += OnNetworkObjectEvent;
+            client.PlayerLeft += OnPlayerLeft;
             return client;
         }
 
-        /// <summary>Creates or removes here the network objects that another client of the room created or removed.</summary>
+        /// <summary>
+        /// Creates or removes here the network objects that another client of the room created or removed, and reads the
+        /// observed values that the client controlling a view sent into this client's copy of it.
+        /// </summary>
         private static void OnNetworkObjectEvent(EventData data)
         {
             if (data.Code == INSTANTIATION_EVENT)
@@ -215,6 +228,47 @@ namespace Photon.Pun
             else if (data.Code == DESTRUCTION_EVENT && PhotonView.Find((int)data.CustomData) is PhotonView view)
             {
                 UnityEngine.Object.Destroy(view.gameObject);
+            }
+            else if (data.Code == SERIALIZATION_EVENT && PhotonView.Find((int)((object[])data.CustomData)[0]) is PhotonView observed && !observed.IsMine)
+            {
+                observed.Deserialize((object[])((object[])data.CustomData)[1]);
+            }
+        }
+
+        /// <summary>
+        /// Once a send interval, as PUN's handler does: each view that this client controls and synchronizes sends the
+        /// values its observed components write to the room's clients of its interest group.
+        /// </summary>
+        internal static void RunViewUpdate()
+        {
+            if (_client == null || !InRoom || Time < _nextSendTime)
+            {
+                return;
+            }
+
+            _nextSendTime = Time + 1.0 / SendRate;
+            foreach (PhotonView view in PhotonView.views.Values.ToList())
+            {
+                if (view && view.isActiveAndEnabled && view.IsMine && view.Synchronization != ViewSynchronization.Off && view.Serialize() is object[] values)
+                {
+                    RaiseEvent(SERIALIZATION_EVENT, new object[] { view.ViewID, values }, new RaiseEventOptions { InterestGroup = view.Group }, SendOptions.SendReliable);
+                }
+            }
+        }
+
+        /// <summary>
+        /// As PUN cleans up after a player who leaves the room: the network objects that player created are destroyed here,
+        /// and, when this client leaves, all of them.
+        /// </summary>
+        private static void OnPlayerLeft(int actorNumber, bool local)
+        {
+            foreach (KeyValuePair<GameObject, int> instance in _instantiated.ToList())
+            {
+                if (!instance.Key || local || instance.Value == actorNumber)
+                {
+                    _instantiated.Remove(instance.Key);
+                    UnityEngine.Object.Destroy(instance.Key);
+                }
             }
         }
 
@@ -270,6 +324,7 @@ namespace Photon.Pun
                 views[i].Group = group;
             }
 
+            _instantiated[instance] = viewIds.FirstOrDefault() / MAX_VIEW_IDS;
             if (announce)
             {
                 var options = new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache };
@@ -303,6 +358,7 @@ namespace Photon.Pun
         private readonly List<object> _callbacks = new List<object>();
         private readonly List<Component> _observed = new List<Component>();
         private int _viewId;
+        private object[] _lastSent;
 
         public int ViewID
         {
@@ -354,6 +410,38 @@ namespace Photon.Pun
 
             _observed.Clear();
             _observed.AddRange(GetComponentsInChildren<IPunObservable>(true).OfType<Component>());
+        }
+
+        /// <summary>
+        /// The values the observed components write, or null when there is nothing to send: no observed component, or, but
+        /// for Unreliable, the same values as last sent.
+        /// </summary>
+        internal object[] Serialize()
+        {
+            var values = new List<object>();
+            if (!Observe(new PhotonStream(true, values)))
+            {
+                return null;
+            }
+
+            bool unchanged = Synchronization != ViewSynchronization.Unreliable && _lastSent != null && _lastSent.SequenceEqual(values);
+            _lastSent = values.ToArray();
+            return unchanged ? null : _lastSent;
+        }
+
+        /// <summary>The observed components read the values of the client that controls the view, in the order it wrote them.</summary>
+        internal void Deserialize(object[] values) => Observe(new PhotonStream(false, values.ToList()));
+
+        private bool Observe(PhotonStream stream)
+        {
+            FindObservables();
+            var info = new PhotonMessageInfo(this);
+            foreach (IPunObservable observable in _observed.Where(component => component).OfType<IPunObservable>())
+            {
+                observable.OnPhotonSerializeView(stream, info);
+            }
+
+            return _observed.Count > 0;
         }
 
         public void AddCallback<T>(T obj) where T : class
@@ -411,5 +499,74 @@ namespace Photon.Pun
         private PhotonView _photonView;
 
         public PhotonView photonView => _photonView ? _photonView : _photonView = GetComponentInParent<PhotonView>();
+    }
+
+    /// <summary>Synchronizes the chosen layer weights and parameters of the Animator on its object from the client that controls the view.</summary>
+    public class PhotonAnimatorView : MonoBehaviourPun, IPunObservable
+    {
+        public enum ParameterType
+        {
+            Float = 1,
+            Int = 3
+        }
+
+        public enum SynchronizeType
+        {
+            Disabled = 0,
+            Discrete = 1
+        }
+
+        private readonly List<int> _layers = new List<int>();
+        private readonly Dictionary<string, ParameterType> _parameters = new Dictionary<string, ParameterType>();
+
+        public void SetLayerSynchronized(int layerIndex, SynchronizeType synchronizeType)
+        {
+            _layers.Remove(layerIndex);
+            if (synchronizeType != SynchronizeType.Disabled)
+            {
+                _layers.Add(layerIndex);
+            }
+        }
+
+        public void SetParameterSynchronized(string name, ParameterType type, SynchronizeType synchronizeType)
+        {
+            _parameters.Remove(name);
+            if (synchronizeType != SynchronizeType.Disabled)
+            {
+                _parameters[name] = type;
+            }
+        }
+
+        public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+        {
+            var animator = GetComponent<Animator>();
+            foreach (int layer in _layers)
+            {
+                if (stream.IsWriting)
+                {
+                    stream.SendNext(animator.GetLayerWeight(layer));
+                }
+                else
+                {
+                    animator.SetLayerWeight(layer, (float)stream.ReceiveNext());
+                }
+            }
+
+            foreach (KeyValuePair<string, ParameterType> parameter in _parameters)
+            {
+                if (stream.IsWriting)
+                {
+                    stream.SendNext(parameter.Value == ParameterType.Float ? animator.GetFloat(parameter.Key) : (object)animator.GetInteger(parameter.Key));
+                }
+                else if (parameter.Value == ParameterType.Float)
+                {
+                    animator.SetFloat(parameter.Key, (float)stream.ReceiveNext());
+                }
+                else
+                {
+                    animator.SetInteger(Animator.StringToHash(parameter.Key), (int)stream.ReceiveNext());
+                }
+            }
+        }
     }
 }

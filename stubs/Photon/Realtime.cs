@@ -47,6 +47,9 @@ namespace Photon.Realtime
 
         public EventCaching CachingOption;
 
+        /// <summary>The interest group the event goes to; 0 reaches every client.</summary>
+        public byte InterestGroup;
+
         public ReceiverGroup Receivers;
 
         public int[] TargetActors;
@@ -346,6 +349,9 @@ namespace Photon.Realtime
         internal bool InLobby => State == ClientState.JoinedLobby;
 
         internal byte[] EnabledInterestGroups { get; private set; } = Array.Empty<byte>();
+
+        /// <summary>Stand-in only: a player left this client's room (its actor number), or this client's own player is leaving it (true).</summary>
+        internal event Action<int, bool> PlayerLeft;
 
         public void AddCallbackTarget(object target)
         {
@@ -647,8 +653,10 @@ namespace Photon.Realtime
                 return;
             }
 
+            PlayerLeft?.Invoke(LocalPlayer.ActorNumber, true);
             room.Players.Remove(LocalPlayer.ActorNumber);
             room.clients.Remove(this);
+            room.cachedEvents.RemoveAll(data => data.Sender == LocalPlayer.ActorNumber);
             var left = new Player(LocalPlayer.NickName, null) { ActorNumber = LocalPlayer.ActorNumber };
             Player.Merge(left.CustomProperties, LocalPlayer.CustomProperties);
             LocalPlayer.room = null;
@@ -664,6 +672,11 @@ namespace Photon.Realtime
 
             LoopbackServer.Later(() =>
             {
+                foreach (LoadBalancingClient client in room.clients.Where(client => client.CurrentRoom == room).ToList())
+                {
+                    client.PlayerLeft?.Invoke(left.ActorNumber, false);
+                }
+
                 room.Dispatch<IInRoomCallbacks>(callbacks => callbacks.OnPlayerLeftRoom(left));
                 if (newMaster != null)
                 {

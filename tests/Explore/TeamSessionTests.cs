@@ -13,6 +13,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Realtime;
+using Echo.Scenario.Extension;
+using Echo.Shared.ThirdParty.VRIF;
+using Grabbable = GARRIREX.Grabbable;
+using Grabber = GARRIREX.Grabber;
+using HandController = GARRIREX.HandController;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.InputSystem;
@@ -89,7 +94,7 @@ namespace Echo.Tests
         /// The guide prepares and loads a scenario with a bed and a nurse call button, and initializes it with the explore
         /// in the given scenario instance; the explore answers each step. Returns the scenario data provider it gets.
         /// </summary>
-        private IScenarioDataProvider JoinGuidesScenario(ScenarioLoadContext loadContext, int scenarioInstanceIndex, bool callRaisesTheBed = false)
+        private IScenarioDataProvider JoinGuidesScenario(ScenarioLoadContext loadContext, int scenarioInstanceIndex, bool callRaisesTheBed = false, System.Func<GameObject> addToScene = null)
         {
             var loadInfo = new ScenarioLoadInfo { scenarioTitle = "Night shift", model = EchoExplore.models.GetLoadedModels().First(), playMode = loadContext.playMode };
             Addressables.RegisterScene(ContentSystem.GetFullCatalogInteractableSceneKey(loadInfo));
@@ -117,6 +122,7 @@ namespace Echo.Tests
                 scene.AddRelation(new JArray(ScenarioScene.Condition(_call, "equals", "Pressed")), ScenarioScene.Action(_bed, 8f));
             }
 
+            addToScene?.Invoke().transform.SetParent(scene.root.transform);
             scene.root.SetActive(true);
 
             object synchronizer = PhotonNetwork.InstantiationContent("ScenarioSynchronizer", Vector3.zero, Quaternion.identity, 0, null, new[] { 1 });
@@ -162,6 +168,111 @@ namespace Echo.Tests
         public void TheExploreHoldsOneProxyOfItsOwnInTheRoom()
         {
             Assert.Single(Object.FindObjectsByType<PlayerProxyBehaviour>(FindObjectsSortMode.None), proxy => proxy.View.IsMine);
+        }
+
+        /// <summary>Another trainee in the room with its player proxy (as the Explore app creates it).</summary>
+        private static LoadBalancingClient JoinWithProxy(out int proxyId)
+        {
+            var trainee = new LoadBalancingClient();
+            trainee.ConnectToMasterServer();
+            Assert.True(EngineLoop.RunUntil(() => trainee.IsConnectedAndReady, 10));
+            trainee.JoinRoom("EchoRoom_1");
+            Assert.True(EngineLoop.RunUntil(() => trainee.CurrentRoom != null, 10));
+            int id = proxyId = trainee.LocalPlayer.ActorNumber * PhotonNetwork.MAX_VIEW_IDS + 1;
+            object content = PhotonNetwork.InstantiationContent("PlayerProxy", Vector3.zero, Quaternion.identity, 0, null, new[] { id });
+            trainee.RaiseEvent(PhotonNetwork.INSTANTIATION_EVENT, content, new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache }, SendOptions.SendReliable);
+            Assert.True(EngineLoop.RunUntil(() => PhotonView.Find(id) != null, 10));
+            return trainee;
+        }
+
+        private static PlayerProxyBehaviour[] Proxies() => Object.FindObjectsByType<PlayerProxyBehaviour>(FindObjectsSortMode.None);
+
+        [Fact]
+        public void ATraineesProxyMovedByItsPlayerShowsTheSameHeadHandsAndGripOnTheOtherClient()
+        {
+            // The other trainee relays what the proxy sends onto its own proxy here, which reads it as the other client's copy does.
+            LoadBalancingClient other = JoinWithProxy(out int copyId);
+            PlayerProxyBehaviour own = Proxies().Single(proxy => proxy.View.IsMine);
+            var copy = PhotonView.Find(copyId).GetComponent<PlayerProxyBehaviour>();
+            other.EventReceived += data =>
+            {
+                if (data.Code == PhotonNetwork.SERIALIZATION_EVENT && (int)((object[])data.CustomData)[0] == own.View.ViewID)
+                {
+                    other.RaiseEvent(data.Code, new[] { copyId, ((object[])data.CustomData)[1] }, RaiseEventOptions.Default, SendOptions.SendReliable);
+                }
+            };
+
+            var player = Object.FindFirstObjectByType<VRPlayerController>();
+            player.PlayerCamera.transform.SetPositionAndRotation(new Vector3(1f, 1.7f, 2f), Quaternion.Euler(10f, 90f, 0f));
+            HandController left = player.GetComponentsInChildren<HandController>()[0];
+            left.transform.SetPositionAndRotation(new Vector3(1.3f, 1.2f, 2.4f), Quaternion.Euler(0f, 45f, 30f));
+            left.GripAmount = 0.7f;
+            left.PoseId = 3;
+            EngineLoop.Run(10);
+
+            Assert.Equal(new Vector3(1f, 1.7f, 2f), own.Head.position);
+            foreach ((Transform shown, Transform moved) in new[] { (copy.Head, own.Head), (copy.LeftHand, own.LeftHand), (copy.RightHand, own.RightHand) })
+            {
+                Assert.True(shown.position == moved.position && shown.rotation == moved.rotation);
+            }
+
+            var hand = copy.LeftHand.GetComponent<Animator>();
+            Assert.Equal((0.7f, 3, 1f), (hand.GetFloat("Flex"), hand.GetInteger("Pose"), hand.GetLayerWeight(0)));
+        }
+
+        /// <summary>A cup that the trainee can grab, whose network extension synchronizes its position and rotation.</summary>
+        private static GameObject Cup(out Grabbable grabbable)
+        {
+            var cup = new GameObject("Cup") { tag = InteractableComponent.TAG_NAME };
+            var provider = cup.AddComponent<TransformSynchronizationProvider>();
+            Set(provider, "_synchronizationType", TransformSynchronizationType.POSITION | TransformSynchronizationType.ROTATION);
+            grabbable = cup.AddComponent<Grabbable>();
+            var grab = cup.AddComponent<VRIFGrabBasedOwnershipProvider>();
+            Set(grab, "_grabbable", grabbable);
+            var extension = cup.AddComponent<NetworkExtension>();
+            Set(extension, "_synchronizationProviders", new NetworkSynchronizationProvider[] { provider });
+            Set(extension, "_ownershipProviders", new ParameterOwnershipProvider[] { grab });
+            var interactable = cup.AddComponent<InteractableComponent>();
+            Set(interactable, "_useNetworkExtension", true);
+            Set(interactable.Instance, "_interactableIdentifier", System.Guid.NewGuid().ToString("N"));
+            return cup;
+        }
+
+        [Fact]
+        public void AnInteractableMovedByTheClientThatControlsItMovesOnTheOtherClient()
+        {
+            Grabbable grabbable = null;
+            JoinGuidesScenario(new ScenarioLoadContext(1, ScenarioPlayMode.GROUP), 0, addToScene: () => Cup(out grabbable));
+            GameObject cup = grabbable.gameObject;
+            Send(MultiplayerEvent.PARAMETER_NETWORK_EXTENSION, new object[] { cup.GetComponent<InteractableComponent>().Instance.InteractableIdentifier, string.Empty, 1001 });
+
+            var pose = new object[] { new Vector3(0.5f, 1f, -2f), Quaternion.Euler(0f, 30f, 0f) };
+            _guide.RaiseEvent(PhotonNetwork.SERIALIZATION_EVENT, new object[] { 1001, pose }, RaiseEventOptions.Default, SendOptions.SendReliable);
+            Assert.True(EngineLoop.RunUntil(() => cup.transform.localPosition == (Vector3)pose[0] && cup.transform.localRotation == (Quaternion)pose[1], 10));
+
+            grabbable.GrabItem(Object.FindFirstObjectByType<Grabber>());
+            Assert.True(EngineLoop.RunUntil(() => cup.GetComponent<PhotonView>().IsMine, 10));
+            cup.transform.localPosition = new Vector3(1f, 0.8f, 0f);
+            Assert.True(EngineLoop.RunUntil(() => _received.Any(data => data.Code == PhotonNetwork.SERIALIZATION_EVENT
+                && (Vector3)((object[])((object[])data.CustomData)[1])[0] == new Vector3(1f, 0.8f, 0f)), 10));
+        }
+
+        [Fact]
+        public void APlayerWhoLeavesLeavesNoProxyAndOneWhoJoinsAgainHoldsOneProxyPerPlayer()
+        {
+            LoadBalancingClient other = JoinWithProxy(out int otherProxy);
+
+            EchoExplore.multiplayer.EndConnectionWithGuide();
+            Assert.True(EngineLoop.RunUntil(() => PhotonNetwork.NetworkClientState == ClientState.JoinedLobby, 50));
+            Assert.Empty(Proxies());
+            PhotonNetwork.JoinRoom("EchoRoom_1");
+            Assert.True(EngineLoop.RunUntil(() => Proxies().Any(proxy => proxy.View.IsMine), 50));
+            EngineLoop.Run(10);
+            Assert.Equal(new[] { PhotonNetwork.LocalPlayer.ActorNumber, other.LocalPlayer.ActorNumber }, Proxies().Select(proxy => proxy.View.OwnerActorNr).OrderByDescending(actor => actor));
+
+            other.LeaveRoom();
+            Assert.True(EngineLoop.RunUntil(() => PhotonView.Find(otherProxy) == null, 10));
+            Assert.Single(Proxies());
         }
 
         [Fact]

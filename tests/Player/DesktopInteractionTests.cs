@@ -152,10 +152,44 @@ namespace Echo.Tests.Player
             Set(slider, "_maxValue", 3);
             slider.SetValueWithoutNotify(2f);
 
-            Assert.Equal(2, values.Count);
-            Assert.Equal(60f, values[0], 3);
-            Assert.Equal(2f, values[1]);
+            Assert.Equal(60f, Assert.Single(values), 3);
             Assert.Equal(180f, origin.localEulerAngles.z, 1);
+        }
+
+        [Fact]
+        public void ATurnedDesktopKnobKeepsItsAngleWhenClicked()
+        {
+            var knob = new GameObject("Knob");
+            knob.SetActive(false);
+            knob.AddComponent<HingeJoint>().limits = new JointLimits { min = -90f, max = 90f };
+            knob.GetComponent<HingeJoint>().useLimits = true;
+            HingeHelper hinge = knob.AddComponent<HingeHelper>();
+            hinge.SnapGraphics = new GameObject("KnobGraphics").transform;
+            var input = knob.AddComponent<VRIFRotaryKnobInputProvider>();
+            Set(input, "_hingeHelper", hinge);
+            var canvas = new GameObject("KnobSlider");
+            canvas.SetActive(false);
+            canvas.AddComponent<Canvas>();
+            var origin = new GameObject("Origin").AddComponent<RectTransform>();
+            origin.SetParent(canvas.transform, false);
+            new GameObject("Handle").AddComponent<Image>().transform.SetParent(origin, false);
+            Set(canvas.AddComponent<CircularSlider>(), "_handleOrigin", origin);
+            canvas.SetActive(true);
+            var desktop = knob.AddComponent<DesktopRotaryKnobInteractionProvider>();
+            Set(desktop, "_outline", knob.AddComponent<Outline>());
+            Set(desktop, "_interactionSliderObject", canvas);
+            Set(desktop, "_knobInput", input);
+            knob.SetActive(true);
+            var angles = new List<float>();
+            input.onUpdate.AddListener(angles.Add);
+            hinge.SnapGraphics.localEulerAngles = new Vector3(0f, 60f, 0f);
+
+            desktop.SetEventCamera(new GameObject("Camera").AddComponent<Camera>());
+            desktop.Select(true);
+            desktop.Activate(true);
+
+            Assert.Equal(60f, hinge.SnapGraphics.localEulerAngles.y, 3);
+            Assert.Empty(angles);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Echo.Shared.Player
         }
         
         
-        private void UpdateRotationFromValue(float percentage)
+        private void UpdateRotationFromValue(float percentage, bool notify = true)
         {
             // Map the percentage to the angle range [min, max]
             var mappedValue = Mathf.Lerp(_minAngle, _maxAngle, percentage);
@@ -76,7 +76,7 @@ namespace Echo.Shared.Player
                 var wholeNumberMappedValue = Mathf.Lerp(_minAngle, _maxAngle, wholeNumberPercentage);
                 
                 _handleOrigin.localRotation = Quaternion.Euler(0, 0, wholeNumberMappedValue);
-                OnValueChanged(wholeNumberValue);
+                if (notify) OnValueChanged(wholeNumberValue);
                 return;
             }
 
@@ -84,7 +84,7 @@ namespace Echo.Shared.Player
             _handleOrigin.localRotation = Quaternion.Euler(0, 0, mappedValue);
             // Map the inverted percentage to [-180, 180]
             var mappedValue2 = Mathf.Lerp(-180, 180, 1 - percentage);
-            OnValueChanged(mappedValue2);
+            if (notify) OnValueChanged(mappedValue2);
         }
 
         public override void SetValueWithoutNotify(float value)
@@ -97,7 +97,7 @@ namespace Echo.Shared.Player
             }
             
             _percentage = value;
-            UpdateRotationFromValue(value);
+            UpdateRotationFromValue(value, false);
         }
     }
 }

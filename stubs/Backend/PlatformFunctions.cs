@@ -375,7 +375,7 @@ namespace EchoBackend
             JObject existing = Find(list, "playThroughIdentifier", identifier);
             Replace(list, existing, new JObject
             {
-                ["playThroughDate"] = (string)call.Body["playthrough_date"],
+                ["playThroughDate"] = DateTime.Parse((string)call.Body["playthrough_date"], CultureInfo.InvariantCulture).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                 ["playerIdentifier"] = (string)call.Body["player_identifier"],
                 ["playThroughIdentifier"] = identifier,
                 ["playThroughContent"] = content,

@@ -33,10 +33,10 @@ namespace Photon.Voice
 
 namespace Photon.Voice.Unity
 {
-    /// <summary>Unity's recording devices as Photon Voice reads them: this host has none.</summary>
+    /// <summary>Unity's recording devices as Photon Voice reads them: the host's devices, as the audio utilities list them.</summary>
     public static class UnityMicrophone
     {
-        public static string[] devices => Array.Empty<string>();
+        public static string[] devices => global::Utilities.Audio.Microphone.devices;
     }
 
     /// <summary>The local voice source. It keeps its settings; nothing is recorded or transmitted.</summary>

@@ -1,4 +1,6 @@
+using System.Linq;
 using Echo.Scenario;
+using Echo.Scenario.Progress;
 using Echo.Shared.Api;
 using TMPro;
 using UnityEngine;
@@ -9,8 +11,8 @@ namespace Echo.Tests
 {
     public class ExploreLogbookTests : BackendTestBase
     {
-        [Fact]
-        public void LogbookListsTheUsersPlaythroughsAndMailsOne()
+        /// <summary>The Explore signed in as Anna with her organisation's scenarios, and a menu for the logbook page.</summary>
+        private static ExploreMenuManager SignedInMenu()
         {
             StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
@@ -23,6 +25,13 @@ namespace Echo.Tests
             menuObject.SetActive(false);
             var menu = menuObject.AddComponent<ExploreMenuManager>();
             menu.defaultPopup = BuildPopup<Popup>(new GameObject("Popup"));
+            return menu;
+        }
+
+        [Fact]
+        public void LogbookListsTheUsersPlaythroughsAndMailsOne()
+        {
+            ExploreMenuManager menu = SignedInMenu();
             Transform listObject = LogbookPage(menu, out GameObject page);
             page.SetActive(true);
 
@@ -38,6 +47,25 @@ namespace Echo.Tests
             Assert.True(WaitForBackend(() => menu.defaultPopup.IsOpened));
             Assert.True(EngineLoop.RunUntil(() => Text(menu.defaultPopup, "popupText") == "The session is in your mailbox", 50));
             Assert.False(Get<GameObject>(menu.defaultPopup, "cancelButton").activeSelf);
+        }
+
+        [Fact]
+        public void AnUploadedPlaythroughsRowHasItsOwnDate()
+        {
+            ExploreMenuManager menu = SignedInMenu();
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+            var content = new PlayThroughContent { scenarioIdentifier = "b605869decac46509c8818cadf22b873", timings = new PlayThroughTimingData { timePlayed = "300" } };
+            bool uploaded = false;
+            // The date as the session recorders send it.
+            EchoExplore.scenario.UploadPlayThrough(user, new PlayThroughData { playThroughDate = "2025-06-03 14:20:00", playerIdentifier = user.id,
+                playThroughIdentifier = "5d0c8e4f2b7a4c61a9e3f1d2c4b6a8e0", playThroughContent = content }, result => uploaded = result.success);
+            Assert.True(WaitForBackend(() => uploaded));
+
+            Transform listObject = LogbookPage(menu, out GameObject page);
+            page.SetActive(true);
+
+            Assert.True(WaitForBackend(() => listObject.GetComponentsInChildren<LogbookListEntry>().Length == 2));
+            Assert.Contains(new System.DateTime(2025, 6, 3, 14, 20, 0), listObject.GetComponentsInChildren<LogbookListEntry>().Select(row => row.logbookEntryData.date));
         }
     }
 }

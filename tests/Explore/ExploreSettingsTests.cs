@@ -83,6 +83,15 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void TheChosenMicrophoneIsTheRecorders()
+        {
+            Open();
+
+            var devices = Get<TMP_Dropdown>(_settings, "deviceDropdown");
+            Assert.Equal(devices.options[devices.value].text, EchoExplore.voice.LocalRecorder.MicrophoneDevice.Name);
+        }
+
+        [Fact]
         public void ClearingCachesRemovesTheChosenOnes()
         {
             SignIn(EchoExplore.authentication, ANNA_TOKEN);

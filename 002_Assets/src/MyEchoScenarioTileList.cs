@@ -155,11 +155,9 @@ namespace Echo.My.UI
             GameObject[] scenarioEntries =
                 _scenarioEntries.Select(r => r.gameObject).Where(go => go.activeSelf).ToArray();
 
-            for (int i = 0; i < _scenarioTileObjectsList.Count; ++i)
+            for (int i = 0; i < scenarioEntries.Length; ++i)
             {
-                int index = Array.IndexOf(scenarioEntries, _scenarioTileObjectsList[i]);
-
-                _scenarioTileObjectsList[i].transform.SetSiblingIndex(index);
+                scenarioEntries[i].transform.SetSiblingIndex(i);
             }
 
             var activeEntries = scenarioEntries.Select(go => go.GetComponent<MyEchoScenarioListEntry>()).ToList();

@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using Echo.AI;
+using EchoBackend;
 using Newtonsoft.Json.Linq;
 using Echo.Example;
 using Echo.My.UI;
@@ -59,6 +61,26 @@ namespace Echo.Tests
             Set(menu, "menuPages", new[] { dashboardPage, wizardPage });
             menuObject.SetActive(true);
             return dashboard;
+        }
+
+        private BackendServer _changedBackend;
+
+        public override void Dispose()
+        {
+            _changedBackend?.Dispose();
+            base.Dispose();
+        }
+
+        /// <summary>Starts the backend anew over its data with chris's organisation changed.</summary>
+        private void ChangeChrisesOrganisation(System.Action<JObject> change)
+        {
+            JObject data = Backend.Snapshot();
+            change((JObject)data["organizations"][1]);
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, data.ToString());
+            Backend.Dispose();
+            _changedBackend = BackendServer.Start(path);
+            File.Delete(path);
         }
 
         private static void StartSignedInAsChris()
@@ -151,6 +173,49 @@ namespace Echo.Tests
             Assert.Equal("Mark has hired engineers for twelve years.", (string)character["characterContent"]["backstory"]);
             Assert.Equal(new[] { "job_description.txt", "hiring-guide.txt" },
                 Backend.Snapshot()["organizations"][1]["assistantFiles"]["asst_individual_recruiter"].Select(file => (string)file["file_name"]));
+        }
+
+        [Fact]
+        public void ATilesEditOpensTheWizardForAConversationWithoutAFile()
+        {
+            ChangeChrisesOrganisation(chris => chris.Remove("assistantFiles"));
+            StartSignedInAsChris();
+            MyEchoDashboardUIManager dashboard = BuildDashboard();
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 1, 1000));
+            EngineLoop.Run(30);
+
+            MyEchoMenuManager menu = dashboard.GetComponentInParent<MyEchoMenuManager>();
+            menu.GetComponentInChildren<MyEchoScenarioListEntry>().EditScenario();
+            EngineLoop.Run(30);
+
+            MyEchoScenarioWizard wizard = menu.GetComponentInChildren<MyEchoScenarioWizard>();
+            Assert.Equal("Mark", wizard.CharacterContent.name);
+            Assert.Null(wizard.FileToDisplay);
+        }
+
+        [Fact]
+        public void TheTilesByDateAreNewestFirst()
+        {
+            ChangeChrisesOrganisation(chris =>
+            {
+                var scenarios = (JArray)chris["scenarios"];
+                foreach (var (title, date) in new[] { ("Salary talk", "2025-06-02T09:00:00"), ("Customer call", "2025-04-07T15:30:00") })
+                {
+                    var scenario = (JObject)scenarios[0].DeepClone();
+                    scenario["scenarioIdentifier"] = System.Guid.NewGuid().ToString("N");
+                    scenario["lastUpdated"] = date;
+                    scenario["scenarioContent"]["meta"]["title"] = title;
+                    scenarios.Add(scenario);
+                }
+            });
+            StartSignedInAsChris();
+
+            MyEchoDashboardUIManager dashboard = BuildDashboard();
+            Assert.True(EngineLoop.RunUntil(() => dashboard.scenarioList.Count == 3, 1000));
+            EngineLoop.Run(30);
+
+            Assert.Equal(new[] { "Salary talk", "Job interview practice", "Customer call" },
+                dashboard.GetComponentInParent<MyEchoMenuManager>().GetComponentsInChildren<MyEchoScenarioListEntry>().Select(tile => tile.name));
         }
     }
 }

@@ -145,9 +145,8 @@ namespace Echo.My.UI
             
             AICharacterData characterData = _scenarioData.scenarioContent.aiCharacters[0];
             _characterContent = characterData.characterContent;
-            const int displayIndex = 0; // We assume the scenario had just one file uploaded (for display purposes, we just show the first one).
-            string[] files = MyEcho.ai.GetLoadedFilesForAssistant(characterData.assistantIdentifier);
-            _fileUpload = files != null ? AssistantFileInfo.Display(files[displayIndex]) : null;
+            string knowledgeFile = MyEcho.ai.GetLoadedFileForAssistant(characterData.assistantIdentifier, AssistantFilePurpose.KnowledgeBase);
+            _fileUpload = knowledgeFile != null ? AssistantFileInfo.Display(knowledgeFile) : null;
             
             _saveButton.interactable = true;
 

@@ -86,7 +86,7 @@ namespace Echo.Example
             GameObject desktopCanvas = Canvas(desktop, "Desktop Canvas");
             Set(screen, "_screenFader", DesktopFader(desktopCanvas));
             Set(chat, "_desktopChatViewer", ChatViewer(desktopCanvas, "Desktop Chat", board));
-            DesktopPlayer(desktop, desktopCanvas, board, menu, ExploreLogin(menu, pages[0].gameObject, activityManager));
+            DesktopPlayer(desktop, desktopCanvas, board, menu, ExploreLogin(menu, pages[0], activityManager));
 
             GameObject vr = Child(root, "VR");
             GameObject vrCamera = VRPlayer(vr, board);
@@ -396,22 +396,42 @@ namespace Echo.Example
         }
 
         /// <summary>
-        /// The login page's Auth0 sign-in (its settings asset, status text and the activity manager whose inactivity logs
-        /// out), and the menu's login UI manager, which asks before logging out and then opens a page.
+        /// The Auth0 sign-in on the menu's object, which stays active while pages open and close (its settings asset, the
+        /// activity manager whose inactivity logs out, the menu whose popup asks before logging out); the login page holds
+        /// its status text, the device code with the address to enter it at, and the login button, and starts the sign-in
+        /// when it opens. The menu's login UI manager asks before logging out and then opens a page.
         /// </summary>
-        private static ExploreLoginUIManager ExploreLogin(ExploreMenuManager menu, GameObject loginPage, ScriptableGameObject activityManager)
+        private static ExploreLoginUIManager ExploreLogin(ExploreMenuManager menu, ExploreMenuPage loginPage, ScriptableGameObject activityManager)
         {
-            var auth0 = loginPage.AddComponent<Auth0LoginManager>();
+            var auth0 = menu.gameObject.AddComponent<Auth0LoginManager>();
             auth0.appAuth0Settings = ScriptableObject.CreateInstance<Auth0Settings>();
             auth0.appAuth0Settings.Domain = "echo.eu.auth0.example";
             auth0.appAuth0Settings.ClientIdNative = "echo-explore-desktop";
-            Set(auth0, "loginStatusText", UI<TextMeshProUGUI>(loginPage, "Status"));
+            Set(auth0, "loginStatusText", UI<TextMeshProUGUI>(loginPage.gameObject, "Status"));
+            auth0.loginCodeText = UI<TMP_InputField>(loginPage.gameObject, "Code");
+            auth0.loginURLText = UI<TMP_InputField>(loginPage.gameObject, "URL");
+            auth0.loginButton = UI<Button>(loginPage.gameObject, "Login");
+            auth0._menuManager = menu;
             Set(auth0, "_activityManager", activityManager);
+            loginPage.onPageOpened.AddListener(auth0.StartLoginFlow);
             Set(menu, "_loginManager", auth0);
             var login = menu.gameObject.AddComponent<ExploreLoginUIManager>();
             Set(login, "_menuManager", menu);
             Set(login, "_auth0LoginManager", auth0);
+            Set(login, "_logoutPromptTitle", Localized("logout.prompt.title", "Log out", "Uitloggen"));
+            Set(login, "_defaultLogoutPromptText", Localized("logout.prompt.text", "Do you want to log out?", "Wil je uitloggen?"));
+            Set(login, "_logoutAsGuestPromptText", Localized("logout.prompt.guest", "Do you want to leave as a guest?", "Wil je als gast vertrekken?"));
             return login;
+        }
+
+        /// <summary>
+        /// An entry of the Explore string table in the project's two locales, as its string table collection holds it.
+        /// </summary>
+        private static LocalizedString Localized(string key, string english, string dutch)
+        {
+            LocalizationSettings.AddStringEntry("Explore", key, "en", english);
+            LocalizationSettings.AddStringEntry("Explore", key, "nl", dutch);
+            return new LocalizedString("Explore", key);
         }
 
         private static StandalonePlayerProxy StandaloneProxy(Transform head, Transform leftHand, Transform rightHand, Transform body)

@@ -68,6 +68,31 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void TheStartsExploreSignsInFromItsLoginPageAndAnIdleTimeoutSignsTheUserOut()
+        {
+            GameObject explore = Start(AppRoots.BuildExplore());
+            var login = explore.GetComponentInChildren<Auth0LoginManager>();
+            var menu = explore.GetComponentInChildren<ExploreMenuManager>();
+            Assert.True(EngineLoop.RunUntil(() => login.LoginState == LoginState.stateLoggedOut, 100));
+
+            login.loginButton.onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => login.LoginState == LoginState.stateNeedDeviceCodeLogin, 1000));
+            SignInOnAnotherDevice(login.loginCodeText.text, "anna.devries@demo-hospital.example", "Anna-Echo-2025");
+            Assert.True(ExploreTestKit.WaitForBackend(() => login.LoginState == LoginState.stateLoggedIn));
+            menu.OpenPageByName("[LoadingScreen]");
+            Set(explore.GetComponentInChildren<UserActivityManager>(), "_inactiveTimeThreshold", 1f);
+            UnityEngine.InputSystem.Keyboard.current.allKeys[0].SetPressed(true);
+            EngineLoop.Run(1);
+            UnityEngine.InputSystem.Keyboard.current.allKeys[0].SetPressed(false);
+            EngineLoop.Run(100);
+
+            Assert.True(login.loginButton.gameObject.activeInHierarchy);
+            Assert.Equal(LoginState.stateLoggedOut, login.LoginState);
+            Assert.False(EchoExplore.authentication.HasAuthenticatedUser);
+            Assert.False(new PlayerPrefsCredentialsManager(null, "echo-explore-desktop").HasValidCredentials());
+        }
+
+        [Fact]
         public void AStoredSessionIsRestoredAndLoggingOutEndsIt()
         {
             GameObject app = Start(AppRoots.BuildCreate());

@@ -47,6 +47,29 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void AnImageDownloadsAsItselfBesideItsThumbnailAndTheThumbnailRegisters()
+        {
+            var images = _app.GetComponent<ImageFileSystem>();
+            Download(ImageType.UserUploadedImage);
+            Download(ImageType.InteractableGroupImage);
+            byte[] purple = images.GetTexture("ward_poster.png").EncodeToPNG();
+            byte[] yellow = images.GetTexture("bedside_equipment.png").EncodeToPNG();
+            // Listed after its thumbnails/ entry, as a name past "thumbnails" is.
+            RunRoutine(images.UploadUserImageRoutine(_user, "images/interactables/wall_clock.png", purple));
+            RunRoutine(images.UploadUserImageRoutine(_user, "images/interactables/thumbnails/wall_clock.png", yellow));
+
+            RemoteFileDownloadStatus download = Download(ImageType.InteractableImage);
+            RemoteFileDownloadStatus thumbnails = default;
+            images.DownloadThumbnails(_user, ImageType.InteractableImage, s => thumbnails = s);
+            Assert.True(EngineLoop.RunUntil(() => thumbnails.isDone, 500));
+
+            Assert.Equal(images.GetCachedFileNames(ImageType.InteractableImage).Length, download.totalCount);
+            Assert.Equal(purple, images.GetTexture("wall_clock.png").EncodeToPNG());
+            Assert.Contains("wall_clock.thumb", images.GetCachedThumbnailNames(ImageType.InteractableImage));
+            Assert.Equal(yellow, images.GetTexture("wall_clock.thumb").EncodeToPNG());
+        }
+
+        [Fact]
         public void UploadedImagesCanBeDownloadedAndDeletedAgain()
         {
             var images = _app.GetComponent<ImageFileSystem>();

@@ -157,7 +157,7 @@ namespace Echo.Tests.Player
         }
 
         [Fact]
-        public void ATurnedDesktopKnobKeepsItsAngleWhenClicked()
+        public void ATurnedDesktopKnobKeepsItsAngleWhenClickedAndItsHandleGrabbed()
         {
             var knob = new GameObject("Knob");
             knob.SetActive(false);
@@ -169,11 +169,18 @@ namespace Echo.Tests.Player
             Set(input, "_hingeHelper", hinge);
             var canvas = new GameObject("KnobSlider");
             canvas.SetActive(false);
-            canvas.AddComponent<Canvas>();
+            canvas.AddComponent<RectTransform>().position = new Vector3(0f, 0f, 10f);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            var raycaster = canvas.AddComponent<GraphicRaycaster>();
             var origin = new GameObject("Origin").AddComponent<RectTransform>();
             origin.SetParent(canvas.transform, false);
-            new GameObject("Handle").AddComponent<Image>().transform.SetParent(origin, false);
-            Set(canvas.AddComponent<CircularSlider>(), "_handleOrigin", origin);
+            var handle = new GameObject("Handle");
+            handle.AddComponent<Image>().transform.SetParent(origin, false);
+            handle.transform.localPosition = new Vector3(0f, -3f, 0f);
+            CircularSliderHandle grip = handle.AddComponent<CircularSliderHandle>();
+            var slider = canvas.AddComponent<CircularSlider>();
+            Set(slider, "_handleOrigin", origin);
+            Set(slider, "_maxAngle", -270f);
             canvas.SetActive(true);
             var desktop = knob.AddComponent<DesktopRotaryKnobInteractionProvider>();
             Set(desktop, "_outline", knob.AddComponent<Outline>());
@@ -183,13 +190,19 @@ namespace Echo.Tests.Player
             var angles = new List<float>();
             input.onUpdate.AddListener(angles.Add);
             hinge.SnapGraphics.localEulerAngles = new Vector3(0f, 60f, 0f);
+            Camera camera = new GameObject("Camera").AddComponent<Camera>();
 
-            desktop.SetEventCamera(new GameObject("Camera").AddComponent<Camera>());
+            desktop.SetEventCamera(camera);
             desktop.Select(true);
             desktop.Activate(true);
 
             Assert.Equal(60f, hinge.SnapGraphics.localEulerAngles.y, 3);
             Assert.Empty(angles);
+
+            // The cursor stands on the handle where it shows; a drag of one pixel turns the knob by less than a degree.
+            Vector2 onHandle = Mouse.current.position.ReadValue();
+            grip.OnDrag(new PointerEventData(EventSystem.current) { position = onHandle + Vector2.right, pointerPressRaycast = new RaycastResult { module = raycaster } });
+            Assert.InRange(hinge.SnapGraphics.localEulerAngles.y, 58f, 62f);
         }
     }
 }

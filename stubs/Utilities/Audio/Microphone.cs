@@ -1,4 +1,4 @@
-// Stand-in for com.utilities.audio Microphone: the recording devices present (a run or a test sets them).
+// Stand-in for com.utilities.audio Microphone: the host's recording devices, which here are its one default recording device.
 namespace Utilities.Audio
 {
     public static class Microphone

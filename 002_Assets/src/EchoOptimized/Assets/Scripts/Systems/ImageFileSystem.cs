@@ -516,7 +516,7 @@ namespace Echo
             }
 
             JArray jsonArray = JArray.Parse(downloadResult);
-            string[] filePaths = jsonArray.ToStringArray();
+            string[] filePaths = jsonArray.ToStringArray().Where(path => options.isThumbnail || !path.Contains("thumbnails/")).ToArray();
 
             StorageFileRequestInfo[] requestInfo = GetFileRequestInfoFromFilePathsForUser(user, filePaths);
             yield return DownloadFilesRoutine(user, requestInfo, options, callback);

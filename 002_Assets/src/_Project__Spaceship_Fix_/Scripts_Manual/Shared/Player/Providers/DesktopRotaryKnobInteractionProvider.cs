@@ -88,9 +88,7 @@ namespace Echo.Shared.Player
 			float angleFromHinge = GetAngleFromHinge();
 			if (_knobInput.IsSmooth || _angleSnapValues == null)
 			{
-				float min = (_joint.useLimits ? _joint.limits.min : (-180f));
-				float max = (_joint.useLimits ? _joint.limits.max : 180f);
-				float value = Mathf.InverseLerp(min, max, angleFromHinge);
+				float value = Mathf.InverseLerp(180f, -180f, Mathf.DeltaAngle(_initialKnobAngle, angleFromHinge));
 				_slider.SetValueWithoutNotify(value);
 				return;
 			}

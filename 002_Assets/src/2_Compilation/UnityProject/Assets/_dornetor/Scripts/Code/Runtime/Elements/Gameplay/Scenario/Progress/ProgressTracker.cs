@@ -86,7 +86,14 @@ namespace Echo.Scenario.Progress
             
             ScenarioData scenario = _scenarioPlayer.LoadedScenario;
             
-            _recorders.Add(player.Id, new ProgressRecorder(scenario.scenarioIdentifier));
+            ProgressRecorder recorder = new ProgressRecorder(scenario.scenarioIdentifier);
+            
+            _recorders.Add(player.Id, recorder);
+            
+            if (_scenarioPlayer.CurrentState == ScenarioState.STARTED)
+            {
+                recorder.RecordStart();
+            }
         }
 
         public PlayThroughContent GetPlayThroughContent(IPlayer player)

@@ -236,6 +236,8 @@ namespace Echo.Scenario.Extension
                 return;
             }
             
+            _isDoingTakeOver = false;
+            
             StartCoroutine(act());
         }
 

@@ -149,7 +149,7 @@ namespace Echo.Tests.Player
         }
 
         [Fact]
-        public void APauseAndContinueKeepTheMenusPageAndTheKnobsFirstTurnCounts()
+        public void ThePlayerWalksInThePlayedScenarioAndAPauseAndContinueKeepTheMenusPageAndTheKnobsFirstTurnCounts()
         {
             DesktopPlayerController controller = StartOnDesktop();
             EchoExplore.SetSessionType(ExploreSessionType.INDIVIDUAL);
@@ -182,6 +182,11 @@ namespace Echo.Tests.Player
             scene.Load();
             EchoExplore.scenarioPlaying.StartScenario();
             EngineLoop.Run(5);
+            InputAction move = ExploreTestKit.Get<PlayerInputControlOptions>(controller, "_options").moveAction.action;
+            move.Press(new Vector2(0f, 1f));
+            EngineLoop.Run(10);
+            move.Release();
+            Assert.True(controller.transform.position.z > 0.2f);
             hinge.OnSnapChange(-45f);
             ExploreTestKit.Get<InputAction>(navigation, "_navigateDownKey").Press();
             Assert.Equal(1f, knob.Instance.currentValue);

@@ -43,7 +43,7 @@ namespace Echo.Shared.Player
                 if (EchoExplore.SessionType == ExploreSessionType.INDIVIDUAL)
                 {
                     if (EchoExplore.CurrentState < ExploreState.LOADED_SCENARIO ||
-                        EchoExplore.CurrentState > ExploreState.LOADED_SCENARIO)
+                        EchoExplore.CurrentState >= ExploreState.PAUSED_SCENARIO)
                     {
                         return true;
                     }

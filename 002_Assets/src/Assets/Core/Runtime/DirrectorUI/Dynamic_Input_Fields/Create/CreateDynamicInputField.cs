@@ -126,7 +126,7 @@ namespace Echo.Create.UI
             if (_baseInputFieldType == ParameterInputFieldType.DROPDOWN && _usesMediaBrowserConfiguration)
             {
                 var index = _entryTypeDropdown.value;
-                var value = _entryTypeDropdown.options[index].text;
+                var value = index >= 0 && index < _entryTypeDropdown.options.Count ? _entryTypeDropdown.options[index].text : null;
                 _entryTypeDropdown.ClearOptions();
                 AddDropdownOptionsUsingEnumValues(_defaultParameterData);
                 AddDropdownOptionsUsingMediaUsageType(_defaultParameterData);
@@ -307,6 +307,7 @@ namespace Echo.Create.UI
             {
                 case ParameterInputFieldType.MANUAL:
                     _entryTypeInputField.interactable = options.configurable;
+                    _entryTypeDropdown.interactable = options.configurable;
                     break;
                 case ParameterInputFieldType.DROPDOWN:
                     _entryTypeDropdown.interactable = options.configurable;

@@ -8,6 +8,7 @@ using Echo.Example;
 using Echo.Networking;
 using Echo.Scenario;
 using OpenAI.Assistants;
+using OpenUtility.Data;
 using UnityEngine;
 using Xunit;
 
@@ -164,6 +165,22 @@ namespace Echo.Tests.AI
             Task exchange = processor.GetTextExchanger(assistant, "Why this job?", _ai.GetLoadedSessionDataByCharacterId(mark)).RunAsync(CancellationToken.None);
             Assert.True(ExploreTestKit.WaitForBackend(() => exchange.IsCompleted));
             Assert.Equal("You said: Why this job?", answer);
+        }
+
+        [Fact]
+        public void TheOrganisationDownloadFinishesWhenAStoredCharacterHasNoAssistantYet()
+        {
+            StartAISystem();
+            DownloadOrganisationData();
+            ScenarioData draft = ScenarioWithCharacter("Sophie");
+            RequestResult? saved = null;
+            EchoExplore.scenario.StartCoroutine(EchoExplore.scenario.UploadScenarioRoutine(_user, draft, result => saved = result));
+            Assert.True(ExploreTestKit.WaitForBackend(() => saved?.success == true));
+
+            DownloadOrganisationData();
+
+            Assert.Null(EchoExplore.scenario.GetScenarioByIdentifier(draft.scenarioIdentifier).scenarioContent.aiCharacters[0].assistantIdentifier);
+            Assert.Equal("asst_demo_intake_nurse", _ai.GetLoadedAssistantByCharacterId("4b29c2cad14d444cb2ff7b0d516b5012").Id);
         }
 
         [Fact]

@@ -331,6 +331,8 @@ namespace Echo
                 character.assistantIdentifier = response.Id;
                 aiCharacters[i] = character;
             }
+
+            callback?.Invoke(RequestResult.CreateSuccess());
         }
 
         public IEnumerator ReplaceAssistantsForScenarioRoutine(string organization,
@@ -377,6 +379,8 @@ namespace Echo
 
                 aiCharacters[i] = character;
             }
+
+            callback?.Invoke(RequestResult.CreateSuccess());
         }
 
         public virtual IEnumerator DeleteAssistantsOfAICharacters(List<AICharacterData> aiCharacters)
@@ -740,6 +744,11 @@ namespace Echo
                                 $"Could not download assistant for character {data.characterContent.name} " +
                                 $"in scenario {scenario.scenarioContent.meta.title} because the assistant identifier " +
                                 $"is null.");
+
+                            errorCount++;
+
+                            callback?.Invoke(DataRequestUpdate<AssistantResponse>.CreateUpdate(
+                                totalCount - errorCount, _loadedAssistants.Count, null, true));
                         }
                         else
                         {
@@ -1314,8 +1323,15 @@ namespace Echo
                 // Preset instructions
                 AssistantResponse presetAssistant = GetPresetAssistant(content.preset, content.language);
 
-                assistantBuilder
-                    .SetPresetInstructions(presetAssistant.Instructions);
+                if (presetAssistant != null)
+                {
+                    assistantBuilder
+                        .SetPresetInstructions(presetAssistant.Instructions);
+                }
+                else
+                {
+                    Debug.LogWarning($"[AISystem] No preset assistant loaded for {content.preset} ({content.language}).");
+                }
             }
             else
             {

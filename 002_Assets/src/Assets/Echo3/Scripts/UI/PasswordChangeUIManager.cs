@@ -58,6 +58,11 @@ namespace Echo
 		private void OnEnable()
 		{
 			_status.text = string.Empty;
+			if (_passwordUpdateRoutine != null)
+			{
+				_passwordUpdateRoutine = null;
+				_submitButton.interactable = true;
+			}
 			// Delay this action by 1 frame to not overwrite the localized string initialization that happens in LocalizationUtility.SetLocalizedString.
 			StartCoroutine(ActivateFirstInputField());
 		}

@@ -52,6 +52,13 @@ namespace Echo
 			passwordRecoveryStatusText.text = string.Empty;
 		}
 
+		private void OnDisable()
+		{
+			// coroutines do not survive deactivation, so release the request state
+			_passwordRecoveryRequestRoutine = null;
+			submitButton.interactable = true;
+		}
+
 		/// <summary>
 		/// Initiates the password recovery process by sending a request to the server.
 		/// </summary>

@@ -11,6 +11,7 @@ namespace Echo.Scenario.Extension {
         /// <param name="scenarioInstanceIndex">The index of the scenario instance the user has joined.</param>
         public static void OnScenarioFocusGained(this InteractableComponent interactable, int scenarioInstanceIndex) {
             if (interactable.TryGetComponent(out PhotonView photonView)) {
+                photonView.Synchronization = ViewSynchronization.UnreliableOnChange;
                 photonView.Group = (byte)(scenarioInstanceIndex + 1);
                 photonView.TransferOwnership(PhotonNetwork.LocalPlayer);
             }

@@ -217,6 +217,10 @@ namespace Echo.AI
             _waitingToPresentBulletPoints.CancelIfActive();
             _waitingToPresentIllustrations.CancelIfActive();
             _waitingToMailWorkItems.CancelIfActive();
+            _waitingToMailSummary.CancelIfActive();
+            _waitingToMailBrochure.CancelIfActive();
+            _submittingVisualizationToolOutput.CancelIfActive();
+            _waitingToSearchWeb.CancelIfActive();
             _currentRunId = null;
         }
 

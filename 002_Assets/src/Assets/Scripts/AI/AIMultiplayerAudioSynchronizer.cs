@@ -31,6 +31,7 @@ namespace Echo.AI
         private Coroutine _recordingRoutine;
         private bool _wantsToStopRecording;
         private Coroutine _oneShotRecordingRoutine;
+        private Player _ownerAwaitingSpeaker;
 
         public bool IsBusy
         {
@@ -69,6 +70,9 @@ namespace Echo.AI
             Speaker speakerInUse = _voiceView.SpeakerInUse;
             if (speakerInUse == null) return;
 
+            if (_ownerAwaitingSpeaker != null)
+                OnOwnerChanged(_ownerAwaitingSpeaker, null);
+
             if (speakerInUse.IsPlaying && !_isReceivingAudio)
             {
                 OnStartedReceivingAudio();
@@ -103,7 +107,13 @@ namespace Echo.AI
 
         public void OnOwnerChanged(Player newOwner, Player previousOwner)
         {
+            _ownerAwaitingSpeaker = null;
             SetAudioSourceToSynchronizeBasedOnPlayer(newOwner);
+            if (_salsa.audioSrc == null)
+            {
+                _ownerAwaitingSpeaker = newOwner;
+                return;
+            }
             RelocateCustomSalsaAudioProcessor();
         }
 
@@ -223,7 +233,7 @@ namespace Echo.AI
 
         private void InitializeAudioSourceOnSpeakerIfPossible()
         {
-            if (_audioSourceOnSpeaker != null)
+            if (_audioSourceOnSpeaker != null || _voiceView.SpeakerInUse == null)
                 return;
 
             _audioSourceOnSpeaker = _voiceView.SpeakerInUse.GetComponent<AudioSource>();

@@ -153,7 +153,7 @@ namespace Echo.Shared
 		{
 			Debug.Log("Retrieving or creating development assistant...");
 			
-			var assistantId = PlayerPrefs.GetString(DEVELOPMENT_ASSISTANT_ID_PLAYER_PREF_KEY, null);
+			var assistantId = _refreshAssistant ? null : PlayerPrefs.GetString(DEVELOPMENT_ASSISTANT_ID_PLAYER_PREF_KEY, null);
 
 			AssistantResponse assistant;
 			if (string.IsNullOrEmpty(assistantId))
@@ -181,7 +181,7 @@ namespace Echo.Shared
 		{
 			Debug.Log("Retrieving or creating development thread...");
 			
-			var threadId = PlayerPrefs.GetString(DEVELOPMENT_THREAD_ID_PLAYER_PREF_KEY, null);
+			var threadId = _refreshThread ? null : PlayerPrefs.GetString(DEVELOPMENT_THREAD_ID_PLAYER_PREF_KEY, null);
 
 			ThreadResponse thread;
 			

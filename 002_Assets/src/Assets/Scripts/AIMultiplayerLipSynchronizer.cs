@@ -241,6 +241,11 @@ namespace Echo.AI
                 Destroy(_customAudioProcessor);
             }
 
+            if (_salsa.audioSrc == null)
+            {
+                return;
+            }
+
             var voiceIdentifier   = _characterComponent.CharacterData.characterContent.voiceIdentifier;
             var loadedData        = _dataProvider.GetLoadedVoiceDataById(voiceIdentifier);
             _customAudioProcessor = _salsa.audioSrc.gameObject.AddComponent<SalsaCustomAudioProcessor>();
@@ -250,7 +255,7 @@ namespace Echo.AI
         private void InitializeAudioSourceOnSpeakerIfPossible()
         {
             // Set up lip synchronization if we don't have it already
-            if (_audioSourceOnSpeaker != null)
+            if (_audioSourceOnSpeaker != null || _voiceView.SpeakerInUse == null)
             {
                 return;
             }

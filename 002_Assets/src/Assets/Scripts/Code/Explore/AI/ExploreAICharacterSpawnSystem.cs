@@ -19,6 +19,11 @@ namespace Echo.AI
             EchoExplore.ExploreStateChanged += OnExploreStateChanged;
         }
 
+        private void OnDestroy()
+        {
+            EchoExplore.ExploreStateChanged -= OnExploreStateChanged;
+        }
+
         private void OnExploreStateChanged(ExploreState newState)
         {
             if (EchoExplore.SessionType != ExploreSessionType.INDIVIDUAL)

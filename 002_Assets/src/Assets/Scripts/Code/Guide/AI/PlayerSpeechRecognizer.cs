@@ -227,8 +227,15 @@ namespace Echo.AI
                     if (_lines[_currentLineIndex].Length >= newText.Length)
                     {
                         // The line is complete. Then start a new the new line.
-                        _lines.Add(newText);
                         _currentLineIndex++;
+                        if (_currentLineIndex < _lines.Count)
+                        {
+                            _lines[_currentLineIndex] = newText;
+                        }
+                        else
+                        {
+                            _lines.Add(newText);
+                        }
                     }
                     else
                     {

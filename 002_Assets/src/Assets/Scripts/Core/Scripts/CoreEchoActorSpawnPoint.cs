@@ -32,7 +32,15 @@ namespace Echo.Shared
 
 		private static void AddSpawnPoint(EchoActorSpawnPoint spawnPoint)
 		{
-			spawnPoint.Id = SpawnPoints.Count + 1;
+			var id = 1;
+			foreach (var existing in SpawnPoints)
+			{
+				if (existing.Id >= id)
+				{
+					id = existing.Id + 1;
+				}
+			}
+			spawnPoint.Id = id;
 			SpawnPoints.Add(spawnPoint);
 			SpawnPointAdded?.Invoke(spawnPoint);
 		}

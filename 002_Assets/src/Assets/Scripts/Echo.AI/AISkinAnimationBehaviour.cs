@@ -196,6 +196,11 @@ namespace Echo.AI
             _postingPartialTextDelayed.CancelIfActive();
             _givingInteractionLimitReachedFeedback.CancelIfActive();
             _givingPresentationSetupFeedback.CancelIfActive();
+            _givingPresentationSetupFeedbackDelayed.CancelIfActive();
+            _givingEmailSetupFeedback.CancelIfActive();
+            _givingEmailSetupFeedbackDelayed.CancelIfActive();
+            _givingWebSearchSetupFeedback.CancelIfActive();
+            _givingWebSearchSetupFeedbackDelayed.CancelIfActive();
             if (_awaitingOfLateReactionFeedback.CancelIfActive())
             {
                 _lateReactionAwaitTime = _minLateReactionAwaitTime;
@@ -273,7 +278,7 @@ namespace Echo.AI
                 return;
             }
 
-            if (givingOfLateReactionFeedback.IsActive)
+            if (givingOfLateReactionFeedback.IsActive || _postingPartialTextDelayed.IsActive)
             {
                 _delayedPartialTextQueue.Enqueue(partialText);
                 if (!_postingPartialTextDelayed.IsActive)

@@ -122,7 +122,18 @@ namespace Echo.Create.UI
 
             IEnumerator saveRoutine = ScenarioSavingRoutine(result);
             Popup popup = _createMenuManager.defaultPopup;
+            if (popup == null)
+            {
+                _scenarioSavingRoutine = StartCoroutine(SaveWithoutPopupRoutine(saveRoutine));
+                return;
+            }
             _scenarioSavingRoutine = popup.OpenForRoutineLocalized(_popupSaveTitle, _popupSavingText, saveRoutine, OnScenarioSaved);
+        }
+
+        private IEnumerator SaveWithoutPopupRoutine(IEnumerator saveRoutine)
+        {
+            yield return saveRoutine;
+            OnScenarioSaved(null);
         }
 
 
@@ -153,7 +164,7 @@ namespace Echo.Create.UI
 
         private void OnScenarioSaved(Popup popup)
         {
-            popup.Close();
+            if (popup != null) popup.Close();
             EchoCreate.scenarios.RefreshSelectedScenario();
 
             _createNodeEditor.builder.SetHasChanges(false);

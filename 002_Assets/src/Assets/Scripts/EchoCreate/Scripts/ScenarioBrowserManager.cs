@@ -154,10 +154,7 @@ namespace Echo.Create.UI
         {
             ScenarioData[] loadedScenarioData = EchoCreate.scenarios.GetLoadedScenarios();
             ScenarioData[] loadedTemplates = EchoCreate.scenarios.GetLoadedScenarioTemplates();
-            if (loadedScenarioData.Length > 0)
-            {
-                ReloadScenarioEntries(loadedScenarioData, loadedTemplates);
-            }
+            ReloadScenarioEntries(loadedScenarioData, loadedTemplates);
         }
 
         #endregion

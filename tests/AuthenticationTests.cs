@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Auth0.AuthenticationApi;
+using Auth0.AuthenticationApi.Models;
 using Echo.Example;
 using UnityEngine;
 using Xunit;
@@ -30,6 +34,21 @@ namespace Echo.Tests
 
             Assert.Equal("This account has no access role for GUIDE", SignIn(authentication, BRAM_TOKEN));
             Assert.Equal("This account has no access role for GUIDE", failure);
+        }
+
+        [Fact]
+        public void SignInIsRefusedAndNoUserStoredWhenTheProfileHasNoRoles()
+        {
+            var authentication = Start(AppRoots.BuildExplore()).GetComponent<AuthenticationSystem>();
+            Task<UserInfo> userInfo = new AuthenticationApiClient("echo.eu.auth0.example").GetUserInfoAsync(BRAM_TOKEN);
+            ExploreTestKit.WaitForBackend(() => userInfo.IsCompleted);
+            userInfo.Result.AdditionalClaims.Remove("https://echoplatform.app/roles");
+            var answers = new List<string>();
+
+            authentication.StoreDetails(userInfo.Result, BRAM_TOKEN, answers.Add);
+
+            Assert.Equal(new[] { "No role data linked to login" }, answers);
+            Assert.False(authentication.HasAuthenticatedUser);
         }
 
         [Fact]

@@ -230,6 +230,7 @@ namespace Echo
           callback("No role data linked to login");
           OnAuthFail?.Invoke("No role data linked to login");
           Platform.SomethingWentWrong.text = "No role data linked to login";
+          return;
         }
       }
       else
@@ -241,6 +242,7 @@ namespace Echo
         callback("No organization data linked to login");
         OnAuthFail?.Invoke("No organization data linked to login");
         Platform.SomethingWentWrong.text = "No role data linked to login";
+        return;
       }
 
       if (TrySetCurrentUserDataFromUserInfo(userInfo, accessToken, language, licenseType))

@@ -44,6 +44,7 @@ namespace Echo {
             
             if (instant) {
                 _canvasGroup.alpha = endVal;
+                callback?.Invoke();
                 
                 if (fadeIn) {
                     Disable();

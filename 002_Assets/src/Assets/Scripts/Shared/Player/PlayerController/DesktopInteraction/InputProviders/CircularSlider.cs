@@ -76,7 +76,7 @@ namespace Echo.Shared.Player
                 var wholeNumberMappedValue = Mathf.Lerp(_minAngle, _maxAngle, wholeNumberPercentage);
                 
                 _handleOrigin.localRotation = Quaternion.Euler(0, 0, wholeNumberMappedValue);
-                if (notify) OnValueChanged(wholeNumberValue);
+                if (notify) OnValueChanged(wholeNumberValue + _minValue);
                 return;
             }
 

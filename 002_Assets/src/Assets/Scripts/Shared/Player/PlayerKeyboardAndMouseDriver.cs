@@ -65,12 +65,16 @@ namespace Echo.Shared.Player
 
             previousOptions.lookAction.action.performed -= UpdateLookInput;
             previousOptions.lookAction.action.canceled -= CancelLookInput;
+            previousOptions.offsetAction.action.performed -= UpdateOffsetInput;
+            previousOptions.offsetAction.action.canceled -= UpdateOffsetInput;
 
             newOptions.moveAction.action.performed += UpdateMoveInput;
             newOptions.moveAction.action.canceled += CancelMoveInput;
 
             newOptions.lookAction.action.performed += UpdateLookInput;
             newOptions.lookAction.action.canceled += CancelLookInput;
+            newOptions.offsetAction.action.performed += UpdateOffsetInput;
+            newOptions.offsetAction.action.canceled += UpdateOffsetInput;
         }
 
         public override void SetPositionAndRotation(Vector3 position, Quaternion rotation)

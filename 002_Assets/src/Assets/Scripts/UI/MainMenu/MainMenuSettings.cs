@@ -164,7 +164,8 @@ namespace Echo
             {
                 Debug.LogWarning($"Failed to find device {selectedDevice} in dropdown options. Using default.");
                 optionIndex = 0;
-                deviceDropdown.value = optionIndex; // Set dropdown value to default and trigger event
+                deviceDropdown.SetValueWithoutNotify(optionIndex); // Set dropdown value to default and apply it
+                if (deviceDropdown.options.Count > 0) OnDeviceChanged(optionIndex);
             }
             else
             {

@@ -37,6 +37,8 @@ namespace Echo
             float startAlpha = fadeIn ? 1 : 0;
             float targetAlpha = fadeIn ? 0 : 1;
 
+            _fadeMaterial.SetColor(COLOR_PROPERTY_NAME, color);
+
             if (instant)
             {
                 _fadeMaterial.SetFloat(ALPHA_PROPERTY_NAME, targetAlpha);

@@ -209,6 +209,10 @@ namespace Echo.Scenario.OutputProviders
             {
                 OnInitialize(instance);
             }
+            else if (_scenarioDataProvider == null)
+            {
+                HookIntoScenarioEvaluation(instance);
+            }
 
             _runtimeParameterInstance = instance;
             _runtimeParameterInstance.Changed += OnParameterChanged;
@@ -243,10 +247,9 @@ namespace Echo.Scenario.OutputProviders
             if (_runtimeParameter.Instance.IsLinked)
             {
                 SetInstance(_runtimeParameter.Instance);
-            } else
-            {
-                _runtimeParameter.LinkedToInstance += OnLinkedToInstance;
             }
+
+            _runtimeParameter.LinkedToInstance += OnLinkedToInstance;
 
             _runtimeParameter.BeforeUnlinkFromInstance += OnBeforeUnlinkFromInstance;
         }

@@ -134,7 +134,7 @@ namespace Echo.AI
             }
             form.AddBinaryData("audio_bytes", wavBytes, "audio.wav", "audio/wav");
             var url = _user.streaming_api_url + "dialogues";
-            var request = UnityWebRequest.Post(url, form);
+            using var request = UnityWebRequest.Post(url, form);
             var downloadHandler = new StreamingDownloadHandler(request);
             downloadHandler.DataReceived += OnStreamingDataReceived;
             downloadHandler.ErrorReceived += OnStreamingErrorReceived;
@@ -192,6 +192,7 @@ namespace Echo.AI
                             var openBraceIndex = remainder.IndexOf('{');
                             data = JObject.Parse(remainder[openBraceIndex..(additionalCloseBrace + 1)]);
                             DataReceived?.Invoke(data);
+                            sb.Append(remainder[(additionalCloseBrace + 1)..]);
                         }
                         else
                         {

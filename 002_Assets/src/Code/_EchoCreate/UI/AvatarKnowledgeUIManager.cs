@@ -59,7 +59,7 @@ namespace Echo
         private Optional<AICharacterMediaEntry> _selectedEntry = Optional<AICharacterMediaEntry>.None();
 
         private static readonly string[] _allowedFileExtensions = new string[]{".c", ".cpp", ".doc", ".docx", ".html", ".java", ".json", ".md", ".pdf", ".php", ".pptx", ".py", ".rb", ".tex", ".txt", ".css", ".js", ".sh", ".ts"};
-        private static readonly string[] _allowedImageExtensions = new string[]{".jpg", ".png"};
+        private static readonly string[] _allowedImageExtensions = new string[]{".jpg", ".jpeg", ".png"};
 
         private const int MAX_FILE_SIZE_MB = 10;
         private const int MAX_MEDIA_SIZE_MB = 25;
@@ -161,7 +161,7 @@ namespace Echo
                 return;
 
             string extension = Path.GetExtension(fileName);
-            if (!_allowedImageExtensions.Contains(extension))
+            if (!_allowedImageExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase))
             {
                 _mediaUploadPopup.OpenFromError(_incorrectFileTypeMessage);
                 return;
@@ -533,7 +533,7 @@ namespace Echo
                     Animation placeholderAnimation = _mediaPlaceholder.GetComponent<Animation>();
                     placeholderAnimation.Stop();
                     placeholderAnimation.gameObject.SetActive(false);
-                    _selectedEntry.Value.SetSprite(spriteToPreview);
+                    entry.SetSprite(spriteToPreview);
                     PreviewSprite(spriteToPreview);
                     request.Dispose();
                 }

@@ -127,7 +127,7 @@ namespace Echo.My.UI
                         yield break;
                     }
 
-                    matchingTile.Select();
+                    if (!matchingTile.Select()) SelectEnvironment(matchingTile);
                     SetVersionDropdownState(matchingTile.Data);
                     break;
             }

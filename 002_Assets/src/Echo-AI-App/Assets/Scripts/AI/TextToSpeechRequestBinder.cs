@@ -222,7 +222,7 @@ namespace Echo.AI
             if (_timeAtFirstTextSend == 0)
                 _timeAtFirstTextSend = Time.time;
 
-            if (SendTextToSpeechTask == null)
+            if (SendTextToSpeechTask == null || SendTextToSpeechTask.IsCompleted)
                 SendTextToSpeechTask = GetTextToSpeechTaskConformSubscription();
 
             if (isLast)

@@ -39,6 +39,8 @@ namespace Echo.AI
         public async Task StreamThreadRunAsync(string threadId, string message, CancellationToken cancellationToken)
         {
             _receivedAction = null;
+            _receivingAction = false;
+            _startIndexOfReceivedAction = 0;
             _partialTextBuilder.Clear();
             OnRequestStart(cancellationToken);
 

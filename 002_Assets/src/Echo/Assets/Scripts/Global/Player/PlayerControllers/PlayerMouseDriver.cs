@@ -88,6 +88,7 @@ namespace Echo.Shared.Player
         public override void Reset()
         {
             base.Reset();
+            _verticalRotation = 0f;
             _cameraTransform.localRotation = Quaternion.identity;
         }
 

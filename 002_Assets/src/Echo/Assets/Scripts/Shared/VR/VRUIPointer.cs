@@ -58,6 +58,7 @@ namespace Echo.Shared.VR
             if (_cursorInstance.HasValue)
             {
                 Destroy(_cursorInstance.Value);
+                _cursorInstance = default;
             }
 
             CreateCursorObject(cursorPrefab);
@@ -89,6 +90,12 @@ namespace Echo.Shared.VR
 
             // Hide if we aren't pointing at a pointer event object or a canvas
             if (!isGraphicRaycaster && !isValidPointerEvents)
+            {
+                HideCursor();
+                return;
+            }
+
+            if (!_cursorInstance.HasValue)
             {
                 HideCursor();
                 return;
@@ -153,12 +160,18 @@ namespace Echo.Shared.VR
         {
             if (_hidePointerIfNoObjectsFound)
             {
-                _cursorInstance.Value.SetActive(false);
+                if (_cursorInstance.HasValue)
+                {
+                    _cursorInstance.Value.SetActive(false);
+                }
                 _lineRenderer.enabled = false;
             }
             else
             {
-                _cursorInstance.Value.SetActive(false);
+                if (_cursorInstance.HasValue)
+                {
+                    _cursorInstance.Value.SetActive(false);
+                }
 
                 // Draw a Line Renderer of length 1
                 _lineRenderer.useWorldSpace = false;

@@ -36,6 +36,7 @@ namespace Echo.Shared.VR
         {
             if (_handInfo == null || (_handInfo != null && !_handInfo.IsPointing))
             {
+                _overlappingButtons.RemoveAll(button => button == null || !IsButtonOverlappingCollider(button));
                 return;
             }
 

@@ -41,6 +41,7 @@ public class AvatarPreview : MonoBehaviour
 
     private void OnEnable()
     {
+        SetCameraFovMode(_currentCameraFovMode);
         ResetAvatarPreview();
     }
 

@@ -32,6 +32,7 @@ public class EnvironmentPreviewManager : MonoBehaviour
     public void SelectEnvironment(string modelIdentifier)
     {
         var preset = string.IsNullOrEmpty(modelIdentifier) ? _environmentPresets[0] : _environmentPresets.FirstOrDefault(e => e.modelId == modelIdentifier);
+        if (preset.IsDefault()) preset = _environmentPresets[0];
         _environmentMaterial.SetTexture(TEXTURE_PROPERTY_NAME, preset.cubeMap);
         _environmentMaterial.SetFloat("_Rotation", preset.rotation);
 

@@ -72,7 +72,7 @@ namespace Echo.Shared.AI
 
 		public static string Personality(AICharacterPersonality personality)
 		{
-			return string.Format("Your personality traits based on the big 5 personality traits are (on a scale of 1-10, 10 being the most) agreeableness={0},conscientiousness={1},extraversion={2},neuroticism={3},openness to experience={4}.",
+			return string.Format("Your personality traits based on the big 5 personality traits are (on a scale of 1-10, 10 being the most) agreeableness={0},conscientiousness={1},extraversion={2},emotional stability={3},openness to experience={4}.",
 				personality.kindness, personality.orderliness, personality.sociability, personality.stability, personality.openness);
 		}
 

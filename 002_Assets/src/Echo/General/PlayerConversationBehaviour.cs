@@ -121,6 +121,7 @@ namespace Echo.Shared.AI
         public void OnExchangeStarted(MessageType messageType)
         {
             _userMessageType = messageType;
+            _isWaitingForResponse = true;
         }
         
         public void OnAudioMessageTranscriptionReceived(string text)
@@ -207,11 +208,14 @@ namespace Echo.Shared.AI
                     ["language"] = sessionData.language
                 };
 
-                await AICharacterAPI.CreateDialogueAsync($"{_login.streaming_api_url}thread_run/text", text, metadata, destroyCancellationToken);
+                await AICharacterAPI.CreateDialogueAsync($"{_login.streaming_api_url}thread_run/text", text, metadata, cancellationToken);
             }
             catch (Exception e)
             {
                 Debug.LogError($"Exception occurred during text exchange: {e.Message}.");
+                _messageBoard.EnableUserInput(true);
+                _messageBoard.SetInputHint(AIChatInputHint.USAGE);
+                _isWaitingForResponse = false;
             }
         }
 
@@ -279,6 +283,8 @@ namespace Echo.Shared.AI
             {
                 Debug.LogError($"Exception occurred during voice exchange cancellation: {e.Message}.");
             }
+
+            _isWaitingForResponse = false;
         }
 
         private async UniTask AwaitExchangeEnding(CancellationToken cancellationToken)

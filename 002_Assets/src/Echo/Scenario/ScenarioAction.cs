@@ -39,6 +39,7 @@ namespace Echo.Scenario
             if (IsDelayed)
             {
                 currentDelayTime = Mathf.Min(totalTimePassed, data.delay);
+                currentActionTime = Mathf.Clamp(totalTimePassed - data.delay, 0f, data.duration);
             }
             else
             {

@@ -55,7 +55,7 @@ namespace Echo
             }
 
             T system = Instance.GetComponent<T>();
-            return system != null ? system : Instance.GetComponentInChildren<T>(true);
+            return (system as UnityEngine.Object) != null ? system : Instance.GetComponentInChildren<T>(true);
         }
 
         /// <summary>

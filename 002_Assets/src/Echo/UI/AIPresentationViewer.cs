@@ -54,6 +54,7 @@ namespace Echo.UI
         private LayoutElement _layoutElement => _presentationObject.GetComponent<LayoutElement>();
         private readonly List<GameObject> _presentationslides = new();
         private int _currentSlideIndex;
+        private bool _isApplyingRemoteUpdate;
 
 
         private Coroutine _minimizeRoutine;
@@ -94,6 +95,7 @@ namespace Echo.UI
                 UnityEngine.Object.Destroy(slide);
             }
             _presentationslides.Clear();
+            _currentSlideIndex = 0;
 
             _presentationContent.SetActive(false);
             _presentationNavigation.SetActive(false);
@@ -277,7 +279,7 @@ namespace Echo.UI
 
             NavigateToSlide(_presentationslides.Count); // go to latest slide created
 
-            if (PhotonNetwork.InRoom)
+            if (PhotonNetwork.InRoom && !_isApplyingRemoteUpdate)
             {
                 EchoNetwork.RaisePresentationViewerUpdate(GetPresentationState(format, data));
             }
@@ -358,7 +360,7 @@ namespace Echo.UI
         /// </summary>
         private void StopListeningForNetworkEvents()
         {
-            if (!PhotonNetwork.InRoom)
+            if (PhotonNetwork.NetworkingClient == null)
                 return;
 
             PhotonNetwork.NetworkingClient.EventReceived -= OnNetworkEvent;
@@ -388,7 +390,15 @@ namespace Echo.UI
             }
 
             var format = new CharacterPresentationFormat(AIPresentationViewerState.format);
-            SetupPresentation(format, AIPresentationViewerState.data);
+            _isApplyingRemoteUpdate = true;
+            try
+            {
+                SetupPresentation(format, AIPresentationViewerState.data);
+            }
+            finally
+            {
+                _isApplyingRemoteUpdate = false;
+            }
         }
 
 

@@ -76,6 +76,11 @@ namespace Echo.Create.UI
             _relationLinePool = new ObjectPool<GameObject>(CreateRelationLineObject, ObjectPoolCallback.Enable, ReleaseNodeOrRelationLine, Destroy, true, 10, 1000);
         }
 
+        private void OnDisable()
+        {
+            _centerRoutine = null;
+        }
+
         public void ToggleWindow(bool selected)
         {
             gameObject.SetActive(selected);

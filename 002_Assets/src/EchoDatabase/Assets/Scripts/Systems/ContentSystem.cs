@@ -122,7 +122,7 @@ namespace Echo
         
         public static string GetDefaultStorageNameForTeamUser()
         {
-            return $"{PUBLIC_STORAGE_NAME}/{DEFAULT_INDIVIDUAL_USER_MEDIA_FOLDER}";
+            return $"{PUBLIC_STORAGE_NAME}/{DEFAULT_TEAM_USER_MEDIA_FOLDER}";
         }
 
         private void ParsePublicStorageInfoFromRequest(UnityWebRequest request)

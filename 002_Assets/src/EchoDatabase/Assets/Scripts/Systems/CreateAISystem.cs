@@ -266,7 +266,7 @@ namespace Echo
                 if (_loadedAssistantFiles.TryGetValue(assistant.Id, out files))
                 {
                     Debug.Log($"Deleting {files.Count} vector store files linked to assistant {assistant.Id} from vector storage.");
-                    for (int i = 0; i < files.Count; i++)
+                    for (int i = files.Count - 1; i >= 0; i--)
                     {
                         var fileInfo = files[i];
                         // Only vector store files are deleted here

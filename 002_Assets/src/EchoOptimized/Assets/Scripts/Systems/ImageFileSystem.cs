@@ -83,6 +83,11 @@ namespace Echo
             for (int i = 0; i < fileNames.Length; ++i)
             {
                 string fileName = fileNames[i];
+                if (Path.GetExtension(fileName) == ".etag")
+                {
+                    continue;
+                }
+
                 string fileFolder = Path.Combine(IMAGE_CACHE_FOLDER, fileName);
                 string cachePath = _cache.GetCachePathForUser(user, fileFolder);
                 byte[] imageBytes = _cache.ReadBytesFromCache(cachePath);
@@ -112,6 +117,11 @@ namespace Echo
             string[] fileNames = _cache.GetCacheFileNamesForUser(user, IMAGE_CACHE_FOLDER);
             foreach (string fileName in fileNames)
             {
+                if (Path.GetExtension(fileName) == ".etag")
+                {
+                    continue;
+                }
+
                 string fileFolder = Path.Combine(IMAGE_CACHE_FOLDER, fileName);
                 string cachePath = _cache.GetCachePathForUser(user, fileFolder);
                 byte[] imageBytes = await _cache.ReadBytesFromCacheAsync(cachePath);
@@ -197,6 +207,7 @@ namespace Echo
         public override void ClearRuntimeCache()
         {
             _runtimeByteCache.Clear();
+            _textureCache.Clear();
             TextureUtility.ClearCache();
         }
 
@@ -282,7 +293,7 @@ namespace Echo
 
         public string[] GetCachedFileNames()
         {
-            return _runtimeByteCache.Keys.Select(GetUntypedFileName).ToArray();
+            return _runtimeByteCache.Keys.Select(k => Path.GetExtension(k) == THUMBNAIL_EXTENSION ? k : GetUntypedFileName(k)).ToArray();
         }
 
         public string[] GetCachedFileNames(ImageType type)
@@ -753,15 +764,13 @@ namespace Echo
                 string typedFileName = GetTypedFileName(fileName, options.type);
                 string metaFileName = Path.GetFileNameWithoutExtension(typedFileName) + ".etag";
 
-                //Attempt to add runtime cache if not already added
-                if (_runtimeByteCache.TryAdd(typedFileName, cacheData))
-                {
-                    string fileFolder = Path.Combine(IMAGE_CACHE_FOLDER, typedFileName);
-                    string metaFileFolder = Path.Combine(IMAGE_CACHE_FOLDER, metaFileName);
+                //Add or replace the runtime cache entry
+                _runtimeByteCache[typedFileName] = cacheData;
+                string fileFolder = Path.Combine(IMAGE_CACHE_FOLDER, typedFileName);
+                string metaFileFolder = Path.Combine(IMAGE_CACHE_FOLDER, metaFileName);
 
-                    _cache.StoreBytesToCache(user, downloadData, fileFolder);
-                    _cache.StoreTextToCache(user, fileInfo.etag, metaFileFolder, false);
-                }
+                _cache.StoreBytesToCache(user, downloadData, fileFolder);
+                _cache.StoreTextToCache(user, fileInfo.etag, metaFileFolder, false);
             }
         }
 

@@ -158,6 +158,7 @@ namespace Echo
             }
             
             StopCoroutine(_characterInteractionIncrementRoutine);
+            _characterInteractionIncrementRoutine = null;
             
             if (_characterInteractionData.interactionAmount == 0) 
             {
@@ -276,6 +277,7 @@ namespace Echo
                 if (request.result != UnityWebRequest.Result.Success)
                 {
                     Debug.Log($"[{nameof(AnalyticsSystem)}] Failed to increment AI character interaction: " + request.error);
+                    data.interactionAmount += interactionAmountSend;
                     yield break;
                 }
                 
@@ -335,6 +337,7 @@ namespace Echo
                 
                 Debug.Log($"[{nameof(AnalyticsSystem)}] " + responseText + ".");
                 Debug.Log($"[{nameof(AnalyticsSystem)}] Posted {data.interactionAmount} leftover amount of interactions from backup.");
+                data.Reset();
             }
         }
         
@@ -358,7 +361,10 @@ namespace Echo
 
             yield return PostInteractionAmountFromBackupRoutine(data);
             
-            PlayerPrefs.DeleteKey(INTERACTION_BACKUP_KEY);
+            if (data.interactionAmount == 0)
+            {
+                PlayerPrefs.DeleteKey(INTERACTION_BACKUP_KEY);
+            }
         }
         
         private IEnumerator GetRemoteAICharacterInteractionAmountRoutine()

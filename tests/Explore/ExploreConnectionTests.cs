@@ -1,5 +1,9 @@
 using Echo.Auth;
+using Echo.Networking;
+using Echo.Shared.Api;
+using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -39,6 +43,45 @@ namespace Echo.Tests
             Assert.True(EngineLoop.RunUntil(() => succeeded == 1, 100));
         }
     
+        [Fact]
+        public void TheExploreJoinsTheGuidesOfflineSessionByItsId()
+        {
+            StartExplore();
+            SignIn(EchoExplore.authentication, ANNA_TOKEN);
+            EchoExplore.authentication.LoginSuccess(); // as the login manager reports the sign-in: a registered user's session
+            UserInOrganization user = EchoExplore.authentication.currentUser;
+
+            // The guide's room, as the Guide creates it for its session.
+            var guide = new LoadBalancingClient();
+            guide.ConnectToMasterServer();
+            Assert.True(EngineLoop.RunUntil(() => guide.IsConnectedAndReady, 10));
+            guide.CreateRoom("EchoRoom_127000000001", new RoomOptions
+            {
+                MaxPlayers = 4,
+                CustomRoomProperties = new Hashtable
+                {
+                    ["SessionId"] = EncryptionUtility.EncryptString("127000000001"),
+                    ["AppVersion"] = EncryptionUtility.EncryptString(Application.version),
+                    ["ScenarioIsStarted"] = false,
+                    ["VoiceChatReady"] = true,
+                    ["FileContentInfo"] = new FileContentInfo(user).ToJson(true),
+                    ["OrganisationColor"] = EncryptionUtility.EncryptString("1E88E5"),
+                    ["Language"] = EncryptionUtility.EncryptString(user.language),
+                    ["DatabaseCredentials"] = new DatabaseConnectionParameters(user).ToJson(true)
+                },
+                CustomRoomPropertiesForLobby = new[] { "SessionId", "AppVersion", "ScenarioIsStarted", "VoiceChatReady", "FileContentInfo", "OrganisationColor", "Language" }
+            });
+            Assert.True(EngineLoop.RunUntil(() => guide.CurrentRoom != null, 10));
+
+            ConnectToGuideResult? result = null;
+            EchoExplore.multiplayer.GuideConnectionStatusChanged += status => result = status;
+            EchoExplore.multiplayer.ConnectToOfflineServerUsingSessionId("127000000001");
+            Assert.True(EngineLoop.RunUntil(() => result.HasValue, 200));
+            Assert.Equal(ConnectToGuideResult.SUCCESS, result);
+            Assert.True(EngineLoop.RunUntil(() => PhotonNetwork.InRoom, 20));
+            Assert.Equal(("EchoRoom_127000000001", "127000000001"), (PhotonNetwork.CurrentRoom.Name, EchoExplore.multiplayer.SessionId));
+        }
+
         [Fact]
         public void TeamSessionStatusShowsTheConnectionStateAndBackLeavesTheSession()
         {

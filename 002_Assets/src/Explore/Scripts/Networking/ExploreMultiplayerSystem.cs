@@ -58,6 +58,7 @@ namespace Echo.Networking
         
         private ServerConnectionType _currentConnectionTarget;
         private string _offlineSessionId;
+        private bool _awaitingOfflineRoomList;
 
         private const string LATEST_CONTENT_ORGANIZATION_NAME_KEY = "LatestContentStorageName";
 
@@ -172,6 +173,7 @@ namespace Echo.Networking
             }
 
             _currentConnectionTarget = ServerConnectionType.NONE;
+            _awaitingOfflineRoomList = false;
             UpdateServerConnectionToCurrentTarget();
             base.OnDisconnected(cause);
         }
@@ -220,7 +222,7 @@ namespace Echo.Networking
                     JoinedPhotonLobby?.Invoke();
                     break;
                 case ServerConnectionType.OFFLINE:
-                    ConnectToGuideUsingSessionId(_offlineSessionId);
+                    _awaitingOfflineRoomList = true;
                     break;
                 default:
                     break;
@@ -345,6 +347,12 @@ namespace Echo.Networking
             }
             
             _roomListCache.Update(roomList);
+
+            if (_awaitingOfflineRoomList)
+            {
+                _awaitingOfflineRoomList = false;
+                ConnectToGuideUsingSessionId(_offlineSessionId);
+            }
         }
 
         private void OnLobbySceneLoadedFirstTime()

@@ -121,6 +121,14 @@ namespace Echo
 
 		private void OnLeftRoom()
 		{
+			_recordingAndExchanging.CancelIfActive();
+			_textingAndExchanging.CancelIfActive();
+
+			if (_aiConversingWith != null)
+			{
+				UnSubscribeFromCharacterCallbacks(_aiConversingWith);
+			}
+
 			_isRecording = false;
 			_inConversation = false;
 			_aiConversingWith = null;
@@ -216,7 +224,7 @@ namespace Echo
 
 		private void OnRecordingStop()
 		{
-			if (EchoApp.GetHasReachedDailyAIInteractionLimit())
+			if (!_isRecording && EchoApp.GetHasReachedDailyAIInteractionLimit())
 			{
 				return;
 			}
@@ -618,11 +626,14 @@ namespace Echo
 			try
 			{
 				await AICharacterAPI.CreateDialogueAsync(url,
-					text, requestBody, destroyCancellationToken);
+					text, requestBody, cancellationToken);
 			}
 			catch (Exception e)
 			{
 				Debug.LogError($"Exception occurred during text exchange: {e.Message}.");
+				
+				_messageBoard.EnableUserInput(true);
+				_messageBoard.SetInputHint(AIChatInputHint.USAGE);
 			}
 		}
 
@@ -693,7 +704,7 @@ namespace Echo
 			
 			try
 			{
-				if (!_aiConversingWith.ConversationBehaviour.IsProcessingIncomingConversationData)
+				if (_aiConversingWith.ConversationBehaviour.IsProcessingIncomingConversationData)
 				{
 					Debug.Log("Character was busy, waiting for it to finish...");
 				}

@@ -54,7 +54,7 @@ namespace Echo.Scenario
 
 		private void OnColliderExited(Collider other)
 		{
-			if (!_enteredCollider.HasValue)
+			if (!_enteredCollider.HasValue || _enteredCollider.Value != other)
 			{
 				return;
 			}

@@ -11,6 +11,6 @@ namespace Echo.Scenario
 
         public bool IsValid() =>
             !string.IsNullOrEmpty(name) &&
-            !string.IsNullOrEmpty(imageFileName);
+            (!usesGroupImage || !string.IsNullOrEmpty(imageFileName));
     }
 }

@@ -164,6 +164,26 @@ namespace Echo.Tests
         }
 
         [Fact]
+        public void SavingAConversationKeepsItsCharactersAssistantAndSettings()
+        {
+            const string INTAKE = "f8c4143260a94c0ea0756ac5274056f8";
+            StartCreateWithOrganisationData();
+            ScenarioEditorUIManager editor = BuildEditor(INTAKE);
+            JToken Intake() => Backend.Snapshot()["organizations"][0]["scenarios"].First(s => (string)s["scenarioIdentifier"] == INTAKE);
+            string seeded = (string)Intake()["lastUpdated"];
+            AICharacterData copy = Assert.Single(editor.NodeEditor.builder.Build().scenarioData.scenarioContent.aiCharacters);
+            Assert.Equal("asst_demo_intake_nurse", copy.assistantIdentifier);
+
+            editor.SaveScenario();
+            editor.MenuManager.defaultPopup.Confirm();
+            Assert.True(EngineLoop.RunUntil(() => (string)Intake()["lastUpdated"] != seeded, 1000));
+
+            JToken sophie = Intake()["scenarioContent"]["aiCharacters"][0];
+            Assert.Equal("asst_demo_intake_nurse", (string)sophie["assistantIdentifier"]);
+            Assert.True((bool)sophie["characterContent"]["memory"]["enabled"]);
+        }
+
+        [Fact]
         public void TheSeedsMonitorNodeShowsItsRelation()
         {
             StartCreateWithOrganisationData();

@@ -28,6 +28,11 @@ namespace Echo.Scenario
                 knowledgeType = knowledgeType,
                 voiceIdentifier = voiceIdentifier,
                 personality = personality,
+                presentation = presentation,
+                preset = preset,
+                memory = memory,
+                mail = mail,
+                internet = internet,
                 backstory = backstory,
                 language = language,
             };

@@ -23,6 +23,7 @@ namespace Echo.Scenario
             return new AICharacterData
             {
                 characterIdentifier = characterIdentifier,
+                assistantIdentifier = assistantIdentifier,
                 characterContent = characterContent.DeepCopy(),
             };
         }

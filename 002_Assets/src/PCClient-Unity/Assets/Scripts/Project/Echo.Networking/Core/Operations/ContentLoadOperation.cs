@@ -137,6 +137,7 @@ namespace Echo.Networking
         {
             _activeOperation = null;
             _operationQueue.Clear();
+            IsDone = true;
 
             Failed?.Invoke(reason);
         }

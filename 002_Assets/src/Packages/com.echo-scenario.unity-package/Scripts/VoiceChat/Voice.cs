@@ -68,12 +68,13 @@ namespace Echo.VoiceChat {
         private UnityEngine.AudioSource _audioSource;
 
         private readonly float _initialVolume;
+        private bool _isDisabled;
 
 
         public override bool IsSpeaking => _speaker.IsPlaying;
         public override bool IsMine => false;
-        public override bool IsDisabled => _speaker == null;
-        public override bool IsMuted => _speaker != null && _audioSource.volume == 0;
+        public override bool IsDisabled => _speaker == null || _isDisabled;
+        public override bool IsMuted => !IsDisabled && _audioSource.volume == 0;
 
         public RemoteVoice(Photon.Voice.Unity.Speaker speaker) {
             _speaker = speaker;
@@ -99,6 +100,7 @@ namespace Echo.VoiceChat {
         }
 
         public override void Disable(bool value) {
+            _isDisabled = value;
             _audioSource.volume = value ? 0 : _initialVolume;
         }
 

@@ -131,7 +131,7 @@ namespace Echo.Networking
 
         private void DisableScenarioPointerIfActive()
         {
-            if (!_scenarioPointer.IsActive)
+            if (_scenarioPointer == null || !_scenarioPointer.IsActive)
             {
                 return;
             }

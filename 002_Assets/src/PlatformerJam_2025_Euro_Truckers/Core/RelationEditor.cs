@@ -105,6 +105,13 @@ namespace Echo.Create.UI
 
         async Awaitable InitializeRelationsAsync(RelationData[] relationData, RelationCreationData[] creationData)
         {
+            // Wait for a previous clear to finish.
+            Awaitable clearing = _clearingRelations;
+            while (clearing is { IsCompleted: false })
+            {
+                await Awaitable.NextFrameAsync();
+            }
+
             int totalRelations = relationData.Length;
             float startTime = Time.time;
 
@@ -428,6 +435,13 @@ namespace Echo.Create.UI
         async Awaitable ClearRelationsAsync()
         {
             _toggle.interactable = false;
+
+            // Wait for a running initialization to finish.
+            Awaitable initializing = _initializingRelations;
+            while (initializing is { IsCompleted: false })
+            {
+                await Awaitable.NextFrameAsync();
+            }
 
             // Despawn all relations.
             foreach (RelationListEntry entry in _relations)

@@ -117,6 +117,7 @@ namespace Echo
             if (!connection.HasConnection)
             {
                 Debug.Log("[LogSystem] No connection, disabling logging");
+                Application.logMessageReceived -= Log;
                 yield break;
             }
 
@@ -190,6 +191,7 @@ namespace Echo
                                 if (www.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
                                 {
                                     Debug.Log("[LogSystem] " + www.error);
+                                    break;
                                 }
                                 else
                                 {

@@ -21,6 +21,7 @@ namespace Echo.Scenario.InputProviders
         private bool _ignorePositionEvents;
         private bool _isPressed;
         private bool _wasFullyPressed;
+        private bool _pressEventRaised;
 
         private void Start()
         {
@@ -57,6 +58,7 @@ namespace Echo.Scenario.InputProviders
                             lastPressTime = Time.time;
                             LogStateChange(ButtonState.Pressed, isForced: false);
                             InvokePressEvent(ParameterInputSource.PHYSICAL);
+                            _pressEventRaised = true;
 
                             if (buttonClickSource && buttonClickPressed)
                             {
@@ -92,8 +94,9 @@ namespace Echo.Scenario.InputProviders
                     return;
                 }
 
-                if (Time.time - lastPressTime > DEBOUNCE_TIME)
+                if (_pressEventRaised || Time.time - lastPressTime > DEBOUNCE_TIME)
                 {
+                    _pressEventRaised = false;
                     lastPressTime = Time.time;
                     LogStateChange(ButtonState.Released, isForced: false);
                     InvokeReleaseEvent(ParameterInputSource.PHYSICAL);
@@ -131,8 +134,10 @@ namespace Echo.Scenario.InputProviders
                 // Use ButtonState.Neutral to release button
                 case ButtonState.Neutral:
                     transform.localPosition = _idlePosition;
+                    if (!_wasFullyPressed) _ignorePositionEvents = false;
                     break;
                 default:
+                    if (!_wasFullyPressed) _ignorePositionEvents = false;
                     break;
             }
         }

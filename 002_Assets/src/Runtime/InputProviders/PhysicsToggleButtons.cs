@@ -29,7 +29,7 @@ namespace Echo.Scenario.InputProviders
 
         public override void OverrideState(ToggleState state)
         {
-            _ignorePositionEvents = true;
+            _ignorePositionEvents = (state == ToggleState.On && !_isToggledOn) || (state == ToggleState.Off && _isToggledOn);
 
             switch (state)
             {

@@ -21,12 +21,15 @@ namespace Echo.Scenario
             {
                 meta = meta,
                 players = players,
-                interactables = interactables.Select(interactable => interactable.DeepCopy()).ToList(),
+                interactables = interactables == null
+                    ? new List<InteractableData>()
+                    : interactables.Select(interactable => interactable.DeepCopy()).ToList(),
                 aiCharacters = aiCharacters == null
                     ? new List<AICharacterData>()
                     : aiCharacters.Select(character => character.DeepCopy()).ToList(),
-                relations = relations
-                    .Select(relation => relation.DeepCopy()).ToArray()
+                relations = relations == null
+                    ? new RelationData[0]
+                    : relations.Select(relation => relation.DeepCopy()).ToArray()
             };
         }
     }

@@ -41,7 +41,7 @@ namespace Echo.Scenario
         {
             code = -1;
             
-            foreach (var relation in scenarioContent.relations)
+            foreach (var relation in scenarioContent.relations ?? Array.Empty<RelationData>())
             {
                 if (RelationUtility.HasCorruptedConditionLayout(relation))
                 {

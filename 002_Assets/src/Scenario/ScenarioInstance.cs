@@ -270,7 +270,8 @@ namespace Echo.Scenario
 
         private void OnEvaluationFinished(SimulationType type)
         {
-            _parametersToEvaluate.Clear();
+            if (type != SimulationType.USER_SIMULATED)
+                _parametersToEvaluate.Clear();
 
             foreach (var instance in _scenarioInteractableInstances)
             {

@@ -101,7 +101,7 @@ namespace Echo.AI
         {
             var choice = response.FirstChoice;
             var deltaContent = choice.Delta.Content;
-            var isLast = choice.FinishReason == "stop";
+            var isLast = !string.IsNullOrEmpty(choice.FinishReason);
             
             if (!isLast)
             {

@@ -66,6 +66,9 @@ namespace Echo.AI
                     cancellationToken);
                 }
                 
+                // The streamed run has finished once CreateRunAsync returns.
+                _lastUpdate = ThreadRunStreamUpdate.COMPLETED;
+                
                 while (_lastUpdate != ThreadRunStreamUpdate.COMPLETED)
                 {
                     await Task.Delay(TaskDelayMilliseconds, cancellationToken);

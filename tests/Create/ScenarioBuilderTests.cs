@@ -72,16 +72,24 @@ namespace Echo.Tests
             Assert.Empty(result.creationData.scenarioContent.relations);
         }
 
-        [Fact]
-        public void ConditionsJoinedByOrAndAndAreGroupedByTheirOperators()
+        private static CreateRelationBuilder RelationBuilderWithConditions(string titles)
         {
             var builder = new CreateRelationBuilder();
             builder.Initialize(new RelationData { relationIdentifier = "r", ownerIdentifier = "monitor", conditions = new JArray(), actions = new List<ConditionActionData>() });
-            foreach (string title in new[] { "A", "B", "C" })
+            foreach (char title in titles)
             {
-                builder.AddCondition(new ConditionContent { interactableTitle = title, interactableIdentifier = title, parameterTitle = "p", comparison = "==", fieldValue = new JValue(1) });
+                builder.AddCondition(new ConditionContent { interactableTitle = title.ToString(), interactableIdentifier = title.ToString(), parameterTitle = "p", comparison = "==", fieldValue = new JValue(1) });
             }
 
+            return builder;
+        }
+
+        private static string Titles(JToken conditions) => string.Concat(conditions.Select(c => c["conditions"] == null ? (string)c["interactableTitle"] : "(" + Titles(c["conditions"]) + ")"));
+
+        [Fact]
+        public void ConditionsJoinedByOrAndAndAreGroupedByTheirOperators()
+        {
+            CreateRelationBuilder builder = RelationBuilderWithConditions("ABC");
             builder.UpdateConditionalOperator(ConditionalOperator.OR, 1);
             JToken grouped = builder.Build().conditions;
             Assert.Equal("and", (string)grouped["conditional"]);
@@ -94,6 +102,31 @@ namespace Echo.Tests
             Assert.Equal("or", (string)remaining[0]["conditional"]);
             Assert.Equal(2, remaining[0]["conditions"].Count());
             Assert.True(builder.HasChanges);
+        }
+
+        [Fact]
+        public void RemovingTheFirstOfTwoOrConditionsAtTheStartKeepsTheOther()
+        {
+            CreateRelationBuilder builder = RelationBuilderWithConditions("ABC");
+            builder.UpdateConditionalOperator(ConditionalOperator.OR, 1);
+
+            builder.RemoveCondition(0);
+
+            Assert.Equal("BC", Titles(builder.Build().conditions["conditions"]));
+        }
+
+        [Fact]
+        public void AnAndInsertedWithinALongOrGroupSplitsItWithoutLosingConditions()
+        {
+            CreateRelationBuilder builder = RelationBuilderWithConditions("ABCDEFG");
+            for (int i = 1; i < 6; i++)
+            {
+                builder.UpdateConditionalOperator(ConditionalOperator.OR, i);
+            }
+
+            builder.UpdateConditionalOperator(ConditionalOperator.AND, 2);
+
+            Assert.Equal("(AB)(CDEF)G", Titles(builder.Build().conditions["conditions"]));
         }
     }
 }

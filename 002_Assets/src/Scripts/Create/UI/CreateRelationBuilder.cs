@@ -179,7 +179,7 @@ namespace Echo.Create.UI
                 // remove conditional-object and insert remaining condition-object in it's place
                 
                 bool isFirstIndex = indexInInnerConditionsArray == 0;
-                if (isFirstIndex)
+                if (isFirstIndex && rootLevelIndex > 0)
                 {
                     var remainingConditionObject = (JObject)innerConditionsArray[1];
                     var targetedInnerParentObject = (JObject)conditionsArray[rootLevelIndex - 1];
@@ -205,9 +205,9 @@ namespace Echo.Create.UI
                         conditionsArray.RemoveAt(rootLevelIndex - 1);
                     }
                 }
-                else // isLastIndex
+                else // isLastIndex, or first index of the first root-level entry
                 {
-                    var remainingConditionObject = (JObject)innerConditionsArray[0];
+                    var remainingConditionObject = (JObject)innerConditionsArray[1 - indexInInnerConditionsArray];
                     
                     conditionsArray.RemoveAt(rootLevelIndex);
                     conditionsArray.Insert(rootLevelIndex, remainingConditionObject);
@@ -475,7 +475,7 @@ namespace Echo.Create.UI
                         
                         // elements to append (afterAndIndices)
                         {
-                            int beginIndex = indexInInnerConditionsArray + 1;
+                            int beginIndex = 0;
                             int endIndex = beginIndex + (innerConditionsArray.Count - (beginIndex + 1));
 
                             var jArray = new JArray();
@@ -492,7 +492,7 @@ namespace Echo.Create.UI
                             conditionsArray.Insert(rootLevelIndex + 1, newConditionalObject);
                         }
                         
-                        conditionsArray.RemoveAt(rootLevelIndex + 1);
+                        conditionsArray.RemoveAt(rootLevelIndex + 2);
                     }
                 }
             }

@@ -100,6 +100,7 @@ namespace Echo.Auth
 
         // State
         private bool _isOperationInProgress = false;
+        private int _deviceFlowId = 0;
 
         // App Services
         private AuthenticationSystem _authentication;
@@ -336,6 +337,7 @@ namespace Echo.Auth
                 return;
             }
             _isOperationInProgress = true;
+            int flowId = ++_deviceFlowId;
 
             try
             {
@@ -372,6 +374,7 @@ namespace Echo.Auth
                 SetLoginState(LoginState.stateNeedDeviceCodeLogin);
                 AccessTokenResponse tokenResponse = await _sdkDeviceFlowClient.ExchangeDeviceCodeAsync(
                         ClientId, deviceCodeResponse.DeviceCode, deviceCodeResponse.Interval);
+                if (flowId != _deviceFlowId) return;
 
                 _appCredentialsManager.SaveCredentials(tokenResponse, appAuth0Settings.Scope);
 
@@ -415,6 +418,7 @@ namespace Echo.Auth
             catch (ApiException e)
             {
                 Debug.LogError($"[Auth0LoginManager] Login Failed (Auth0 API Error): {e.Message}. Please try again.");
+                if (flowId != _deviceFlowId) return;
                 RaiseError("Unexpected Error");
                 if (_appCredentialsManager != null)
                 {
@@ -428,6 +432,7 @@ namespace Echo.Auth
             catch (Exception e)
             {
                 Debug.LogError($"[Auth0LoginManager] Login Failed (Unexpected Error): {e.Message}. Please try again.");
+                if (flowId != _deviceFlowId) return;
                 RaiseError("Unexpected Error");
                 if (_appCredentialsManager != null)
                 {

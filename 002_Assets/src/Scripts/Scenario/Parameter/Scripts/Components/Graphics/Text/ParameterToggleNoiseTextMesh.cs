@@ -116,7 +116,10 @@ namespace Echo.Scenario
 
     private void OnToggleOff()
     {
-      ResetBaseValueIfNecessary();
+      // While the noise was running the text holds a noisy value, not a new base value
+      if (_internalToggle != true) {
+        ResetBaseValueIfNecessary();
+      }
 
       // Reset the text mesh on toggle off
       UpdateTextMesh(_baseValue);
@@ -165,6 +168,10 @@ namespace Echo.Scenario
 
       if (!success) {
         return 0;
+      }
+
+      if (_removeDecimalDot && !_useCustomStringFormat) {
+        value /= Mathf.Pow(10, _decimals);
       }
 
       return value;

@@ -77,7 +77,7 @@ namespace Echo.Scenario
        public override void OnStop()
        {
            base.OnStop();
-           if (_player.isPlaying)
+           if (_player.isPlaying || _player.isPaused)
            {
                _player.Stop();
            }
@@ -129,7 +129,7 @@ namespace Echo.Scenario
        
        private void ResetVideoPlayer()
        {
-           if (_player.isPlaying)
+           if (_player.isPlaying || _player.isPaused)
            {
                _player.Stop();
            }

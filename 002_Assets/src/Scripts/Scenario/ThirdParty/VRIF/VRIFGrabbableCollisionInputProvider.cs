@@ -24,6 +24,7 @@ namespace Echo.Shared.ThirdParty.VRIF
         private bool _hasEnteredCollider;
         private bool _isPerformingTriggerAction;
         private bool _hasEndedInteraction;
+        private bool _hasExitedDuringTriggerAction;
 
         private GARRIREX.Grabber _enteredGrabber;
         private VRIFGrabbableCollisionOutline _enteredOutline;
@@ -104,7 +105,11 @@ namespace Echo.Shared.ThirdParty.VRIF
 
         private void OnColliderEntered(Collider other)
         {
-            if (_hasEnteredCollider) return;
+            if (_hasEnteredCollider)
+            {
+                if (other == _enteredCollider) _hasExitedDuringTriggerAction = false;
+                return;
+            }
 
             _inputPoint = other.GetComponent<VRIFGrabbableCollisionInputPoint>();
             if (_inputPoint == null) return;
@@ -135,7 +140,11 @@ namespace Echo.Shared.ThirdParty.VRIF
         {
             if (!_hasEnteredCollider) return;
             if (other != _enteredCollider) return;
-            if (_isPerformingTriggerAction) return;
+            if (_isPerformingTriggerAction)
+            {
+                _hasExitedDuringTriggerAction = true;
+                return;
+            }
 
             if (!_hasEndedInteraction)
             {
@@ -196,6 +205,12 @@ namespace Echo.Shared.ThirdParty.VRIF
 
             _isPerformingTriggerAction = false;
             _canTriggerInteractionAfterCollisionExit = false;
+
+            if (_hasExitedDuringTriggerAction)
+            {
+                _hasExitedDuringTriggerAction = false;
+                OnColliderExited(_enteredCollider);
+            }
         }
 
         private void EndInteraction()

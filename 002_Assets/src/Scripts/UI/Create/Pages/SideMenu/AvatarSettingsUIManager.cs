@@ -275,6 +275,11 @@ namespace Echo.Create.UI
             _wizard.UpdateCharacterBackstory(newBackstory);
             _wizard.ValidateSavingAvailability();
 
+            if (_wizard.CharacterContent.preset == AICharacterPreset.CUSTOM)
+            {
+                _customBackstory = newBackstory;
+            }
+
             if (_hasNewBackstoryConcept == false && _cachedBackstoryConcept == null)
             {
                 OnNewConceptBackstoryStarted();
@@ -309,7 +314,10 @@ namespace Echo.Create.UI
                 }
                 else
                 {
-                    _cachedBackstoryConcept = _backstoryInputField.text;
+                    if (_cachedBackstoryConcept == null)
+                    {
+                        _cachedBackstoryConcept = _backstoryInputField.text;
+                    }
                     SetCustomBackstoryFromIndex();
                 }
             }
@@ -767,7 +775,7 @@ namespace Echo.Create.UI
 
         private void ResetBackstoryBeforeOptimization()
         {
-            if (String.IsNullOrEmpty(_backstoryBeforeOptimization))
+            if (_backstoryBeforeOptimization == null)
             {
                 return;
             }

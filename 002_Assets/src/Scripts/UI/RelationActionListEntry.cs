@@ -64,8 +64,12 @@ namespace Echo.Create.UI
 
             var interactableList = _relationListEntry.GetAvailableInteractables();
             var interactableIndex = Array.FindIndex(interactableList, data => data.interactableIdentifier == defaultSelectedInteractable.interactableIdentifier);
+            var interactableDropdownIndex = interactableList
+                .Where(data => data.interactableContent.parameters.Any(parameter => parameter.GetConfigurable()))
+                .ToList()
+                .FindIndex(data => data.interactableIdentifier == defaultSelectedInteractable.interactableIdentifier);
 
-            RefreshInteractableDropdownOptions(interactableIndex);
+            RefreshInteractableDropdownOptions(interactableDropdownIndex);
 
             var parameters = defaultSelectedInteractable.interactableContent.parameters;
             var parameterCount = parameters.Count;
@@ -90,7 +94,10 @@ namespace Echo.Create.UI
             var interactableIndex = Array.FindIndex(interactableDataArray, data =>
                 data.interactableIdentifier == actionData.interactableIdentifier);
             UpdateSelectedInteractable(interactableDataArray[interactableIndex]);
-            RefreshInteractableDropdownOptions(interactableIndex);
+            RefreshInteractableDropdownOptions(interactableDataArray
+                .Where(data => data.interactableContent.parameters.Any(parameter => parameter.GetConfigurable()))
+                .ToList()
+                .FindIndex(data => data.interactableIdentifier == actionData.interactableIdentifier));
 
             var parametersList = _selectedInteractable.interactableContent.parameters;
             var parameterIndex = parametersList.FindIndex(data => data.title == actionData.parameterTitle);
@@ -102,7 +109,7 @@ namespace Echo.Create.UI
             }
 
             UpdateSelectedParameter(parametersList[parameterIndex]);
-            RefreshParameterDropdownOptions(parameterIndex);
+            RefreshParameterDropdownOptions(parametersList.Where(data => data.GetConfigurable()).ToList().FindIndex(data => data.title == parametersList[parameterIndex].title));
             InitializeOptionalProgressDropdownOptions();
 
             var progressTypeIndex = actionData.progressType;
@@ -318,10 +325,12 @@ namespace Echo.Create.UI
         {
             try
             {
-                var interactable = _relationListEntry.RelationalInteractableData[index];
+                var interactable = _relationListEntry.RelationalInteractableData
+                    .Where(data => data.interactableContent.parameters.Any(parameter => parameter.GetConfigurable()))
+                    .ElementAt(index);
                 UpdateSelectedInteractable(interactable);
                 
-                var parameter = interactable.interactableContent.parameters[0]; // We assume the interactable was not added if no configurable parameter was found.
+                var parameter = interactable.interactableContent.parameters.GetFirstConfigurableParameter(); // We assume the interactable was not added if no configurable parameter was found.
                 UpdateSelectedParameter(parameter);
                 RefreshParameterDropdownOptions(0);
                 InitializeSpeedOrDurationAndDelayDefaultValue();
@@ -346,7 +355,9 @@ namespace Echo.Create.UI
         {
             try
             {
-                var parameter = _selectedInteractable.interactableContent.parameters[index];
+                var parameter = _selectedInteractable.interactableContent.parameters
+                    .Where(data => data.GetConfigurable())
+                    .ElementAt(index);
                 UpdateSelectedParameter(parameter);
                 InitializeSpeedOrDurationAndDelayDefaultValue();
                 InitializeValueInputFieldConfiguration();

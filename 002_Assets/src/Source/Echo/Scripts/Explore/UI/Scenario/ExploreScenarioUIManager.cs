@@ -41,6 +41,7 @@ public class ExploreScenarioUIManager : ScenarioUIManager
             if (!result.success)
             {
                 Debug.LogError("Failed to download scenarios: " + result.error);
+                OnCompleteScenarioCheck();
                 return;
             } 
             

@@ -34,7 +34,7 @@ public class UIDynamicAspectRatioFitter : MonoBehaviour
         if (image.sprite != null)
         {
             // Calculate the aspect ratio of the sprite
-            float aspectRatio = (float)image.sprite.texture.width / image.sprite.texture.height;
+            float aspectRatio = image.sprite.rect.width / image.sprite.rect.height;
 
             // Update the AspectRatioFitter to maintain this aspect ratio
             aspectRatioFitter.aspectRatio = aspectRatio;

@@ -65,7 +65,7 @@ public class BillboardObject : MonoBehaviour
                 }
                 else // Local space rotation
                 {
-                    transform.localRotation = lookRotation;
+                    transform.localRotation = transform.parent != null ? Quaternion.Inverse(transform.parent.rotation) * lookRotation : lookRotation;
                 }
             }
         }

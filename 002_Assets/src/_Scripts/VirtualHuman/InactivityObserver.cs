@@ -90,8 +90,7 @@ namespace Echo
 
             _dataProvider = TaggedGameObjects.Provider.GetComponentInChildren<IScenarioDataProvider>(true);
             if (_dataProvider == null) return false;
-            ResetActivity();
-            return false;
+            return true;
         }
 
         private void ResetActivity()

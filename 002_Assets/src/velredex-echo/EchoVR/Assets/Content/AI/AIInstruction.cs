@@ -75,7 +75,7 @@ namespace Echo.AI
                    $"agreeableness={personality.kindness}," +
                    $"conscientiousness={personality.orderliness}," +
                    $"extraversion={personality.sociability}," +
-                   $"neuroticism={personality.stability}," +
+                   $"emotional stability={personality.stability}," +
                    $"openness to experience={personality.openness}.";
         }
         

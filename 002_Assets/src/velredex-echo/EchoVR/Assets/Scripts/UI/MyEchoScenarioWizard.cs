@@ -180,6 +180,8 @@ namespace Echo.My.UI
                 string[] files = MyEcho.ai.GetLoadedFilesForAssistant(assistantId);
                 if (files == null || !files.Contains(name))
                 {
+                    callback?.Invoke(RequestResult.CreateSuccess());
+                    _fileUpload = null;
                     return;
                 }
                 
@@ -212,6 +214,7 @@ namespace Echo.My.UI
                 string[] files = MyEcho.ai.GetLoadedFilesForAssistant(assistantId);
                 if (files == null || !files.Contains(name))
                 {
+                    _fileUpload = null;
                     yield break;
                 }
                 
@@ -366,6 +369,13 @@ namespace Echo.My.UI
             {
                 case ScenarioWizardMode.CREATE:
                 {
+                    if (_scenarioData.scenarioContent.aiCharacters.Count > 0)
+                    {
+                        AICharacterData existingCharacter = _scenarioData.scenarioContent.aiCharacters[0];
+                        existingCharacter.characterContent = _characterContent;
+                        _scenarioData.scenarioContent.aiCharacters[0] = existingCharacter;
+                        break;
+                    }
                     AICharacterData aiCharacter = AICharacterData.FromContent(_characterContent);
                     _scenarioData.scenarioContent.aiCharacters.Add(aiCharacter);
                     break;

@@ -60,7 +60,15 @@ namespace Echo.Scenario
             }
 
             _reloading = true;
-            _provider!.RequestReload(_reloadType);
+            try
+            {
+                _provider!.RequestReload(_reloadType);
+            }
+            catch
+            {
+                _reloading = false;
+                throw;
+            }
         }
 
         private bool TryRetrieveProvider()

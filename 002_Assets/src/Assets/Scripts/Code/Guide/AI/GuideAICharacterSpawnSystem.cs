@@ -21,6 +21,13 @@ namespace Echo.AI
             EchoGuide.ReturningToLobby += OnReturningToLobby;
         }
 
+        private void OnDestroy()
+        {
+            EchoGuide.LoadedScenarioScenes -= OnLoadedScenarioScenes;
+            EchoGuide.ReturningToLobby -= OnReturningToLobby;
+        }
+
+
         private void OnReturningToLobby()
         {
             if (_networkedAICharacterInstances == null)

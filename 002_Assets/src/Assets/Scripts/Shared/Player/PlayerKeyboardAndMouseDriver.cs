@@ -122,6 +122,7 @@ namespace Echo.Shared.Player
             base.Reset();
 
             _characterController.height = _initialHeight;
+            _verticalRotation = 0f;
             _cameraTransform.localRotation = Quaternion.identity;
         }
 

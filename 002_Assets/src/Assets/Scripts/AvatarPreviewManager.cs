@@ -58,6 +58,7 @@ public class AvatarPreviewManager : MonoBehaviour
     #region Lifecycle
     private void OnEnable()
     {
+        SetCameraFovMode(_currentCameraFovMode);
         ResetAvatarPreview();
     }
 

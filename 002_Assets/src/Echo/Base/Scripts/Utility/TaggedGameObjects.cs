@@ -56,7 +56,7 @@ namespace Echo.Shared
         {
             return Find(tag, includeInactive)
                 .Select(go => go.GetComponent<T>())
-                .FirstOrDefault(component => component != null);
+                .FirstOrDefault(component => (component as Object) != null);
         }
 
         private static T GetInChildren<T>(string tag, bool includeInactive)

@@ -130,6 +130,7 @@ namespace Echo
 			}
 
 			_isRecording = false;
+			_isWaitingForResponse = false;
 			_inConversation = false;
 			_aiConversingWith = null;
 			
@@ -296,6 +297,7 @@ namespace Echo
 			}
 
 			_isRecording = false;
+			_isWaitingForResponse = false;
 			_inConversation = false;
 			
 			UnSubscribeFromCharacterCallbacks(_aiConversingWith);
@@ -328,6 +330,7 @@ namespace Echo
 			}
 
 			_isRecording = false;
+			_isWaitingForResponse = false;
 			_inConversation = false;
 			
 			UnSubscribeFromCharacterCallbacks(_aiConversingWith);
@@ -476,6 +479,7 @@ namespace Echo
 			
 			// Prepare by setting the hint and disabling user input while processing LLM request.
 			_messageBoard.SetInputHint(AIChatInputHint.BUSY_CHARACTER);
+			_isWaitingForResponse = true;
 		}
 
 		public void OnAudioMessageTranscriptionReceived(string text)
@@ -634,6 +638,7 @@ namespace Echo
 				
 				_messageBoard.EnableUserInput(true);
 				_messageBoard.SetInputHint(AIChatInputHint.USAGE);
+				_isWaitingForResponse = false;
 			}
 		}
 
@@ -736,6 +741,8 @@ namespace Echo
 			{
 				Debug.LogError($"Exception occurred during voice exchange cancellation: {e.Message}.");
 			}
+
+			_isWaitingForResponse = false;
 		}
 		
 		private async UniTask AwaitExchangeEnding(CancellationToken cancellationToken)

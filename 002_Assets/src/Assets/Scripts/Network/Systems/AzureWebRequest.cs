@@ -114,7 +114,7 @@ namespace Echo
                     
         } else if(user.IsTeamAccount())
         {
-          jsonData["folder_name"] = "individual/ai/" + folderName;
+          jsonData["folder_name"] = "team/ai/" + folderName;
         }
       }
 

@@ -121,7 +121,16 @@ namespace Echo
 
 		private void OnLeftRoom()
 		{
+			_recordingAndExchanging.CancelIfActive();
+			_textingAndExchanging.CancelIfActive();
+
+			if (_aiConversingWith != null)
+			{
+				UnSubscribeFromCharacterCallbacks(_aiConversingWith);
+			}
+
 			_isRecording = false;
+			_isWaitingForResponse = false;
 			_inConversation = false;
 			_aiConversingWith = null;
 			
@@ -216,7 +225,7 @@ namespace Echo
 
 		private void OnRecordingStop()
 		{
-			if (EchoApp.GetHasReachedDailyAIInteractionLimit())
+			if (!_isRecording && EchoApp.GetHasReachedDailyAIInteractionLimit())
 			{
 				return;
 			}
@@ -288,6 +297,7 @@ namespace Echo
 			}
 
 			_isRecording = false;
+			_isWaitingForResponse = false;
 			_inConversation = false;
 			
 			UnSubscribeFromCharacterCallbacks(_aiConversingWith);
@@ -320,6 +330,7 @@ namespace Echo
 			}
 
 			_isRecording = false;
+			_isWaitingForResponse = false;
 			_inConversation = false;
 			
 			UnSubscribeFromCharacterCallbacks(_aiConversingWith);
@@ -468,6 +479,7 @@ namespace Echo
 			
 			// Prepare by setting the hint and disabling user input while processing LLM request.
 			_messageBoard.SetInputHint(AIChatInputHint.BUSY_CHARACTER);
+			_isWaitingForResponse = true;
 		}
 
 		public void OnAudioMessageTranscriptionReceived(string text)
@@ -618,11 +630,15 @@ namespace Echo
 			try
 			{
 				await AICharacterAPI.CreateDialogueAsync(url,
-					text, requestBody, destroyCancellationToken);
+					text, requestBody, cancellationToken);
 			}
 			catch (Exception e)
 			{
 				Debug.LogError($"Exception occurred during text exchange: {e.Message}.");
+				
+				_messageBoard.EnableUserInput(true);
+				_messageBoard.SetInputHint(AIChatInputHint.USAGE);
+				_isWaitingForResponse = false;
 			}
 		}
 
@@ -693,7 +709,7 @@ namespace Echo
 			
 			try
 			{
-				if (!_aiConversingWith.ConversationBehaviour.IsProcessingIncomingConversationData)
+				if (_aiConversingWith.ConversationBehaviour.IsProcessingIncomingConversationData)
 				{
 					Debug.Log("Character was busy, waiting for it to finish...");
 				}
@@ -725,6 +741,8 @@ namespace Echo
 			{
 				Debug.LogError($"Exception occurred during voice exchange cancellation: {e.Message}.");
 			}
+
+			_isWaitingForResponse = false;
 		}
 		
 		private async UniTask AwaitExchangeEnding(CancellationToken cancellationToken)

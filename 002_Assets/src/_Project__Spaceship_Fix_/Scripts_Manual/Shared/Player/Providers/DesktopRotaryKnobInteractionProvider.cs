@@ -66,20 +66,20 @@ namespace Echo.Shared.Player
 		{
 			if (_knobInput.IsSmooth || _angleSnapValues == null)
 			{
-				float value2 = ConvertSliderValueToHingeAngle(value);
+				float hingeAngle = ConvertSliderValueToHingeAngle(value);
 				Vector3 localEulerAngles = _hinge.SnapGraphics.localEulerAngles;
-				localEulerAngles.y = value2;
+				localEulerAngles.y = hingeAngle;
 				_hinge.SnapGraphics.localEulerAngles = localEulerAngles;
-				_hinge.OnHingeChange(value2);
+				_hinge.OnHingeChange(hingeAngle);
 				return;
 			}
-			int num = (int)value;
-			if (num < 0 || num >= _angleSnapValues.Length)
+			int snapIndex = (int)value;
+			if (snapIndex < 0 || snapIndex >= _angleSnapValues.Length)
 			{
-				Debug.LogWarning($"Invalid angle snap value index: {num}. Expected between 0 and {_angleSnapValues.Length - 1}.", this);
+				Debug.LogWarning($"Invalid angle snap value index: {snapIndex}. Expected between 0 and {_angleSnapValues.Length - 1}.", this);
 				return;
 			}
-			AngleSnapValue angleSnapValue = _angleSnapValues[num];
+			AngleSnapValue angleSnapValue = _angleSnapValues[snapIndex];
 			_hinge.OnSnapChange(angleSnapValue.angle);
 		}
 
@@ -92,18 +92,18 @@ namespace Echo.Shared.Player
 				_slider.SetValueWithoutNotify(value);
 				return;
 			}
-			int num = 0;
-			float num2 = Mathf.Abs(_angleSnapValues[0].angle - angleFromHinge);
+			int closestSnapIndex = 0;
+			float closestDistance = Mathf.Abs(_angleSnapValues[0].angle - angleFromHinge);
 			for (int i = 1; i < _angleSnapValues.Length; i++)
 			{
-				float num3 = Mathf.Abs(_angleSnapValues[i].angle - angleFromHinge);
-				if (num3 < num2)
+				float distance = Mathf.Abs(_angleSnapValues[i].angle - angleFromHinge);
+				if (distance < closestDistance)
 				{
-					num2 = num3;
-					num = i;
+					closestDistance = distance;
+					closestSnapIndex = i;
 				}
 			}
-			_slider.SetValueWithoutNotify(num);
+			_slider.SetValueWithoutNotify(closestSnapIndex);
 		}
 
 		protected override void OnSelect()
@@ -129,33 +129,33 @@ namespace Echo.Shared.Player
 
 		private float ConvertSliderValueToHingeAngle(float sliderValue)
 		{
-			float num = (_joint.useLimits ? _joint.limits.min : (-180f));
-			float num2 = (_joint.useLimits ? _joint.limits.max : 180f);
-			float num3 = Mathf.Clamp(sliderValue, num, num2);
-			num3 += _initialKnobAngle;
-			if (num3 < -180f)
+			float minAngle = (_joint.useLimits ? _joint.limits.min : (-180f));
+			float maxAngle = (_joint.useLimits ? _joint.limits.max : 180f);
+			float hingeAngle = Mathf.Clamp(sliderValue, minAngle, maxAngle);
+			hingeAngle += _initialKnobAngle;
+			if (hingeAngle < -180f)
 			{
-				num3 += 360f;
+				hingeAngle += 360f;
 			}
-			else if (num3 > 180f)
+			else if (hingeAngle > 180f)
 			{
-				num3 -= 360f;
+				hingeAngle -= 360f;
 			}
-			return num3;
+			return hingeAngle;
 		}
 
 		private float GetAngleFromHinge()
 		{
-			float num = _hinge.SnapGraphics.transform.localEulerAngles.y;
-			if (num > 180f)
+			float angle = _hinge.SnapGraphics.transform.localEulerAngles.y;
+			if (angle > 180f)
 			{
-				num -= 360f;
+				angle -= 360f;
 			}
-			else if (num < -180f)
+			else if (angle < -180f)
 			{
-				num += 360f;
+				angle += 360f;
 			}
-			return num;
+			return angle;
 		}
 	}
 }

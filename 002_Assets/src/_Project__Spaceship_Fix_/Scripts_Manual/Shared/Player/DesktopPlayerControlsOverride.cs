@@ -58,12 +58,12 @@ namespace Echo.Shared.Player
 			}
 			int actorNumber = _scenarioDataProvider.GetPlayerData().actorNumber;
 			_playerController = TaggedGameObjects.Player.GetComponentInChildren<IDesktopPlayerController>(includeInactive: true);
-			bool flag = _playerController != null;
-			if (!flag)
+			bool foundController = _playerController != null;
+			if (!foundController)
 			{
 				Debug.LogWarning($"Could not find player controller of actor number {actorNumber} on  desktop player controls override.");
 			}
-			return flag;
+			return foundController;
 		}
 	}
 }

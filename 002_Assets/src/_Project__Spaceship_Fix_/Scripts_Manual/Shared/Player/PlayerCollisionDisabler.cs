@@ -37,12 +37,12 @@ namespace Echo.Shared.Player
 				return true;
 			}
 			_playerController = TaggedGameObjects.Player.GetComponent<IPlayerController>(true);
-			bool flag = _playerController != null;
-			if (!flag)
+			bool foundController = _playerController != null;
+			if (!foundController)
 			{
 				Debug.LogWarning("Could not find a player controller.");
 			}
-			return flag;
+			return foundController;
 		}
 	}
 }

@@ -57,12 +57,12 @@ namespace Echo.Shared.Player
 			}
 			int actorNumber = _scenarioDataProvider.GetPlayerData().actorNumber;
 			_playerController = TaggedGameObjects.Player.GetComponentInChildren<IDesktopPlayerController>(includeInactive: true);
-			bool flag = _playerController != null;
-			if (!flag)
+			bool foundController = _playerController != null;
+			if (!foundController)
 			{
 				Debug.LogWarning($"Could not find desktop controller of actor number {actorNumber} on player input control options override.");
 			}
-			return flag;
+			return foundController;
 		}
 	}
 }

@@ -238,7 +238,7 @@ namespace Echo.Scenario.Extension
             
             _isDoingTakeOver = false;
             
-            StartCoroutine(act());
+            StartCoroutine(SendUnreliableForOneIntervalRoutine());
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace Echo.Scenario.Extension
             }
         }
         
-        private IEnumerator act()
+        private IEnumerator SendUnreliableForOneIntervalRoutine()
         {
             float sendInterval = 1f / PhotonNetwork.SendRate;
             

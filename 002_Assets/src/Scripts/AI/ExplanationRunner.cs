@@ -76,7 +76,7 @@ namespace Echo.AI
 
         private async Task RunTextExplanation(CancellationToken cancellationToken)
         {
-            float tttTime = Time.time;
+            float startTime = Time.time;
             Model model = _aiSystem.Settings.model;
             var request = new ChatRequest(_messages, model);
             await _aiSystem.AzureGPT4Client.ChatEndpoint.StreamCompletionAsync(request, OnTextStreamEvent, false, cancellationToken);
@@ -86,7 +86,7 @@ namespace Echo.AI
                 await Task.Delay(TaskDelayMilliseconds, cancellationToken);
             }
 
-            Debug.Log($"Completed text explanation in {Time.time - tttTime} seconds.");
+            Debug.Log($"Completed text explanation in {Time.time - startTime} seconds.");
         }
 
         private async Task RunSpeechExplanation(CancellationToken cancellationToken)

@@ -37,7 +37,7 @@ namespace Echo.AI
         {
             try
             {
-                float tttTime = Time.time;
+                float startTime = Time.time;
                 string threadId = _sessionData.threadId;
                 await _aiSystem.AzureGPT4Client.ThreadsEndpoint.CreateMessageAsync(threadId, _text, cancellationToken);
                 
@@ -74,7 +74,7 @@ namespace Echo.AI
                     await Task.Delay(TaskDelayMilliseconds, cancellationToken);
                 }
                 
-                Debug.Log($"Completed text exchange in {Time.time - tttTime} seconds.");
+                Debug.Log($"Completed text exchange in {Time.time - startTime} seconds.");
             }
             
             catch (OperationCanceledException)

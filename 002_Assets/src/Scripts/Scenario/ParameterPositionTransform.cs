@@ -48,7 +48,7 @@ namespace Echo.Scenario
       private void PositionTransform()
       {
          Transform target = transform;
-         Vector3 newPosition = (Vector3)Instance.currentValue;
+         Vector3 newPosition = Instance.currentValue;
          if (_targetTransform != null)
          {
             target = _targetTransform;

@@ -34,7 +34,7 @@ namespace Echo.Scenario
             minValue = ParameterUtility.GetFieldValue<int>(data, MIN_VALUE_FIELD_NAME);
             maxValue = ParameterUtility.GetFieldValue<int>(data, MAX_VALUE_FIELD_NAME);
 
-            _interpolationStartValue = (int)defaultValue;
+            _interpolationStartValue = defaultValue;
             
             SignalChange(IntValue.Default(defaultValue));
             SignalChange(IntValue.Min(minValue));
@@ -49,7 +49,7 @@ namespace Echo.Scenario
             var startValue = ParameterUtility.GetStartValue<int>(data);
             
             defaultValue = startValue;
-            _interpolationStartValue = (int)startValue;
+            _interpolationStartValue = startValue;
 
             var value = IntValue.Current(startValue, ChangeType.INITIALIZATION_VALUE);
             SetValue(value, true);
@@ -76,7 +76,7 @@ namespace Echo.Scenario
                 var fullDuration = action.data.duration;
                 var currentTime = action.currentActionTime;
                 var progress = currentTime / fullDuration;
-                newValue = (int)Mathf.RoundToInt(Mathf.Lerp(startValue, endValue, progress));
+                newValue = Mathf.RoundToInt(Mathf.Lerp(startValue, endValue, progress));
             }
             else
             {
@@ -99,7 +99,7 @@ namespace Echo.Scenario
                 var fullDuration = action.data.duration;
                 var currentTime = action.currentActionTime;
                 var progress = currentTime / fullDuration;
-                newValue = (int)Mathf.RoundToInt(Mathf.Lerp(_interpolationStartValue, endValue, progress));
+                newValue = Mathf.RoundToInt(Mathf.Lerp(_interpolationStartValue, endValue, progress));
             }
             else
             {
@@ -172,7 +172,7 @@ namespace Echo.Scenario
                 var fullDuration = action.data.duration;
                 var currentTime = action.currentActionTime;
                 var progress = currentTime / fullDuration;
-                newValue = (int)Mathf.RoundToInt(Mathf.Lerp(_interpolationStartValue, endValue, progress));
+                newValue = Mathf.RoundToInt(Mathf.Lerp(_interpolationStartValue, endValue, progress));
             }
             else
             {
@@ -208,7 +208,7 @@ namespace Echo.Scenario
                 return;
             }
             
-            _interpolationStartValue = (int)newValue;
+            _interpolationStartValue = newValue;
             var value = IntValue.Current(newValue, ChangeType.USER_VALUE, ControllerActorNumber);
             SetValue(value, false);
         }

@@ -191,7 +191,7 @@ public class ExploreScenarioTileList : MonoBehaviour
     private void CalculateScenarioTileSize()
     {
         float height = scenarioScrollview.GetComponent<RectTransform>().rect.height;
-        float spacing = ((VerticalLayoutGroup)scenarioScrollview.content.GetComponent<VerticalLayoutGroup>()).spacing * (fullListCount - 1); 
+        float spacing = scenarioScrollview.content.GetComponent<VerticalLayoutGroup>().spacing * (fullListCount - 1); 
 
         scenarioTileSize = (height - spacing) / fullListCount;
         

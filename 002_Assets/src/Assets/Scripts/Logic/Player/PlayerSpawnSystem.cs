@@ -207,7 +207,7 @@ namespace Echo
             var controller = TaggedGameObjects.Player.GetComponentInChildren<IPlayerController>(includeInactive: true);
             if (controller is VRPlayerController)
             {
-                position.y += 1.1f;
+                position.y += VRPlayerController.REQUIRED_VERTICAL_OFFSET;
             }
 
             controller.SetPositionAndRotation(position, rotation);
@@ -254,7 +254,7 @@ namespace Echo
             
             if (controller is VRPlayerController)
             {
-                position.y += 1.1f;
+                position.y += VRPlayerController.REQUIRED_VERTICAL_OFFSET;
             }
 
             controller.SetPositionAndRotation(position, rotation);

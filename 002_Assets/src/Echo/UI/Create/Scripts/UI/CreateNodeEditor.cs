@@ -430,7 +430,7 @@ namespace Echo.Create.UI
 
             if (entryData is AICharacterCreateDataEntry aiEntry)
             {
-                if (builder.AICharacterCount == 3)
+                if (builder.AICharacterCount == CreateAICharacterNode.MAX_NODE_COUNT)
                 {
                     _scenarioEditorUIManager.MenuManager.defaultPopup?.OpenWithLocalizedText(_popupWarningTitle, _popupMaxAICharacterNodeCountText, false);
                     return false;

@@ -147,10 +147,10 @@ namespace Echo.Create.UI
         {
             switch (group.id)
             {
-                case -3:
+                case InteractableGroup.AI_CHARACTERS_ID:
                     break;
                 // Scenario Tools
-                case -2:
+                case InteractableGroup.SCENARIO_TOOLS_ID:
                     InitializeLibraryEntriesForScenarioTools();
                     break;
                 default:

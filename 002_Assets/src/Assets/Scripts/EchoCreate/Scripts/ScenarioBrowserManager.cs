@@ -222,8 +222,7 @@ namespace Echo.Create.UI
                     }
                 }
 
-                ModelData nullData = default;
-                return nullData;
+                return default;
             }
 
             Sprite GetCharacterIconForScenario(ScenarioData info)

@@ -27,9 +27,9 @@ using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using ControllerHand = GARRIREX.ControllerHand;
-using Grabber = GARRIREX.Grabber;
-using HandController = GARRIREX.HandController;
+using ControllerHand = BNG.ControllerHand;
+using Grabber = BNG.Grabber;
+using HandController = BNG.HandController;
 
 namespace Echo.Example
 {

@@ -9,7 +9,7 @@ using Echo.Tests.Player;
 using Echo.Thirdparty.VRIF;
 using Echo.VoiceChat;
 using ExitGames.Client.Photon;
-using GARRIREX;
+using BNG;
 using Photon.Pun;
 using Photon.Realtime;
 using Photon.Voice.PUN;

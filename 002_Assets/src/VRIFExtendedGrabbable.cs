@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 
 namespace Echo.Shared.ThirdParty.VRIF
 {
-    public class VRIFExtendedGrabbable : GARRIREX.Grabbable
+    public class VRIFExtendedGrabbable : BNG.Grabbable
     {
         public bool canBeGrabbed = true;
 
@@ -28,7 +28,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             return false;
         }
 
-        public override void GrabItem(GARRIREX.Grabber grabbedBy)
+        public override void GrabItem(BNG.Grabber grabbedBy)
         {
             if (!canBeGrabbed || CheckConstraints())
             {

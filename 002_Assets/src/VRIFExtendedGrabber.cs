@@ -3,7 +3,7 @@ using UnityEngine.InputSystem;
 
 namespace Echo.Shared.ThirdParty.VRIF
 {
-    public class VRIFExtendedGrabber : GARRIREX.Grabber
+    public class VRIFExtendedGrabber : BNG.Grabber
     {
         public override bool TryGrab()
         {

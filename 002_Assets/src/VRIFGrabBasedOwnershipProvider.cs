@@ -6,7 +6,7 @@ namespace Echo.Shared.ThirdParty.VRIF
     public class VRIFGrabBasedOwnershipProvider : ParameterOwnershipProvider
     {
         [Header("References")]
-        [SerializeField] private GARRIREX.Grabbable _grabbable;
+        [SerializeField] private BNG.Grabbable _grabbable;
         [SerializeField, Tooltip("Will not relinquish ownership when the grabbable is released" +
                                  " during an interaction using any of the input points.")]
         private VRIFGrabbableCollisionInputPoint[] _inputPoints;

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Echo.Shared.ThirdParty.VRIF
 {
-    public class VRIFGrabbableCollisionOutline : GARRIREX.GrabbableEvents
+    public class VRIFGrabbableCollisionOutline : BNG.GrabbableEvents
     {
         [Header("Settings")]
         [SerializeField] private Color _ungrabbableColor = Color.red;
@@ -35,7 +35,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             _isEnabled = true;
         }
 
-        public override void OnGrab(GARRIREX.Grabber grabber)
+        public override void OnGrab(BNG.Grabber grabber)
         {
             _outline.enabled = false;
             _outline.OutlineColor = _selectionColor;
@@ -59,7 +59,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             }
         }
 
-        public override void OnBecomesClosestGrabbable(GARRIREX.ControllerHand touchingHand)
+        public override void OnBecomesClosestGrabbable(BNG.ControllerHand touchingHand)
         {
             if (_isEnabled)
             {
@@ -80,7 +80,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             }
         }
 
-        public override void OnNoLongerClosestGrabbable(GARRIREX.ControllerHand touchingHand)
+        public override void OnNoLongerClosestGrabbable(BNG.ControllerHand touchingHand)
         {
             _outline.enabled = false;
             _outline.OutlineColor = _selectionColor;

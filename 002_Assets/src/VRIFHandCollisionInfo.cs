@@ -12,12 +12,12 @@ namespace Echo.Shared.ThirdParty.VRIF
                                && _collision.HandControl.PointAmount > 0.9f
                                && _collision.HandControl.GripAmount > 0.9f;
 
-        private GARRIREX.HandCollision _collision;
+        private BNG.HandCollision _collision;
         private bool _usesHandControl;
 
         private void Awake()
         {
-            _collision = GetComponent<GARRIREX.HandCollision>();
+            _collision = GetComponent<BNG.HandCollision>();
         }
 
         private void Start()

@@ -1,8 +1,8 @@
-// Stand-in for GARRIREX (BNG VR Interaction Framework) physical controls: Lever, HingeHelper, Button; they keep their angle and raise their events.
+// Stand-in for BNG (BNG VR Interaction Framework) physical controls: Lever, HingeHelper, Button; they keep their angle and raise their events.
 using UnityEngine;
 using UnityEngine.Events;
 
-namespace GARRIREX
+namespace BNG
 {
     [System.Serializable]
     public class FloatEvent : UnityEvent<float>

@@ -1,9 +1,9 @@
-// Stand-in for GARRIREX (BNG VR Interaction Framework) grabbing: Grabbable, Grabber, GrabbablesInTrigger, GrabbableEvents; state and callbacks only, no hand physics.
+// Stand-in for BNG (BNG VR Interaction Framework) grabbing: Grabbable, Grabber, GrabbablesInTrigger, GrabbableEvents; state and callbacks only, no hand physics.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 
-namespace GARRIREX
+namespace BNG
 {
     [System.Serializable]
     public class GrabbableEvent : UnityEvent<Grabbable>

@@ -1,7 +1,7 @@
-// Stand-in for GARRIREX (BNG VR Interaction Framework) InputBridge and its enums: controller values that a run sets; haptics reach no device.
+// Stand-in for BNG (BNG VR Interaction Framework) InputBridge and its enums: controller values that a run sets; haptics reach no device.
 using UnityEngine;
 
-namespace GARRIREX
+namespace BNG
 {
     public enum ControllerHand
     {

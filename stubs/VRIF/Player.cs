@@ -1,7 +1,7 @@
-// Stand-in for GARRIREX (BNG VR Interaction Framework) player parts: hands, hand poses, locomotion, teleport, pointer events, player controller.
+// Stand-in for BNG (BNG VR Interaction Framework) player parts: hands, hand poses, locomotion, teleport, pointer events, player controller.
 using UnityEngine;
 
-namespace GARRIREX
+namespace BNG
 {
     public enum LocomotionType
     {
@@ -59,7 +59,7 @@ namespace GARRIREX
     }
 
     /// <summary>The VR player rig's controller component.</summary>
-    public class GARRIREXPlayerController : MonoBehaviour
+    public class BNGPlayerController : MonoBehaviour
     {
     }
 

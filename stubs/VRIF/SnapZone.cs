@@ -1,7 +1,7 @@
-// Stand-in for GARRIREX (BNG VR Interaction Framework) SnapZone: holds one Grabbable and raises OnSnapEvent / OnDetachEvent.
+// Stand-in for BNG (BNG VR Interaction Framework) SnapZone: holds one Grabbable and raises OnSnapEvent / OnDetachEvent.
 using UnityEngine;
 
-namespace GARRIREX
+namespace BNG
 {
     public class SnapZone : MonoBehaviour
     {

@@ -18,7 +18,7 @@ namespace Echo.Tests
     {
         private readonly GameObject _page;
         private readonly VRMainMenuSettings _settings;
-        private readonly GARRIREX.LocomotionManager _locomotion;
+        private readonly BNG.LocomotionManager _locomotion;
 
         public ExploreSettingsTests()
         {
@@ -27,7 +27,7 @@ namespace Echo.Tests
             _page = new GameObject("[Settings]");
             _page.SetActive(false);
             _settings = _page.AddComponent<VRMainMenuSettings>();
-            _locomotion = Child<GARRIREX.LocomotionManager>("Locomotion");
+            _locomotion = Child<BNG.LocomotionManager>("Locomotion");
             Set(_settings, "locomotionManager", _locomotion);
             foreach (string field in new[] { "antiAliasingDropdown", "deviceDropdown", "movementDropdown" })
             {
@@ -54,7 +54,7 @@ namespace Echo.Tests
         public void AntiAliasingAndMovementFollowTheSavedSettingsAndTheDropdowns()
         {
             PlayerPrefs.SetInt("MSAA_Level", 4);
-            _locomotion.ChangeLocomotion(GARRIREX.LocomotionType.SmoothLocomotion, false);
+            _locomotion.ChangeLocomotion(BNG.LocomotionType.SmoothLocomotion, false);
             Open();
             var urp = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
             Assert.Equal(4, urp.msaaSampleCount);
@@ -66,7 +66,7 @@ namespace Echo.Tests
             Assert.Equal(8, PlayerPrefs.GetInt("MSAA_Level"));
 
             _settings.SetMovementFromDropdown(0);
-            Assert.Equal(GARRIREX.LocomotionType.Teleport, _locomotion.SelectedLocomotion);
+            Assert.Equal(BNG.LocomotionType.Teleport, _locomotion.SelectedLocomotion);
         }
 
         [Fact]

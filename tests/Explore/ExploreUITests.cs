@@ -253,12 +253,12 @@ namespace Echo.Tests
             Set(menu, "menuPages", pages);
             Set(menu, "_leaveButton", Child<Button>("Leave", menuObject));
             Set(menu, "_logoutButton", Child<Button>("Logout", menuObject));
-            Set(menu, "controllerBinding", GARRIREX.ControllerBinding.LeftGrip);
+            Set(menu, "controllerBinding", BNG.ControllerBinding.LeftGrip);
             root.SetActive(true);
 
-            GARRIREX.InputBridge.Instance.LeftGrip = 1f;
+            BNG.InputBridge.Instance.LeftGrip = 1f;
             EngineLoop.Run(1);
-            GARRIREX.InputBridge.Instance.LeftGrip = 0f;
+            BNG.InputBridge.Instance.LeftGrip = 0f;
             EngineLoop.Run(20);
             Assert.True(menu.IsOpened && menuObject.activeSelf);
             Assert.True(pages[0].IsEnabled);
@@ -268,9 +268,9 @@ namespace Echo.Tests
             Assert.False(pages[0].IsEnabled);
             Assert.True(pages[1].IsEnabled);
 
-            GARRIREX.InputBridge.Instance.LeftGrip = 1f;
+            BNG.InputBridge.Instance.LeftGrip = 1f;
             EngineLoop.Run(1);
-            GARRIREX.InputBridge.Instance.LeftGrip = 0f;
+            BNG.InputBridge.Instance.LeftGrip = 0f;
             EngineLoop.Run(20);
             Assert.False(menu.IsOpened);
             Assert.False(menuObject.activeSelf);

@@ -16,8 +16,8 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
-using Grabbable = GARRIREX.Grabbable;
-using SnapZone = GARRIREX.SnapZone;
+using Grabbable = BNG.Grabbable;
+using SnapZone = BNG.SnapZone;
 using static Echo.Tests.ExploreTestKit;
 
 namespace Echo.Tests

@@ -5,7 +5,7 @@ using Echo.Shared.ThirdParty.VRIF;
 using Echo.Tests.Scenario;
 using Newtonsoft.Json.Linq;
 using UnityEngine.InputSystem;
-using GARRIREX;
+using BNG;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -6,7 +6,7 @@ using Echo.Shared.ThirdParty.VRIF;
 using Newtonsoft.Json.Linq;
 using Echo.Shared.Player;
 using Echo.Shared.ThirdParty;
-using GARRIREX;
+using BNG;
 using UnityEngine.AddressableAssets;
 using ExitGames.Client.Photon;
 using Photon.Pun;

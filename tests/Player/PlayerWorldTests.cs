@@ -26,7 +26,7 @@ namespace Echo.Tests.Player
         public void XRTeleportMovesThePlayerRigAfterTheTeleportDelay()
         {
             var player = new GameObject("VRPlayer") { tag = "Player" };
-            player.AddComponent<GARRIREX.PlayerTeleport>().TeleportDelay = 0.2f;
+            player.AddComponent<BNG.PlayerTeleport>().TeleportDelay = 0.2f;
             var point = new GameObject("TeleportPoint");
             point.transform.SetPositionAndRotation(new Vector3(5f, 0f, 5f), Quaternion.Euler(0f, 180f, 0f));
             var teleport = point.AddComponent<XRTeleport>();

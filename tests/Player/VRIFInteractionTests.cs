@@ -3,7 +3,7 @@ using Echo.Scenario;
 using Echo.Scenario.InputProviders;
 using Echo.Shared.ThirdParty.VRIF;
 using Echo.Tests.Scenario;
-using GARRIREX;
+using BNG;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -240,7 +240,7 @@ namespace Echo.Tests.Player
             Assert.Equal(new[] { "min", "max" }, events);
 
             var buttonObject = new GameObject("Button");
-            GARRIREX.Button button = buttonObject.AddComponent<GARRIREX.Button>();
+            BNG.Button button = buttonObject.AddComponent<BNG.Button>();
             buttonObject.SetActive(false);
             var input = buttonObject.AddComponent<VRIFButtonInputProvider>();
             Set(input, "_button", button);

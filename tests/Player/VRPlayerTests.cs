@@ -4,7 +4,7 @@ using Echo.Scenario.InputProviders;
 using Echo.Shared.Player;
 using Echo.Shared.ThirdParty.VRIF;
 using Echo.Thirdparty.VRIF;
-using GARRIREX;
+using BNG;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;

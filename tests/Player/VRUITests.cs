@@ -1,6 +1,6 @@
 using Echo.Shared.ThirdParty.VRIF;
 using Echo.Shared.VR;
-using GARRIREX;
+using BNG;
 using UnityEngine;
 using Xunit;
 using static Echo.Tests.Player.VRIFInteractionTests;

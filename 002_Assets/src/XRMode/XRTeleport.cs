@@ -5,14 +5,14 @@ using UnityEngine;
 
 public class XRTeleport : MonoBehaviour
 {
-    private GARRIREX.PlayerTeleport _teleport;
+    private BNG.PlayerTeleport _teleport;
     private IPlayerController _player;
 
     private Coroutine _teleportCoroutine;
 
     void Start()
     {
-        _teleport = TaggedGameObjects.Player.GetComponent<GARRIREX.PlayerTeleport>(true);
+        _teleport = TaggedGameObjects.Player.GetComponent<BNG.PlayerTeleport>(true);
         _player = TaggedGameObjects.Player.GetComponent<IPlayerController>(true);
     }
 
@@ -26,7 +26,7 @@ public class XRTeleport : MonoBehaviour
         {
             if (_player != null)
             {
-                GARRIREX.GARRIREXPlayerController controller = ((MonoBehaviour)_player).GetComponentInChildren<GARRIREX.GARRIREXPlayerController>();
+                BNG.BNGPlayerController controller = ((MonoBehaviour)_player).GetComponentInChildren<BNG.BNGPlayerController>();
                 if (controller != null)
                 {
                     controller.transform.position = transform.position;

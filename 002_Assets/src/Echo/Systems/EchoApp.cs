@@ -163,7 +163,7 @@ namespace Echo
         /// </summary>
         protected static void EnableInteraction(bool enable)
         {
-            foreach (GARRIREX.Grabber grabber in TaggedGameObjects.Player.GetComponentsInChildren<GARRIREX.Grabber>())
+            foreach (BNG.Grabber grabber in TaggedGameObjects.Player.GetComponentsInChildren<BNG.Grabber>())
             {
                 grabber.enabled = enable;
             }

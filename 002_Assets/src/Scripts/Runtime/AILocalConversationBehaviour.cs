@@ -1,4 +1,4 @@
-using GARRIREX;
+using BNG;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 

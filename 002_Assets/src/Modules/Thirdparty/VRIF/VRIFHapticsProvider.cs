@@ -1,4 +1,4 @@
-using GARRIREX;
+using BNG;
 using Echo.Shared;
 using Echo.Shared.VR;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GARRIREX;
+using BNG;
 using Echo.Networking;
 using Echo.Shared.ThirdParty.VRIF;
 using UnityEngine;

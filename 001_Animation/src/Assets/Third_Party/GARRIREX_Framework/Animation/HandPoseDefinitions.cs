@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace GARRIREX {
+namespace BNG {
     
     public enum HandPoseId {
         Default = 0,

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using GARRIREX;
+using BNG;
 
 namespace Echo
 {

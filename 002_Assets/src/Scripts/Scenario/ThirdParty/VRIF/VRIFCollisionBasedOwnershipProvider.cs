@@ -7,7 +7,7 @@ namespace Echo.Shared.ThirdParty.VRIF
     {
         protected override bool CanCollideWith(Collider other)
         {
-            return other.GetComponent(typeof(GARRIREX.Grabber)) != null;
+            return other.GetComponent(typeof(BNG.Grabber)) != null;
         }
     }
 }

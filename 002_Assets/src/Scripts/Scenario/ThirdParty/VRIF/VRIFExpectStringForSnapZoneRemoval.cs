@@ -5,7 +5,7 @@ namespace Echo.Shared.ThirdParty.VRIF
 {
     public class VRIFExpectStringForSnapZoneRemoval : ExpectedStringOutputProvider
     {
-        [SerializeField] private GARRIREX.SnapZone _snapZone;
+        [SerializeField] private BNG.SnapZone _snapZone;
 
         protected override void OnNewValueCompared(bool wasExpected)
         {

@@ -5,14 +5,14 @@ namespace Echo.Shared.ThirdParty.VRIF
 {
     public class VRIFGrabbableCollisionInputPoint : MonoBehaviour
     {
-        [SerializeField] private GARRIREX.Grabbable _grabbable;
+        [SerializeField] private BNG.Grabbable _grabbable;
         [SerializeField] private VRIFGrabbableCollisionOutline _outline;
 
-        public GARRIREX.Grabbable Grabbable => _grabbable;
+        public BNG.Grabbable Grabbable => _grabbable;
         public VRIFGrabbableCollisionOutline Outline => _outline;
         public bool IsBeingUsed { get; private set; }
 
-        public GARRIREX.Grabber GetGrabber()
+        public BNG.Grabber GetGrabber()
         {
             return _grabbable.GetPrimaryGrabber();
         }

@@ -20,22 +20,22 @@ namespace Echo.Shared.ThirdParty.VRIF
         private bool _canTriggerInteractionAfterCollisionExit = true;
         private Collider _enteredCollider;
 
-        private GARRIREX.ControllerHand _enteredHand = GARRIREX.ControllerHand.None;
+        private BNG.ControllerHand _enteredHand = BNG.ControllerHand.None;
         private bool _hasEnteredCollider;
         private bool _isPerformingTriggerAction;
         private bool _hasEndedInteraction;
         private bool _hasExitedDuringTriggerAction;
 
-        private GARRIREX.Grabber _enteredGrabber;
+        private BNG.Grabber _enteredGrabber;
         private VRIFGrabbableCollisionOutline _enteredOutline;
         private VRIFGrabbableCollisionInputPoint _inputPoint;
         private VRIFTrackedDeviceInfo _enteredTrackedDeviceInfo;
 
-        private GARRIREX.HandPose _enteredGrabPointHandPose;
-        private GARRIREX.GrabPoint _enteredGrabbableGrabPoint;
+        private BNG.HandPose _enteredGrabPointHandPose;
+        private BNG.GrabPoint _enteredGrabbableGrabPoint;
 
-        private const GARRIREX.ControllerBinding LEFT_GRIP_BINDING = GARRIREX.ControllerBinding.LeftGrip;
-        private const GARRIREX.ControllerBinding RIGHT_GRIP_BINDING = GARRIREX.ControllerBinding.RightGrip;
+        private const BNG.ControllerBinding LEFT_GRIP_BINDING = BNG.ControllerBinding.LeftGrip;
+        private const BNG.ControllerBinding RIGHT_GRIP_BINDING = BNG.ControllerBinding.RightGrip;
 
         private void OnEnable()
         {
@@ -61,12 +61,12 @@ namespace Echo.Shared.ThirdParty.VRIF
              || !_isPerformingTriggerAction
              || _hasEndedInteraction) return;
 
-            var inputBridge = GARRIREX.InputBridge.Instance;
+            var inputBridge = BNG.InputBridge.Instance;
             bool leftHandGripValue = inputBridge.GetControllerBindingValue(LEFT_GRIP_BINDING);
             bool rightHandGripValue = inputBridge.GetControllerBindingValue(RIGHT_GRIP_BINDING);
 
-            if (_enteredHand == GARRIREX.ControllerHand.Left && !leftHandGripValue
-             || _enteredHand == GARRIREX.ControllerHand.Right && !rightHandGripValue)
+            if (_enteredHand == BNG.ControllerHand.Left && !leftHandGripValue
+             || _enteredHand == BNG.ControllerHand.Right && !rightHandGripValue)
             {
                 EndInteraction();
                 return;
@@ -77,28 +77,28 @@ namespace Echo.Shared.ThirdParty.VRIF
 
         private void OnLeftHandActionStarted(InputAction.CallbackContext context)
         {
-            if (_enteredHand != GARRIREX.ControllerHand.Left) return;
+            if (_enteredHand != BNG.ControllerHand.Left) return;
 
             OnTriggerActionStarted(context);
         }
 
         private void OnLeftHandActionCanceled(InputAction.CallbackContext context)
         {
-            if (_enteredHand != GARRIREX.ControllerHand.Left) return;
+            if (_enteredHand != BNG.ControllerHand.Left) return;
 
             OnTriggerActionCanceled(context);
         }
 
         private void OnRightHandActionStarted(InputAction.CallbackContext context)
         {
-            if (_enteredHand != GARRIREX.ControllerHand.Right) return;
+            if (_enteredHand != BNG.ControllerHand.Right) return;
 
             OnTriggerActionStarted(context);
         }
 
         private void OnRightHandActionCanceled(InputAction.CallbackContext context)
         {
-            if (_enteredHand != GARRIREX.ControllerHand.Right) return;
+            if (_enteredHand != BNG.ControllerHand.Right) return;
 
             OnTriggerActionCanceled(context);
         }
@@ -123,7 +123,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             _enteredCollider = other;
             _enteredGrabber = grabber;
             _enteredHand = grabber.HandSide;
-            _enteredGrabbableGrabPoint = grabbable.GetClosestGrabPoint(grabber).GetComponent<GARRIREX.GrabPoint>();
+            _enteredGrabbableGrabPoint = grabbable.GetClosestGrabPoint(grabber).GetComponent<BNG.GrabPoint>();
             _enteredTrackedDeviceInfo = grabber.GetComponentInParent<VRIFTrackedDeviceInfo>();
 
             _inputPoint.ConnectToInput(this);
@@ -154,7 +154,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             _enteredGrabber = null;
             _enteredTrackedDeviceInfo.Controller.HandPoseOverride = null;
             _enteredGrabbableGrabPoint = null;
-            _enteredHand = GARRIREX.ControllerHand.None;
+            _enteredHand = BNG.ControllerHand.None;
             _enteredTrackedDeviceInfo = null;
 
             _inputPoint.DisconnectFromInput(this);

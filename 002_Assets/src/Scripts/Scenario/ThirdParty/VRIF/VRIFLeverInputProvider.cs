@@ -5,7 +5,7 @@ namespace Echo.Shared.ThirdParty.VRIF
 {
     public class VRIFLeverInputProvider : HandleInputProvider
     {
-        [SerializeField] private GARRIREX.Lever _lever;
+        [SerializeField] private BNG.Lever _lever;
 
         public override GameObject[] InputObjects => new[] { _lever.gameObject };
 

@@ -6,7 +6,7 @@ namespace Echo.Shared.ThirdParty.VRIF
     public class VRIFRotaryKnobInputProvider : RotaryKnobInputProvider
     {
         [Header("References")]
-        [SerializeField] private GARRIREX.HingeHelper _hingeHelper;
+        [SerializeField] private BNG.HingeHelper _hingeHelper;
 
         private bool _snapsToDegrees;
         private bool _isOverridingState = false;

@@ -2,13 +2,13 @@ using UnityEngine;
 
 namespace Echo.Shared.ThirdParty.VRIF
 {
-    public class VRIFSnapZoneCollisionOutline : GARRIREX.GrabbableEvents
+    public class VRIFSnapZoneCollisionOutline : BNG.GrabbableEvents
     {
         [Header("Settings")]
         [SerializeField] private Color _unremovableColor = Color.red;
         [SerializeField] private Color _selectionColor = Color.yellow;
 
-        private GARRIREX.SnapZone _snapZone;
+        private BNG.SnapZone _snapZone;
 
         private Optional<VRIFGrabbableCollisionOutline> _outlineOfHeldItem;
         private bool _isClosestGrabbableSnapZone = false;
@@ -16,10 +16,10 @@ namespace Echo.Shared.ThirdParty.VRIF
         protected override void Awake()
         {
             base.Awake();
-            _snapZone = GetComponent<GARRIREX.SnapZone>();
+            _snapZone = GetComponent<BNG.SnapZone>();
         }
 
-        public override void OnGrab(GARRIREX.Grabber grabber)
+        public override void OnGrab(BNG.Grabber grabber)
         {
             if (!_outlineOfHeldItem.HasValue) return;
 
@@ -39,7 +39,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             }
         }
 
-        public override void OnBecomesClosestGrabbable(GARRIREX.ControllerHand touchingHand)
+        public override void OnBecomesClosestGrabbable(BNG.ControllerHand touchingHand)
         {
             var heldItem = _snapZone.HeldItem;
             if (heldItem == null) return;
@@ -65,7 +65,7 @@ namespace Echo.Shared.ThirdParty.VRIF
             _isClosestGrabbableSnapZone = true;
         }
 
-        public override void OnNoLongerClosestGrabbable(GARRIREX.ControllerHand touchingHand)
+        public override void OnNoLongerClosestGrabbable(BNG.ControllerHand touchingHand)
         {
             if (_outlineOfHeldItem.HasValue)
             {

@@ -7,13 +7,13 @@ namespace Echo.Shared.ThirdParty.VRIF
     public class VRIFSnapZoneInteractionInputProvider : XRInteractionInputProvider
     {
         [SerializeField, Tooltip("If not set, uses the snap zone on the game object.")]
-        private Optional<GARRIREX.SnapZone> _snapZone;
+        private Optional<BNG.SnapZone> _snapZone;
 
         private void Awake()
         {
             if (!_snapZone.HasValue)
             {
-                _snapZone = GetComponent<GARRIREX.SnapZone>();
+                _snapZone = GetComponent<BNG.SnapZone>();
             }
         }
 
@@ -36,7 +36,7 @@ namespace Echo.Shared.ThirdParty.VRIF
 
         public override XRInteractionState GetDefaultValueForOverride()
         {
-            bool IsHoldingOrWillHoldItem(GARRIREX.SnapZone snapZone)
+            bool IsHoldingOrWillHoldItem(BNG.SnapZone snapZone)
             {
                 return snapZone.HeldItem != null
                     || snapZone.StartingItem != null;
@@ -49,20 +49,20 @@ namespace Echo.Shared.ThirdParty.VRIF
                       : XRInteractionState.Ended;
             }
 
-            _snapZone = GetComponent<GARRIREX.SnapZone>();
+            _snapZone = GetComponent<BNG.SnapZone>();
 
             return _snapZone.Value != null && IsHoldingOrWillHoldItem(_snapZone.Value)
                   ? XRInteractionState.Performed
                   : XRInteractionState.Ended;
         }
 
-        private void OnGrabbableOccupationStart(GARRIREX.Grabbable grabbable)
+        private void OnGrabbableOccupationStart(BNG.Grabbable grabbable)
         {
             OnInteractionStarted(ParameterInputSource.PHYSICAL);
             OnInteractionPerformed(ParameterInputSource.PHYSICAL);
         }
 
-        private void OnGrabbableOccupationEnd(GARRIREX.Grabbable grabbable)
+        private void OnGrabbableOccupationEnd(BNG.Grabbable grabbable)
         {
             OnInteractionEnded(ParameterInputSource.PHYSICAL);
         }

@@ -9,9 +9,9 @@ namespace Echo.Shared.ThirdParty.VRIF
     public class VRIFTrackedDeviceInfo : MonoBehaviour
     {
         [Header("References")]
-        [SerializeField] private GARRIREX.HandController _controller;
+        [SerializeField] private BNG.HandController _controller;
 
-        public GARRIREX.HandController Controller => _controller;
+        public BNG.HandController Controller => _controller;
 
         public TrackedDeviceInteraction CurrentInteraction { get; private set; }
 

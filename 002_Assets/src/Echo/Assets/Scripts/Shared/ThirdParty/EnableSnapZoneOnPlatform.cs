@@ -1,5 +1,5 @@
 using UnityEngine;
-using GARRIREX;
+using BNG;
 
 namespace Echo.Shared.ThirdParty
 {

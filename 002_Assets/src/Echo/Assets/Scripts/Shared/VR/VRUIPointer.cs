@@ -2,7 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using GARRIREX;
+using BNG;
 
 namespace Echo.Shared.VR
 {

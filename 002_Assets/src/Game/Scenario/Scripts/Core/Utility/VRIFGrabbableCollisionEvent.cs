@@ -1,4 +1,4 @@
-using GARRIREX;
+using BNG;
 using Echo.Shared;
 using UnityEngine;
 using UnityEngine.Events;

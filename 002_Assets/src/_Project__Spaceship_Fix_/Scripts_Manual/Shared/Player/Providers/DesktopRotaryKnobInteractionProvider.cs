@@ -18,7 +18,7 @@ namespace Echo.Shared.Player
 
 		private HingeJoint _joint;
 
-		private GARRIREX.HingeHelper _hinge;
+		private BNG.HingeHelper _hinge;
 
 		private AngleSnapValue[] _angleSnapValues;
 
@@ -30,7 +30,7 @@ namespace Echo.Shared.Player
 		{
 			base.Awake();
 			_joint = _knobInput.GetComponent<HingeJoint>();
-			_hinge = _knobInput.GetComponent<GARRIREX.HingeHelper>();
+			_hinge = _knobInput.GetComponent<BNG.HingeHelper>();
 			_initialKnobAngle = _hinge.SnapGraphics.localEulerAngles.y;
 			_slider = _interactionSliderObject.GetComponentInChildren<SliderInputProvider>();
 			_canvas = _interactionSliderObject.GetComponent<Canvas>();

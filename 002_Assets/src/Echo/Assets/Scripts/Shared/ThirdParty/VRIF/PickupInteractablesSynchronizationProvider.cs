@@ -1,5 +1,5 @@
 using Echo.Scenario.Extension;
-using GARRIREX;
+using BNG;
 using UnityEngine;
 
 namespace Echo.Shared.ThirdParty

@@ -1,15 +1,15 @@
 using Echo.Scenario.InputProviders;
 using UnityEngine;
-using GARRIREX;
+using BNG;
 
 namespace Echo.Shared.ThirdParty.VRIF
 {
     /// <summary>
-    /// This class takes a GARRIREX button and invokes corresponding events in the interaction manager when the button is clicked.
+    /// This class takes a BNG button and invokes corresponding events in the interaction manager when the button is clicked.
     /// </summary>
     public class VRIFButtonInputProvider : ButtonInputProvider
     {
-        [SerializeField] private GARRIREX.Button _button;
+        [SerializeField] private BNG.Button _button;
 
         private void OnEnable()
         {

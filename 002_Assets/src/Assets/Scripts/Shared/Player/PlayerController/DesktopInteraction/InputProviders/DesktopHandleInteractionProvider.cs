@@ -1,4 +1,4 @@
-using GARRIREX;
+using BNG;
 using UnityEngine;
 
 namespace Echo.Shared.Player

@@ -8,7 +8,7 @@ namespace Echo.Shared.Player
     /// This class is used to handle the interaction between the desktop and the scene.
     /// To be part of a VR gmae, the desktop interaction system is responsible for confining the interaction
     /// visual feedback to the UI Canvas. Only through it others objects can be queried.
-    /// Therefore, it differs from the GARRIREX's Grabber class since it does actually move or interact with the object.
+    /// Therefore, it differs from the BNG's Grabber class since it does actually move or interact with the object.
     /// As such, any class that derives from this must implement these functionalities. E.G. Slider.
     /// </summary>
     public abstract class DesktopInteractionProvider : MonoBehaviour

@@ -65,7 +65,7 @@ namespace Echo.Create.UI
             var interactableList = _relationListEntry.GetAvailableInteractables();
             var interactableIndex = Array.FindIndex(interactableList, data => data.interactableIdentifier == defaultSelectedInteractable.interactableIdentifier);
             var interactableDropdownIndex = interactableList
-                .Where(data => data.interactableContent.parameters.Any(parameter => parameter.GetConfigurable()))
+                .Where(data => data.IsConfigurable())
                 .ToList()
                 .FindIndex(data => data.interactableIdentifier == defaultSelectedInteractable.interactableIdentifier);
 
@@ -95,7 +95,7 @@ namespace Echo.Create.UI
                 data.interactableIdentifier == actionData.interactableIdentifier);
             UpdateSelectedInteractable(interactableDataArray[interactableIndex]);
             RefreshInteractableDropdownOptions(interactableDataArray
-                .Where(data => data.interactableContent.parameters.Any(parameter => parameter.GetConfigurable()))
+                .Where(data => data.IsConfigurable())
                 .ToList()
                 .FindIndex(data => data.interactableIdentifier == actionData.interactableIdentifier));
 
@@ -326,7 +326,7 @@ namespace Echo.Create.UI
             try
             {
                 var interactable = _relationListEntry.RelationalInteractableData
-                    .Where(data => data.interactableContent.parameters.Any(parameter => parameter.GetConfigurable()))
+                    .Where(data => data.IsConfigurable())
                     .ElementAt(index);
                 UpdateSelectedInteractable(interactable);
                 

@@ -34,12 +34,14 @@ namespace Echo {
         
         private void OnEnable() {
             EchoExplore.multiplayer.JoinedPhotonLobby += CloudConnectionSuccess;
+            EchoExplore.multiplayer.Disconnected += CloudConnectionFail;
                 
             LocalizationUtility.SetLocalizedString(cloudStatusText, _cloudStatusConnecting);
         }
 
         private void OnDisable() {
             EchoExplore.multiplayer.JoinedPhotonLobby -= CloudConnectionSuccess;
+            EchoExplore.multiplayer.Disconnected -= CloudConnectionFail;
 
             LocalizationUtility.SetLocalizedString(cloudStatusText, _cloudStatusConnecting);
         }
@@ -50,6 +52,11 @@ namespace Echo {
         private void CloudConnectionSuccess() {
             InitializeCloudUserInfo();
             StartCoroutine(CloudEventDelay(true));
+        }
+
+        // Common function to handle logic for failing to join cloud
+        private void CloudConnectionFail() {
+            StartCoroutine(CloudEventDelay(false));
         }
 
         /// <summary>

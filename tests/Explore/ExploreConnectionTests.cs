@@ -1,3 +1,4 @@
+using System;
 using Echo.Auth;
 using Echo.Networking;
 using Echo.Shared.Api;
@@ -17,6 +18,34 @@ namespace Echo.Tests
         [Fact]
         public void CloudConnectionNamesThePlayerAfterTheUserAndReportsSuccessAfterItsDelay()
         {
+            var cloud = CloudUI(out Func<int> succeeded, out _);
+            Assert.Equal("Connecting", Text(cloud, "cloudStatusText"));
+
+            cloud.ConnectToCloudServer();
+            Assert.True(EngineLoop.RunUntil(() => Text(cloud, "cloudStatusText") == "Connected", 100));
+            Assert.Equal(0, succeeded());
+            Assert.Equal("Anna de Vries", PhotonNetwork.NickName);
+            EngineLoop.Run(2);
+            Assert.Equal(EchoExplore.authentication.currentUser.id, PhotonNetwork.LocalPlayer.CustomProperties["UserId"]);
+
+            Assert.True(EngineLoop.RunUntil(() => succeeded() == 1, 100));
+        }
+
+        [Fact]
+        public void ACloudConnectionThatDropsBeforeTheLobbyShowsTheErrorAndReportsTheFailure()
+        {
+            var cloud = CloudUI(out Func<int> succeeded, out Func<int> failed);
+
+            cloud.ConnectToCloudServer();
+            PhotonNetwork.Disconnect();
+            Assert.True(EngineLoop.RunUntil(() => Text(cloud, "cloudStatusText") == "No connection", 100));
+            Assert.True(EngineLoop.RunUntil(() => failed() == 1, 100));
+            Assert.Equal(0, succeeded());
+        }
+
+        /// <summary>Explore with Anna signed in, and the cloud screen enabled, counting its success and failure events.</summary>
+        private ExploreCloudUIManager CloudUI(out Func<int> succeeded, out Func<int> failed)
+        {
             StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
 
@@ -26,21 +55,18 @@ namespace Echo.Tests
             Set(cloud, "cloudStatusText", Child<TextMeshProUGUI>("Status", go));
             Set(cloud, "_cloudStatusConnecting", Localized("cloud.connecting", "Connecting"));
             Set(cloud, "_cloudStatusConnected", Localized("cloud.connected", "Connected"));
-            int succeeded = 0;
+            Set(cloud, "_cloudStatusError", Localized("cloud.error", "No connection"));
+            int successes = 0, failures = 0;
             var onSuccess = new UnityEvent();
-            onSuccess.AddListener(() => succeeded++);
+            onSuccess.AddListener(() => successes++);
             Set(cloud, "onCloudConnectionSuccess", onSuccess);
+            var onFail = new UnityEvent();
+            onFail.AddListener(() => failures++);
+            Set(cloud, "onCloudConnectionFail", onFail);
             go.SetActive(true);
-            Assert.Equal("Connecting", Text(cloud, "cloudStatusText"));
-
-            cloud.ConnectToCloudServer();
-            Assert.True(EngineLoop.RunUntil(() => Text(cloud, "cloudStatusText") == "Connected", 100));
-            Assert.Equal(0, succeeded);
-            Assert.Equal("Anna de Vries", PhotonNetwork.NickName);
-            EngineLoop.Run(2);
-            Assert.Equal(EchoExplore.authentication.currentUser.id, PhotonNetwork.LocalPlayer.CustomProperties["UserId"]);
-
-            Assert.True(EngineLoop.RunUntil(() => succeeded == 1, 100));
+            succeeded = () => successes;
+            failed = () => failures;
+            return cloud;
         }
     
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using Echo.Shared.Api;
 using Echo.Example;
@@ -85,6 +86,24 @@ namespace Echo.Tests
             images.ClearRuntimeCache(ImageType.UserUploadedImage);
             Download(ImageType.UserUploadedImage);
             Assert.DoesNotContain("photo.png", images.GetCachedFileNames(ImageType.UserUploadedImage));
+        }
+
+        [Fact]
+        public void AnUploadTheStorageRefusesIsReported()
+        {
+            var images = _app.GetComponent<ImageFileSystem>();
+            var warnings = new List<string>();
+            Application.LogCallback log = (message, _, type) =>
+            {
+                if (type == LogType.Warning) warnings.Add(message);
+            };
+            _user.api_access_token = "expired";
+
+            Application.logMessageReceived += log;
+            RunRoutine(images.UploadUserImageRoutine(_user, "user-uploads/images/photo.png", new byte[] { 1, 2, 3 }));
+            Application.logMessageReceived -= log;
+
+            Assert.Contains(warnings, warning => warning.Contains("Could not upload file user-uploads/images/photo.png"));
         }
 
         [Fact]

@@ -391,6 +391,11 @@ namespace Echo
         {
             UnityWebRequest request = AzureWebRequest.PostBlobFile(user, fileName, fileBytes);
             yield return request.SendWebRequest();
+            if (request.result != UnityWebRequest.Result.Success)
+            {
+                Debug.LogWarning(
+                    $"[ImageFileSystem] Could not upload file {fileName} for user: {user.name}. reason: {request.error}");
+            }
         }
 
         public IEnumerator UploadUserImageThumbnailRoutine(UserInOrganization user, string fileName, byte[] fileBytes)

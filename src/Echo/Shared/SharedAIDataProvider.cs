@@ -77,7 +77,7 @@ namespace Echo.Shared
 			}
 		};
 		
-		private readonly ScenarioData DevelopmentScenario;
+		private readonly ScenarioData DevelopmentScenario = new() { scenarioContent = new ScenarioContent { interactables = new List<InteractableData>() } };
 		private readonly CreateOrModifyAssistantOptions CreationOptions = CreateOrModifyAssistantOptions.Empty;
 
 		private AICharacterVoice[] _loadedVoiceData;

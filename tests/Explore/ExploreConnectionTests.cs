@@ -1,4 +1,3 @@
-using System;
 using Echo.Auth;
 using Echo.Networking;
 using Echo.Shared.Api;
@@ -15,36 +14,38 @@ namespace Echo.Tests
 {
     public class ExploreConnectionTests : BackendTestBase
     {
+        private int _cloudSuccesses, _cloudFailures;
+
         [Fact]
         public void CloudConnectionNamesThePlayerAfterTheUserAndReportsSuccessAfterItsDelay()
         {
-            var cloud = CloudUI(out Func<int> succeeded, out _);
+            var cloud = CloudUI();
             Assert.Equal("Connecting", Text(cloud, "cloudStatusText"));
 
             cloud.ConnectToCloudServer();
             Assert.True(EngineLoop.RunUntil(() => Text(cloud, "cloudStatusText") == "Connected", 100));
-            Assert.Equal(0, succeeded());
+            Assert.Equal(0, _cloudSuccesses);
             Assert.Equal("Anna de Vries", PhotonNetwork.NickName);
             EngineLoop.Run(2);
             Assert.Equal(EchoExplore.authentication.currentUser.id, PhotonNetwork.LocalPlayer.CustomProperties["UserId"]);
 
-            Assert.True(EngineLoop.RunUntil(() => succeeded() == 1, 100));
+            Assert.True(EngineLoop.RunUntil(() => _cloudSuccesses == 1, 100));
         }
 
         [Fact]
         public void ACloudConnectionThatDropsBeforeTheLobbyShowsTheErrorAndReportsTheFailure()
         {
-            var cloud = CloudUI(out Func<int> succeeded, out Func<int> failed);
+            var cloud = CloudUI();
 
             cloud.ConnectToCloudServer();
             PhotonNetwork.Disconnect();
             Assert.True(EngineLoop.RunUntil(() => Text(cloud, "cloudStatusText") == "No connection", 100));
-            Assert.True(EngineLoop.RunUntil(() => failed() == 1, 100));
-            Assert.Equal(0, succeeded());
+            Assert.True(EngineLoop.RunUntil(() => _cloudFailures == 1, 100));
+            Assert.Equal(0, _cloudSuccesses);
         }
 
         /// <summary>Explore with Anna signed in, and the cloud screen enabled, counting its success and failure events.</summary>
-        private ExploreCloudUIManager CloudUI(out Func<int> succeeded, out Func<int> failed)
+        private ExploreCloudUIManager CloudUI()
         {
             StartExplore();
             SignIn(EchoExplore.authentication, ANNA_TOKEN);
@@ -56,16 +57,13 @@ namespace Echo.Tests
             Set(cloud, "_cloudStatusConnecting", Localized("cloud.connecting", "Connecting"));
             Set(cloud, "_cloudStatusConnected", Localized("cloud.connected", "Connected"));
             Set(cloud, "_cloudStatusError", Localized("cloud.error", "No connection"));
-            int successes = 0, failures = 0;
             var onSuccess = new UnityEvent();
-            onSuccess.AddListener(() => successes++);
+            onSuccess.AddListener(() => _cloudSuccesses++);
             Set(cloud, "onCloudConnectionSuccess", onSuccess);
             var onFail = new UnityEvent();
-            onFail.AddListener(() => failures++);
+            onFail.AddListener(() => _cloudFailures++);
             Set(cloud, "onCloudConnectionFail", onFail);
             go.SetActive(true);
-            succeeded = () => successes;
-            failed = () => failures;
             return cloud;
         }
     
